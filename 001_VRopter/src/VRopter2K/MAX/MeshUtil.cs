@@ -7,6 +7,7 @@ using Unity.Jobs;
 using UnityEngine;
 using UnityEngine.Rendering;
 using VRopter2K.LorroliaBMP;
+using SubmeshStyle = VRopter2K.MAX.MAX.SubmeshStyle;
 
 namespace VRopter2K.MAX
 {
