@@ -17,6 +17,7 @@ namespace UnityEngine
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         public float aspect { get; set; } = 16f / 9f;
+        public RenderTexture targetTexture { get; set; }
 
         /// <summary>The first enabled camera tagged MainCamera.</summary>
         public static Camera main =>

@@ -1,0 +1,155 @@
+// Stand-in for Unity's High Definition Render Pipeline (UnityEngine.Rendering.HighDefinition): keeps the values it is given and draws nothing; only the members this project calls.
+using System.Collections.Generic;
+
+namespace UnityEngine.Rendering.HighDefinition
+{
+    // Nothing renders here, so the pipeline never calls a pass's Setup, Execute or Cleanup.
+    public abstract class CustomPass
+    {
+        public string name = "Custom Pass";
+
+        protected virtual void Setup(ScriptableRenderContext renderContext, CommandBuffer cmd)
+        {
+        }
+
+        protected virtual void Execute(CustomPassContext ctx)
+        {
+        }
+
+        protected virtual void Cleanup()
+        {
+        }
+    }
+
+    public struct CustomPassContext
+    {
+        public readonly CommandBuffer cmd;
+        public readonly RTHandle cameraColorBuffer;
+        public readonly MaterialPropertyBlock propertyBlock;
+    }
+
+    public enum CustomPassInjectionPoint
+    {
+        BeforeRendering,
+        BeforeTransparent,
+        BeforePostProcess,
+        AfterPostProcess
+    }
+
+    public class CustomPassVolume : MonoBehaviour
+    {
+        public bool isGlobal = true;
+        public CustomPassInjectionPoint injectionPoint = CustomPassInjectionPoint.BeforeTransparent;
+        public Camera targetCamera;
+        public List<CustomPass> customPasses = new List<CustomPass>();
+    }
+
+    public class DecalProjector : MonoBehaviour
+    {
+        public Material material { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        public Vector3 pivot { get; set; } = new Vector3(0f, 0f, 0.5f);
+    }
+
+    public class HDAdditionalLightData : MonoBehaviour
+    {
+    }
+
+    public enum FrameSettingsField
+    {
+        ShadowMaps,
+        ContactShadows,
+        SSR,
+        SSAO,
+        Bloom,
+        MotionBlur,
+        RayTracing
+    }
+
+    public struct FrameSettings
+    {
+        BitArray128 bits;
+
+        public void SetEnabled(FrameSettingsField field, bool value) => bits[(uint)field] = value;
+    }
+
+    public struct FrameSettingsOverrideMask
+    {
+        public BitArray128 mask;
+    }
+
+    public class HDAdditionalCameraData : MonoBehaviour
+    {
+        public enum AntialiasingMode
+        {
+            None,
+            FastApproximateAntialiasing,
+            TemporalAntialiasing,
+            SubpixelMorphologicalAntiAliasing
+        }
+
+        public AntialiasingMode antialiasing;
+        public bool customRenderingSettings;
+        public FrameSettings renderingPathCustomFrameSettings;
+        public FrameSettingsOverrideMask renderingPathCustomFrameSettingsOverrideMask;
+
+        public void CopyTo(HDAdditionalCameraData data)
+        {
+            data.antialiasing = antialiasing;
+            data.customRenderingSettings = customRenderingSettings;
+            data.renderingPathCustomFrameSettings = renderingPathCustomFrameSettings;
+            data.renderingPathCustomFrameSettingsOverrideMask = renderingPathCustomFrameSettingsOverrideMask;
+        }
+    }
+
+    public class HDRenderPipeline : RenderPipeline
+    {
+        public bool rayTracingSupported => false;
+    }
+
+    public static class HDUtils
+    {
+        public static void BlitCameraTexture(CommandBuffer cmd, RTHandle source, RTHandle destination, float mipLevel = 0f, bool bilinear = false)
+        {
+        }
+    }
+
+    public enum RayCastingMode
+    {
+        RayMarching = 1,
+        RayTracing = 2
+    }
+
+    public class RayCastingModeParameter : VolumeParameter<RayCastingMode>
+    {
+        public RayCastingModeParameter(RayCastingMode value, bool overrideState = false) : base(value, overrideState)
+        {
+        }
+    }
+
+    public class Fog : VolumeComponent
+    {
+        public BoolParameter enableVolumetricFog = new BoolParameter(false);
+    }
+
+    public class GlobalIllumination : VolumeComponent
+    {
+        public BoolParameter enable = new BoolParameter(false);
+        public RayCastingModeParameter tracing = new RayCastingModeParameter(RayCastingMode.RayMarching);
+    }
+
+    public class ScreenSpaceReflection : VolumeComponent
+    {
+        public RayCastingModeParameter tracing = new RayCastingModeParameter(RayCastingMode.RayMarching);
+    }
+
+    public class VolumetricClouds : VolumeComponent
+    {
+        public BoolParameter enable = new BoolParameter(false);
+    }
+
+    public class HDShadowSettings : VolumeComponent
+    {
+        public ClampedIntParameter cascadeShadowSplitCount = new ClampedIntParameter(4, 1, 4);
+    }
+}
