@@ -1,7 +1,8 @@
 using UnityEngine;
+using VRopter.Core;
 
 /// <summary>
-/// The scene's tuning values: the water surface and the helicopter's tools. The defaults are the
+/// The scene's tuning values: the water surface, the helicopter's tools and the buildings' smoke. The defaults are the
 /// ones the code falls back to when there is no game manager.
 /// </summary>
 public class GameManager : MonoBehaviour
@@ -21,7 +22,20 @@ public class GameManager : MonoBehaviour
     [Header("Helicopter tools")]
     public HelicopterToolSettings helicopterTools = new HelicopterToolSettings();
 
+    [Header("Building smoke, by building byte")]
+    public BuildingSmokeOverride[] buildingSmoke = new BuildingSmokeOverride[256];
+
+    [Header("Sound")]
+    public AudioSpatialSettings audioSpatial = new AudioSpatialSettings();
+
     public static HelicopterToolSettings HelicopterTools => Instance != null ? Instance.helicopterTools : defaultTools;
+
+    /// <summary> The smoke override of a building byte; null without one or without a game manager. </summary>
+    public static BuildingSmokeOverride BuildingSmokeFor(int tileByte)
+    {
+        BuildingSmokeOverride[] table = Instance != null ? Instance.buildingSmoke : null;
+        return table != null && tileByte >= 0 && tileByte < table.Length ? table[tileByte] : null;
+    }
 
     private void Awake()
     {

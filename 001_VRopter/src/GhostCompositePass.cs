@@ -42,7 +42,7 @@ public class GhostCompositePass : CustomPass
 
         // Every slot is written each frame; inactive ghosts get a zero offset with w 0 and a black
         // capture, so stale data never leaks from a previous frame.
-        for (int i = 0; i < GhostCameraStack.Count; i++)
+        for (int i = 0; i < GhostCameraStack.MaxGhosts; i++)
         {
             GhostCameraStack.Ghost ghost = stack.ghosts[i];
             bool on = ghost != null && ghost.active && ghost.capture != null;

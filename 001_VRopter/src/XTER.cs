@@ -39,5 +39,24 @@ public class XTER : IFFSection
     /// <summary> The surface height in sim units (64 to a tile). </summary>
     public int HeightSampleAt(int x, int y) => Mathf.RoundToInt(SurfaceHeightAt(x, y) * 64f);
 
+    /// <summary>
+    /// The ground straight above or below a world point, as a hit on the terrain's heightfield (a
+    /// flat ground per tile; no collider). False off the map or without the city's grid.
+    /// </summary>
+    public bool RaycastGround(Vector3 world, out RaycastHit hit)
+    {
+        hit = default;
+        XBLD xbld = GetComponent<XBLD>();
+        Transform grid = xbld != null ? xbld.Grid : null;
+        if (grid == null) return false;
+        Vector3 local = grid.InverseTransformPoint(world);
+        int x = Mathf.FloorToInt(local.z), y = Mathf.FloorToInt(local.x);
+        if (x != Clamp(x) || y != Clamp(y)) return false;
+        hit.point = grid.TransformPoint(new Vector3(local.x, SurfaceHeightAt(x, y), local.z));
+        hit.normal = grid.up;
+        hit.distance = Vector3.Distance(world, hit.point);
+        return true;
+    }
+
     static int Clamp(int t) => Mathf.Clamp(t, 0, 127);
 }

@@ -88,13 +88,27 @@ namespace UnityEngine.Rendering.HighDefinition
             SubpixelMorphologicalAntiAliasing
         }
 
+        public enum ClearColorMode
+        {
+            Sky,
+            Color,
+            None
+        }
+
         public AntialiasingMode antialiasing;
         public bool customRenderingSettings;
         public FrameSettings renderingPathCustomFrameSettings;
         public FrameSettingsOverrideMask renderingPathCustomFrameSettingsOverrideMask;
+        public ClearColorMode clearColorMode;
+        public Color backgroundColorHDR;
+        // The volumes' layers this camera takes its effects from; Default only, as in HDRP.
+        public LayerMask volumeLayerMask = 1;
 
         public void CopyTo(HDAdditionalCameraData data)
         {
+            data.clearColorMode = clearColorMode;
+            data.backgroundColorHDR = backgroundColorHDR;
+            data.volumeLayerMask = volumeLayerMask;
             data.antialiasing = antialiasing;
             data.customRenderingSettings = customRenderingSettings;
             data.renderingPathCustomFrameSettings = renderingPathCustomFrameSettings;
@@ -146,6 +160,28 @@ namespace UnityEngine.Rendering.HighDefinition
     public class VolumetricClouds : VolumeComponent
     {
         public BoolParameter enable = new BoolParameter(false);
+    }
+
+    public enum ExposureMode
+    {
+        Fixed = 0,
+        Automatic = 1,
+        CurveMapping = 2,
+        UsePhysicalCamera = 3,
+        AutomaticHistogram = 4
+    }
+
+    public sealed class ExposureModeParameter : VolumeParameter<ExposureMode>
+    {
+        public ExposureModeParameter(ExposureMode value, bool overrideState = false) : base(value, overrideState)
+        {
+        }
+    }
+
+    public sealed class Exposure : VolumeComponent
+    {
+        public ExposureModeParameter mode = new ExposureModeParameter(ExposureMode.Fixed);
+        public FloatParameter fixedExposure = new FloatParameter(0f);
     }
 
     public class HDShadowSettings : VolumeComponent

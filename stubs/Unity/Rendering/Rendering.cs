@@ -159,6 +159,13 @@ namespace UnityEngine.Rendering
         }
     }
 
+    public class FloatParameter : VolumeParameter<float>
+    {
+        public FloatParameter(float value, bool overrideState = false) : base(value, overrideState)
+        {
+        }
+    }
+
     public class ClampedIntParameter : VolumeParameter<int>
     {
         public readonly int min, max;

@@ -402,7 +402,7 @@ namespace VRopter.Hangar
             var strip = OriginalArt.Load("msnlog_b");
             for (int i = 0; i < StripCount; i++) HudUi.Page(strip, paper.transform, PaperX + StripWidth * i, PaperY);
             for (int i = 0; i < lines.Length; i++)
-                lines[i] = BitmapText.Create(paper.transform, "sans_m_4", TextX, TextY + i * LineHeight, TextWidth, LineHeight, BitmapFont.Align.Left, shadowed: false);
+                lines[i] = BitmapText.Create(paper.transform, "sans_m_4", TextX, TextY + i * LineHeight, TextWidth, LineHeight, BitmapFont.Align.Left);
             HudUi.Rect("Track", paper.transform, new Color(0f, 0f, 0f, 0.15f), 560f, 84f, 6f, 270f);
             thumb = HudUi.Rect("Thumb", paper.transform, new Color(0.25f, 0.25f, 0.3f, 0.8f), 560f, 84f, 6f, 20f).rectTransform;
 

@@ -20,7 +20,7 @@ namespace VRopter.Menus
 
         void Awake()
         {
-            BuildPage(aspect: true);
+            BuildPage(true);
             // Remembered so a key press on the frame that opened this screen isn't taken as a
             // skip.
             startFrame = Time.frameCount;

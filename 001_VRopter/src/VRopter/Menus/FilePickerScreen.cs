@@ -91,7 +91,7 @@ namespace VRopter.Menus
 
         void Awake()
         {
-            BuildPage(aspect: true);
+            BuildPage(true);
             kind = pendingKind;
             // Moved to the top of the siblings so the board draws over everything built before it.
             Page.SetAsLastSibling();    // the shell footer is part of the paged board
@@ -269,10 +269,10 @@ namespace VRopter.Menus
         {
             if (!browsing || folder is null) return;
             string path = folder.TrimEnd('\\', '/');
-            DirectoryInfo parent = Directory.GetParent(path);
-            // A path of two characters or fewer, such as "C:", goes up to the drive list instead
-            // of its parent.
-            Browse(parent is null || path.Length <= 2 ? null : parent.FullName);
+            // A path of two characters or fewer, such as "C:" (or "/", which trims to ""), goes up
+            // to the drive list instead of its parent.
+            DirectoryInfo parent = path.Length <= 2 ? null : Directory.GetParent(path);
+            Browse(parent?.FullName);
         }
 
         void SwitchTo(Column column)

@@ -155,7 +155,12 @@ namespace VRopter.Menus
                 idleTime = 0f;
                 return;
             }
-            idleTime += Time.unscaledDeltaTime;
+            // Any key, click or pointer move is activity and restarts the idle wait.
+            Keyboard keys = Keyboard.current;
+            Mouse pointer = Mouse.current;
+            bool active = keys != null && keys.anyKey.isPressed
+                || pointer != null && (pointer.leftButton.isPressed || pointer.delta.ReadValue() != Vector2.zero);
+            idleTime = active ? 0f : idleTime + Time.unscaledDeltaTime;
             // On the frame the credits open, the sky is not ticked and keys are not read.
             if (idleTime > AttractSeconds)
             {

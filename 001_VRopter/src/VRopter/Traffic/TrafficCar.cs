@@ -491,8 +491,9 @@ namespace VRopter.Traffic
 			return true;
 		}
 
-		// A route's car from its start.
-		public void SetRoute(List<RoadNode> newRoute, int startIndex) { route = newRoute; routeIndex = startIndex; arrived = false; }
+		// A route's car from its start. -1 (the default) when the route begins at the tile the car
+		// enters next, so entering it moves the index onto node 0.
+		public void SetRoute(List<RoadNode> newRoute, int startIndex = -1) { route = newRoute; routeIndex = startIndex; arrived = false; }
 		
 
 		public void Evaluate(TrafficNetwork net)

@@ -34,19 +34,25 @@ namespace VRopter.UI
             set => Write("AllFlaps", 0, value ? 1 : 0);
         }
 
-        // TODO(hud): write PixelatedClouds and CloudPixelSize through to GraphicsFeatures (at start and on
-        // each change) once GraphicsFeatures is in the build (issue 6); CloudPixelatePass reads those.
+        /// <summary>Passed on to GraphicsFeatures, which CloudPixelatePass reads.</summary>
         public static bool PixelatedClouds
         {
             get => Read("PixelatedClouds", 0) != 0;
-            set => Write("PixelatedClouds", 0, value ? 1 : 0);
+            set { Write("PixelatedClouds", 0, value ? 1 : 0); ApplyClouds(); }
         }
 
         /// <summary>2..16 pixels.</summary>
         public static int CloudPixelSize
         {
             get => Read("CloudPixelSize", 4);
-            set => Write("CloudPixelSize", 4, Mathf.Clamp(value, 2, 16));
+            set { Write("CloudPixelSize", 4, Mathf.Clamp(value, 2, 16)); ApplyClouds(); }
+        }
+
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+        static void ApplyClouds()
+        {
+            GraphicsFeatures.PixelatedClouds = PixelatedClouds;
+            GraphicsFeatures.CloudPixelSize = CloudPixelSize;
         }
 
         public static bool DayNightCycle

@@ -30,11 +30,11 @@ public static class HudUi{
  public static Image Image(string name,Transform parent,Sprite sprite,float x,float y,float w,float h){
   var i=Node(name,parent,x,y,w,h).gameObject.AddComponent<Image>(); i.sprite=sprite; i.raycastTarget=false; return i;
  }
- public static Image Page(ArtPage page,Transform parent,float x,float y){ return Image(page.name,parent,page.Whole,x,y,page.width,page.height); }
+ public static Image Page(ArtPage page,Transform parent,float x=0,float y=0){ return Image(page.name,parent,page.Whole,x,y,page.width,page.height); }
  public static Image Rect(string name,Transform parent,Color color,float x,float y,float w,float h){
   var i=Image(name,parent,White,x,y,w,h); i.color=color; return i;
  }
- public static TextMeshProUGUI Text(string name,Transform parent,float x,float y,float w,float h,float size,Color color,TextAlignmentOptions alignment){
+ public static TextMeshProUGUI Text(string name,Transform parent,float x,float y,float w,float h,float size,Color color,TextAlignmentOptions alignment=TextAlignmentOptions.Left){
   var t=Node(name,parent,x,y,w,h).gameObject.AddComponent<TextMeshProUGUI>();
   t.fontSize=size; t.color=color; t.alignment=alignment; t.textWrappingMode=TextWrappingModes.NoWrap;
   t.overflowMode=TextOverflowModes.Overflow; t.raycastTarget=false; return t;

@@ -213,7 +213,7 @@ namespace VRopter.World
         /// false when the pool is full.</summary>
         public static bool Spawn(int type, Vector3 pos, Vector3 dir,
                                  int size, SimNode owner, float speed,
-                                 int eventId)
+                                 int eventId = -1)
         {
             Slot[] pool = PoolOf(type);
             Slot s = null;
@@ -868,7 +868,10 @@ namespace VRopter.World
                 // An incendiary hitting building 203 that is not burnable, or is already burning,
                 // sets the meltdown flag instead.
                 if (SimSpace.Building(wx, wy) == 203)
+                {
                     FireSystem.MeltdownPending = true;
+                    Meltdown.Origin = at;
+                }
                 WorldFx.SpawnColumn(at, 4, s.eventId);
                 SimSound.Play(7, at);
                 Kill(s);

@@ -3,11 +3,29 @@ using VRopter2K.LorroliaBMP;
 
 namespace VRopter.World
 {
-    /// <summary>The speckle particles' own materials, drawn from the art images of sim3d.bmp.</summary>
+    /// <summary>The speckle particles: smoke plumes drawn as specks, and the materials of art-image specks.</summary>
     public static class Speckles
     {
         /// <summary>A key of ArtKey + n stands for image n of sim3d.bmp rather than a palette entry.</summary>
         public const int ArtKey = 16777216;
+        /// <summary>Specks drawn for one plume each frame, and how high and wide they spread and how big they are, in sim units.</summary>
+        const int SpecksPerPlume = 4;
+        const float Rise = 64f, Spread = 8f, SpeckSize = 6f;
+
+        /// <summary>
+        /// One frame of a smoke plume at a point in sim units: specks scattered above it by the
+        /// random source, shaded by the plume's class. TODO(world): the original's speckle images.
+        /// </summary>
+        public static void Point(Vector3 units, int cls, System.Random random)
+        {
+            int shade = WorldFx.ColumnPalette[Mathf.Abs(cls) % WorldFx.ColumnPalette.Length];
+            for (int i = 0; i < SpecksPerPlume; i++)
+            {
+                var offset = new Vector3((float)(random.NextDouble() * 2 - 1) * Spread, (float)random.NextDouble() * Rise,
+                    (float)(random.NextDouble() * 2 - 1) * Spread);
+                FxDraw.Sprite(SimSpace.ToWorld(units + offset), SpeckSize * SimSpace.WorldPerUnit, shade);
+            }
+        }
 
         /// <summary>
         /// An unlit cut-out material showing the image's texture (the first cell of a 256 sheet); an

@@ -78,7 +78,7 @@ namespace VRopter.World
             if (!cityChecked)
             {
                 cityChecked = true;
-                if (HasTheater() && Session.Day) Begin();
+                if (CheatOn && HasTheater() && Session.Day) Begin();
             }
             if (player == null) return;
             // Ticks count at 30 per second, so SwitchTicks of 2048 moves to the next file about

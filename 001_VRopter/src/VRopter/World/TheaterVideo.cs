@@ -128,9 +128,10 @@ namespace VRopter.World
         void PlayRandom()
         {
             // Picks from all files but the current one: draw from one fewer and step past current.
-            // With 3 files and current 1, a draw of 1 becomes 2.
-            int next = files.Count == 1 ? 0 : UnityEngine.Random.Range(0, files.Count - 1);
-            if (files.Count > 1 && next >= current) next++;
+            // With 3 files and current 1, a draw of 1 becomes 2. The first pick, with no current,
+            // draws from all.
+            int next = files.Count == 1 ? 0 : UnityEngine.Random.Range(0, current >= 0 ? files.Count - 1 : files.Count);
+            if (files.Count > 1 && current >= 0 && next >= current) next++;
             current = next;
             // Stop then Prepare; playback begins in prepareCompleted, not here.
             player.Stop();
@@ -216,7 +217,8 @@ namespace VRopter.World
                     screen.GetComponent<MeshFilter>().sharedMesh = mesh;
                     screen.GetComponent<MeshRenderer>().sharedMaterial = material;
                     screens.Add(screen);
-                    screenCentres.Add(centre);
+                    // The mesh is in BuildingsRoot's space; the sound goes to the world point.
+                    screenCentres.Add(xbld.BuildingsRoot.TransformPoint(centre));
                     // Lists screens, screenCentres and zones grow together, so one index names the
                     // same screen in all three.
                     zones.Add(Zone(xbld, x, y, p));

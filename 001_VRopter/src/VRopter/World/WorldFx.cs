@@ -10,7 +10,7 @@ namespace VRopter.World
         struct Puff
         {
             public bool live;
-            public Vector3 pos;     // World units; rises as it ages.
+            public Vector3 pos;     // Sim units; rises as it ages.
             public float life;      // Seconds until it is gone.
             public int cls;
         }
@@ -25,7 +25,7 @@ namespace VRopter.World
         static int nextPuff;
 
         /// <summary>Starts a puff of smoke in the next free slot.</summary>
-        public static void SpawnPuff(Vector3 units, int cls)
+        public static void SpawnPuff(Vector3 units, int cls = Part.Smoke)
         {
             // Searches from past the last used slot; when all 100 are live the new puff is
             // dropped.
@@ -96,7 +96,7 @@ namespace VRopter.World
         public static float ColumnSize(int mode) => 4 << (mode & 31);
 
         /// <summary>Starts a column in the first free slot.</summary>
-        public static void SpawnColumn(Vector3 units, int mode, int eventId)
+        public static void SpawnColumn(Vector3 units, int mode, int eventId = -1)
         {
             // Takes the first free of 20 slots; when all are live the column is dropped.
             for (int i = 0; i < ColumnSlots; i++)

@@ -1,0 +1,111 @@
+using System;
+using Privavik;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using VRopter2K.SC2K;
+
+namespace VRopter.Menus
+{
+    /// <summary>
+    /// The way through the game: the menu at launch, the city once one is chosen, and back.
+    /// Each change loads a scene, which holds nothing of its own, so everything of the old one
+    /// goes; on the load this builds the new one before the AfterSceneLoad installers run, which
+    /// read InMenu. OnCityLoaded follows on the city's first frame, once every installed system
+    /// has started.
+    /// </summary>
+    public static class GameFlow
+    {
+        const string MenuSceneName = "Menu", CitySceneName = "City";
+
+        /// <summary>The menu scene is the one loaded, or being loaded.</summary>
+        public static bool InMenu { get; private set; }
+        /// <summary>The career select shows the first cities of a new career, not the next ones.</summary>
+        public static bool NewCareer { get; internal set; }
+
+        static bool loadingMenu;
+        static MenuStart start;
+
+        /// <summary>What the first scene did: at launch the menu opens on the main screen.</summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+        static void Launch()
+        {
+            loadingMenu = InMenu = true;
+            start = MenuStart.NewGame;
+            NewCareer = false;
+            SceneManager.sceneLoaded -= OnSceneLoaded;
+            SceneManager.sceneLoaded += OnSceneLoaded;
+        }
+
+        /// <summary>Loads the city of the current session (Session.CityFile).</summary>
+        public static void LoadCity()
+        {
+            loadingMenu = false;
+            SceneManager.LoadScene(CitySceneName);
+        }
+
+        /// <summary>Builds the city again from its file, or from the save SaveGame.Load just read.</summary>
+        public static void ReloadCity() => LoadCity();
+
+        /// <summary>Back to the menu: the career select for the next career city, else the main screen.</summary>
+        public static void LoadMenu(MenuStart menuStart, bool newCareer)
+        {
+            loadingMenu = true;
+            start = menuStart;
+            NewCareer = newCareer;
+            SceneManager.LoadScene(MenuSceneName);
+        }
+
+        public static void Quit() => Application.Quit();
+
+        static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
+        {
+            InMenu = loadingMenu;
+            if (InMenu) OpenMenu(); else BuildCity();
+        }
+
+        static void OpenMenu()
+        {
+            var menu = new GameObject("Menu").AddComponent<MenuScene>();
+            if (start == MenuStart.CareerSelect) menu.ShowCareerSelect(NewCareer);
+            else menu.ShowMain();
+        }
+
+        static void BuildCity()
+        {
+            GameObject city;
+            try
+            {
+                city = CityReader.Load(Session.CityFile);
+                // Built now rather than in XBLD's Start, so the installers that follow find the city whole.
+                XBLD xbld = city.GetComponent<XBLD>();
+                if (xbld != null) xbld.BuildWorld();
+            }
+            catch (Exception error)
+            {
+                Debug.LogError("GameFlow: could not build the city " + Session.CityFile + ": " + error.Message);
+                LoadMenu(MenuStart.NewGame, false);
+                return;
+            }
+            if (Session.CashFromCity)
+            {
+                Session.CashFromCity = false;
+                MISC misc = Cities.city != null ? Cities.city.misc : null;
+                Session.Cash = misc != null ? misc.money : 0;
+            }
+            city.AddComponent<CityStart>();
+        }
+
+        /// <summary>Announces the built city on its first frame, after every system's Start, then puts
+        /// back the world of a loaded game and drops what no system took.</summary>
+        sealed class CityStart : MonoBehaviour
+        {
+            void Update()
+            {
+                Destroy(this);
+                GameEvents.RaiseCityLoaded();
+                WorldSave.RestoreWorld();
+                WorldSave.Clear();
+            }
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+using UnityEngine;
+
+namespace VRopter.UI
+{
+    /// <summary>The player's sound options, kept in PlayerPrefs; every change raises Changed.</summary>
+    public static class SoundSettings
+    {
+        const string DelayKey = "VRopter.Sound.SpeedOfSoundDelay";
+
+        public static event Action Changed;
+
+        /// <summary>Distant one-shots are heard late, as sound travels (AudioPlayer). On by default.</summary>
+        public static bool SpeedOfSoundDelay
+        {
+            get => PlayerPrefs.GetInt(DelayKey, 1) != 0;
+            set
+            {
+                if (value == SpeedOfSoundDelay) return;
+                PlayerPrefs.SetInt(DelayKey, value ? 1 : 0);
+                PlayerPrefs.Save();
+                Changed?.Invoke();
+            }
+        }
+    }
+}

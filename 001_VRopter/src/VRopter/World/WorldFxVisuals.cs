@@ -1,0 +1,69 @@
+using UnityEngine;
+
+namespace VRopter.World
+{
+    /// <summary>How the world's effects are painted; positions are in sim units.</summary>
+    public interface IWorldFxVisual
+    {
+        /// <summary>A puff of the class, age 0 when born to 1 when gone.</summary>
+        void Puff(Vector3 pos, float radius, int cls, float age01);
+        /// <summary>A spark column of the size at frame 0..8.</summary>
+        void Column(Vector3 pos, float size, int frame);
+        void Flame(Vector3 pos, int seed);
+        /// <summary>A shot, spark or drop of an emitter type in flight.</summary>
+        void Particle(int type, Vector3 pos, Vector3 dir, float speed, int size, float life, int seed);
+    }
+
+    /// <summary>
+    /// The game's own look: camera-facing palette quads. TODO(world): the original's puff, flame and
+    /// particle sprites; until then puffs and flames take the column palette.
+    /// </summary>
+    public class OriginalWorldFxVisual : IWorldFxVisual
+    {
+        const float FlameSize = 24f;
+        const float ParticleStep = 0.05f;
+
+        static int Shade(float t) => WorldFx.ColumnPalette[Mathf.Clamp((int)(t * WorldFx.ColumnPalette.Length), 0, WorldFx.ColumnPalette.Length - 1)];
+
+        public void Puff(Vector3 pos, float radius, int cls, float age01)
+        {
+            FxDraw.Sprite(SimSpace.ToWorld(pos), radius * (0.5f + age01) * SimSpace.WorldPerUnit, Shade(age01));
+        }
+
+        public void Column(Vector3 pos, float size, int frame)
+        {
+            // The column stands on its foot, a sprite every half size up to its top.
+            Vector3 foot = SimSpace.ToWorld(pos);
+            Vector3 up = SimSpace.DirectionToWorld(Vector3.up) * (size * 0.5f * SimSpace.WorldPerUnit);
+            for (int i = 0; i <= 4; i++)
+                FxDraw.Sprite(foot + up * i, size * SimSpace.WorldPerUnit, WorldFx.ColumnPalette[frame]);
+        }
+
+        public void Flame(Vector3 pos, int seed)
+        {
+            // Flickers through the first four shades, each flame at its own phase.
+            int shade = WorldFx.ColumnPalette[(Time.frameCount / 3 + seed) & 3];
+            FxDraw.Sprite(SimSpace.ToWorld(pos), FlameSize * SimSpace.WorldPerUnit, shade);
+        }
+
+        public void Particle(int type, Vector3 pos, Vector3 dir, float speed, int size, float life, int seed)
+        {
+            // A streak over the last step of its flight.
+            Vector3 head = SimSpace.ToWorld(pos);
+            Vector3 tail = SimSpace.ToWorld(pos - dir * (speed * ParticleStep));
+            FxDraw.Streak(tail, head, Mathf.Max(1, size) * SimSpace.WorldPerUnit, WorldFx.ColumnPalette[type % WorldFx.ColumnPalette.Length]);
+        }
+    }
+
+    /// <summary>The modern effects. TODO(world): the Vfx effects; until they come, painted as the original.</summary>
+    public class VfxWorldFxVisual : IWorldFxVisual
+    {
+        readonly OriginalWorldFxVisual original = new OriginalWorldFxVisual();
+
+        public void Puff(Vector3 pos, float radius, int cls, float age01) => original.Puff(pos, radius, cls, age01);
+        public void Column(Vector3 pos, float size, int frame) => original.Column(pos, size, frame);
+        public void Flame(Vector3 pos, int seed) => original.Flame(pos, seed);
+        public void Particle(int type, Vector3 pos, Vector3 dir, float speed, int size, float life, int seed) =>
+            original.Particle(type, pos, dir, speed, size, life, seed);
+    }
+}
