@@ -84,8 +84,8 @@ namespace VRopter.Tests
             }
         }
 
-        /// <summary> Grid tiles: tile x is north, tile y east. </summary>
-        static byte[] CityFile()
+        /// <summary> Grid tiles: tile x is north, tile y east. Other tests add to the buildings and zones. </summary>
+        internal static byte[] CityFile(System.Action<byte[,], byte[,]> edit = null)
         {
             byte[,] bld = new byte[128, 128], alt = new byte[128, 128], ter = new byte[128, 128];
             byte[,] zon = new byte[128, 128], bit = new byte[128, 128], plt = new byte[64, 64];
@@ -111,6 +111,7 @@ namespace VRopter.Tests
             plt[5, 6] = 77;
             byte[] misc = new byte[4800];
             misc[22] = 0x30; misc[23] = 0x39;
+            edit?.Invoke(bld, zon);
 
             byte[] altm = Mirror(alt).SelectMany(a => new byte[] { 0x80, a }).ToArray();
             byte[] chunks = Chunk("MISC", Rle(misc)).Concat(Chunk("ALTM", altm)).Concat(Chunk("XTER", Rle(Mirror(ter))))

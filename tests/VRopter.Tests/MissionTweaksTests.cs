@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using VRopter.Missions;
 using Xunit;
 
@@ -24,6 +25,8 @@ namespace VRopter.Tests
             GameFiles.Root = root;
             try
             {
+                // Load reads the file once per run, and a city loaded by an earlier test has read it already.
+                typeof(MissionTweaks).GetField("loaded", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
                 MissionTweaks.Load();
                 Assert.Equal(3, MissionTweaks.MaxEasy);
                 Assert.Equal(-2, MissionTweaks.RiotEndMoney);

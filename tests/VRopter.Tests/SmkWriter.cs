@@ -63,6 +63,21 @@ namespace VRopter.Tests
             return chunk;
         }
 
+        // Two 8x8 frames of solid colour 2 (blue, 0,0,65), each lasting frameMs, no audio.
+        public static void BlueMovie(string path, int frameMs)
+        {
+            var trees = new SmkWriter();
+            trees.Huff16(new[] { 0x8421 }, out int mmapSize);
+            trees.Huff16(new[] { 0x0100 }, out int mclrSize);
+            trees.Huff16(new[] { 0x0100, 0x0002 }, out int fullSize);
+            var type = trees.Huff16(new[] { 0x020F, 0x0001, 0x0006, 0x0000 }, out int typeSize);
+            var video = new SmkWriter();
+            video.Code(type[0x020F]);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            Save(path, 8, 8, -100 * frameMs, 0, trees, new[] { mmapSize, mclrSize, fullSize, typeSize },
+                (1, [.. Palette(63, 0, 0, 0, 32, 0, 0, 0, 16, 0xFF, 0xFC), .. video.Bytes]), (0, video.Bytes.ToArray()));
+        }
+
         // SMK2 file with audio track 0 only; frames are (flags, data), padded to 4 bytes.
         public static void Save(string path, int width, int height, int rate, uint audioRate,
             SmkWriter trees, int[] allocSizes, params (byte flags, byte[] data)[] frames)

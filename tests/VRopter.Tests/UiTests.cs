@@ -34,7 +34,7 @@ namespace VRopter.Tests
         }
 
         // An 8-bit BMP stored bottom-up as the game's files are; index(x, y) counts y down from the top.
-        static void WriteBmp(string path, int w, int h, Func<int, int, byte> index, params Color32[] palette)
+        internal static void WriteBmp(string path, int w, int h, Func<int, int, byte> index, params Color32[] palette)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             int stride = (w + 3) & ~3, offset = 14 + 40 + 1024;
@@ -178,17 +178,7 @@ namespace VRopter.Tests
             }
 
             // Two 8x8 frames of solid colour 2 (blue), 50 ms each, no audio.
-            var trees = new SmkWriter();
-            trees.Huff16(new[] { 0x8421 }, out int mmapSize);
-            trees.Huff16(new[] { 0x0100 }, out int mclrSize);
-            trees.Huff16(new[] { 0x0100, 0x0002 }, out int fullSize);
-            var type = trees.Huff16(new[] { 0x020F, 0x0001, 0x0006, 0x0000 }, out int typeSize);
-            var video = new SmkWriter();
-            video.Code(type[0x020F]);
-            Directory.CreateDirectory(GameFiles.Smk);
-            SmkWriter.Save(Path.Combine(GameFiles.Smk, "blue.smk"), 8, 8, -5000, 0, trees,
-                new[] { mmapSize, mclrSize, fullSize, typeSize },
-                (1, [.. SmkWriter.Palette(63, 0, 0, 0, 32, 0, 0, 0, 16, 0xFF, 0xFC), .. video.Bytes]), (0, video.Bytes.ToArray()));
+            SmkWriter.BlueMovie(Path.Combine(GameFiles.Smk, "blue.smk"), 50);
             using IMovie movie = Movies.Open("blue.smk", false);
             movie.Tick(0.05f);
             Movies.Show(screen, movie);

@@ -1,6 +1,10 @@
 using System;
+using Cinemachine;
 using Privavik;
+using StarterAssets;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.SceneManagement;
 using VRopter2K.SC2K;
 
@@ -70,14 +74,18 @@ namespace VRopter.Menus
             else menu.ShowMain();
         }
 
+        /// <summary>What the city scene held: its manager (first, as the buildings' smoke reads it), the city, the main
+        /// camera and the player.</summary>
         static void BuildCity()
         {
+            new GameObject("Game Manager").AddComponent<GameManager>();
             GameObject city;
+            XBLD xbld;
             try
             {
                 city = CityReader.Load(Session.CityFile);
                 // Built now rather than in XBLD's Start, so the installers that follow find the city whole.
-                XBLD xbld = city.GetComponent<XBLD>();
+                xbld = city.GetComponent<XBLD>();
                 if (xbld != null) xbld.BuildWorld();
             }
             catch (Exception error)
@@ -92,7 +100,34 @@ namespace VRopter.Menus
                 MISC misc = Cities.city != null ? Cities.city.misc : null;
                 Session.Cash = misc != null ? misc.money : 0;
             }
+            Vector3 terminal = xbld != null && xbld.Grid != null ? xbld.TerminalWorldPosition() : Vector3.zero;
+            AddCamera(terminal);
+            AddPlayer(terminal);
             city.AddComponent<CityStart>();
+        }
+
+        /// <summary>The main camera, looking at the airport until HelicopterCamera takes it over, with the HDRP data
+        /// the graphics options set and the CineMachine brain the chase camera switches off.</summary>
+        static void AddCamera(Vector3 terminal)
+        {
+            var eye = new GameObject("Main Camera") { tag = "MainCamera" };
+            eye.AddComponent<Camera>();
+            eye.AddComponent<HDAdditionalCameraData>();
+            eye.AddComponent<CinemachineBrain>();
+            eye.transform.position = terminal + new Vector3(0f, 20f, -70f);
+            eye.transform.LookAt(terminal);
+        }
+
+        /// <summary>The walker, standing at the airport's terminal; the player starts aboard the active helicopter.</summary>
+        static void AddPlayer(Vector3 terminal)
+        {
+            var player = new GameObject("Player") { tag = "Player" };
+            player.transform.position = terminal;
+            // The capsule stands on the walker's feet.
+            player.AddComponent<CharacterController>().center = Vector3.up;
+            player.AddComponent<StarterAssetsInputs>();
+            player.AddComponent<ThirdPersonController>().inVehicle = true;
+            player.AddComponent<PlayerInput>();
         }
 
         /// <summary>Announces the built city on its first frame, after every system's Start, then puts

@@ -1,0 +1,276 @@
+using System;
+using System.IO;
+using System.Linq;
+using StandIn;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using VRopter.Hangar;
+using VRopter.Menus;
+using VRopter.UI;
+using Xunit;
+
+namespace VRopter.Tests
+{
+    // The menus past the main one, driven as a player drives them, over a game folder the test fills.
+    public sealed class MenuFlowTests : IDisposable
+    {
+        static readonly byte[] EmptyCity = [.. "FORM"u8, 0, 0, 0, 4, .. "SCDH"u8];
+
+        readonly string root = Directory.CreateTempSubdirectory().FullName;
+        readonly string savedRoot = GameFiles.Root;
+
+        public MenuFlowTests()
+        {
+            Directory.CreateDirectory(Path.Combine(root, "cities"));
+            GameFiles.Root = root;
+        }
+
+        public void Dispose()
+        {
+            Engine.Shutdown();
+            PlayerPrefs.SetString("VRopter.Picker.CityFolder", "");
+            GameFiles.Root = savedRoot;
+            Directory.Delete(root, true);
+        }
+
+        void Start()
+        {
+            Engine.Boot(typeof(GameFiles).Assembly);
+            Engine.Frames(1);
+        }
+
+        static void Press(Key key, int times = 1)
+        {
+            for (int i = 0; i < times; i++)
+            {
+                Engine.PressKey(key);
+                Engine.Frames(2);
+            }
+        }
+
+        static string Text(string name) => GameObject.Find(name).GetComponent<TextMeshProUGUI>().text;
+
+        /// <summary>A left click on a UI object found by name, at fractions of its width and height.</summary>
+        static void Click(string name, float across = 0.5f, float up = 0.5f)
+        {
+            var corners = new Vector3[4];
+            ((RectTransform)GameObject.Find(name).transform).GetWorldCorners(corners);
+            Engine.Click(Mathf.Lerp(corners[0].x, corners[2].x, across), Mathf.Lerp(corners[0].y, corners[2].y, up), 0);
+            Engine.Frames(2);
+        }
+
+        void LoadTiny()
+        {
+            File.WriteAllBytes(Path.Combine(root, "cities", "Tiny.sc2"), EmptyCity);
+            Start();
+            Press(Key.DownArrow, 2);
+            Press(Key.Enter);
+            Press(Key.Enter);
+            Assert.False(GameFlow.InMenu);
+        }
+
+        [Fact]
+        public void NewCareerChoosesACityAndEnterSkipsItsIntroToLoadIt()
+        {
+            File.WriteAllBytes(Path.Combine(root, "cities", "city1.sc2"), EmptyCity);
+            SmkWriter.BlueMovie(Path.Combine(root, "smk", "city1_b.smk"), 1000);
+            Start();
+            Press(Key.Enter);
+            Assert.NotNull(UnityEngine.Object.FindAnyObjectByType<CareerSelectScreen>());
+            Assert.Equal("Sea Cliff", Text("City name"));
+            // The first panel's right neighbour is the second of the three first cities.
+            Press(Key.RightArrow);
+            Assert.Equal(("Islandtown", "Level 1"), (Text("City name"), Text("Level name")));
+            Press(Key.Enter);
+            Assert.Equal((SessionMode.Career, 1), (Session.Mode, Session.CareerCityIndex));
+            Assert.NotNull(UnityEngine.Object.FindAnyObjectByType<CityIntroScreen>());
+            Assert.Contains(Engine.Screen(), l => l.Contains("raw image") && l.Contains("(Intro) at"));
+
+            // The two-second clip plays on until a skip key.
+            Engine.Frames(20);
+            Assert.True(GameFlow.InMenu);
+            Press(Key.Enter);
+            Assert.False(GameFlow.InMenu);
+            Assert.Equal(Path.Combine(root, "cities", "city1.sc2"), Session.CityFile);
+            Assert.NotNull(GameObject.Find("City"));
+        }
+
+        [Fact]
+        public void NewUserPickerRefusesAFileThatIsNotACityAndBrowsesToOne()
+        {
+            string cities = Path.Combine(root, "cities");
+            File.WriteAllBytes(Path.Combine(cities, "Broken.sc2"), [.. "FORM"u8, 0, 0, 0, 9, .. "SCDH"u8]);
+            File.WriteAllBytes(Path.Combine(cities, "Tiny.sc2"), EmptyCity);
+            File.WriteAllBytes(Path.Combine(cities, "Tiny~.sc2"), EmptyCity);
+            Start();
+            Press(Key.DownArrow, 2);
+            Press(Key.Enter);
+            Assert.Equal(new[] { "Broken", "Tiny", "" }, Enumerable.Range(0, 3).Select(i => Text("Row label " + i)));
+            Press(Key.Enter);
+            Assert.Equal("File Error: Wrong type.", Text("Hint"));
+            Assert.True(GameFlow.InMenu);
+
+            // Browse starts in the cities folder; going up lands on the folder just left.
+            Click("Browse hit");
+            Assert.Equal(cities, Text("Title"));
+            Assert.Equal(new[] { "..", "Broken.sc2", "Tiny.sc2" }, new[] { "Folder label 0", "File label 0", "File label 1" }.Select(Text));
+            Press(Key.Backspace);
+            Assert.Equal(root, Text("Title"));
+            Assert.Equal("cities\\", Text("Folder label 1"));
+            Press(Key.Enter);
+            Press(Key.RightArrow);
+            Press(Key.DownArrow);
+            Press(Key.Enter);
+            Assert.False(GameFlow.InMenu);
+            Assert.Equal(Path.Combine(cities, "Tiny.sc2"), Session.CityFile);
+            // The folder of a file opened while browsing is where the next browse starts.
+            Assert.Equal(cities, PlayerPrefs.GetString("VRopter.Picker.CityFolder"));
+        }
+
+        [Fact]
+        public void AUserGameSavedFromTheOptionsComesBackThroughOpenUserGame()
+        {
+            string city = Path.Combine(root, "cities", "Tiny.sc2"), save = Path.Combine(root, "saves", "Tiny.scu");
+            LoadTiny();
+            Session.AddCash(1234);
+            Session.Score = 77;
+            Session.Equipment = 8 | 2;
+            Session.TearGasRounds = 6;
+            MissionLog.AddText("Rescued the mayor");
+            MapPanel.Zoom = 2;
+            try
+            {
+                // A game never saved asks for a name, offering the city's; Enter takes it.
+                Press(Key.Escape);
+                Assert.True(OptionsMenu.IsOpen);
+                Click("Save Game hit");
+                Assert.Contains(Engine.Screen(), l => l.StartsWith("gui") && l.Contains("Save game as:"));
+                Press(Key.Enter);
+                Assert.False(OptionsMenu.IsOpen);
+                Assert.True(File.Exists(save));
+                Assert.Contains(Engine.Screen(), l => l.Contains("\"Game saved!\""));
+
+                Session.Score = 0;
+                Session.Equipment = 0;
+                MapPanel.Zoom = 0;
+                MissionLog.Clear();
+                Start();
+                Press(Key.DownArrow, 3);
+                Press(Key.Enter);
+                Assert.Equal("Tiny", Text("Row label 0"));
+                Press(Key.Enter);
+                Engine.Frames(2);
+                Assert.False(GameFlow.InMenu);
+                Assert.Equal((1234, 77, 10, 6, 2), (Session.Cash, Session.Score, Session.Equipment, Session.TearGasRounds, MapPanel.Zoom));
+                Assert.Contains(MissionLog.Entries, e => e.s1 == "Rescued the mayor");
+                Assert.Equal((SessionMode.User, save), (Session.Mode, Session.SavePath));
+
+                // Saved once, it is saved again in place without asking.
+                File.Delete(save);
+                Press(Key.Escape);
+                Click("Save Game hit");
+                Assert.False(OptionsMenu.IsOpen);
+                Assert.True(File.Exists(save));
+
+                // A save is not put on a city that has changed since.
+                File.AppendAllText(city, "!");
+                Start();
+                Press(Key.DownArrow, 3);
+                Press(Key.Enter);
+                Press(Key.Enter);
+                Assert.True(GameFlow.InMenu);
+                Assert.Equal("File Error: The city has changed since this game was saved.", Text("Hint"));
+            }
+            finally
+            {
+                MapPanel.Zoom = 0;
+            }
+        }
+
+        [Fact]
+        public void CitySettingsOkKeepsTheWeightsForTheNextRunAndEscapeDropsThem()
+        {
+            // A vertical track 200 high whose 10-high thumb travels 8 px inside each end.
+            UiTests.WriteBmp(Path.Combine(GameFiles.Bmp, "slidcity.bmp"), 20, 200, (x, y) => 1, default, Color.white);
+            UiTests.WriteBmp(Path.Combine(GameFiles.Bmp, "slidertv.bmp"), 20, 10, (x, y) => 1, default, Color.white);
+            LoadTiny();
+            Session.UserWeights[0] = 26;
+            Press(Key.Escape);
+            Click("City Settings hit");
+            // The top of the Fire track is 100; Enter keeps it.
+            Click("City slider 1", up: 0.99f);
+            Press(Key.Enter);
+            Assert.Equal(100, Session.UserWeights[0]);
+            Assert.Equal("0 100 20 8 12 20 14 0", File.ReadAllText(GameFiles.Prefs).Trim());
+            Click("City Settings hit");
+            Click("City slider 1", up: 0.01f);
+            Press(Key.Escape);
+            Assert.Equal(100, Session.UserWeights[0]);
+            Assert.True(OptionsMenu.IsOpen);
+
+            Session.UserWeights[0] = 26;
+            Start();
+            Assert.Equal(100, Session.UserWeights[0]);
+            Session.UserWeights[0] = 26;
+        }
+
+        [Fact]
+        public void EscapeInTheCityPausesWithTheCursorFreeAndALoneAltTapFreesItToo()
+        {
+            LoadTiny();
+            Press(Key.Escape);
+            Assert.Equal((true, 0f, true), (OptionsMenu.IsOpen, Time.timeScale, CursorCapture.MenuOpen));
+            Assert.Equal((CursorLockMode.None, true), (Cursor.lockState, Cursor.visible));
+            // An Alt tap while a menu is open is used up.
+            Press(Key.LeftAlt);
+            Press(Key.Escape);
+            Assert.Equal((false, 1f), (OptionsMenu.IsOpen, Time.timeScale));
+            Assert.Equal((CursorLockMode.Locked, false), (Cursor.lockState, Cursor.visible));
+
+            Press(Key.LeftAlt);
+            Assert.Equal((true, CursorLockMode.None), (CursorCapture.CursorFree, Cursor.lockState));
+            // Alt with another key is a shortcut, not a tap.
+            Engine.KeyDown(Key.RightAlt);
+            Press(Key.Tab);
+            Engine.KeyUp(Key.RightAlt);
+            Engine.Frames(2);
+            Assert.True(CursorCapture.CursorFree);
+        }
+
+        static float MenuPageScale() => UnityEngine.Object.FindAnyObjectByType<MainMenuScreen>().transform.Find("Page").localScale.x;
+
+        [Fact]
+        public void HudSizeScalesTheMenuPagesAndIsKeptBetweenRuns()
+        {
+            // The slider track; its groove runs from x 22 to 169.
+            UiTests.WriteBmp(Path.Combine(GameFiles.Bmp, "sliderbh.bmp"), 191, 12, (x, y) => 1, default, Color.white);
+            int changed = 0;
+            Action count = () => changed++;
+            HudSettings.Changed += count;
+            try
+            {
+                Start();
+                Press(Key.Escape);
+                Assert.True(OptionsMenu.IsOpen);
+                // 0.3 of 191 px is 0.24 along the groove: 0.5 + 0.24 * 1.5 = 0.86, in steps of 0.05.
+                Click("HUD size slider", 0.3f);
+                Assert.Equal((0.85f, 1), (HudSettings.HudScale, changed));
+                Assert.Equal("85%", Text("HUD size value"));
+                float scale = 0.85f * 1080 / 480;
+                Assert.Equal(scale, MenuPageScale(), 4);
+                Assert.Equal(scale, GameObject.Find("Options Menu").transform.Find("Menu").localScale.x, 4);
+
+                // The next run reads the saved value.
+                Engine.PersistentDataPath = Engine.PersistentDataPath;
+                Start();
+                Assert.Equal(scale, MenuPageScale(), 4);
+            }
+            finally
+            {
+                HudSettings.Changed -= count;
+                HudSettings.HudScale = 1;
+            }
+        }
+    }
+}
