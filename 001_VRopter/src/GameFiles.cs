@@ -4,7 +4,7 @@ using UnityEngine;
 
 /// <summary>
 /// Paths into the original game's folder. Root comes from a -data FOLDER argument on the command
-/// line, else from the saved setting (which GameFolderScreen writes when the player picks a folder).
+/// line, else from the saved setting, which Root's setter writes.
 /// </summary>
 public static class GameFiles
 {

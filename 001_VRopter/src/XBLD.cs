@@ -107,7 +107,7 @@ public class XBLD : IFFSection
         return b >= FirstBuilding ? Array.IndexOf(names, GenericBuilding) : -1;
     }
 
-    public bool HasObject(int x, int y) => x >= 0 && x < Size && y >= 0 && y < Size && placements[x, y].exists;
+    public bool HasObject(int x, int y) => SimSpace.OnMap(x, y) && placements[x, y].exists;
 
     /// <summary> Where the object at a tile stands, in world space. </summary>
     public Vector3 GetObjectPosition(int x, int y) => Grid.TransformPoint(placements[x, y].localPosition);
@@ -132,7 +132,7 @@ public class XBLD : IFFSection
     /// </summary>
     public void RemoveBuilding(int ax, int ay)
     {
-        if (ax < 0 || ax >= Size || ay < 0 || ay >= Size) return;
+        if (!SimSpace.OnMap(ax, ay)) return;
         byte b = bytes[ax, ay];
         int size = b >= FirstBuilding && ZoneGrid != null ? Footprint(ax, ay) : 1;
         for (int x = Mathf.Max(0, ax - size + 1); x <= ax; x++)
@@ -262,7 +262,7 @@ public class XBLD : IFFSection
     public bool TryGetBuildingAt(int x, int y, out Vector2Int anchor)
     {
         anchor = new Vector2Int(x, y);
-        if (x < 0 || x >= Size || y < 0 || y >= Size || bytes[x, y] < FirstBuilding) return false;
+        if (!SimSpace.OnMap(x, y) || bytes[x, y] < FirstBuilding) return false;
         // Without zone data no corners are known, so each tile stands alone.
         if (ZoneGrid == null) return true;
         byte b = bytes[x, y];

@@ -3,7 +3,6 @@
 // are the game's own: it reads them from Environment.GetCommandLineArgs().
 using System;
 using System.Globalization;
-using System.Linq;
 using StandIn;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -37,9 +36,8 @@ static class Program
             case "key":
                 Key[] keys = Keys(words[1]);
                 if (keys == null) return true;
-                foreach (Key key in keys) Engine.KeyDown(key);
+                foreach (Key key in keys) Engine.PressKey(key);
                 Engine.Frame();
-                foreach (Key key in keys.Reverse()) Engine.KeyUp(key);
                 Engine.Frame();
                 return true;
             case "down":
@@ -50,11 +48,8 @@ static class Program
             case "type": Engine.Type(line.Length > 5 ? line.Substring(5) : ""); return true;
             case "mouse": Engine.MouseMove(Number(words[1]), Number(words[2])); return true;
             case "click":
-                int button = words.Length > 3 && words[3] == "right" ? 1 : 0;
-                Engine.MouseMove(Number(words[1]), Number(words[2]));
-                Engine.MouseButton(button, true);
+                Engine.Click(Number(words[1]), Number(words[2]), words.Length > 3 && words[3] == "right" ? 1 : 0);
                 Engine.Frame();
-                Engine.MouseButton(button, false);
                 Engine.Frame();
                 return true;
             case "scroll": Engine.Scroll(Number(words[1])); return true;

@@ -34,7 +34,7 @@ namespace UnityEngine.Video
         APIOnly
     }
 
-    // A video here never ends, so loopPointReached and errorReceived are kept but never raised.
+    // A video here never ends or fails, so loopPointReached and errorReceived are never raised.
     public sealed class VideoPlayer : Behaviour
     {
         public delegate void EventHandler(VideoPlayer source);
@@ -43,17 +43,14 @@ namespace UnityEngine.Video
         public event EventHandler prepareCompleted;
         public event EventHandler loopPointReached
         {
-            add => loopHandlers += value;
-            remove => loopHandlers -= value;
+            add { }
+            remove { }
         }
         public event ErrorEventHandler errorReceived
         {
-            add => errorHandlers += value;
-            remove => errorHandlers -= value;
+            add { }
+            remove { }
         }
-
-        EventHandler loopHandlers;
-        ErrorEventHandler errorHandlers;
 
         public VideoSource source { get; set; }
         public string url { get; set; } = "";
@@ -66,7 +63,6 @@ namespace UnityEngine.Video
         public bool isLooping { get; set; }
         public bool skipOnDrop { get; set; } = true;
         public bool isPlaying { get; private set; }
-        public bool isPrepared { get; private set; }
 
         public void EnableAudioTrack(ushort trackIndex, bool enabled)
         {
@@ -76,24 +72,9 @@ namespace UnityEngine.Video
         {
         }
 
-        public void Prepare()
-        {
-            isPrepared = true;
-            prepareCompleted?.Invoke(this);
-        }
-
-        public void Play()
-        {
-            isPrepared = true;
-            isPlaying = true;
-        }
-
+        public void Prepare() => prepareCompleted?.Invoke(this);
+        public void Play() => isPlaying = true;
         public void Pause() => isPlaying = false;
-
-        public void Stop()
-        {
-            isPlaying = false;
-            isPrepared = false;
-        }
+        public void Stop() => isPlaying = false;
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 
@@ -8,8 +9,13 @@ namespace VRopter.Tests
 {
     static class TestSetup
     {
-        /// <summary>Saved settings go to a folder of the test run's own, not the user's.</summary>
+        /// <summary>Saved settings go to a folder of the test run's own, not the user's, deleted when the run ends.</summary>
         [ModuleInitializer]
-        internal static void Init() => StandIn.Engine.PersistentDataPath = Directory.CreateTempSubdirectory("vropter-prefs").FullName;
+        internal static void Init()
+        {
+            string prefs = Directory.CreateTempSubdirectory("vropter-prefs").FullName;
+            StandIn.Engine.PersistentDataPath = prefs;
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(prefs, true);
+        }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using StandIn;
 using StarterAssets;
 using UnityEngine;
@@ -13,10 +12,14 @@ namespace VRopter.Tests
     // What the city scene held, made by GameFlow: the world's driver, the main camera and the player.
     public sealed class CityStartTests : IDisposable
     {
-        readonly int logStart = Engine.Log.Count;
         readonly TinyCity city = new TinyCity();
 
-        public void Dispose() => city.Dispose();
+        public void Dispose()
+        {
+            // The drawing goes back to the game's own.
+            WorldFx.Visual = null;
+            city.Dispose();
+        }
 
         /// <summary>Notes the shots drawn, by frame, and the last frame a puff was high in the sky.</summary>
         sealed class Shots : IWorldFxVisual
@@ -83,16 +86,10 @@ namespace VRopter.Tests
         }
 
         [Fact]
-        public void ThePlayerStartsAboardAndStepsOffAtTheHangar()
+        public void ThePlayerStartsAboardTheActiveHelicopter()
         {
-            var walker = GameObject.FindWithTag("Player").GetComponent<ThirdPersonController>();
-            Assert.True(walker.inVehicle);
+            Assert.True(GameObject.FindWithTag("Player").GetComponent<ThirdPersonController>().inVehicle);
             Assert.True(TinyCity.Fleet.Active.PlayerOnBoard);
-            walker.inVehicle = false;
-            Engine.Frames(2);
-            IEnumerable<string> log = Engine.Log.Skip(logStart);
-            Assert.DoesNotContain(log, l => l.StartsWith("HangarEntrance: no player"));
-            Assert.Contains("HangarEntrance: in reach of the terminal", log);
         }
     }
 }

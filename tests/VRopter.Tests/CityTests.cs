@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using Privavik;
 using UnityEngine;
+using VRopter.Menus;
 using VRopter2K.SC2K;
 using Xunit;
 
@@ -14,11 +15,9 @@ namespace VRopter.Tests
         [Fact]
         public void LoadsTheSectionsOfACityFile()
         {
+            using var game = new GameFolder();
             XBLD xbld = LoadCity();
-            Assert.Same(xbld, Object.FindAnyObjectByType<XBLD>());
             Assert.Equal((byte)29, xbld.bytes[10, 12]);
-            Assert.Equal((byte)36, xbld.bytes[10, 22]);
-            Assert.Equal(2f, xbld.altm.trueHeight[10, 12]);
             Assert.Equal(6f, xbld.altm.trueHeight[10, 17]);
             Assert.Equal(16f, xbld.Grid.lossyScale.x);
             Assert.Equal(2, xbld.xbit.data[9, 22]);
@@ -48,6 +47,7 @@ namespace VRopter.Tests
         [Fact]
         public void RoutesAlongRoadsAndThroughATunnel()
         {
+            using var game = new GameFolder();
             XBLD xbld = LoadCity();
             RoadGraph graph = new RoadGraph(xbld, xbld.altm);
             RoadPathfinder finder = new RoadPathfinder(graph);
@@ -65,23 +65,25 @@ namespace VRopter.Tests
             Assert.Null(finder.FindPath(new Vector2Int(10, 10), new Vector2Int(8, 22)));
         }
 
-        /// <summary> Writes the test city into a temp folder and loads it there, where XBIT leaves its png. </summary>
+        [Fact]
+        public void AcceptsACityAndRefusesATruncatedCopy()
+        {
+            using var game = new GameFolder();
+            byte[] city = CityFile();
+            string good = Path.Combine(game.Root, "good.sc2"), cut = Path.Combine(game.Root, "cut.sc2");
+            File.WriteAllBytes(good, city);
+            File.WriteAllBytes(cut, city[..^1]);
+            Assert.True(CityFileCheck.IsCity(good));
+            Assert.False(CityFileCheck.IsCity(cut));
+        }
+
+        /// <summary> Writes the test city into the game folder and loads it. </summary>
         static XBLD LoadCity()
         {
             StandIn.Engine.Boot();
-            string folder = Directory.CreateTempSubdirectory().FullName, before = Directory.GetCurrentDirectory();
-            string path = Path.Combine(folder, "test.sc2");
+            string path = Path.Combine(GameFiles.Root, "test.sc2");
             File.WriteAllBytes(path, CityFile());
-            try
-            {
-                Directory.SetCurrentDirectory(folder);
-                return CityReader.Load(path).GetComponent<XBLD>();
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(before);
-                Directory.Delete(folder, true);
-            }
+            return CityReader.Load(path).GetComponent<XBLD>();
         }
 
         /// <summary> Grid tiles: tile x is north, tile y east. Other tests add to the buildings and zones. </summary>

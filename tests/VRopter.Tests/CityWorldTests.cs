@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using StandIn;
@@ -12,6 +11,7 @@ using VRopter.Missions;
 using VRopter.Traffic;
 using VRopter.World;
 using Xunit;
+using static VRopter.Tests.GameFolder;
 
 namespace VRopter.Tests
 {
@@ -21,38 +21,26 @@ namespace VRopter.Tests
     public sealed class CityWorldTests : IDisposable
     {
         static readonly Vector2Int Scene = new Vector2Int(8, 22), NearRoad = new Vector2Int(10, 13);
-        readonly string root = Directory.CreateTempSubdirectory().FullName;
-        readonly string savedRoot = GameFiles.Root, savedFolder = Directory.GetCurrentDirectory();
         readonly int savedCars = TrafficSettings.CarCount;
+        readonly TinyCity game;
         readonly TrafficSystem traffic;
 
         public CityWorldTests()
         {
-            string city = Path.Combine(root, "Stations.sc2");
-            File.WriteAllBytes(city, CityTests.CityFile((bld, zon) =>
+            TrafficSettings.CarCount = 0;
+            game = new TinyCity(city: CityTests.CityFile((bld, zon) =>
             {
                 foreach ((int x0, int y0, byte zone) in new[] { (12, 9, (byte)2), (6, 12, (byte)1) })
                     for (int x = x0; x < x0 + 3; x++)
                         for (int y = y0; y < y0 + 3; y++) (bld[x, y], zon[x, y]) = (211, zone);
             }));
-            GameFiles.Root = root;
-            // XBIT leaves its png in the working folder.
-            Directory.SetCurrentDirectory(root);
-            TrafficSettings.CarCount = 0;
-            Engine.Boot(typeof(GameFiles).Assembly);
-            Session.StartUserCity(city, true);
-            GameFlow.LoadCity();
-            Engine.Frames(2);
             traffic = TrafficSystem.Instance;
         }
 
         public void Dispose()
         {
-            Engine.Shutdown();
+            game.Dispose();
             TrafficSettings.CarCount = savedCars;
-            Directory.SetCurrentDirectory(savedFolder);
-            GameFiles.Root = savedRoot;
-            Directory.Delete(root, true);
         }
 
         /// <summary>Calls go to the spot of the piloted helicopter's lamp, or to the player on foot: both on the tile.</summary>
@@ -62,12 +50,6 @@ namespace VRopter.Tests
             heli.transform.position = MissionWorld.TileToWorld(tile.x, tile.y, 20f);
             heli.Tools.spotPitch = -900;
             GameObject.FindWithTag("Player").transform.position = MissionWorld.TileToWorld(tile.x, tile.y, 4f);
-            Engine.Frames(2);
-        }
-
-        static void Press(Key key)
-        {
-            Engine.PressKey(key);
             Engine.Frames(2);
         }
 
@@ -113,12 +95,10 @@ namespace VRopter.Tests
             TrafficCar car = traffic.FirstCarAt(NearRoad);
             Engine.Frames(20);
             Aim(car.MissionTile);
-            Engine.KeyDown(Key.LeftShift);
             // The first car near the spot is a fire engine, so the ambulance key recalls nothing.
-            Press(Key.F2);
+            Press(Key.F2, Key.LeftShift);
             Assert.Single(Responding());
-            Press(Key.F1);
-            Engine.KeyUp(Key.LeftShift);
+            Press(Key.F1, Key.LeftShift);
             Assert.Empty(Responding());
             Assert.Null(traffic.transform.Find("Siren"));
 

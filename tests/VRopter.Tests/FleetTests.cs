@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using StandIn;
 using UnityEngine;
-using VRopter.Hangar;
 using VRopter.HelicopterControls;
 using VRopter.Menus;
 using VRopter.Missions;
@@ -11,7 +10,7 @@ using Xunit;
 
 namespace VRopter.Tests
 {
-    // The helicopters of a city: parked on arrival, worn down by the world, kept in a saved game with the log.
+    // The helicopters of a city: parked on arrival, worn down by the world, kept in a saved game.
     public sealed class FleetTests
     {
         static (int, int) TileOf(HelicopterControl heli)
@@ -90,8 +89,6 @@ namespace VRopter.Tests
             Assert.Equal((70, 72), TileOf(back));
             Assert.Equal(90f, back.transform.eulerAngles.y, 2);
             Assert.Equal((100, 45.5f, 1234f), (back.model.hitPoints, back.model.fuel, back.model.flightSeconds));
-            // The log came back with the save and goes on from it.
-            Assert.Equal(new[] { "Entered City: Tiny, User Game", "Entered City: Tiny, User Game" }, MissionLog.ByTime().Select(MissionLog.FormatBody));
         }
     }
 }

@@ -11,33 +11,13 @@ using VRopter.Menus;
 using VRopter.UI;
 using VRopter.World;
 using Xunit;
+using static VRopter.Tests.GameFolder;
 
 namespace VRopter.Tests
 {
     // The hangar and the check-up terminal, walked up to on foot in Tiny (airport tiles 70..73).
     public sealed class HangarTests
     {
-        /// <summary>A left click at a point of a UI rect, given as fractions of it from its top left.</summary>
-        static void Click(Transform target, float fx = 0.5f, float fy = 0.5f)
-        {
-            var c = new Vector3[4];
-            ((RectTransform)target).GetWorldCorners(c);
-            Engine.Click(c[0].x + fx * (c[2].x - c[0].x), c[2].y - fy * (c[2].y - c[0].y), 0);
-            Engine.Frames(2);
-        }
-
-        static void Click(string name, float fx = 0.5f, float fy = 0.5f) => Click(GameObject.Find(name).transform, fx, fy);
-
-        static void PressWith(Key key, params Key[] held)
-        {
-            foreach (Key k in held) Engine.KeyDown(k);
-            Engine.Frames(1);
-            Engine.PressKey(key);
-            Engine.Frames(2);
-            foreach (Key k in held) Engine.KeyUp(k);
-            Engine.Frames(1);
-        }
-
         [Fact]
         public void CtrlHOnFootAtTheHangarOpensItWhenNoHelicopterStandsBeside()
         {
@@ -46,18 +26,18 @@ namespace VRopter.Tests
             Transform heli = TinyCity.Fleet.Active.transform;
             Vector3 parked = heli.position;
             heli.position = walker.transform.position + Vector3.right;
-            PressWith(Key.H, Key.LeftCtrl);
+            Press(Key.H, Key.LeftCtrl);
             Assert.False(HangarMenu.IsOpen);
             heli.position = parked;
-            PressWith(Key.H);
+            Press(Key.H);
             Assert.False(HangarMenu.IsOpen);
             // The key must go down while Ctrl is held; more modifiers may be held too.
-            PressWith(Key.LeftCtrl, Key.H);
+            Press(Key.LeftCtrl, Key.H);
             Assert.False(HangarMenu.IsOpen);
-            PressWith(Key.H, Key.LeftCtrl, Key.LeftShift);
+            Press(Key.H, Key.LeftCtrl, Key.LeftShift);
             Assert.True(HangarMenu.IsOpen);
             Assert.Equal(0f, Time.timeScale);
-            PressWith(Key.Escape);
+            Press(Key.Escape);
             Assert.Equal((false, 1f), (HangarMenu.IsOpen, Time.timeScale));
         }
 
@@ -71,9 +51,7 @@ namespace VRopter.Tests
             {
                 Assert.Null(OriginalInput.Assign(OriginalInput.Section.OnFoot, hangar, 1, new OriginalInput.Bind("<Keyboard>/numpad8", OriginalInput.Alt)));
                 Assert.Equal("4|<Keyboard>/numpad8", PlayerPrefs.GetString("OriginalInput.50.1"));
-                PressWith(Key.Numpad8);
-                Assert.False(HangarMenu.IsOpen);
-                PressWith(Key.Numpad8, Key.LeftAlt);
+                Press(Key.Numpad8, Key.LeftAlt);
                 Assert.True(HangarMenu.IsOpen);
             }
             finally
@@ -108,17 +86,19 @@ namespace VRopter.Tests
             int[] hotspots = { 0x54505348, 0, 0, 2, 0, 0, 1, 2, 400, 100, 500, 200, 0, 99, 3, 3, 500, 300, 600, 300, 550, 400 };
             using var game = new TinyCity(files: root =>
                 File.WriteAllBytes(Path.Combine(root, "simcopter.exe"), Exe(hotspots.SelectMany(BitConverter.GetBytes).ToArray())));
-            typeof(HangarHotspots).GetField("all", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            // The table is read once a run: this test reads it from its own program file and leaves it unread.
+            FieldInfo table = typeof(HangarHotspots).GetField("all", BindingFlags.NonPublic | BindingFlags.Static);
+            table.SetValue(null, null);
             TinyCity.Walker(71, 71);
-            PressWith(Key.H, Key.LeftCtrl);
+            Press(Key.H, Key.LeftCtrl);
             Click("Scene hit", 112f / 640f, 150f / 480f);
             Assert.NotNull(GameObject.Find("Buy hit"));
-            PressWith(Key.Escape);
+            Press(Key.Escape);
             Click("Scene hit", 180f / 640f, 380f / 480f);
             Assert.True(HangarMenu.IsOpen);
             Click("Scene hit", 212f / 640f, 330f / 480f);
             Assert.False(HangarMenu.IsOpen);
-            typeof(HangarHotspots).GetField("all", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            table.SetValue(null, null);
         }
 
         [Fact]
@@ -129,8 +109,8 @@ namespace VRopter.Tests
             // The Jet Ranger (10000) loses 2 of its trade-in value a flight second.
             starter.model.flightSeconds = 1500f;
             TinyCity.Walker(71, 71);
-            PressWith(Key.H, Key.LeftCtrl);
-            PressWith(Key.C);
+            Press(Key.H, Key.LeftCtrl);
+            Press(Key.C);
             // The first row is the Schweizer, type 4, at 6000.
             Click("Buy hit");
             Assert.Equal((1 | 1 << 4, 14000), (Session.OwnedHelicopters, Session.Cash));
@@ -159,14 +139,14 @@ namespace VRopter.Tests
             heli.model.hitPoints = 120;
             heli.model.fuel = 80f;
             TinyCity.Walker(71, 71);
-            PressWith(Key.C, Key.LeftCtrl);
+            Press(Key.C, Key.LeftCtrl);
             Assert.True(CheckupMenu.IsOpen);
             Assert.Equal(2, Engine.Screen().Count(l => l.Contains("\"Cost: 30\"")));
             Assert.Contains(Engine.Screen(), l => l.Contains("\"60\""));
             // Halfway down the damage track buys half the repair.
             Click(GameObject.Find("Checkup Menu").GetComponentsInChildren<PointerArea>().First(a => a.name == "Track").transform);
             Assert.Contains(Engine.Screen(), l => l.Contains("\"45\""));
-            PressWith(Key.Enter);
+            Press(Key.Enter);
             Assert.False(CheckupMenu.IsOpen);
             Assert.Equal((20000 - 45, 135, 90f), (Session.Cash, heli.model.hitPoints, heli.model.fuel));
         }

@@ -9,73 +9,112 @@ using VRopter.Hangar;
 using VRopter.Menus;
 using VRopter.UI;
 using Xunit;
+using static VRopter.Tests.GameFolder;
 
 namespace VRopter.Tests
 {
-    // The menus past the main one, driven as a player drives them, over a game folder the test fills.
+    // The menus, driven as a player drives them, over a game folder the test fills.
     public sealed class MenuFlowTests : IDisposable
     {
+        // An empty city: FORM of size 4 holding only the SCDH type.
         static readonly byte[] EmptyCity = [.. "FORM"u8, 0, 0, 0, 4, .. "SCDH"u8];
 
-        readonly string root = Directory.CreateTempSubdirectory().FullName;
-        readonly string savedRoot = GameFiles.Root;
+        readonly GameFolder game = new GameFolder();
 
-        public MenuFlowTests()
-        {
-            Directory.CreateDirectory(Path.Combine(root, "cities"));
-            GameFiles.Root = root;
-        }
+        public MenuFlowTests() => Directory.CreateDirectory(GameFiles.Cities);
 
         public void Dispose()
         {
-            Engine.Shutdown();
             PlayerPrefs.SetString("VRopter.Picker.CityFolder", "");
-            GameFiles.Root = savedRoot;
-            Directory.Delete(root, true);
+            game.Dispose();
         }
 
-        void Start()
+        static void PressTimes(Key key, int times)
         {
-            Engine.Boot(typeof(GameFiles).Assembly);
-            Engine.Frames(1);
-        }
-
-        static void Press(Key key, int times = 1)
-        {
-            for (int i = 0; i < times; i++)
-            {
-                Engine.PressKey(key);
-                Engine.Frames(2);
-            }
+            for (int i = 0; i < times; i++) Press(key);
         }
 
         static string Text(string name) => GameObject.Find(name).GetComponent<TextMeshProUGUI>().text;
 
-        /// <summary>A left click on a UI object found by name, at fractions of its width and height.</summary>
-        static void Click(string name, float across = 0.5f, float up = 0.5f)
+        /// <summary>The lit item of the main menu, or -1 when it is not showing.</summary>
+        static int Selected()
         {
-            var corners = new Vector3[4];
-            ((RectTransform)GameObject.Find(name).transform).GetWorldCorners(corners);
-            Engine.Click(Mathf.Lerp(corners[0].x, corners[2].x, across), Mathf.Lerp(corners[0].y, corners[2].y, up), 0);
-            Engine.Frames(2);
+            var menu = UnityEngine.Object.FindAnyObjectByType<MainMenuScreen>();
+            if (menu == null) return -1;
+            var labels = menu.GetComponentsInChildren<TextMeshProUGUI>().Where(t => t.name.StartsWith("Item ")).ToList();
+            return labels.FindIndex(t => t.color == MenuScreen.MenuInkLit);
         }
 
         void LoadTiny()
         {
-            File.WriteAllBytes(Path.Combine(root, "cities", "Tiny.sc2"), EmptyCity);
-            Start();
-            Press(Key.DownArrow, 2);
+            File.WriteAllBytes(Path.Combine(GameFiles.Cities, "Tiny.sc2"), EmptyCity);
+            Boot();
+            PressTimes(Key.DownArrow, 2);
             Press(Key.Enter);
             Press(Key.Enter);
             Assert.False(GameFlow.InMenu);
         }
 
         [Fact]
+        public void KeysMoveTheSelectionOpenThePickerAndQuit()
+        {
+            File.WriteAllBytes(Path.Combine(GameFiles.Cities, "Tiny.sc2"), EmptyCity);
+            Boot();
+            Assert.True(GameFlow.InMenu);
+            Assert.Equal(0, Selected());
+            Press(Key.DownArrow);
+            Assert.Equal(1, Selected());
+            PressTimes(Key.UpArrow, 2);
+            Assert.Equal(4, Selected());
+            // N reaches the first item starting with it.
+            Press(Key.N);
+            Assert.Equal(0, Selected());
+            PressTimes(Key.DownArrow, 2);
+
+            Press(Key.Enter);
+            Assert.Equal(-1, Selected());
+            Assert.NotNull(UnityEngine.Object.FindAnyObjectByType<FilePickerScreen>());
+            Assert.Contains(Engine.Screen(), l => l.Contains("\"New User Game\""));
+            Assert.Contains(Engine.Screen(), l => l.Contains("\"Tiny\""));
+
+            Press(Key.Escape);
+            Assert.Null(UnityEngine.Object.FindAnyObjectByType<FilePickerScreen>());
+            Assert.Equal(0, Selected());
+
+            Press(Key.Q);
+            Assert.Equal(4, Selected());
+            Assert.False(Engine.QuitRequested);
+            Press(Key.Enter);
+            Assert.True(Engine.QuitRequested);
+        }
+
+        [Fact]
+        public void ChoosingACityLoadsItAndAnnouncesIt()
+        {
+            int announced = 0;
+            Action count = () => announced++;
+            GameEvents.OnCityLoaded += count;
+            try
+            {
+                LoadTiny();
+                Assert.Equal(SessionMode.User, Session.Mode);
+                Assert.Equal(Path.Combine(GameFiles.Cities, "Tiny.sc2"), Session.CityFile);
+                Assert.Null(UnityEngine.Object.FindAnyObjectByType<MenuScene>());
+                Assert.NotNull(GameObject.Find("City"));
+                Assert.Equal(1, announced);
+            }
+            finally
+            {
+                GameEvents.OnCityLoaded -= count;
+            }
+        }
+
+        [Fact]
         public void NewCareerChoosesACityAndEnterSkipsItsIntroToLoadIt()
         {
-            File.WriteAllBytes(Path.Combine(root, "cities", "city1.sc2"), EmptyCity);
-            SmkWriter.BlueMovie(Path.Combine(root, "smk", "city1_b.smk"), 1000);
-            Start();
+            File.WriteAllBytes(Path.Combine(GameFiles.Cities, "city1.sc2"), EmptyCity);
+            SmkWriter.BlueMovie(Path.Combine(GameFiles.Smk, "city1_b.smk"), 1000);
+            Boot();
             Press(Key.Enter);
             Assert.NotNull(UnityEngine.Object.FindAnyObjectByType<CareerSelectScreen>());
             Assert.Equal("Sea Cliff", Text("City name"));
@@ -92,19 +131,19 @@ namespace VRopter.Tests
             Assert.True(GameFlow.InMenu);
             Press(Key.Enter);
             Assert.False(GameFlow.InMenu);
-            Assert.Equal(Path.Combine(root, "cities", "city1.sc2"), Session.CityFile);
+            Assert.Equal(Path.Combine(GameFiles.Cities, "city1.sc2"), Session.CityFile);
             Assert.NotNull(GameObject.Find("City"));
         }
 
         [Fact]
         public void NewUserPickerRefusesAFileThatIsNotACityAndBrowsesToOne()
         {
-            string cities = Path.Combine(root, "cities");
+            string cities = GameFiles.Cities;
             File.WriteAllBytes(Path.Combine(cities, "Broken.sc2"), [.. "FORM"u8, 0, 0, 0, 9, .. "SCDH"u8]);
             File.WriteAllBytes(Path.Combine(cities, "Tiny.sc2"), EmptyCity);
             File.WriteAllBytes(Path.Combine(cities, "Tiny~.sc2"), EmptyCity);
-            Start();
-            Press(Key.DownArrow, 2);
+            Boot();
+            PressTimes(Key.DownArrow, 2);
             Press(Key.Enter);
             Assert.Equal(new[] { "Broken", "Tiny", "" }, Enumerable.Range(0, 3).Select(i => Text("Row label " + i)));
             Press(Key.Enter);
@@ -116,7 +155,7 @@ namespace VRopter.Tests
             Assert.Equal(cities, Text("Title"));
             Assert.Equal(new[] { "..", "Broken.sc2", "Tiny.sc2" }, new[] { "Folder label 0", "File label 0", "File label 1" }.Select(Text));
             Press(Key.Backspace);
-            Assert.Equal(root, Text("Title"));
+            Assert.Equal(GameFiles.Root, Text("Title"));
             Assert.Equal("cities\\", Text("Folder label 1"));
             Press(Key.Enter);
             Press(Key.RightArrow);
@@ -131,7 +170,7 @@ namespace VRopter.Tests
         [Fact]
         public void AUserGameSavedFromTheOptionsComesBackThroughOpenUserGame()
         {
-            string city = Path.Combine(root, "cities", "Tiny.sc2"), save = Path.Combine(root, "saves", "Tiny.scu");
+            string city = Path.Combine(GameFiles.Cities, "Tiny.sc2"), save = Path.Combine(GameFiles.Saves, "Tiny.scu");
             LoadTiny();
             Session.AddCash(1234);
             Session.Score = 77;
@@ -155,8 +194,8 @@ namespace VRopter.Tests
                 Session.Equipment = 0;
                 MapPanel.Zoom = 0;
                 MissionLog.Clear();
-                Start();
-                Press(Key.DownArrow, 3);
+                Boot();
+                PressTimes(Key.DownArrow, 3);
                 Press(Key.Enter);
                 Assert.Equal("Tiny", Text("Row label 0"));
                 Press(Key.Enter);
@@ -175,8 +214,8 @@ namespace VRopter.Tests
 
                 // A save is not put on a city that has changed since.
                 File.AppendAllText(city, "!");
-                Start();
-                Press(Key.DownArrow, 3);
+                Boot();
+                PressTimes(Key.DownArrow, 3);
                 Press(Key.Enter);
                 Press(Key.Enter);
                 Assert.True(GameFlow.InMenu);
@@ -199,18 +238,18 @@ namespace VRopter.Tests
             Press(Key.Escape);
             Click("City Settings hit");
             // The top of the Fire track is 100; Enter keeps it.
-            Click("City slider 1", up: 0.99f);
+            Click("City slider 1", down: 0.01f);
             Press(Key.Enter);
             Assert.Equal(100, Session.UserWeights[0]);
             Assert.Equal("0 100 20 8 12 20 14 0", File.ReadAllText(GameFiles.Prefs).Trim());
             Click("City Settings hit");
-            Click("City slider 1", up: 0.01f);
+            Click("City slider 1", down: 0.99f);
             Press(Key.Escape);
             Assert.Equal(100, Session.UserWeights[0]);
             Assert.True(OptionsMenu.IsOpen);
 
             Session.UserWeights[0] = 26;
-            Start();
+            Boot();
             Assert.Equal(100, Session.UserWeights[0]);
             Session.UserWeights[0] = 26;
         }
@@ -231,10 +270,7 @@ namespace VRopter.Tests
             Press(Key.LeftAlt);
             Assert.Equal((true, CursorLockMode.None), (CursorCapture.CursorFree, Cursor.lockState));
             // Alt with another key is a shortcut, not a tap.
-            Engine.KeyDown(Key.RightAlt);
-            Press(Key.Tab);
-            Engine.KeyUp(Key.RightAlt);
-            Engine.Frames(2);
+            Press(Key.Tab, Key.RightAlt);
             Assert.True(CursorCapture.CursorFree);
         }
 
@@ -250,7 +286,7 @@ namespace VRopter.Tests
             HudSettings.Changed += count;
             try
             {
-                Start();
+                Boot();
                 Press(Key.Escape);
                 Assert.True(OptionsMenu.IsOpen);
                 // 0.3 of 191 px is 0.24 along the groove: 0.5 + 0.24 * 1.5 = 0.86, in steps of 0.05.
@@ -263,7 +299,7 @@ namespace VRopter.Tests
 
                 // The next run reads the saved value.
                 Engine.PersistentDataPath = Engine.PersistentDataPath;
-                Start();
+                Boot();
                 Assert.Equal(scale, MenuPageScale(), 4);
             }
             finally

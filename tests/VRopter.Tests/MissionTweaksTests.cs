@@ -10,9 +10,9 @@ namespace VRopter.Tests
         [Fact]
         public void ReadsSim3dTwkOverTheDefaults()
         {
-            string root = Directory.CreateTempSubdirectory().FullName;
-            Directory.CreateDirectory(Path.Combine(root, "tweak"));
-            File.WriteAllLines(Path.Combine(root, "tweak", "sim3d.twk"), new[]
+            using var game = new GameFolder();
+            Directory.CreateDirectory(Path.Combine(game.Root, "tweak"));
+            File.WriteAllLines(Path.Combine(game.Root, "tweak", "sim3d.twk"), new[]
             {
                 "; mission constants",
                 "[General Miss]",
@@ -21,12 +21,13 @@ namespace VRopter.Tests
                 "[Riot Miss]",
                 "Ctrl0_Value=-2.9",
             });
-            string saved = GameFiles.Root;
-            GameFiles.Root = root;
+            // Load reads the file once a run: a city loaded by an earlier test may have read it, and
+            // the values read here are put back for the tests after.
+            FieldInfo loaded = typeof(MissionTweaks).GetField("loaded", BindingFlags.Static | BindingFlags.NonPublic);
+            var (maxEasy, intervalAdj, riotEndMoney, wasLoaded) = (MissionTweaks.MaxEasy, MissionTweaks.IntervalAdj, MissionTweaks.RiotEndMoney, loaded.GetValue(null));
+            loaded.SetValue(null, false);
             try
             {
-                // Load reads the file once per run, and a city loaded by an earlier test has read it already.
-                typeof(MissionTweaks).GetField("loaded", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
                 MissionTweaks.Load();
                 Assert.Equal(3, MissionTweaks.MaxEasy);
                 Assert.Equal(-2, MissionTweaks.RiotEndMoney);
@@ -35,8 +36,8 @@ namespace VRopter.Tests
             }
             finally
             {
-                GameFiles.Root = saved;
-                Directory.Delete(root, true);
+                (MissionTweaks.MaxEasy, MissionTweaks.IntervalAdj, MissionTweaks.RiotEndMoney) = (maxEasy, intervalAdj, riotEndMoney);
+                loaded.SetValue(null, wasLoaded);
             }
         }
     }

@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using UnityEngine;
 using VRopter.Traffic;
+using VRopter.UI;
 using VRopter2K.LorroliaBMP;
 using VRopter2K.MAX;
 using Xunit;
@@ -12,7 +14,8 @@ using Xunit;
 namespace VRopter.Tests
 {
     // A game folder with the palette (dash5.bmp), the multi-image bitmaps and an object file, loaded into
-    // MAX once: the models and textures are process-wide, as in the game.
+    // MAX once for the class: the models and textures are process-wide, as in the game, so they are
+    // forgotten afterwards, and a city loaded by another test reads its own folder.
     public sealed class ModelFolder : IDisposable
     {
         public static readonly Dictionary<string, int> CarBands = new Dictionary<string, int>
@@ -20,14 +23,13 @@ namespace VRopter.Tests
             ["AUTO"] = 128, ["AUTO2"] = 80, ["AUTO3"] = 160, ["AUTO4"] = 128, ["AUTO5"] = 48, ["AUTO6"] = 80
         };
 
-        readonly string root = Directory.CreateTempSubdirectory().FullName;
-        readonly string savedRoot = GameFiles.Root;
+        readonly GameFolder game = new GameFolder();
 
         public ModelFolder()
         {
-            Directory.CreateDirectory(Path.Combine(root, "bmp"));
-            Directory.CreateDirectory(Path.Combine(root, "x"));
-            WritePalette(Path.Combine(root, "bmp", "dash5.bmp"));
+            // Palette entry i is (i, 255 - i, 255 - i): its red gives the index back, and entries past 170 are red.
+            UiTests.WriteBmp(Path.Combine(GameFiles.Bmp, "dash5.bmp"), 1, 1, (x, y) => 0,
+                Enumerable.Range(0, 256).Select(i => new Color32((byte)i, (byte)(255 - i), (byte)(255 - i), 255)).ToArray());
             WriteImages("sim3d", 41, 2, 39, 40);
             WriteImages("sky", 6, 4, 5);
             WriteImages("skydark", 4);
@@ -58,37 +60,30 @@ namespace VRopter.Tests
                     Face(11, 4, 0, 8, 9, 10), Face(25, 10, 0, 11), Face(25, 10, 0, 12), Face(25, 250, 0, 13));
             // A second record of a known name.
             Record(models, "HOUSE", car, Face(15, 2, 0, 0, 1, 2, 3));
-            File.WriteAllBytes(Path.Combine(root, "x", MAX.ObjectFile), models.ToArray());
+            Directory.CreateDirectory(GameFiles.X);
+            File.WriteAllBytes(Path.Combine(GameFiles.X, MAX.ObjectFile), models.ToArray());
 
-            GameFiles.Root = root;
             MAX.Load();
         }
 
         public void Dispose()
         {
-            GameFiles.Root = savedRoot;
-            Directory.Delete(root, true);
-        }
-
-        // Palette entry i is (i, 255 - i, 255 - i): its red gives the index back, and entries past 170 are red.
-        static void WritePalette(string path)
-        {
-            var bmp = new byte[14 + 40 + 1024];
-            BitConverter.GetBytes(40).CopyTo(bmp, 14);
-            for (int i = 0; i < 256; i++)
-            {
-                bmp[54 + i * 4] = (byte)(255 - i);
-                bmp[54 + i * 4 + 1] = (byte)(255 - i);
-                bmp[54 + i * 4 + 2] = (byte)i;
-            }
-            File.WriteAllBytes(path, bmp);
+            MAX.objectsDict.Clear();
+            MAX.objectIndiceNames = Array.Empty<string>();
+            MAX.colors = null;
+            Textures.materials.Clear();
+            Textures.textures.Clear();
+            Textures.images.Clear();
+            typeof(OriginalArt).GetField("palette", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            typeof(CityTextureArray).GetField("material", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            game.Dispose();
         }
 
         // Sheets (256 x 256) at the given images, 1 x 1 images elsewhere. A sheet's pixel is 16 + its cell,
         // except the first file row of each cell, which is 200.
-        void WriteImages(string name, int count, params int[] sheets)
+        static void WriteImages(string name, int count, params int[] sheets)
         {
-            using var w = new BinaryWriter(File.Create(Path.Combine(root, "bmp", name + ".bmp")));
+            using var w = new BinaryWriter(File.Create(Path.Combine(GameFiles.Bmp, name + ".bmp")));
             w.Write(0L);
             w.Write(count);
             w.Write(1);

@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using StandIn;
 using StarterAssets;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using VRopter.HelicopterControls;
 using VRopter.Menus;
 using VRopter.Missions;
@@ -11,26 +12,75 @@ using VRopter.Missions;
 namespace VRopter.Tests
 {
     /// <summary>
-    /// A game on the stub city Tiny (funds 20000; its airport block covers grid tiles 70..73 both
-    /// ways), started as the menus start one, in a game folder of its own.
+    /// A game folder of its own, which is the working folder too (a city load leaves XBIT.png there).
+    /// Dispose shuts the engine down and puts both folders back.
     /// </summary>
-    sealed class TinyCity : IDisposable
+    class GameFolder : IDisposable
     {
         public readonly string Root = Directory.CreateTempSubdirectory().FullName;
-        readonly string savedRoot = GameFiles.Root;
+        readonly string savedRoot = GameFiles.Root, savedFolder = Directory.GetCurrentDirectory();
 
-        /// <summary>A fresh user game, or with a career city a new career from that city;
-        /// <paramref name="files"/> adds files to the game folder first.</summary>
-        public TinyCity(int careerCity = -1, Action<string> files = null)
+        public GameFolder()
         {
-            Directory.CreateDirectory(Path.Combine(Root, "cities"));
-            string city = Path.Combine(Root, "cities", careerCity < 0 ? "Tiny.sc2" : $"city{careerCity}.sc2");
-            File.Copy(Stub("cities/Tiny.sc2"), city);
-            files?.Invoke(Root);
             GameFiles.Root = Root;
+            Directory.SetCurrentDirectory(Root);
+        }
+
+        /// <summary>Boots the engine on the game as the Player does and runs its first frame.</summary>
+        public static void Boot()
+        {
             Engine.Boot(typeof(GameFiles).Assembly);
             Engine.Frames(1);
-            if (careerCity < 0) Session.StartUserCity(city, true);
+        }
+
+        /// <summary>Presses a key while others are held, the held ones going down a frame before.</summary>
+        public static void Press(Key key, params Key[] held)
+        {
+            foreach (Key k in held) Engine.KeyDown(k);
+            Engine.Frames(1);
+            Engine.PressKey(key);
+            Engine.Frames(2);
+            foreach (Key k in held) Engine.KeyUp(k);
+            Engine.Frames(1);
+        }
+
+        /// <summary>A left click at a point of a UI rect, given as fractions of it from its top left.</summary>
+        public static void Click(Transform target, float across = 0.5f, float down = 0.5f)
+        {
+            var c = new Vector3[4];
+            ((RectTransform)target).GetWorldCorners(c);
+            Engine.Click(Mathf.Lerp(c[0].x, c[2].x, across), Mathf.Lerp(c[2].y, c[0].y, down), 0);
+            Engine.Frames(2);
+        }
+
+        public static void Click(string name, float across = 0.5f, float down = 0.5f) => Click(GameObject.Find(name).transform, across, down);
+
+        public void Dispose()
+        {
+            Engine.Shutdown();
+            Directory.SetCurrentDirectory(savedFolder);
+            GameFiles.Root = savedRoot;
+            Directory.Delete(Root, true);
+        }
+    }
+
+    /// <summary>
+    /// A game on the stub city Tiny (funds 20000; its airport block covers grid tiles 70..73 both
+    /// ways), or on the given city file, started as the menus start one.
+    /// </summary>
+    sealed class TinyCity : GameFolder
+    {
+        /// <summary>A fresh user game, or with a career city a new career from that city;
+        /// <paramref name="files"/> adds files to the game folder first.</summary>
+        public TinyCity(int careerCity = -1, Action<string> files = null, byte[] city = null)
+        {
+            Directory.CreateDirectory(Path.Combine(Root, "cities"));
+            string file = Path.Combine(Root, "cities", careerCity < 0 ? "Tiny.sc2" : $"city{careerCity}.sc2");
+            if (city == null) File.Copy(Stub("cities/Tiny.sc2"), file);
+            else File.WriteAllBytes(file, city);
+            files?.Invoke(Root);
+            Boot();
+            if (careerCity < 0) Session.StartUserCity(file, true);
             else Session.StartCareer(careerCity);
             GameFlow.LoadCity();
             Engine.Frames(2);
@@ -47,13 +97,6 @@ namespace VRopter.Tests
             walker.inVehicle = false;
             walker.transform.position = Tile(x, y);
             return walker;
-        }
-
-        public void Dispose()
-        {
-            Engine.Shutdown();
-            GameFiles.Root = savedRoot;
-            Directory.Delete(Root, true);
         }
 
         static string Stub(string file, [CallerFilePath] string here = "") =>

@@ -20,7 +20,7 @@ namespace UnityEngine.InputSystem
 
     public abstract class InputControl<TValue> : InputControl
     {
-        internal InputControl(InputDevice device, string name, string path = null) : base(device, name, path) { }
+        internal InputControl(InputDevice device, string name) : base(device, name) { }
 
         public abstract TValue ReadValue();
     }
@@ -35,7 +35,7 @@ namespace UnityEngine.InputSystem.Controls
         readonly Queue<bool> changes = new Queue<bool>();
         bool target;
 
-        internal ButtonControl(InputDevice device, string name, string path = null) : base(device, name, path) { }
+        internal ButtonControl(InputDevice device, string name) : base(device, name) { }
 
         public bool isPressed { get; private set; }
         public bool wasPressedThisFrame { get; private set; }

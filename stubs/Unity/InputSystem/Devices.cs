@@ -123,24 +123,14 @@ namespace UnityEngine.InputSystem
         }
     }
 
+    // No gamepad is connected here: current stays null.
     public class Gamepad : InputDevice
     {
-        public static Gamepad current { get; internal set; }
+        Gamepad() : base("Gamepad") { }
 
-        readonly ButtonControl[] buttons;
+        public static Gamepad current => null;
+        public IReadOnlyList<InputControl> allControls => Array.Empty<InputControl>();
 
-        internal Gamepad() : base("Gamepad")
-        {
-            var list = new[] { "buttonSouth", "buttonEast", "buttonWest", "buttonNorth", "leftShoulder", "rightShoulder",
-                "leftTrigger", "rightTrigger", "start", "select", "leftStickPress", "rightStickPress" }
-                .Select(n => new ButtonControl(this, n)).ToList();
-            foreach (string n in new[] { "up", "down", "left", "right" })
-                list.Add(new ButtonControl(this, n, path + "/dpad/" + n));
-            buttons = list.ToArray();
-        }
-
-        public IReadOnlyList<InputControl> allControls => buttons;
-
-        internal override IEnumerable<ButtonControl> Buttons => buttons;
+        internal override IEnumerable<ButtonControl> Buttons => Array.Empty<ButtonControl>();
     }
 }

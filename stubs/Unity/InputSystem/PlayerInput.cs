@@ -3,9 +3,8 @@ namespace UnityEngine.InputSystem
 {
     public class PlayerInput : MonoBehaviour
     {
-        public bool inputIsActive { get; private set; } = true;
-
-        public void ActivateInput() => inputIsActive = true;
-        public void DeactivateInput() => inputIsActive = false;
+        // No input actions are read here, so switching them on and off changes nothing.
+        public void ActivateInput() { }
+        public void DeactivateInput() { }
     }
 }

@@ -28,7 +28,6 @@ namespace UnityEngine.Rendering
 
         public bool this[uint index]
         {
-            get => ((index < 64 ? low >> (int)index : high >> (int)(index - 64)) & 1) != 0;
             set
             {
                 ulong bit = 1UL << (int)(index % 64);
@@ -49,14 +48,12 @@ namespace UnityEngine.Rendering
 
     public static class RenderPipelineManager
     {
-        static Action<ScriptableRenderContext, List<Camera>> contextHandlers;
-
         public static RenderPipeline currentPipeline => null;
 
         public static event Action<ScriptableRenderContext, List<Camera>> beginContextRendering
         {
-            add => contextHandlers += value;
-            remove => contextHandlers -= value;
+            add { }
+            remove { }
         }
     }
 
@@ -69,7 +66,6 @@ namespace UnityEngine.Rendering
 
     public class RTHandle
     {
-        public string name { get; internal set; } = "";
         public RenderTexture rt { get; internal set; }
 
         public static implicit operator Texture(RTHandle handle) => handle?.rt;
@@ -80,14 +76,14 @@ namespace UnityEngine.Rendering
 
     public static class RTHandles
     {
-        public static RTHandle Alloc(RenderTexture texture) => new RTHandle { rt = texture, name = texture.name };
+        public static RTHandle Alloc(RenderTexture texture) => new RTHandle { rt = texture };
 
         public static RTHandle Alloc(Vector2 scaleFactor, int slices = 1, TextureDimension dimension = TextureDimension.Tex2D,
             GraphicsFormat colorFormat = GraphicsFormat.None, bool useDynamicScale = false, string name = "")
         {
             var texture = new RenderTexture(Mathf.Max(1, Mathf.RoundToInt(Screen.width * scaleFactor.x)),
                 Mathf.Max(1, Mathf.RoundToInt(Screen.height * scaleFactor.y)), 0, RenderTextureFormat.ARGBHalf) { name = name };
-            return new RTHandle { rt = texture, name = name };
+            return new RTHandle { rt = texture };
         }
 
         public static void Release(RTHandle handle) => handle?.Release();
@@ -128,8 +124,6 @@ namespace UnityEngine.Rendering
 
     public abstract class VolumeParameter
     {
-        public bool overrideState { get; set; }
-
         internal VolumeParameter Copy() => (VolumeParameter)MemberwiseClone();
     }
 
@@ -140,16 +134,11 @@ namespace UnityEngine.Rendering
         public VolumeParameter(T value = default, bool overrideState = false)
         {
             current = value;
-            this.overrideState = overrideState;
         }
 
         public virtual T value { get => current; set => current = value; }
 
-        public void Override(T x)
-        {
-            overrideState = true;
-            value = x;
-        }
+        public void Override(T x) => value = x;
     }
 
     public class BoolParameter : VolumeParameter<bool>
@@ -182,12 +171,6 @@ namespace UnityEngine.Rendering
     // The effects of a volume profile; their parameters are the public VolumeParameter fields.
     public class VolumeComponent : ScriptableObject
     {
-        public bool active = true;
-
-        internal IEnumerable<VolumeParameter> Parameters() =>
-            GetType().GetFields(BindingFlags.Public | BindingFlags.Instance)
-                .Select(f => f.GetValue(this)).OfType<VolumeParameter>();
-
         internal override Object Clone(Transform parent)
         {
             var copy = (VolumeComponent)base.Clone(parent);
@@ -211,7 +194,6 @@ namespace UnityEngine.Rendering
             }
             var component = CreateInstance<T>();
             component.name = typeof(T).Name;
-            foreach (VolumeParameter p in component.Parameters()) p.overrideState = overrides;
             components.Add(component);
             return component;
         }
@@ -249,7 +231,6 @@ namespace UnityEngine.Rendering
                 }
                 return instantiated;
             }
-            set => instantiated = value;
         }
 
         public bool HasInstantiatedProfile() => instantiated != null;

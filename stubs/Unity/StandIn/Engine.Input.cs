@@ -43,12 +43,6 @@ namespace StandIn
 
         public static void Scroll(float y) => Mouse.current.hostScroll += y;
 
-        public static void AddGamepad() => Gamepad.current ??= new Gamepad();
-
-        /// <summary>Holds or lets go a button of the added gamepad, by control name ("buttonSouth", "start", "up"...).</summary>
-        public static void GamepadButton(string name, bool down) =>
-            ((ButtonControl)Gamepad.current.allControls.First(c => c.name == name)).Set(down);
-
         /// <summary>Key names case-insensitively, a digit for its key on the digit row, and ctrl, shift, alt, Return.</summary>
         public static bool TryParseKey(string name, out Key key)
         {
@@ -67,10 +61,8 @@ namespace StandIn
         {
             Keyboard.current.Step();
             Mouse.current.Step();
-            Gamepad.current?.Step();
             KeysDownThisFrame.AddRange(Keyboard.current.allKeys.Where(k => k.wasPressedThisFrame).Select(k => k.keyCode));
-            var devices = new InputDevice[] { Keyboard.current, Mouse.current, Gamepad.current };
-            foreach (InputDevice device in devices.Where(d => d != null))
+            foreach (InputDevice device in new InputDevice[] { Keyboard.current, Mouse.current })
                 foreach (ButtonControl button in device.Buttons)
                     if (button.wasPressedThisFrame) InputSystem.RaiseButtonPress(button);
         }
@@ -85,7 +77,6 @@ namespace StandIn
         {
             Keyboard.current = new Keyboard();
             Mouse.current = new Mouse();
-            Gamepad.current = null;
             InputSystem.Reset();
             EndInput();
         }

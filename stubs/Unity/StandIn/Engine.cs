@@ -12,7 +12,7 @@ namespace StandIn
     public static partial class Engine
     {
         /// <summary>Simulated seconds per frame (before Time.timeScale).</summary>
-        public static float FrameStep = 1f / 30f;
+        const float FrameStep = 1f / 30f;
         public static bool QuitRequested { get; internal set; }
         /// <summary>Every message Debug wrote, for tests to read.</summary>
         public static readonly List<string> Log = new List<string>();
@@ -30,7 +30,7 @@ namespace StandIn
         static readonly List<GameObject> objects = new List<GameObject>();
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<(UnityEngine.Object target, float time)> destroyQueue = new List<(UnityEngine.Object, float)>();
-        static string pendingScene;
+        static bool sceneRequested;
         static int creationCounter;
 
         /// <summary>Starts the engine on the game: RuntimeInitializeOnLoadMethods in Unity's order around the first scene.</summary>
@@ -42,7 +42,7 @@ namespace StandIn
             RunInitializers(RuntimeInitializeLoadType.AfterAssembliesLoaded);
             RunInitializers(RuntimeInitializeLoadType.BeforeSplashScreen);
             RunInitializers(RuntimeInitializeLoadType.BeforeSceneLoad);
-            SceneManager.Activate(new Scene("Main", 0));
+            SceneManager.Activate();
             RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
         }
 
@@ -54,7 +54,7 @@ namespace StandIn
             objects.Clear();
             behaviours.Clear();
             destroyQueue.Clear();
-            pendingScene = null;
+            sceneRequested = false;
             QuitRequested = false;
             Time.Reset();
             Coroutine.Reset();
@@ -81,13 +81,12 @@ namespace StandIn
             }
             Time.EndFixedSteps();
             Broadcast("Update");
-            Coroutine.ResumeAll(Coroutine.Phase.AfterUpdate);
+            Coroutine.ResumeAll();
             Broadcast("LateUpdate");
             RunGui();
-            Coroutine.ResumeAll(Coroutine.Phase.EndOfFrame);
             EndInput();
             ProcessDestroys();
-            if (pendingScene != null) LoadPendingScene();
+            if (sceneRequested) LoadScene();
         }
 
         /// <summary>What the screen shows: canvases and their graphics in draw order, the IMGUI of the frame,
@@ -155,16 +154,15 @@ namespace StandIn
             target.DestroyInternal();
         }
 
-        internal static void RequestScene(string name) => pendingScene = name;
+        internal static void RequestScene() => sceneRequested = true;
 
-        static void LoadPendingScene()
+        static void LoadScene()
         {
-            string name = pendingScene;
-            pendingScene = null;
+            sceneRequested = false;
             foreach (GameObject go in RootObjects().ToList())
                 if (!go.keepOnLoad) DestroyNow(go);
             destroyQueue.RemoveAll(d => d.target == null);
-            SceneManager.Activate(new Scene(name, SceneManager.IndexOf(name)));
+            SceneManager.Activate();
             RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
         }
 

@@ -13,19 +13,13 @@ namespace UnityEngine.EventSystems
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
 
-    public class BaseEventData
-    {
-        public BaseEventData(EventSystem eventSystem) { }
-    }
-
-    public class PointerEventData : BaseEventData
+    public class PointerEventData
     {
         public enum InputButton { Left, Right, Middle }
 
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public PointerEventData(EventSystem eventSystem) { }
 
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
@@ -36,22 +30,21 @@ namespace UnityEngine.EventSystems
 
     // Each frame the current system finds the topmost raycast target under the mouse, sends enter and exit
     // along the hovered hierarchy, and per button down (to the nearest handler up the hierarchy), drag once
-    // the pointer moved pixelDragThreshold from the press, up (to the pressed object) and click (when released
-    // over the object that took the press).
+    // the pointer moved pixelDragThreshold from the press, and up (to the pressed object).
     public class EventSystem : MonoBehaviour
     {
         sealed class Press
         {
-            public GameObject pressed, click, drag;
+            public GameObject pressed, drag;
             public Vector2 position;
-            public bool dragging, eligibleForClick;
+            public bool dragging;
         }
 
         static readonly List<EventSystem> systems = new List<EventSystem>();
 
         public static EventSystem current => systems.Count > 0 ? systems[0] : null;
 
-        public int pixelDragThreshold { get; set; } = 10;
+        public int pixelDragThreshold { get; } = 10;
 
         readonly List<GameObject> hovered = new List<GameObject>();
         readonly Press[] presses = new Press[3];
@@ -85,7 +78,7 @@ namespace UnityEngine.EventSystems
                 PointerEventData data = Data(position, mouse.delta.ReadValue(), (PointerEventData.InputButton)i);
                 if (buttons[i].wasPressedThisFrame) Down(i, data, over);
                 if (presses[i] != null && buttons[i].isPressed) Drag(presses[i], data);
-                if (buttons[i].wasReleasedThisFrame) Up(i, data, over);
+                if (buttons[i].wasReleasedThisFrame) Up(i, data);
             }
         }
 
@@ -113,12 +106,7 @@ namespace UnityEngine.EventSystems
         void Down(int button, PointerEventData data, GameObject over)
         {
             GameObject pressed = ExecuteHierarchy<IPointerDownHandler>(over, h => h.OnPointerDown(data));
-            GameObject click = HandlerOf<IPointerClickHandler>(over);
-            presses[button] = new Press
-            {
-                pressed = pressed ?? click, click = click, drag = HandlerOf<IDragHandler>(over),
-                position = data.position, eligibleForClick = true
-            };
+            presses[button] = new Press { pressed = pressed, drag = HandlerOf<IDragHandler>(over), position = data.position };
         }
 
         void Drag(Press press, PointerEventData data)
@@ -132,35 +120,26 @@ namespace UnityEngine.EventSystems
                 {
                     Execute<IPointerUpHandler>(press.pressed, h => h.OnPointerUp(data));
                     press.pressed = null;
-                    press.eligibleForClick = false;
                 }
             }
             if (press.dragging && data.delta != Vector2.zero) Execute<IDragHandler>(press.drag, h => h.OnDrag(data));
         }
 
-        void Up(int button, PointerEventData data, GameObject over)
+        void Up(int button, PointerEventData data)
         {
             Press press = presses[button];
             presses[button] = null;
             if (press == null) return;
             if (press.pressed != null) Execute<IPointerUpHandler>(press.pressed, h => h.OnPointerUp(data));
-            if (press.eligibleForClick && press.click != null && press.click == HandlerOf<IPointerClickHandler>(over))
-                Execute<IPointerClickHandler>(press.click, h => h.OnPointerClick(data));
         }
 
         static bool Live(Component c) => c != null && (!(c is Behaviour b) || b.isActiveAndEnabled);
 
-        static bool Execute<T>(GameObject target, Action<T> send) where T : class
+        static void Execute<T>(GameObject target, Action<T> send) where T : class
         {
-            if (target == null) return false;
-            bool any = false;
+            if (target == null) return;
             foreach (Component c in target.GetComponents<Component>())
-                if (c is T handler && Live(c))
-                {
-                    any = true;
-                    Engine.Invoke(() => send(handler));
-                }
-            return any;
+                if (c is T handler && Live(c)) Engine.Invoke(() => send(handler));
         }
 
         static GameObject HandlerOf<T>(GameObject target) where T : class

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UI graphics (UnityEngine.UI: Graphic, MaskableGraphic, Image, RawImage, RectMask2D) and
+// Stand-in for Unity's UI graphics (UnityEngine.UI: Graphic, Image, RawImage, RectMask2D) and
 // Sprite (UnityEngine): they hold what they are given and draw nothing; only the members this project calls.
 namespace UnityEngine
 {
@@ -8,12 +8,11 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight) =>
-            new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size) };
+            new Sprite { texture = texture, rect = rect };
     }
 }
 
@@ -30,11 +29,7 @@ namespace UnityEngine.UI
         internal virtual string Describe() => GetType().Name;
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-    }
-
-    public class Image : MaskableGraphic
+    public class Image : Graphic
     {
         public Sprite sprite { get; set; }
 
@@ -43,7 +38,7 @@ namespace UnityEngine.UI
                 : $"image \"{(sprite.name.Length > 0 ? sprite.name : sprite.texture?.name)}\" {sprite.rect.width}x{sprite.rect.height}";
     }
 
-    public class RawImage : MaskableGraphic
+    public class RawImage : Graphic
     {
         public Texture texture { get; set; }
 

@@ -72,7 +72,7 @@ namespace UnityEngine
             fourCornersArray[3] = m.MultiplyPoint3x4(new Vector3(r.xMax, r.yMin, 0f));
         }
 
-        Rect ParentRect => parentT is RectTransform p ? p.rect : new Rect(0f, 0f, 0f, 0f);
+        Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(0f, 0f, 0f, 0f);
 
         // A canvas with no canvas above it lays out on the screen.
         internal Canvas RootCanvas
@@ -131,7 +131,7 @@ namespace UnityEngine
         /// <summary>Brings this transform and its ancestors up to date, top down.</summary>
         internal void Resolve()
         {
-            if (parentT is RectTransform p) p.Resolve();
+            if (parent is RectTransform p) p.Resolve();
             Place();
         }
 

@@ -15,7 +15,7 @@ namespace TMPro
 
     public enum TextWrappingModes { NoWrap, Normal }
 
-    public abstract class TMP_Text : MaskableGraphic
+    public abstract class TMP_Text : Graphic
     {
         string textValue = "";
 

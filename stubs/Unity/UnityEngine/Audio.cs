@@ -108,12 +108,6 @@ namespace UnityEngine
             }
         }
 
-        public float time
-        {
-            get => current != null ? (float)(Position() / current.frequency) : 0f;
-            set => timeSamples = current != null ? (int)(value * current.frequency) : 0;
-        }
-
         // A one-shot counts as playing too, until it has run its length.
         public bool isPlaying
         {

@@ -13,7 +13,7 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public CameraType cameraType { get; set; } = CameraType.Game;
+        public CameraType cameraType { get; } = CameraType.Game;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         public float aspect { get; set; } = 16f / 9f;

@@ -1,24 +1,15 @@
-// Stand-in for Unity's Collider, BoxCollider, SphereCollider, CapsuleCollider, MeshCollider, CharacterController and CollisionFlags (UnityEngine): only the members this project calls; shapes for the queries in Physics.cs.
+// Stand-in for Unity's Collider, BoxCollider, MeshCollider and CharacterController (UnityEngine): only the members this project calls; shapes for the queries in Physics.cs.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CollisionFlags
-    {
-        None = 0,
-        Sides = 1,
-        Above = 2,
-        Below = 4
-    }
-
     public abstract class Collider : Component
     {
         static readonly List<Collider> all = new List<Collider>();
         static bool anyDestroyed;
 
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
 
         // The rigidbody on this object or the nearest parent holding one.
         public Rigidbody attachedRigidbody
@@ -194,71 +185,6 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-
-        void World(out Vector3 c, out float r)
-        {
-            Matrix4x4 m = ToWorld;
-            c = m.MultiplyPoint3x4(center);
-            r = Math.Abs(radius) * Math.Max(Column(m, 0).magnitude, Math.Max(Column(m, 1).magnitude, Column(m, 2).magnitude));
-        }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                World(out Vector3 c, out float r);
-                return new Bounds(c, Vector3.one * (2f * r));
-            }
-        }
-
-        internal override bool Sweep(Vector3 o, Vector3 d, float radius, float max, out float t, out Vector3 normal)
-        {
-            World(out Vector3 c, out float r);
-            return SweepCapsule(c, c, r, o, d, radius, max, out t, out normal);
-        }
-    }
-
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
-
-        // The segment between the two end balls' centres and their radius, in world space.
-        void World(out Vector3 p, out Vector3 q, out float r)
-        {
-            Matrix4x4 m = ToWorld;
-            Vector3 c = m.MultiplyPoint3x4(center), axis = Column(m, direction);
-            float across = 0f;
-            for (int i = 0; i < 3; i++)
-                if (i != direction) across = Math.Max(across, Column(m, i).magnitude);
-            r = Math.Abs(radius) * across;
-            float half = Math.Max(Math.Abs(height) * axis.magnitude * 0.5f - r, 0f);
-            p = c - axis.normalized * half;
-            q = c + axis.normalized * half;
-        }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                World(out Vector3 p, out Vector3 q, out float r);
-                return Around(p, q, r);
-            }
-        }
-
-        internal override bool Sweep(Vector3 o, Vector3 d, float radius, float max, out float t, out Vector3 normal)
-        {
-            World(out Vector3 p, out Vector3 q, out float r);
-            return SweepCapsule(p, q, r, o, d, radius, max, out t, out normal);
-        }
-    }
-
     // The mesh is copied when assigned, as Unity bakes it: later changes to the mesh need it assigned again. Its
     // triangles sit in a bounding-volume tree in the mesh's own space; only front faces are hit.
     public class MeshCollider : Collider
@@ -284,14 +210,6 @@ namespace UnityEngine
                 mesh = value;
                 Bake();
             }
-        }
-
-        // Added beside a MeshFilter, the collider takes the filter's mesh.
-        internal override void Attached()
-        {
-            base.Attached();
-            MeshFilter filter = GetComponent<MeshFilter>();
-            if (mesh == null && filter != null && filter.sharedMesh != null) sharedMesh = filter.sharedMesh;
         }
 
         void Bake()
@@ -362,14 +280,7 @@ namespace UnityEngine
             {
                 Matrix4x4 m = ToWorld;
                 if (nodes.Length == 0) return new Bounds(m.MultiplyPoint3x4(Vector3.zero), Vector3.zero);
-                var local = new Bounds(nodes[0].centre, nodes[0].half * 2f);
-                var world = new Bounds(m.MultiplyPoint3x4(local.center), Vector3.zero);
-                for (int corner = 0; corner < 8; corner++)
-                {
-                    var sign = new Vector3((corner & 1) == 0 ? -1f : 1f, (corner & 2) == 0 ? -1f : 1f, (corner & 4) == 0 ? -1f : 1f);
-                    world.Encapsulate(m.MultiplyPoint3x4(local.center + Vector3.Scale(local.extents, sign)));
-                }
-                return world;
+                return new Bounds(nodes[0].centre, nodes[0].half * 2f).Transformed(m);
             }
         }
 
@@ -470,15 +381,13 @@ namespace UnityEngine
             && Vector3.Dot(Vector3.Cross(a - c, p - c), n) >= 0f;
     }
 
-    // An upright capsule that Move carries over the ground: after each move a ray from its centre down finds the
-    // surface below, and the controller stands on it (it rises off the ground only when moved upward).
+    // An upright capsule that stands in the way of rays and sweeps; nothing moves it but its transform.
     public class CharacterController : Collider
     {
-        public float height { get; set; } = 2f;
-        public float radius { get; set; } = 0.5f;
+        public float height { get; } = 2f;
+        public float radius { get; } = 0.5f;
         public Vector3 center { get; set; }
-        public Vector3 velocity { get; private set; }
-        public bool isGrounded { get; private set; }
+        public Vector3 velocity { get; }
 
         void World(out Vector3 p, out Vector3 q, out float r)
         {
@@ -488,19 +397,6 @@ namespace UnityEngine
             float half = Math.Max(Math.Abs(height) * Column(m, 1).magnitude * 0.5f - r, 0f);
             p = c + Vector3.down * half;
             q = c + Vector3.up * half;
-        }
-
-        public CollisionFlags Move(Vector3 motion)
-        {
-            Vector3 start = transform.position;
-            transform.position = start + motion;
-            World(out Vector3 bottom, out _, out float r);
-            float foot = bottom.y - r;
-            isGrounded = Physics.Nearest(ToWorld.MultiplyPoint3x4(center), Vector3.down, transform, out RaycastHit ground)
-                && (motion.y <= 0f || ground.point.y > foot);
-            if (isGrounded) transform.position += Vector3.up * (ground.point.y - foot);
-            velocity = Time.deltaTime > 0f ? (transform.position - start) / Time.deltaTime : Vector3.zero;
-            return isGrounded ? CollisionFlags.Below : CollisionFlags.None;
         }
 
         public override Bounds bounds

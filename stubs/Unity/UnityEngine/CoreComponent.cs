@@ -13,13 +13,9 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; } }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
         public bool CompareTag(string tag) => gameObject.CompareTag(tag);
@@ -99,8 +95,6 @@ namespace UnityEngine
         internal int creation = Engine.NextCreation();
         internal int executionOrder;
 
-        public bool useGUILayout { get; set; } = true;
-
         public MonoBehaviour()
         {
             var order = (DefaultExecutionOrder)GetType().GetCustomAttribute(typeof(DefaultExecutionOrder), true);
@@ -171,19 +165,7 @@ namespace UnityEngine
         }
 
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutine.Start(this, routine);
-        public void StopCoroutine(Coroutine routine) => routine?.Stop();
-        public void StopCoroutine(IEnumerator routine) => Coroutine.StopWhere(c => c.Runs(routine));
-        public void StopAllCoroutines() => Coroutine.StopWhere(c => c.owner == this);
-
-        public void Invoke(string methodName, float time) => StartCoroutine(Later(methodName, time));
-
-        IEnumerator Later(string methodName, float time)
-        {
-            yield return new WaitForSeconds(time);
-            SendNamed(methodName);
-        }
-
-        public static void print(object message) => Debug.Log(message);
+        public void StopAllCoroutines() => Coroutine.StopAll(this);
     }
 
     public class ScriptableObject : Object

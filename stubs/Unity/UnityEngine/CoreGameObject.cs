@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using StandIn;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -18,12 +17,9 @@ namespace UnityEngine
         public Transform transform { get; private set; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public GameObject gameObject => this;
-        public Scene scene => SceneManager.GetActiveScene();
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => activeInHierarchyValue && !destroyed;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
         public GameObject(string name, params Type[] components)
@@ -52,8 +48,7 @@ namespace UnityEngine
                 return replacement;
             }
             foreach (RequireComponent require in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type needed in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
-                    if (needed != null && GetComponent(needed) == null) AddComponent(needed);
+                if (GetComponent(require.m_Type0) == null) AddComponent(require.m_Type0);
             var component = (Component)Activator.CreateInstance(type, true);
             Attach(component);
             return component;
@@ -75,8 +70,6 @@ namespace UnityEngine
             component = GetComponent<T>();
             return component != null;
         }
-
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -125,11 +118,6 @@ namespace UnityEngine
 
         public static GameObject FindWithTag(string tag) =>
             Engine.AllObjects.FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
-
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-
-        public static GameObject[] FindGameObjectsWithTag(string tag) =>
-            Engine.AllObjects.Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
 
         public static GameObject Find(string name) =>
             Engine.AllObjects.FirstOrDefault(g => g.activeInHierarchy && g.name == name);

@@ -11,8 +11,6 @@ namespace UnityEngine
 
     public enum FindObjectsSortMode { None, InstanceID }
 
-    public enum FindObjectsInactive { Exclude, Include }
-
     public class Object
     {
         static int nextId;
@@ -23,7 +21,6 @@ namespace UnityEngine
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => id;
         public override int GetHashCode() => id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override string ToString() => $"{name} ({GetType().FullName})";
@@ -66,20 +63,14 @@ namespace UnityEngine
             return copy;
         }
 
-        static IEnumerable<T> Live<T>(bool includeInactive) where T : Object
+        static IEnumerable<T> Live<T>() where T : Object
         {
             if (typeof(GameObject).IsAssignableFrom(typeof(T)))
-                return Engine.AllObjects.Where(g => g && (includeInactive || g.activeInHierarchy)).Cast<T>();
-            return Engine.AllObjects.Where(g => g && (includeInactive || g.activeInHierarchy))
-                .SelectMany(g => g.components).OfType<T>().Where(c => c);
+                return Engine.AllObjects.Where(g => g && g.activeInHierarchy).Cast<T>();
+            return Engine.AllObjects.Where(g => g && g.activeInHierarchy).SelectMany(g => g.components).OfType<T>().Where(c => c);
         }
 
-        public static T FindAnyObjectByType<T>() where T : Object => Live<T>(false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => Live<T>(false).FirstOrDefault();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object =>
-            Live<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Live<T>(false).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object =>
-            Live<T>(inactive == FindObjectsInactive.Include).ToArray();
+        public static T FindAnyObjectByType<T>() where T : Object => Live<T>().FirstOrDefault();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Live<T>().ToArray();
     }
 }

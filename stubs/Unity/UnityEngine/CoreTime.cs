@@ -1,4 +1,4 @@
-// Stand-in for Unity's Time: simulated, each frame advancing by the host's frame step; only the members this project calls.
+// Stand-in for Unity's Time: simulated, each frame advancing by the engine's fixed frame step; only the members this project calls.
 namespace UnityEngine
 {
     public static class Time
@@ -11,13 +11,9 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
         public static float fixedTime { get; private set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float smoothDeltaTime => frameDelta;
-        public static float timeSinceLevelLoad => frameTime;
         public static int frameCount { get; private set; }
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
 
         public static float timeScale
         {

@@ -1,20 +1,10 @@
 // Stand-in for Unity's coroutines and yield instructions: only the members this project calls.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -42,36 +32,18 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-
-    /// <summary>Anything a coroutine can wait on until it reports done (web requests, scene loads).</summary>
+    /// <summary>Anything a coroutine can wait on until it reports done (web requests).</summary>
     public class AsyncOperation : YieldInstruction
     {
         public virtual bool isDone { get; internal set; }
-        public float progress => isDone ? 1f : 0f;
     }
 
     public sealed class Coroutine : YieldInstruction
     {
-        internal enum Phase { AfterUpdate, EndOfFrame }
-
         static readonly List<Coroutine> running = new List<Coroutine>();
         internal readonly MonoBehaviour owner;
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         object waitOn;
-        float resumeAt;
         int steppedFrame = -1;
         bool done;
 
@@ -89,38 +61,24 @@ namespace UnityEngine
             return coroutine;
         }
 
-        internal bool Runs(IEnumerator routine) => stack.Contains(routine);
-        internal void Stop() => done = true;
-
-        internal static void StopWhere(Predicate<Coroutine> match)
+        internal static void StopAll(MonoBehaviour owner)
         {
-            foreach (Coroutine c in running) if (match(c)) c.done = true;
+            foreach (Coroutine c in running) if (c.owner == owner) c.done = true;
         }
 
         internal static void Reset() => running.Clear();
 
-        internal static void ResumeAll(Phase phase)
+        internal static void ResumeAll()
         {
             foreach (Coroutine c in running.ToArray())
             {
                 if (!c.done && (c.owner == null || !c.owner.gameObject.activeInHierarchy)) c.done = true;
-                if (!c.done && c.Ready(phase)) c.Step();
+                if (!c.done && c.Ready()) c.Step();
             }
             running.RemoveAll(c => c.done);
         }
 
-        bool Ready(Phase phase)
-        {
-            if (waitOn is WaitForEndOfFrame) return phase == Phase.EndOfFrame;
-            if (phase != Phase.AfterUpdate || steppedFrame == Time.frameCount) return false;
-            switch (waitOn)
-            {
-                case WaitForSeconds _: return Time.time >= resumeAt;
-                case Coroutine other: return other.done;
-                case AsyncOperation operation: return operation.isDone;
-                default: return true;
-            }
-        }
+        bool Ready() => steppedFrame != Time.frameCount && (!(waitOn is AsyncOperation operation) || operation.isDone);
 
         void Step()
         {
@@ -142,7 +100,6 @@ namespace UnityEngine
                     stack.Push(nested);
                     continue;
                 }
-                if (waitOn is WaitForSeconds wait) resumeAt = Time.time + wait.seconds;
                 return;
             }
             done = true;

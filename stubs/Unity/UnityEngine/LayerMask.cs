@@ -12,8 +12,6 @@ namespace UnityEngine
 
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(Names, layerName);
 
-        public static implicit operator int(LayerMask mask) => mask.value;
-
         public static implicit operator LayerMask(int bits) => new LayerMask { value = bits };
     }
 }

@@ -41,23 +41,9 @@ namespace UnityEngine
         }
 
         // The main colour and texture under their default names.
-        public Color color
-        {
-            get => GetColor("_Color");
-            set => SetColor("_Color", value);
-        }
-
-        public Texture mainTexture
-        {
-            get => GetTexture("_MainTex");
-            set => SetTexture("_MainTex", value);
-        }
-
-        public string[] shaderKeywords
-        {
-            get => keywords.ToArray();
-            set => keywords = new HashSet<string>(value);
-        }
+        public Color color => GetColor("_Color");
+        public Texture mainTexture => GetTexture("_MainTex");
+        public string[] shaderKeywords => keywords.ToArray();
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
 
@@ -140,7 +126,6 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) => values[nameID] = value;
     }
 
-    // The project ships no assets, so nothing is found under Resources.
     /// <summary>
     /// The game's own Resources folder (001_VRopter/Resources, copied beside the game): a shader asset
     /// there loads by its path; every other asset is one this build does not have.

@@ -27,12 +27,10 @@ namespace UnityEngine.Rendering
         {
             this.indexStart = indexStart;
             this.indexCount = indexCount;
-            this.topology = topology;
         }
 
-        public int indexStart { get; set; }
-        public int indexCount { get; set; }
-        public MeshTopology topology { get; set; }
+        public int indexStart { get; }
+        public int indexCount { get; }
     }
 }
 
@@ -78,11 +76,7 @@ namespace UnityEngine
             set => Stream(ref normalStream, value, "normals");
         }
 
-        public Vector4[] tangents
-        {
-            get => (Vector4[])tangentStream.Clone();
-            set => Stream(ref tangentStream, value, "tangents");
-        }
+        public Vector4[] tangents => (Vector4[])tangentStream.Clone();
 
         public Vector2[] uv
         {
@@ -425,15 +419,7 @@ namespace UnityEngine
             {
                 MeshFilter filter = GetComponent<MeshFilter>();
                 if (filter == null || filter.sharedMesh == null) return base.bounds;
-                Bounds local = filter.sharedMesh.bounds;
-                Matrix4x4 matrix = transform.localToWorldMatrix;
-                var world = new Bounds(matrix.MultiplyPoint3x4(local.center), Vector3.zero);
-                for (int corner = 0; corner < 8; corner++)
-                {
-                    var sign = new Vector3((corner & 1) == 0 ? -1f : 1f, (corner & 2) == 0 ? -1f : 1f, (corner & 4) == 0 ? -1f : 1f);
-                    world.Encapsulate(matrix.MultiplyPoint3x4(local.center + Vector3.Scale(local.extents, sign)));
-                }
-                return world;
+                return filter.sharedMesh.bounds.Transformed(transform.localToWorldMatrix);
             }
         }
     }

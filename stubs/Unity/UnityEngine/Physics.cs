@@ -25,21 +25,11 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; }
-
-        // The rigidbody's transform when the collider has one, else the collider's own.
-        public Transform transform
-        {
-            get
-            {
-                if (collider == null) return null;
-                Rigidbody body = collider.attachedRigidbody;
-                return body != null ? body.transform : collider.transform;
-            }
-        }
     }
 
-    // Rays and sphere sweeps against the enabled colliders of active objects. A collider gives at most one hit (its
-    // nearest); hits come in no particular order. A ray starting inside a box, sphere or capsule does not hit it; a
+    // Rays and sphere sweeps against the enabled colliders of active objects (none is a trigger, so
+    // queryTriggerInteraction changes nothing). A collider gives at most one hit (its nearest); hits come in no
+    // particular order. A ray starting inside a box or capsule does not hit it; a
     // sphere overlapping a collider at the start gives a hit at distance 0 with point zero and the normal against the
     // sweep. Mesh colliders are hit on their front faces only.
     public static class Physics
@@ -52,7 +42,7 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, true, null);
+            Cast(origin, direction, 0f, maxDistance, layerMask, true);
             hitInfo = found.Count > 0 ? found[0] : default;
             return found.Count > 0;
         }
@@ -60,30 +50,22 @@ namespace UnityEngine
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false, null);
+            Cast(origin, direction, 0f, maxDistance, layerMask, false);
             return found.ToArray();
         }
 
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false, null);
+            Cast(origin, direction, 0f, maxDistance, layerMask, false);
             return Fill(results);
         }
 
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            Cast(origin, direction, Mathf.Max(radius, 0f), maxDistance, layerMask, queryTriggerInteraction, false, null);
+            Cast(origin, direction, Mathf.Max(radius, 0f), maxDistance, layerMask, false);
             return Fill(results);
-        }
-
-        // The nearest non-trigger surface along the ray on any layer, leaving out the colliders under ignore.
-        internal static bool Nearest(Vector3 origin, Vector3 direction, Transform ignore, out RaycastHit hit)
-        {
-            Cast(origin, direction, 0f, Mathf.Infinity, AllLayers, QueryTriggerInteraction.Ignore, true, ignore);
-            hit = found.Count > 0 ? found[0] : default;
-            return found.Count > 0;
         }
 
         static int Fill(RaycastHit[] results)
@@ -93,8 +75,7 @@ namespace UnityEngine
             return count;
         }
 
-        static void Cast(Vector3 origin, Vector3 direction, float radius, float maxDistance, int mask, QueryTriggerInteraction triggers,
-            bool nearestOnly, Transform ignore)
+        static void Cast(Vector3 origin, Vector3 direction, float radius, float maxDistance, int mask, bool nearestOnly)
         {
             found.Clear();
             float length = direction.magnitude;
@@ -104,8 +85,6 @@ namespace UnityEngine
             foreach (Collider c in Collider.Live())
             {
                 if (!c.enabled || !c.gameObject.activeInHierarchy || (mask & (1 << c.gameObject.layer)) == 0) continue;
-                if (c.isTrigger && triggers == QueryTriggerInteraction.Ignore) continue;
-                if (ignore != null && c.transform.IsChildOf(ignore)) continue;
                 Bounds b = c.bounds;
                 if (!Slab(origin - b.center, d, b.extents + Vector3.one * radius, out float near, out float exit, out _) || exit < 0f || near > far) continue;
                 if (!c.Sweep(origin, d, radius, far, out float t, out Vector3 normal)) continue;

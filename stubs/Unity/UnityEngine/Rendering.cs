@@ -20,8 +20,6 @@ namespace UnityEngine
             for (int i = 0; i < depth; i++) slices[i] = new Color32[width * height];
         }
 
-        public int depth => slices.Length;
-
         public void SetPixelData<T>(T[] data, int mipLevel, int element, int sourceDataStartIndex = 0) where T : struct
         {
             if (mipLevel != 0) throw new ArgumentException("Only mip level 0 holds pixel data in this stand-in.");

@@ -1,5 +1,4 @@
 // Stand-in for Unity's Screen, Resolution, RefreshRate and Cursor (UnityEngine): only the members this project calls.
-
 namespace UnityEngine
 {
     public enum FullScreenMode
@@ -34,7 +33,7 @@ namespace UnityEngine
         public override string ToString() => $"{width} x {height} @ {refreshRateRatio.value}Hz";
     }
 
-    // No window: the size is what the host or SetResolution last set, on a 1920x1080 60 Hz desktop.
+    // No window: the size is what SetResolution last set, on a 1920x1080 60 Hz desktop.
     public static class Screen
     {
         static readonly Resolution[] Available =
@@ -45,9 +44,9 @@ namespace UnityEngine
 
         static RefreshRate rate = Hz(60);
 
-        public static int width { get; internal set; } = 1920;
-        public static int height { get; internal set; } = 1080;
-        public static FullScreenMode fullScreenMode { get; internal set; } = FullScreenMode.FullScreenWindow;
+        public static int width { get; private set; } = 1920;
+        public static int height { get; private set; } = 1080;
+        public static FullScreenMode fullScreenMode { get; private set; } = FullScreenMode.FullScreenWindow;
 
         public static Resolution[] resolutions => (Resolution[])Available.Clone();
 

@@ -90,14 +90,6 @@ namespace UnityEngine
 
         public Color GetPixel(int x, int y) => GetColor(Index(x, y));
 
-        public Color[] GetPixels()
-        {
-            Readable();
-            var colors = new Color[width * height];
-            for (int i = 0; i < colors.Length; i++) colors[i] = GetColor(i);
-            return colors;
-        }
-
         public Color32[] GetPixels32()
         {
             Readable();

@@ -4,7 +4,7 @@ namespace VRopter.Fire
     public enum EmitterFlag
     {
         /// <summary>The water jet: the cannon's emitter type, which douses flames.</summary>
-        Spray = 5,
+        Spray = World.Emitters.Cannon,
         /// <summary>The node flag of burning debris.</summary>
         Burn = 4096,
     }

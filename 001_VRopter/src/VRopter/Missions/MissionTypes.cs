@@ -51,15 +51,6 @@ public static class MissionType {
 	};
 }
 
-/// <summary>
-/// Type codes the world code names on their own. A harbour launch destroyed on its tile leaves its
-/// crew to be carried from the water to the quay or a building: a boat rescue, the type a plane
-/// down in the water opens as well (0x90).
-/// </summary>
-public static class MissionTypes {
-	public const int ToQuayToBulding = MissionType.BoatRescue;
-}
-
 /// <summary>Message passed to an active event: code, event id, tile position, value and flags.</summary>
 public struct MissionMessage {
 	public int code, eventId, x, y, value, flags;

@@ -16,7 +16,6 @@ namespace VRopter.People
     {
         public sealed class Entry
         {
-            public string tag;
             public int id;
             public string name;
             internal int offset, length;
@@ -34,15 +33,15 @@ namespace VRopter.People
                 long size = (uint)(U16(data, at + 4) | U16(data, at + 6) << 16);
                 int nameLength = U16(data, at + 10);
                 if (size < HeadSize + nameLength || at + size > data.Length) break;
+                string tag = Encoding.ASCII.GetString(data, at, 4);
                 var entry = new Entry
                 {
-                    tag = Encoding.ASCII.GetString(data, at, 4),
                     id = U16(data, at + 8),
                     name = Encoding.ASCII.GetString(data, at + HeadSize, nameLength),
                     offset = at + HeadSize + nameLength,
                     length = (int)size - HeadSize - nameLength,
                 };
-                if (!sections.TryGetValue(entry.tag, out var list)) sections[entry.tag] = list = new List<Entry>();
+                if (!sections.TryGetValue(tag, out var list)) sections[tag] = list = new List<Entry>();
                 list.Add(entry);
                 at += (int)size;
             }

@@ -371,9 +371,8 @@ namespace VRopter.Traffic
 			{
 				if (!car.alive || !(car.speeder && !car.speederReleased || car.criminal && car.criminalState < 4)) continue;
 				var t = car.MissionTile;
-				int dx = Mathf.Abs(t.x - near.x), dy = Mathf.Abs(t.y - near.y);
-				if (Mathf.Max(dx, dy) > radius) continue;
-				int cost = dx < dy ? dy + (dx >> 1) : dx + (dy >> 1);
+				if (Mathf.Max(Mathf.Abs(t.x - near.x), Mathf.Abs(t.y - near.y)) > radius) continue;
+				int cost = SimSpace.OctagonTiles(near.x, near.y, t.x, t.y);
 				if (cost < bestCost) { bestCost = cost; best = car; }
 			}
 			return best;

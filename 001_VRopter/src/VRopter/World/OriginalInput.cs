@@ -9,8 +9,8 @@ namespace VRopter.World
     /// <summary>
     /// The game's input actions over the Input System: one table of numbered actions, each with a
     /// key, an alternative key and a gamepad button, rebindable on the options' Controls page and
-    /// kept in PlayerPrefs. Every overload of Pressed asks the same table; the HUD's hold buttons
-    /// add a virtual hold that Pressed and Down report like a key.
+    /// kept in PlayerPrefs. The overloads of Pressed that take an action ask the same table; the
+    /// HUD's hold buttons add a virtual hold that Pressed and Down report like a key.
     /// </summary>
     public static class OriginalInput
     {

@@ -71,23 +71,17 @@ namespace VRopter.World
         public static void SpiralScan(int mode, int x, int y, int radius, SimNode source, int eventId, int param, int max)
         {
             int reached = 0;
-            for (int ring = 0; ring <= radius; ring++)
+            SimSpace.Rings(x, y, radius, (tx, ty) =>
             {
-                for (int dx = -ring; dx <= ring; dx++)
+                List<SimNode> list = OnTile(tx, ty);
+                for (int i = list.Count - 1; i >= 0; i--)
                 {
-                    for (int dy = -ring; dy <= ring; dy++)
-                    {
-                        if (Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dy)) != ring) continue;
-                        List<SimNode> list = OnTile(x + dx, y + dy);
-                        for (int i = list.Count - 1; i >= 0; i--)
-                        {
-                            if (list[i] == source) continue;
-                            Interact(mode, source, list[i], eventId, param);
-                            if (++reached >= max) return;
-                        }
-                    }
+                    if (list[i] == source) continue;
+                    Interact(mode, source, list[i], eventId, param);
+                    if (++reached >= max) return true;
                 }
-            }
+                return false;
+            });
         }
     }
 }

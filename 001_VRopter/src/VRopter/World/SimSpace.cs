@@ -1,3 +1,4 @@
+using System;
 using UnityEngine;
 using VRopter.Missions;
 
@@ -77,6 +78,19 @@ namespace VRopter.World
         {
             water = IsWater(TileX(units), TileY(units));
             return GroundHeight(units);
+        }
+
+        /// <summary>
+        /// Offers the tiles round (x, y) to visit, the centre first and then ring by ring out to the
+        /// given number of rings, on the map or not; true as soon as visit accepts one.
+        /// </summary>
+        public static bool Rings(int x, int y, int rings, Func<int, int, bool> visit)
+        {
+            for (int ring = 0; ring <= rings; ring++)
+                for (int dx = -ring; dx <= ring; dx++)
+                    for (int dy = -ring; dy <= ring; dy++)
+                        if (Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dy)) == ring && visit(x + dx, y + dy)) return true;
+            return false;
         }
 
         /// <summary>Octagonal distance between two tiles: the longer side plus half the shorter.</summary>

@@ -10,7 +10,7 @@ namespace VRopter.World
         struct Puff
         {
             public bool live;
-            public Vector3 pos;     // Sim units; rises as it ages.
+            public Vector3 pos;     // World units; rises as it ages.
             public float life;      // Seconds until it is gone.
             public int cls;
         }

@@ -56,14 +56,7 @@ namespace VRopter.World
     }
 
     /// <summary>The modern effects. TODO(world): the Vfx effects; until they come, painted as the original.</summary>
-    public class VfxWorldFxVisual : IWorldFxVisual
+    public class VfxWorldFxVisual : OriginalWorldFxVisual
     {
-        readonly OriginalWorldFxVisual original = new OriginalWorldFxVisual();
-
-        public void Puff(Vector3 pos, float radius, int cls, float age01) => original.Puff(pos, radius, cls, age01);
-        public void Column(Vector3 pos, float size, int frame) => original.Column(pos, size, frame);
-        public void Flame(Vector3 pos, int seed) => original.Flame(pos, seed);
-        public void Particle(int type, Vector3 pos, Vector3 dir, float speed, int size, float life, int seed) =>
-            original.Particle(type, pos, dir, speed, size, life, seed);
     }
 }

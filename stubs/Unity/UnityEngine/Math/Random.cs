@@ -16,29 +16,6 @@ namespace UnityEngine
         // min..max-1; min when max <= min.
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_Rng.Next(minInclusive, maxExclusive);
 
-        public static Vector3 insideUnitSphere => onUnitSphere * System.MathF.Cbrt(value);
-
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                float z = Range(-1f, 1f);
-                float angle = Range(0f, 2f * Mathf.PI);
-                float r = System.MathF.Sqrt(1f - z * z);
-                return new Vector3(r * System.MathF.Cos(angle), r * System.MathF.Sin(angle), z);
-            }
-        }
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                float angle = Range(0f, 2f * Mathf.PI);
-                float r = System.MathF.Sqrt(value);
-                return new Vector2(r * System.MathF.Cos(angle), r * System.MathF.Sin(angle));
-            }
-        }
-
         // Uniformly distributed rotation.
         public static Quaternion rotation
         {

@@ -79,21 +79,8 @@ namespace VRopter.World.Vehicles
         /// Offers the tiles on the map round (x, y) to visit, the centre first and then ring by ring
         /// out to the given number of rings; true as soon as visit accepts one.
         /// </summary>
-        public static bool SquareSpiral(int x, int y, int legs, Func<int, int, bool> visit)
-        {
-            for (int ring = 0; ring <= legs; ring++)
-            {
-                for (int dx = -ring; dx <= ring; dx++)
-                {
-                    for (int dy = -ring; dy <= ring; dy++)
-                    {
-                        if (Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dy)) != ring || !SimSpace.OnMap(x + dx, y + dy)) continue;
-                        if (visit(x + dx, y + dy)) return true;
-                    }
-                }
-            }
-            return false;
-        }
+        public static bool SquareSpiral(int x, int y, int legs, Func<int, int, bool> visit) =>
+            SimSpace.Rings(x, y, legs, (tx, ty) => SimSpace.OnMap(tx, ty) && visit(tx, ty));
 
         /// <summary>The level direction of a heading in degrees: 0 along +z, 90 along +x.</summary>
         public static Vector3 Dir(float degrees)
