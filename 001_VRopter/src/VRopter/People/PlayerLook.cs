@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using VRopter.UI;
 
 namespace VRopter.People
 {
@@ -80,10 +81,7 @@ namespace VRopter.People
 
         static void Write(string key, int fallback, int value)
         {
-            if (Read(key, fallback) == value) return;
-            PlayerPrefs.SetInt(Prefix + key, value);
-            PlayerPrefs.Save();
-            Changed?.Invoke();
+            if (SavedSetting.Store(Prefix + key, fallback, value)) Changed?.Invoke();
         }
     }
 }

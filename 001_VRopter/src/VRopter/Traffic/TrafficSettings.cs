@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using VRopter.UI;
 
 namespace VRopter.Traffic
 {
@@ -30,11 +31,7 @@ namespace VRopter.Traffic
 
 		static void Write(string key, int fallback, int value)
 		{
-			// Setting the value a setting already has changes nothing and raises nothing.
-			if (Read(key, fallback) == value) return;
-			PlayerPrefs.SetInt(Prefix + key, value);
-			PlayerPrefs.Save();
-			Changed?.Invoke();
+			if (SavedSetting.Store(Prefix + key, fallback, value)) Changed?.Invoke();
 		}
 	}
 }

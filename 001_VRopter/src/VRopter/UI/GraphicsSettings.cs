@@ -94,10 +94,7 @@ namespace VRopter.UI
 
         static void Set(Option option, int value)
         {
-            // Setting the value an option already has changes nothing and raises nothing.
-            if (Get(option) == value) return;
-            PlayerPrefs.SetInt(Prefix + option, value);
-            PlayerPrefs.Save();
+            if (!SavedSetting.Store(Prefix + option, Presets[(int)Default][(int)option], value)) return;
             Apply();
             Changed?.Invoke();
         }

@@ -14,13 +14,7 @@ namespace VRopter.UI
         public static bool SpeedOfSoundDelay
         {
             get => PlayerPrefs.GetInt(DelayKey, 1) != 0;
-            set
-            {
-                if (value == SpeedOfSoundDelay) return;
-                PlayerPrefs.SetInt(DelayKey, value ? 1 : 0);
-                PlayerPrefs.Save();
-                Changed?.Invoke();
-            }
+            set { if (SavedSetting.Store(DelayKey, 1, value ? 1 : 0)) Changed?.Invoke(); }
         }
     }
 }
