@@ -37,9 +37,11 @@ namespace KWS
 }
 
 // Stand-in for the project's modified copy of Unity's Starter Assets sample (the third-person player):
-// the input holder and the controller's vehicle flag the game reads and writes.
+// the walker's keys, stepping out of and back into the vehicle the game names, and walking on flat ground.
 namespace StarterAssets
 {
+    using UnityEngine.InputSystem;
+
     public class StarterAssetsInputs : MonoBehaviour
     {
         public Vector2 move;
@@ -50,10 +52,56 @@ namespace StarterAssets
         public bool crouch;
         public bool interact;
         public bool cursorInputForLook = true;
+
+        PlayerInput input;
+
+        void Update()
+        {
+            var keyboard = Keyboard.current;
+            if (input == null) input = GetComponent<PlayerInput>();
+            if (keyboard == null || input == null || !input.inputIsActive) return;
+            bool Held(Key key) => keyboard[key].isPressed;
+            move = new Vector2((Held(Key.D) ? 1f : 0f) - (Held(Key.A) ? 1f : 0f),
+                (Held(Key.W) ? 1f : 0f) - (Held(Key.S) ? 1f : 0f));
+            sprint = Held(Key.LeftShift);
+            jump = Held(Key.Space);
+            if (keyboard[Key.E].wasPressedThisFrame) interact = true;
+        }
     }
 
     public class ThirdPersonController : MonoBehaviour
     {
         public bool inVehicle;
+        // Set by the game: the vehicle to step out of and board, and whether it may be left now.
+        public System.Func<Transform> vehicle;
+        public System.Func<bool> canStepOut;
+
+        const float WalkSpeed = 2f, SprintSpeed = 5.335f, BoardReach = 6f, StepAside = 4f;
+
+        void Update()
+        {
+            var inputs = GetComponent<StarterAssetsInputs>();
+            if (inputs == null) return;
+            Transform ride = vehicle?.Invoke();
+            if (inputs.interact)
+            {
+                inputs.interact = false;
+                if (ride != null && inVehicle && canStepOut != null && canStepOut())
+                {
+                    inVehicle = false;
+                    Vector3 beside = ride.position + ride.rotation * Vector3.right * StepAside;
+                    transform.position = new Vector3(beside.x, ride.position.y, beside.z);
+                }
+                else if (ride != null && !inVehicle && Vector3.Distance(transform.position, ride.position) <= BoardReach)
+                {
+                    inVehicle = true;
+                }
+            }
+            var body = GetComponent<CharacterController>();
+            if (inVehicle || body == null) return;
+            Vector2 m = inputs.move.sqrMagnitude > 1f ? inputs.move.normalized : inputs.move;
+            float speed = inputs.sprint ? SprintSpeed : WalkSpeed;
+            body.Move(new Vector3(m.x, 0f, m.y) * (speed * Time.deltaTime));
+        }
     }
 }

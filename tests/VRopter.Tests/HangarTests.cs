@@ -19,6 +19,28 @@ namespace VRopter.Tests
     public sealed class HangarTests
     {
         [Fact]
+        public void EStepsOutOfTheGroundedHelicopterAndBackInAndDWalks()
+        {
+            using var game = new TinyCity();
+            var walker = GameObject.FindWithTag("Player").GetComponent<StarterAssets.ThirdPersonController>();
+            Transform heli = TinyCity.Fleet.Active.transform;
+            Assert.True(TinyCity.Fleet.Active.grounded);
+            Press(Key.E);
+            Assert.False(walker.inVehicle);
+            Vector3 beside = walker.transform.position;
+            Assert.InRange(Vector3.Distance(beside, heli.position), 1f, 6f);
+            Assert.Equal(heli.position.y, beside.y, 3);
+            Engine.KeyDown(Key.D);
+            Engine.Frames(15);
+            Engine.KeyUp(Key.D);
+            Engine.Frames(1);
+            Assert.True(walker.transform.position.x > beside.x + 0.5f);
+            Assert.Equal(beside.y, walker.transform.position.y, 3);
+            Press(Key.E);
+            Assert.True(walker.inVehicle);
+        }
+
+        [Fact]
         public void CtrlHOnFootAtTheHangarOpensItWhenNoHelicopterStandsBeside()
         {
             using var game = new TinyCity();

@@ -3,8 +3,9 @@ namespace UnityEngine.InputSystem
 {
     public class PlayerInput : MonoBehaviour
     {
-        // No input actions are read here, so switching them on and off changes nothing.
-        public void ActivateInput() { }
-        public void DeactivateInput() { }
+        // The walker's inputs read the keyboard only while this is on.
+        public bool inputIsActive { get; private set; } = true;
+        public void ActivateInput() => inputIsActive = true;
+        public void DeactivateInput() => inputIsActive = false;
     }
 }

@@ -381,13 +381,19 @@ namespace UnityEngine
             && Vector3.Dot(Vector3.Cross(a - c, p - c), n) >= 0f;
     }
 
-    // An upright capsule that stands in the way of rays and sweeps; nothing moves it but its transform.
+    // An upright capsule that stands in the way of rays and sweeps; Move shifts it, passing through everything.
     public class CharacterController : Collider
     {
         public float height { get; } = 2f;
         public float radius { get; } = 0.5f;
         public Vector3 center { get; set; }
-        public Vector3 velocity { get; }
+        public Vector3 velocity { get; private set; }
+
+        public void Move(Vector3 motion)
+        {
+            transform.position += motion;
+            velocity = Time.deltaTime > 0f ? motion / Time.deltaTime : Vector3.zero;
+        }
 
         void World(out Vector3 p, out Vector3 q, out float r)
         {

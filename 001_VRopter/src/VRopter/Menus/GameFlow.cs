@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.SceneManagement;
+using VRopter.HelicopterControls;
 using VRopter2K.SC2K;
 
 namespace VRopter.Menus
@@ -126,7 +127,10 @@ namespace VRopter.Menus
             // The capsule stands on the walker's feet.
             player.AddComponent<CharacterController>().center = Vector3.up;
             player.AddComponent<StarterAssetsInputs>();
-            player.AddComponent<ThirdPersonController>().inVehicle = true;
+            var walker = player.AddComponent<ThirdPersonController>();
+            walker.inVehicle = true;
+            walker.vehicle = () => HelicopterFleet.Instance != null && HelicopterFleet.Instance.Active != null ? HelicopterFleet.Instance.Active.transform : null;
+            walker.canStepOut = () => HelicopterFleet.Instance != null && HelicopterFleet.Instance.Active != null && HelicopterFleet.Instance.Active.grounded;
             player.AddComponent<PlayerInput>();
         }
 
