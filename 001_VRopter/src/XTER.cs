@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.Rendering;
 using Privavik;
 
 /// <summary> The city's terrain: one slope-and-water byte per tile. </summary>
@@ -39,9 +40,44 @@ public class XTER : IFFSection
     /// <summary> The surface height in sim units (64 to a tile). </summary>
     public int HeightSampleAt(int x, int y) => Mathf.RoundToInt(SurfaceHeightAt(x, y) * 64f);
 
+    /// <summary> The ground's collider: one flat face per tile at its height, under this object. </summary>
+    MeshCollider ground;
+
+    void Start() => BuildGround();
+
+    /// <summary>
+    /// The terrain's collider, so people, crews and the walker find the ground by raycasts: every
+    /// tile a face at its ALTM height, facing up. Callers tell it from the city's chunks by its
+    /// being under this object. Built once the grid exists.
+    /// </summary>
+    void BuildGround()
+    {
+        XBLD xbld = GetComponent<XBLD>();
+        Transform grid = xbld != null ? xbld.Grid : null;
+        if (grid == null || ground != null) return;
+        var vertices = new Vector3[128 * 128 * 4];
+        var triangles = new int[128 * 128 * 6];
+        for (int x = 0, v = 0, t = 0; x < 128; x++)
+            for (int y = 0; y < 128; y++, v += 4, t += 6)
+            {
+                float h = SurfaceHeightAt(x, y);
+                // Tile x runs along the grid's local z and tile y along its local x.
+                for (int corner = 0; corner < 4; corner++)
+                    vertices[v + corner] = transform.InverseTransformPoint(grid.TransformPoint(new Vector3(y + (corner & 1), h, x + (corner >> 1))));
+                // Wound so the faces look up.
+                triangles[t] = v; triangles[t + 1] = v + 2; triangles[t + 2] = v + 1;
+                triangles[t + 3] = v + 1; triangles[t + 4] = v + 2; triangles[t + 5] = v + 3;
+            }
+        var mesh = new Mesh { name = "Terrain ground", indexFormat = IndexFormat.UInt32, vertices = vertices, triangles = triangles };
+        var go = new GameObject("Terrain ground");
+        go.transform.SetParent(transform, false);
+        ground = go.AddComponent<MeshCollider>();
+        ground.sharedMesh = mesh;
+    }
+
     /// <summary>
     /// The ground straight above or below a world point, as a hit on the terrain's heightfield (a
-    /// flat ground per tile; no collider). False off the map or without the city's grid.
+    /// flat ground per tile, as its collider is). False off the map or without the city's grid.
     /// </summary>
     public bool RaycastGround(Vector3 world, out RaycastHit hit)
     {

@@ -494,7 +494,8 @@ namespace VRopter.People
             if (!ready) return null;
             switch (mode)
             {
-                case 1: case 15: break;
+                // Boat civilians and the bucket's rider ride their host like the dummies.
+                case 1: case 15: if (host != null) goto case 19; break;
                 case 2:
                     int bb = TileBuilding(x, y);
                     // A roof spawn is refused on a tile with no building or on building ids 254,

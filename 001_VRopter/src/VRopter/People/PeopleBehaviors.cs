@@ -64,6 +64,14 @@ namespace VRopter.People
             }
         }
 
+        // Each run reads the file again.
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        static void Reset()
+        {
+            loaded = null;
+            tried = false;
+        }
+
         public BhavProgram Find(int id) => programs.TryGetValue(id, out var p) ? p : null;
 
         public static PeopleBehaviors Read(byte[] d)

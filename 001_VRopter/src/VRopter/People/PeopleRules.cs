@@ -3,8 +3,9 @@ namespace VRopter.People
     // The rule tables of the people: behaviour classes (look, voice, who may kiss), the tile
     // classes of building bytes, and which program runs for a state or a reaction.
     //
-    // Tile classes: -1 nobody walks there, 2 trees and parks, 4 rubble, 5 open land, 7 street,
-    // 10 to 13 buildings of footprint 1 to 4.
+    // Tile classes: -1 nobody walks there, 2 clear ground (open land and the water over it, where
+    // boat civilians and swimmers are placed), 4 rubble, 5 trees and parks, 7 street, 10 to 13
+    // buildings of footprint 1 to 4.
     public static class PeopleRules
     {
         // Odds of the rare events are 1 in Divisor (or a quarter of it); egg mode drops it to 4.
@@ -15,9 +16,7 @@ namespace VRopter.People
         public const int ElvisSong = 58;
         public const int Heads = 11;
 
-        // TODO(people): the class tables and the program numbers below are neutral stand-ins
-        // until people.df's own programs run; replace them with the original's values then.
-        // Per behaviour class: footsteps, voice pitch in Hz, may kiss.
+        // Per behaviour class: footsteps (the crews 12 to 14 in boots), voice pitch in Hz.
         static readonly int[] ClassFootsteps =
         {
             Shoes, Heels, Shoes, Heels, Shoes, Shoes, Shoes, Heels, Shoes, Boots, Shoes,
@@ -63,8 +62,8 @@ namespace VRopter.People
         {
             switch (tileClass)
             {
-                case 2: return ParkClasses[rng.Next(ParkClasses.Length)];
-                case 4: case 5: case 7: return ChooseStreetClass(rng);
+                case 5: return ParkClasses[rng.Next(ParkClasses.Length)];
+                case 2: case 4: case 7: return ChooseStreetClass(rng);
                 case 10: case 11: case 12: case 13: return BuildingClasses[rng.Next(BuildingClasses.Length)];
                 default: return -1;
             }
@@ -88,9 +87,9 @@ namespace VRopter.People
         {
             if (building < 0 || building > 255) return -1;
             if (building >= 112) return 9 + FootprintSize(building);
-            if (building == 0 || (building >= 14 && building <= 28) || building == 69 || building == 70) return 5;
+            if (building == 0 || (building >= 14 && building <= 28) || building == 69 || building == 70) return 2;
             if (building <= 4) return 4;
-            if (building >= 6 && building <= 13) return 2;
+            if (building >= 6 && building <= 13) return 5;
             if ((building >= 29 && building <= 43) || building == 67 || building == 68) return 7;
             // Radioactive ground, rails, tunnels, highways and bridges.
             return -1;
@@ -103,10 +102,12 @@ namespace VRopter.People
         // How many people a row walker lets stand on a tile of this class before it won't enter.
         public static int OccupancyCap(int tileClass) => tileClass == 7 ? 8 : tileClass >= 10 ? 12 : 6;
 
+        // Each state's program is 1000 plus the state.
         public static int StateProgram(int state) => 1000 + state;
 
-        // A bump runs program 914; other reactions have none yet (-1).
-        public static int ReactionProgram(int mode) => mode == 13 ? 914 : -1;
+        // The reaction to an interaction mode is program 901 plus the mode, as a bump (13) runs
+        // 914, every person's default Participant; people.df holds those that have one.
+        public static int ReactionProgram(int mode) => mode >= 0 ? 901 + mode : -1;
 
         // 1 for the fighting states (the riot), else 0.
         public static int StateLoopFlag(int state) => state == PS.RIOT_MILLING_AROUND ? 1 : 0;

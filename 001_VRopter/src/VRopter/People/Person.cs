@@ -192,9 +192,13 @@ namespace VRopter.People
             // A missing target leaves the person unattached.
             if (target == null) return;
             // With snap off, the rider keeps its loaded position and rides at its current offset
-            // from the carrier.
+            // from the carrier. The loaded carry count already holds the seat AttachTo counts.
+            ushort carried = Context.attrs[(int)PA.CarryCount];
             if (AttachTo(target, snap: false))
+            {
                 carrierOffset = local - target.Local;
+                Context.attrs[(int)PA.CarryCount] = carried;
+            }
         }
 
         public PersonContext Context { get; private set; }
