@@ -4,8 +4,10 @@
 using System;
 using System.Globalization;
 using StandIn;
+using StarterAssets;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using VRopter.HelicopterControls;
 
 static class Program
 {
@@ -48,16 +50,36 @@ static class Program
             case "type": Engine.Type(line.Length > 5 ? line.Substring(5) : ""); return true;
             case "mouse": Engine.MouseMove(Number(words[1]), Number(words[2])); return true;
             case "click":
-                Engine.Click(Number(words[1]), Number(words[2]), words.Length > 3 && words[3] == "right" ? 1 : 0);
+                Engine.Click(Number(words[1]), Number(words[2]), Button(words));
                 Engine.Frame();
+                Engine.Frame();
+                return true;
+            case "press":
+            case "release":
+                Engine.MouseMove(Number(words[1]), Number(words[2]));
+                Engine.MouseButton(Button(words), words[0] == "press");
                 Engine.Frame();
                 return true;
             case "scroll": Engine.Scroll(Number(words[1])); return true;
             case "screen":
                 foreach (string shown in Engine.Screen()) Console.WriteLine(shown);
+                Console.WriteLine(Where());
                 return true;
         }
         return false;
+    }
+
+    static int Button(string[] words) => words.Length > 3 && words[3] == "right" ? 1 : 0;
+
+    /// <summary>Where the active helicopter and the walker stand, and whether the walker is aboard.</summary>
+    static string Where()
+    {
+        HelicopterControl active = HelicopterFleet.Instance == null ? null : HelicopterFleet.Instance.Active;
+        GameObject player = GameObject.FindWithTag("Player");
+        var walker = player == null ? null : player.GetComponent<ThirdPersonController>();
+        return string.Format(CultureInfo.InvariantCulture, "helicopter: {0}; walker: {1}",
+            active == null ? "none" : $"\"{active.name}\" at {active.transform.position} heading {active.transform.eulerAngles.y:0.#}",
+            walker == null ? "none" : $"at {walker.transform.position}{(walker.inVehicle ? " aboard" : " on foot")}");
     }
 
     /// <summary>The keys of a name such as `H` or `ctrl+H`, modifiers first; null (after a message) for an unknown one.</summary>

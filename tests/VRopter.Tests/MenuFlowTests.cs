@@ -6,6 +6,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using VRopter.Hangar;
+using VRopter.HelicopterControls;
 using VRopter.Menus;
 using VRopter.UI;
 using Xunit;
@@ -306,6 +307,49 @@ namespace VRopter.Tests
             {
                 HudSettings.Changed -= count;
                 HudSettings.HudScale = 1;
+            }
+        }
+
+        [Fact]
+        public void APromptsYesLeavesTheButtonBeneathItAlone()
+        {
+            // A career's panel at the original's 640x480 puts the Controls button under the Leave prompt's Yes.
+            UiTests.WriteBmp(Path.Combine(GameFiles.Bmp, "menu4.bmp"), 640, 480, (x, y) => 1, default, Color.white);
+            File.WriteAllBytes(Path.Combine(GameFiles.Cities, "city0.sc2"), EmptyCity);
+            Boot();
+            Session.StartCareer(0);
+            GameFlow.LoadCity();
+            Press(Key.Escape);
+            Click("Leave City hit");
+            Assert.Contains(Engine.Screen(), l => l == "gui button \"Yes\" at 1020,566 60x24");
+            Engine.Click(1050, 578, 0);
+            Engine.Frames(2);
+            Assert.Contains(Engine.Screen(), l => l.StartsWith("gui label") && l.Contains("Do you want to save the game?"));
+            Assert.Equal("Options", Text("Title"));
+        }
+
+        [Fact]
+        public void ACheatCodeTypedInTheOverlaySetsItsCheatAndEscapeClosesIt()
+        {
+            LoadTiny();
+            try
+            {
+                Press(Key.Backquote);
+                Assert.True(CheatCodes.IsOpen);
+                Engine.Type("nodamage");
+                Press(Key.Enter);
+                Assert.True(HelicopterCheats.NoDamage);
+                Assert.Contains(Engine.Screen(), l => l.Contains("\"No damage on\""));
+                Engine.Type("nosuchcode");
+                Press(Key.Enter);
+                Assert.Contains(Engine.Screen(), l => l.Contains("\"Unknown code\""));
+                // Esc closes the overlay alone, and the cheat stays.
+                Press(Key.Escape);
+                Assert.Equal((false, false, true), (CheatCodes.IsOpen, OptionsMenu.IsOpen, HelicopterCheats.NoDamage));
+            }
+            finally
+            {
+                HelicopterCheats.NoDamage = false;
             }
         }
     }

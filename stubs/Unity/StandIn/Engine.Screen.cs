@@ -1,5 +1,5 @@
 // The stand-in's own host interface, screen side (not Unity's): runs IMGUI each frame, walks the canvases in
-// draw order for the EventSystem's raycasts, and lists what the screen shows.
+// draw order for the EventSystem's raycasts, counts the world's draw calls, and lists what the screen shows.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -21,6 +21,15 @@ namespace StandIn
             public Rect screen;
             public List<RectTransform> masks;
             public bool raycast;
+        }
+
+        /// <summary>The world's draw calls of the frame: each mesh and material, with the instances drawn.</summary>
+        static readonly Dictionary<string, int> worldDraws = new Dictionary<string, int>();
+
+        internal static void Draw(Mesh mesh, Material material, int instances)
+        {
+            string key = Format("\"{0}\" ({1})", mesh?.name, material?.name);
+            worldDraws[key] = worldDraws.GetValueOrDefault(key) + instances;
         }
 
         /// <summary>Active and enabled root canvases by sortingOrder, then hierarchy order.</summary>
@@ -102,7 +111,7 @@ namespace StandIn
             return local.x >= r.xMin && local.x <= r.xMax && local.y >= r.yMin && local.y <= r.yMax;
         }
 
-        // One OnGUI pass for a left click, one for each key that went down and each typed character, then a repaint.
+        // One OnGUI pass for a left press and one for its release, one for each typed character and each key that went down, then a repaint.
         static partial void RunGui()
         {
             if (!behaviours.Any(b => b.started && b.isActiveAndEnabled && b.HasMessage("OnGUI")))
@@ -113,10 +122,12 @@ namespace StandIn
             Vector2 mouse = Mouse.current.position.ReadValue();
             mouse.y = UnityEngine.Screen.height - mouse.y;
             if (Mouse.current.leftButton.wasPressedThisFrame) GuiPass(new UnityEngine.Event { type = EventType.MouseDown, mousePosition = mouse });
-            foreach (Key key in KeysDownThisFrame.ToArray())
-                GuiPass(new UnityEngine.Event { type = EventType.KeyDown, keyCode = GuiKey(key), mousePosition = mouse });
+            if (Mouse.current.leftButton.wasReleasedThisFrame) GuiPass(new UnityEngine.Event { type = EventType.MouseUp, mousePosition = mouse });
+            // Typed text comes first: the host types it before the keys it presses after it in the same frame.
             foreach (char c in TypedText)
                 GuiPass(new UnityEngine.Event { type = EventType.KeyDown, character = c, mousePosition = mouse });
+            foreach (Key key in KeysDownThisFrame.ToArray())
+                GuiPass(new UnityEngine.Event { type = EventType.KeyDown, keyCode = GuiKey(key), mousePosition = mouse });
             GUI.drawn.Clear();
             GuiPass(new UnityEngine.Event { type = EventType.Repaint, mousePosition = mouse });
             UnityEngine.Event.current = null;
@@ -156,12 +167,14 @@ namespace StandIn
             foreach (string item in GUI.drawn) lines.Add("gui " + item);
             Camera main = Camera.main;
             lines.Add(main == null ? "camera: none" : Format("camera \"{0}\" at {1} rotation {2}", main.name, main.transform.position, main.transform.eulerAngles));
+            foreach (KeyValuePair<string, int> draw in worldDraws) lines.Add(Format("draw {0} x{1}", draw.Key, draw.Value));
         }
 
         static string Format(string format, params object[] args) => string.Format(CultureInfo.InvariantCulture, format, args);
 
         static partial void ResetModules()
         {
+            worldDraws.Clear();
             EventSystem.Reset();
             Canvas.enabledCanvases.Clear();
             GUI.Reset();

@@ -71,6 +71,7 @@ namespace StandIn
         public static void Frame()
         {
             Time.Advance(FrameStep);
+            worldDraws.Clear();
             BeginInput();
             foreach (MonoBehaviour b in Ordered())
                 if (!b.started && b.isActiveAndEnabled) b.RunStart();

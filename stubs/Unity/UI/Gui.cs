@@ -6,7 +6,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown, KeyDown, Repaint, Used }
+    public enum EventType { MouseDown, MouseUp, KeyDown, Repaint, Used }
 
     public enum KeyCode { None, Backspace, Return, Escape, KeypadEnter }
 
@@ -27,7 +27,7 @@ namespace UnityEngine
     {
         /// <summary>The labels, boxes, buttons and fields of the last repaint, for the screen listing.</summary>
         internal static readonly List<string> drawn = new List<string>();
-        static string nextName, focused;
+        static string nextName, focused, pressed;
         static int controls;
 
         internal static void BeginPass()
@@ -39,22 +39,30 @@ namespace UnityEngine
         internal static void Reset()
         {
             drawn.Clear();
-            focused = null;
+            focused = pressed = null;
             BeginPass();
         }
 
         public static void Box(Rect position, string text) => Record("box", position, text);
         public static void Label(Rect position, string text) => Record("label", position, text);
 
-        /// <summary>True in the pass of a left click inside it.</summary>
+        /// <summary>True in the pass of the left button's release inside it, after it was pressed inside it.</summary>
         public static bool Button(Rect position, string text)
         {
-            TakeName();
+            string id = TakeName();
             Record("button", position, text);
             Event e = Event.current;
-            if (e == null || e.type != EventType.MouseDown || !position.Contains(e.mousePosition)) return false;
+            if (e == null) return false;
+            if (e.type == EventType.MouseDown && position.Contains(e.mousePosition))
+            {
+                pressed = id;
+                e.Use();
+                return false;
+            }
+            if (e.type != EventType.MouseUp || pressed != id) return false;
+            pressed = null;
             e.Use();
-            return true;
+            return position.Contains(e.mousePosition);
         }
 
         public static void SetNextControlName(string name) => nextName = name;

@@ -50,23 +50,26 @@ namespace UnityEngine
         public bool receiveShadows { get; set; }
     }
 
-    // Nothing is drawn. Instanced draws still refuse a material without instancing, as Unity does.
+    // Nothing is drawn; each call is counted for the screen listing. Instanced draws still refuse a material
+    // without instancing, as Unity does.
     public static class Graphics
     {
-        public static void RenderMesh(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4 objectToWorld)
-        {
-        }
+        public static void RenderMesh(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4 objectToWorld) =>
+            StandIn.Engine.Draw(mesh, rparams.material, 1);
 
         public static void RenderMeshInstanced<T>(in RenderParams rparams, Mesh mesh, int submeshIndex, T[] instanceData,
-            int instanceCount = -1, int startInstance = 0) where T : unmanaged => Instanced(rparams);
+            int instanceCount = -1, int startInstance = 0) where T : unmanaged =>
+            Instanced(rparams, mesh, instanceCount < 0 ? instanceData.Length - startInstance : instanceCount);
 
         public static void RenderMeshInstanced<T>(in RenderParams rparams, Mesh mesh, int submeshIndex, List<T> instanceData,
-            int instanceCount = -1, int startInstance = 0) where T : unmanaged => Instanced(rparams);
+            int instanceCount = -1, int startInstance = 0) where T : unmanaged =>
+            Instanced(rparams, mesh, instanceCount < 0 ? instanceData.Count - startInstance : instanceCount);
 
-        static void Instanced(RenderParams rparams)
+        static void Instanced(RenderParams rparams, Mesh mesh, int instances)
         {
             if (!rparams.material.enableInstancing)
                 throw new InvalidOperationException("Material needs to enable instancing for use with RenderMeshInstanced.");
+            StandIn.Engine.Draw(mesh, rparams.material, instances);
         }
 
         // Copies the pixels of mip 0 between textures and array slices of one size; the other levels hold

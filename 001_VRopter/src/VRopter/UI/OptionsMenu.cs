@@ -885,6 +885,8 @@ namespace VRopter.UI {
         /// Esc on each one is used up so nothing else sees it.
         /// </summary>
         void OnGUI() {
+            // A prompt's press and release are its own: the panel beneath takes no pointer while one is up.
+            GetComponent<GraphicRaycaster>().enabled = leaveStage == LeaveStage.None && reloadStage == ReloadStage.None && !naming;
             var ev = Event.current;
             if (leaveStage != LeaveStage.None) {
                 if (ev.type == EventType.KeyDown && ev.keyCode == KeyCode.Escape) { ev.Use(); leaveStage = LeaveStage.None; return; }
