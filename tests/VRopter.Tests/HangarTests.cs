@@ -124,6 +124,31 @@ namespace VRopter.Tests
         }
 
         [Fact]
+        public void TheShippedProgramFilesCatalogHotspotShowsItsTipAndOpensTheCatalog()
+        {
+            using var game = new TinyCity(files: root => TinyCity.Shipped(root, "game.exe", "strings.txt"));
+            FieldInfo table = typeof(HangarHotspots).GetField("all", BindingFlags.NonPublic | BindingFlags.Static);
+            table.SetValue(null, null);
+            try
+            {
+                TinyCity.Walker(71, 71);
+                Press(Key.H, Key.LeftCtrl);
+                // Page point (100, 200) is picture point (438, 200), on the catalog.
+                var c = new Vector3[4];
+                ((RectTransform)GameObject.Find("Scene hit").transform).GetWorldCorners(c);
+                Engine.MouseMove(Mathf.Lerp(c[0].x, c[2].x, 100f / 640f), Mathf.Lerp(c[2].y, c[0].y, 200f / 480f));
+                Engine.Frames(40);
+                Assert.Equal(GameStrings.Get(100, ""), GameObject.Find("Tooltip").GetComponentsInChildren<BitmapText>().Single().Text);
+                Click("Scene hit", 100f / 640f, 200f / 480f);
+                Assert.NotNull(GameObject.Find("Buy hit"));
+            }
+            finally
+            {
+                table.SetValue(null, null);
+            }
+        }
+
+        [Fact]
         public void TheCatalogBuysAndSellsHelicoptersAndEquipment()
         {
             using var game = new TinyCity();

@@ -311,6 +311,44 @@ namespace VRopter.Tests
         }
 
         [Fact]
+        public void OnTheShippedArtTheLowerButtonsOpenTheirPagesAndASliderFollowsThePointer()
+        {
+            // The panel's art alone: the palette (dash5) is read once a run, and other tests bring their own.
+            TinyCity.Shipped(game.Root, new[] { "menu4", "button", "check", "sliderbh", "sliderth" }.Select(n => $"bmp/{n}.bmp").ToArray());
+            LoadTiny();
+            Press(Key.Escape);
+            var c = new Vector3[4];
+            foreach (string page in new[] { "Controls", "Resolution", "Graphics", "Character" })
+            {
+                Click(page + " hit");
+                Assert.NotNull(GameObject.Find(page + " page"));
+                Click("Back hit");
+            }
+            ((RectTransform)GameObject.Find("Quit hit").transform).GetWorldCorners(c);
+            Assert.True(c[0].y >= 0f);
+
+            // The smoke style's track: pressed at its middle, then dragged to its end.
+            try
+            {
+                ((RectTransform)GameObject.Find("Smoke style slider").transform).GetWorldCorners(c);
+                float y = (c[0].y + c[2].y) / 2f;
+                Engine.MouseMove(Mathf.Lerp(c[0].x, c[2].x, 0.5f), y);
+                Engine.MouseButton(0, true);
+                Engine.Frames(2);
+                Assert.Equal(HudSettings.SmokeStyle.Mixed, HudSettings.Smoke);
+                Engine.MouseMove(Mathf.Lerp(c[0].x, c[2].x, 0.95f), y);
+                Engine.Frames(2);
+                Engine.MouseButton(0, false);
+                Engine.Frames(1);
+                Assert.Equal(HudSettings.SmokeStyle.Modern, HudSettings.Smoke);
+            }
+            finally
+            {
+                HudSettings.Smoke = HudSettings.SmokeStyle.Original;
+            }
+        }
+
+        [Fact]
         public void APromptsYesLeavesTheButtonBeneathItAlone()
         {
             // A career's panel at the original's 640x480 puts the Controls button under the Leave prompt's Yes.

@@ -101,5 +101,21 @@ namespace VRopter.Tests
 
         static string Stub(string file, [CallerFilePath] string here = "") =>
             Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs", "GameData", file);
+
+        /// <summary>Copies files or whole folders of the shipped game data into a game folder.</summary>
+        public static void Shipped(string root, params string[] names)
+        {
+            foreach (string name in names)
+            {
+                string from = Stub(name);
+                string[] files = File.Exists(from) ? new[] { from } : Directory.GetFiles(from, "*", SearchOption.AllDirectories);
+                foreach (string file in files)
+                {
+                    string to = Path.Combine(root, name, file == from ? "" : Path.GetRelativePath(from, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(to));
+                    File.Copy(file, to, true);
+                }
+            }
+        }
     }
 }
