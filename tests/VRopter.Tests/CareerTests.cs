@@ -5,6 +5,7 @@ using System.Reflection;
 using StandIn;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using VRopter.Career;
 using VRopter.Hangar;
 using VRopter.Menus;
@@ -58,6 +59,21 @@ namespace VRopter.Tests
             Assert.Equal((0, false), (Session.GraduationPhase, CareerEvents.CelebrationOn));
             Assert.Equal("Exited City: Sea Cliff", MissionLog.FormatBody(MissionLog.Entries.Last()));
             Assert.Equal("CatNip Cove", GameObject.Find("City name").GetComponent<TextMeshProUGUI>().text);
+        }
+
+        [Fact]
+        public void TheShippedCareerGoesOnFromCity0ToCity3AndItsGoal()
+        {
+            using var game = new TinyCity(0, root => TinyCity.Shipped(root, "tweak/career.twk", "cities/city3.sc2"));
+            Assert.Equal(1000, Session.PointsNeeded);
+            // The choice after city 0 offers city 3 first; its intro is skipped into the city.
+            GameFlow.LoadMenu(MenuStart.CareerSelect, false);
+            Engine.Frames(2);
+            GameFolder.Press(Key.Enter);
+            GameFolder.Press(Key.Enter);
+            Assert.False(GameFlow.InMenu);
+            Assert.Equal((3, 2000), (Session.CareerCityIndex, Session.PointsNeeded));
+            Assert.NotNull(UnityEngine.Object.FindAnyObjectByType<XBLD>());
         }
     }
 }
