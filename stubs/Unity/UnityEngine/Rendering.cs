@@ -45,6 +45,7 @@ namespace UnityEngine
         }
 
         public Material material { get; set; }
+        public int layer { get; set; }
         public Bounds worldBounds { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }

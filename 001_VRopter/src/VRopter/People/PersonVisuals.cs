@@ -74,7 +74,8 @@ namespace VRopter.People
     }
 
     // A figure of the animation set under its own object, which the owner moves and turns: two
-    // crossed upright faces showing the current frame's cell, tinted by the clothes.
+    // crossed upright faces showing the current frame's cell, tinted by the clothes, drawn while
+    // the object is active.
     public sealed class PrivAnimFigureVisual : IPersonVisual
     {
         // A standing figure is as tall as a person's 16-unit body.
@@ -106,7 +107,21 @@ namespace VRopter.People
             var part = new GameObject("Body");
             part.transform.SetParent(Root, false);
             body = part.AddComponent<MeshFilter>();
-            part.AddComponent<MeshRenderer>().sharedMaterial = Clothing(look.clothes);
+            part.AddComponent<Drawn>().material = Clothing(look.clothes);
+        }
+
+        // Draws the body's frame each frame it is shown, on the body's layer.
+        sealed class Drawn : MonoBehaviour
+        {
+            public Material material;
+            MeshFilter filter;
+
+            void LateUpdate()
+            {
+                if (filter == null) filter = GetComponent<MeshFilter>();
+                if (filter.sharedMesh != null)
+                    Graphics.RenderMesh(new RenderParams(material) { layer = gameObject.layer }, filter.sharedMesh, 0, transform.localToWorldMatrix);
+            }
         }
 
         public static IPersonVisual Create(PersonLook look, Transform parent)
