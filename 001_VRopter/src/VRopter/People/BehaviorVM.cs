@@ -168,7 +168,7 @@ namespace VRopter.People
     // person's stack, one acting step per person tick (see the token list above).
     public static class BehaviorVM
     {
-        public const int ReturnTrue = -1, ReturnFalse = -2;
+        const int ReturnTrue = -1, ReturnFalse = -2;
         const int RecordsPerTick = 32;
         // The local Wait counts down in.
         const int WaitLocal = 5;
