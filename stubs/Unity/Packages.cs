@@ -72,9 +72,11 @@ namespace StarterAssets
     public class ThirdPersonController : MonoBehaviour
     {
         public bool inVehicle;
-        // Set by the game: the vehicle to step out of and board, and whether it may be left now.
+        // Set by the game: the vehicle to step out of and board, whether it may be left now, and
+        // what boarding one does.
         public System.Func<Transform> vehicle;
         public System.Func<bool> canStepOut;
+        public System.Action<Transform> boarded;
 
         const float WalkSpeed = 2f, SprintSpeed = 5.335f, BoardReach = 6f, StepAside = 4f;
 
@@ -95,6 +97,7 @@ namespace StarterAssets
                 else if (ride != null && !inVehicle && Vector3.Distance(transform.position, ride.position) <= BoardReach)
                 {
                     inVehicle = true;
+                    boarded?.Invoke(ride);
                 }
             }
             var body = GetComponent<CharacterController>();

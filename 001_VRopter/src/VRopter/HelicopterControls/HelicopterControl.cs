@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using VRopter.Missions;
 using VRopter.People;
+using VRopter.UI;
 using VRopter.World;
 using VRopter2K.MAX;
 
@@ -11,7 +13,7 @@ namespace VRopter.HelicopterControls
     /// One helicopter in the city: its type, flight model and tools, and the body that puts it in
     /// the world (a rigidbody carrying its velocity, a box collider, the type's models). The fleet
     /// makes one per owned type; the player is aboard the fleet's active one unless on foot. The
-    /// flight model and the effects step in 50 ms frames.
+    /// flight model and the effects step in 50 ms frames; the airframe flies each frame.
     /// </summary>
     public class HelicopterControl : MonoBehaviour
     {
@@ -25,6 +27,34 @@ namespace VRopter.HelicopterControls
         const float RotorDegrees = 3f;
         // The body box in sim units, as the helicopter's sim node: 16 either side, 12 high.
         const float BodyRadius = 16f, BodyHeight = 12f;
+
+        // Flight, in sim units and seconds (a unit is a quarter of a metre).
+        const float Gravity = 39.2f;
+        /// <summary>The rotor's push forward for each unit of the pitch's tangent.</summary>
+        const float Thrust = 100f;
+        /// <summary>The air's drag on the speed, per second: the pitch's thrust against it sets the top speed.</summary>
+        const float Drag = 0.2f;
+        const float MaxFall = 160f;
+        /// <summary>The fastest meeting with the ground, the water or a wall that does not bounce.</summary>
+        const float SafeImpact = 64f;
+        /// <summary>A wall met faster than this is met in flight: the larger bang.</summary>
+        const float FlownImpact = 128f;
+        const float Restitution = 0.25f;
+        /// <summary>The least rise a touch of the water throws the helicopter back up with.</summary>
+        const float WaterKick = 16f;
+        /// <summary>50 ms steps a bounce locks the controls for.</summary>
+        const int BounceSteps = 10;
+        /// <summary>From this forward speed up a bank turns the helicopter rather than sliding it.</summary>
+        const float CarveSpeed = 96f;
+        const float GroundFriction = 4f;
+        const float PersonPounds = 170f;
+        const float WreckSpin = 180f;
+        /// <summary>The mouse's turn with MouseSteer, degrees per count, as the camera's look.</summary>
+        const float MouseDegreesPerCount = 0.12f;
+        /// <summary>A floor's normal points at least this far up; anything steeper is a wall.</summary>
+        const float FloorNormal = 0.7f;
+        // The engine loop's reach, in world units.
+        const float EngineNear = 20f, EngineFar = 800f;
 
         public HelicopterType type { get; private set; }
         public HelicopterFlightModel model { get; private set; }
@@ -42,10 +72,22 @@ namespace VRopter.HelicopterControls
         Vector3 lastPosition;
         HelicopterFlightModel.FlightState seenState;
         float clock;
+        AudioSource engine;
+
+        // The airframe in flight: its motion in sim units a second, its pitch (nose down) and
+        // bank (right wing down) in degrees, its turn in degrees a second, and the fire's heat
+        // not yet taken off the hull.
+        Vector3 motion;
+        float pitch, bank, turn, heat;
+        static readonly RaycastHit[] hits = new RaycastHit[16];
 
         void Awake() => all.Add(this);
 
-        void OnDestroy() => all.Remove(this);
+        void OnDestroy()
+        {
+            all.Remove(this);
+            if (engine != null) Destroy(engine.gameObject);
+        }
 
         /// <summary>Makes the helicopter a flying one of this type, with full tanks and hull.</summary>
         public void Setup(HelicopterType type)
@@ -101,11 +143,12 @@ namespace VRopter.HelicopterControls
             Vector3 velocity = body.linearVelocity;
 
             Vector3 sim = SimSpace.FromWorld(position);
-            TerrainHeight = SimSpace.SurfaceHeight(sim, out _);
+            TerrainHeight = Floor(sim, out _);
             model.altitude = sim.y;
-            model.heading = Mathf.Repeat(transform.eulerAngles.y, 360f) * 10f;
+            float yaw = transform.eulerAngles.y;
+            model.heading = Mathf.Repeat(yaw, 360f) * 10f;
             model.horizontalSpeed = new Vector2(velocity.x, velocity.z).magnitude / wpu;
-            model.forwardSpeed = Mathf.RoundToInt(Vector3.Dot(velocity, transform.forward) / wpu);
+            model.forwardSpeed = Mathf.RoundToInt(Vector3.Dot(velocity, Quaternion.Euler(0f, yaw, 0f) * Vector3.forward) / wpu);
             grounded = model.altitude - TerrainHeight <= GroundSlack;
 
             clock += dt;
@@ -118,6 +161,22 @@ namespace VRopter.HelicopterControls
             if (clock > Frame) clock = 0f;
             effects.Tick(dt, this, sim, TerrainHeight);
             if (rotor != null) rotor.Rotate(0f, model.rotorSpeed * RotorDegrees * dt, 0f);
+            EngineSound();
+        }
+
+        /// <summary>The type's engine loop while the rotor turns, its pitch following the rotor.</summary>
+        void EngineSound()
+        {
+            bool turning = model.rotorSpeed > 0f;
+            if (turning && engine == null)
+                engine = AudioPlayer.Play3DLoop(type.engineLoop, gameObject, EngineNear, EngineFar, SoundCategory.Engines);
+            if (engine == null) return;
+            if (turning) engine.pitch = model.rotorSpeed / HelicopterFlightModel.RotorRunning;
+            else
+            {
+                Destroy(engine.gameObject);
+                engine = null;
+            }
         }
 
         void Step(Vector3 sim)
@@ -140,12 +199,205 @@ namespace VRopter.HelicopterControls
             Person.EjectAll(Tools, true);
         }
 
+        /// <summary>
+        /// Moves the airframe one frame. The pilot's keys tilt it toward the type's largest pitch and
+        /// bank at its pitch and roll rates, turn it toward its largest turn at its yaw rate, and
+        /// climb or descend it at its climb rate, slowed by the load carried; the rotor's speed
+        /// gives the lift, so it falls with the engine off or out of fuel, and a wreck falls
+        /// spinning. Pitch thrusts it forward against the air's drag; a bank slides it sideways at
+        /// the slide rate up to the largest slide, and at speed turns it instead. It rests on the
+        /// ground or a roof, bounces off a hard landing, the water and walls at a cost in hull,
+        /// and the heat above a fire wears the hull too.
+        /// </summary>
         void Fly(float dt)
         {
-            // TODO(heli): the flight dynamics: the pilot's controls, lift and drag from the type's
-            // tuning, the fall with the engine off, bounces and wall impacts (HelicopterEffects),
-            // the crash fall and the heat above fires (Tools.FireHeightDelta). Until then the
-            // helicopter stays where it stands.
+            if (dt <= 0f) return;
+            var state = model.state;
+            bool flying = state == HelicopterFlightModel.FlightState.Flying;
+            Vector3 sim = SimSpace.FromWorld(transform.position);
+            float ground = Floor(sim, out _);
+            bool airborne = sim.y - ground > GroundSlack;
+            float lift = flying ? model.rotorSpeed / HelicopterFlightModel.RotorRunning : 0f;
+            Controls(flying, out float fore, out float side, out float yaw, out float climb);
+
+            // Attitude and heading. On the ground the airframe sits level and does not turn.
+            float heading = transform.eulerAngles.y;
+            Vector3 ahead = Flat(SimSpace.DirectionFromWorld(Quaternion.Euler(0f, heading, 0f) * Vector3.forward));
+            Vector3 right = new Vector3(ahead.z, 0f, -ahead.x);
+            float along = Vector3.Dot(motion, ahead), across = Vector3.Dot(motion, right);
+            pitch = Mathf.MoveTowards(pitch, airborne ? fore * type.maxPitch : 0f, type.pitchRate * dt);
+            bank = Mathf.MoveTowards(bank, airborne ? side * type.maxBank : 0f, type.rollRate * dt);
+            float banked = type.maxBank > 0f ? bank / type.maxBank : 0f;
+            float carve = HelicopterCheats.EasyFlightModel ? 1f : Mathf.Clamp01(along / CarveSpeed);
+            float turnTo = airborne ? Mathf.Clamp(yaw + carve * banked, -1f, 1f) * type.maxYawRate : 0f;
+            turn = state == HelicopterFlightModel.FlightState.Dying ? WreckSpin : Mathf.MoveTowards(turn, turnTo, type.yawRate * dt);
+            heading += turn * dt;
+            if (flying && airborne && HelicopterCheats.MouseSteer && Steering && Mouse.current != null && !CursorCapture.CursorFree)
+                heading += Mathf.Clamp(Mouse.current.delta.ReadValue().x * MouseDegreesPerCount, -type.maxYawRate * dt, type.maxYawRate * dt);
+
+            // Forward and sideways: the pitch's thrust against the drag, the slide toward the bank's.
+            float power = HelicopterCheats.SuperPower ? 2f : 1f;
+            if (airborne)
+            {
+                along += (Thrust * power * lift * Mathf.Tan(pitch * Mathf.Deg2Rad) - Drag * along) * dt;
+                float slide = (1f - carve) * banked * type.maxSlide * lift;
+                across = HelicopterCheats.EasyFlightModel ? slide : Mathf.MoveTowards(across, slide, type.slideRate * dt);
+            }
+            else
+            {
+                float grip = Mathf.Exp(-GroundFriction * dt);
+                along *= grip;
+                across *= grip;
+            }
+
+            // Up and down: the collective's climb, slowed by the load, held up by the rotor's lift.
+            float capacity = type.maxLoad + type.seats * PersonPounds;
+            float laden = HelicopterCheats.SuperPower || capacity <= 0f ? 0f
+                : Mathf.Clamp01((model.loadPounds + model.passengers * PersonPounds) / capacity) * 0.5f;
+            float rise = climb * type.climbRate * power * (1f - laden) * lift - (1f - lift) * MaxFall;
+            float push = lift * type.climbRate * power + (1f - lift) * Gravity;
+            float up = Mathf.MoveTowards(motion.y, rise, push * dt);
+            // Settling on the ground is no landing; a hard one still meets the floor below.
+            if (!airborne && up < 0f && -up <= SafeImpact)
+            {
+                up = 0f;
+                sim.y = ground;
+            }
+            motion = ahead * along + right * across + Vector3.up * up;
+            if (flying) Heat(dt);
+
+            Vector3 next = sim + motion * dt;
+            if (state != HelicopterFlightModel.FlightState.Dead && Wall(sim, next - sim, out Vector3 normal, out Vector3 at))
+            {
+                // The wall turns the speed into it round, and the helicopter stays where it was.
+                float into = -Vector3.Dot(motion, normal);
+                motion += normal * (into * (flying ? 1f + Restitution : 1f));
+                next = new Vector3(sim.x, next.y, sim.z);
+                if (flying && into > SafeImpact)
+                {
+                    HelicopterEffects.WallImpact(at, into > FlownImpact);
+                    Bounce(into);
+                }
+            }
+            float floor = Floor(next, out bool water);
+            if (next.y <= floor)
+            {
+                float impact = -motion.y;
+                next.y = floor;
+                motion.y = 0f;
+                if (flying && water)
+                {
+                    HelicopterEffects.WaterBounce(next);
+                    motion.y = Mathf.Max(impact * Restitution, WaterKick);
+                    Bounce(impact);
+                }
+                else if (flying && impact > SafeImpact)
+                {
+                    HelicopterEffects.GroundBounce(next);
+                    motion.y = impact * Restitution;
+                    Bounce(impact);
+                }
+            }
+            if (state == HelicopterFlightModel.FlightState.Dead && !airborne) motion = Vector3.zero;
+            transform.SetPositionAndRotation(SimSpace.ToWorld(next), Quaternion.Euler(pitch, heading, -bank));
         }
+
+        /// <summary>The pilot flies while aboard and not locked out by a bounce, the autopilot or a menu.</summary>
+        bool Steering => PlayerOnBoard && model.bounceTimer <= 0 && !HelicopterAutopilot.Flying(this) && !CursorCapture.MenuOpen;
+
+        /// <summary>The flight keys, each -1 to 1: forward, bank right, turn right, climb. None without a pilot.</summary>
+        void Controls(bool flying, out float fore, out float side, out float yaw, out float climb)
+        {
+            fore = side = yaw = climb = 0f;
+            if (!flying || !Steering) return;
+            fore = Axis(OriginalInput.Action.Forward, OriginalInput.Action.Back);
+            side = Axis(OriginalInput.Action.BankRight, OriginalInput.Action.BankLeft);
+            yaw = Axis(OriginalInput.Action.TurnRight, OriginalInput.Action.TurnLeft);
+            climb = Axis(OriginalInput.Action.Climb, OriginalInput.Action.Descend);
+        }
+
+        static float Axis(OriginalInput.Action plus, OriginalInput.Action minus) =>
+            (OriginalInput.Down(plus) ? 1f : 0f) - (OriginalInput.Down(minus) ? 1f : 0f);
+
+        static Vector3 Flat(Vector3 v)
+        {
+            v.y = 0f;
+            return v.sqrMagnitude > 0f ? v.normalized : Vector3.forward;
+        }
+
+        /// <summary>A hard meeting: the controls lock a moment and the hull pays a collision for each
+        /// safe speed in it.</summary>
+        void Bounce(float impact)
+        {
+            model.bounceTimer = BounceSteps;
+            if (impact <= SafeImpact) return;
+            int subtract = HelicopterFleetConfig.Instance != null ? HelicopterFleetConfig.Instance.collisionSubtract : 27;
+            model.TakeHit(Mathf.RoundToInt(subtract * impact / SafeImpact));
+        }
+
+        /// <summary>The flames' heat up to the fleet's largest fire height over them: a collision's
+        /// worth of hull a second in the flames, less the higher above them.</summary>
+        void Heat(float dt)
+        {
+            var config = HelicopterFleetConfig.Instance;
+            float over = Tools != null ? Tools.FireHeightDelta() : 0f;
+            if (config == null || over == 0f || over >= config.maxFireAlt) return;
+            heat += (1f - Mathf.Max(over, 0f) / config.maxFireAlt) * config.collisionSubtract * dt;
+            int burn = (int)heat;
+            heat -= burn;
+            model.TakeHit(burn);
+        }
+
+        /// <summary>A building in the way of the body's move: the wall's normal (level, in sim
+        /// axes) and where it was met. Floors, moving bodies and the walker do not count.</summary>
+        bool Wall(Vector3 sim, Vector3 move, out Vector3 normal, out Vector3 at)
+        {
+            normal = at = Vector3.zero;
+            float wpu = SimSpace.WorldPerUnit;
+            Vector3 direction = SimSpace.DirectionToWorld(move);
+            if (move.sqrMagnitude <= 0f) return false;
+            Vector3 centre = SimSpace.ToWorld(sim + Vector3.up * (BodyHeight / 2f));
+            int count = Physics.SphereCastNonAlloc(centre, BodyHeight / 2f * wpu, direction, hits, move.magnitude * wpu,
+                Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+            float nearest = float.PositiveInfinity;
+            for (int i = 0; i < count; i++)
+            {
+                RaycastHit hit = hits[i];
+                if (hit.distance <= 0f || hit.distance >= nearest || !Standing(hit.collider)) continue;
+                Vector3 n = SimSpace.DirectionFromWorld(hit.normal);
+                if (n.y >= FloorNormal || Vector3.Dot(n, move) >= 0f) continue;
+                nearest = hit.distance;
+                normal = Flat(n);
+                at = SimSpace.FromWorld(hit.point);
+            }
+            return nearest < float.PositiveInfinity;
+        }
+
+        /// <summary>What the helicopter stands on at a point: the ground or the water (water tells
+        /// which), or a roof higher than either under the body's middle, in sim units.</summary>
+        float Floor(Vector3 sim, out bool water)
+        {
+            float floor = SimSpace.SurfaceHeight(sim, out water);
+            float above = sim.y + BodyHeight / 2f - floor;
+            if (above <= 0f) return floor;
+            float wpu = SimSpace.WorldPerUnit;
+            int count = Physics.RaycastNonAlloc(SimSpace.ToWorld(sim + Vector3.up * (BodyHeight / 2f)),
+                SimSpace.DirectionToWorld(Vector3.down), hits, above * wpu, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+            for (int i = 0; i < count; i++)
+            {
+                if (!Standing(hits[i].collider)) continue;
+                float y = SimSpace.FromWorld(hits[i].point).y;
+                if (y > floor)
+                {
+                    floor = y;
+                    water = false;
+                }
+            }
+            return floor;
+        }
+
+        /// <summary>The city's own colliders: not a moving body (a helicopter), the walker or the player.</summary>
+        static bool Standing(Collider c) =>
+            c.attachedRigidbody == null && !(c is CharacterController) && !c.CompareTag("Player");
     }
 }

@@ -8,8 +8,8 @@ namespace VRopter.HelicopterControls
 {
     /// <summary>
     /// The helicopters the pilot owns (Session.OwnedHelicopters, a bit per type index), parked on
-    /// the airport when a city loads, and the active one the player flies. Buying and selling go
-    /// through Give and Remove; a saved game keeps each helicopter's place, fuel, hull and winch.
+    /// the airport when a city loads, and the active one the player flies, the one last boarded.
+    /// Buying and selling go through Give and Remove; a saved game keeps each helicopter's place, fuel, hull and winch.
     /// </summary>
     public class HelicopterFleet : MonoBehaviour
     {
@@ -93,6 +93,25 @@ namespace VRopter.HelicopterControls
             foreach (HelicopterControl heli in helicopters)
                 if (heli != null && heli.type != null && heli.type.typeIndex == type) return heli;
             return null;
+        }
+
+        /// <summary>The owned helicopter nearest a world point, or null.</summary>
+        public HelicopterControl Nearest(Vector3 world)
+        {
+            HelicopterControl nearest = null;
+            float best = float.PositiveInfinity;
+            foreach (HelicopterControl heli in helicopters)
+            {
+                float distance = heli != null ? Vector3.Distance(heli.transform.position, world) : float.PositiveInfinity;
+                if (distance < best) (nearest, best) = (heli, distance);
+            }
+            return nearest;
+        }
+
+        /// <summary>The player boards one of the fleet's helicopters: it becomes the active one.</summary>
+        public void Board(HelicopterControl heli)
+        {
+            if (heli != null && helicopters.Contains(heli)) Active = heli;
         }
 
         /// <summary>Adds a helicopter of the type to the fleet, parked on the airport, and marks it

@@ -1,11 +1,13 @@
 using UnityEngine;
+using VRopter.Missions;
 
 namespace VRopter.HelicopterControls
 {
     /// <summary>
     /// The fleet's settings: every helicopter type, the one a new game starts with, the trade-in
     /// wear per flight second and the damage and fire-heat values the tools use. Loaded from the
-    /// project's asset when there is one, otherwise built from the values written here.
+    /// project's asset when there is one, otherwise built from the values written here, each type's
+    /// flight tuning and running costs read from its block in heli.twk.
     /// </summary>
     public class HelicopterFleetConfig : ScriptableObject
     {
@@ -21,6 +23,10 @@ namespace VRopter.HelicopterControls
         public float maxFireAlt = 61.1f;
 
         static HelicopterFleetConfig instance;
+
+        // Built again on each start, so heli.twk is read from the game folder of that start.
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        static void Reset() => instance = null;
 
         public static HelicopterFleetConfig Instance
         {
@@ -58,33 +64,42 @@ namespace VRopter.HelicopterControls
         /// <summary>A full tank lasts this many seconds of flight.</summary>
         const float TankSeconds = 600f;
 
+        /// <summary>Each type's block in heli.twk: [Heli Type n] for type index n, its values in
+        /// the order of HelicopterType's heli.twk fields; a missing value keeps the default here.</summary>
+        const string TweakSection = "Heli Type ";
+
         static HelicopterFleetConfig Build()
         {
             var config = CreateInstance<HelicopterFleetConfig>();
             config.name = AssetPath;
             config.types = new HelicopterType[Defaults.Length];
+            TweakFile tweaks = TweakFile.Load("heli.twk");
             for (int i = 0; i < Defaults.Length; i++)
             {
                 var d = Defaults[i];
                 var type = CreateInstance<HelicopterType>();
                 type.name = type.displayName = d.name;
                 type.typeIndex = i;
+                type.bodyModel = "HELI" + i;
+                type.rotorModel = "ROTOR" + i;
+                type.engineLoop = $"heli{i}.wav";
                 type.seats = d.seats;
                 type.equipmentMask = i == 2 ? 0 : 0x1F;
-                type.maxLoad = d.load;
-                type.newCost = d.cost;
-                type.maxDamage = d.damage;
-                type.fuelGallons = d.gallons;
-                type.fuelRate = d.gallons / TankSeconds;
-                type.maxBank = 30f;
-                type.maxSlide = 20f;
-                type.maxPitch = 25f;
-                type.pitchRate = 45f;
-                type.yawRate = 90f;
-                type.rollRate = 60f;
-                type.slideRate = 40f;
-                type.climbRate = 40f;
-                type.maxYawRate = 90f;
+                string block = TweakSection + i;
+                type.maxBank = tweaks.Float(block, 0, 30f);
+                type.maxSlide = tweaks.Float(block, 1, 64f);
+                type.maxPitch = tweaks.Float(block, 2, 25f);
+                type.pitchRate = tweaks.Float(block, 3, 40f);
+                type.yawRate = tweaks.Float(block, 4, 120f);
+                type.rollRate = tweaks.Float(block, 5, 60f);
+                type.slideRate = tweaks.Float(block, 6, 48f);
+                type.climbRate = tweaks.Float(block, 7, 40f);
+                type.maxLoad = tweaks.Int(block, 8, d.load);
+                type.maxYawRate = tweaks.Float(block, 9, 60f);
+                type.fuelRate = tweaks.Float(block, 10, d.gallons / TankSeconds);
+                type.newCost = tweaks.Int(block, 11, d.cost);
+                type.maxDamage = tweaks.Int(block, 12, d.damage);
+                type.fuelGallons = tweaks.Float(block, 13, d.gallons);
                 config.types[i] = type;
             }
             config.starter = config.types[0];

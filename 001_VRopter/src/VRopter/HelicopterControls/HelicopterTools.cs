@@ -208,6 +208,8 @@ namespace VRopter.HelicopterControls
         }
         static void Latch(int action) { if (OriginalInput.Pressed(action)) latched.Add(action); }
         static bool Pressed(int action) => latched.Remove(action);
+        // A latched press holds its key for the step that reads it, though the key is up again.
+        static bool Held(int action) => OriginalInput.Down(action) || latched.Contains(action);
 
         void Frame(float dt)
         {
@@ -267,7 +269,7 @@ namespace VRopter.HelicopterControls
 
         void ReadControls(float dt)
         {
-            if (OriginalInput.Down((int)ActionIndex.BucketRelease))
+            if (Held((int)ActionIndex.BucketRelease))
             {
                 // With the harness out, asking for the bucket first reels the harness in (raise
                 // 2). The bucket can only go out once both are stowed.
@@ -278,7 +280,7 @@ namespace VRopter.HelicopterControls
             // The later checks overwrite winchRequest, so when several winch keys are held the
             // harness keys win.
             if (OriginalInput.Down((int)ActionIndex.BucketStow) && !bucketStowed && cursorPos < Stowed) winchRequest = 1;
-            if (OriginalInput.Down((int)ActionIndex.HarnessRelease))
+            if (Held((int)ActionIndex.HarnessRelease))
             {
                 if (!Has(Harness)) { if (Pressed((int)ActionIndex.HarnessRelease)) Missing(683); }
                 else if (!bucketStowed) winchRequest = 1;
@@ -286,7 +288,7 @@ namespace VRopter.HelicopterControls
             }
             if (OriginalInput.Down((int)ActionIndex.HarnessStow) && !harnessStowed && cursorPos < Stowed) winchRequest = 2;
 
-            if (OriginalInput.Down((int)ActionIndex.BucketLeak) && !bucketStowed)
+            if (Held((int)ActionIndex.BucketLeak) && !bucketStowed)
             {
                 bool first = Pressed((int)ActionIndex.BucketLeak);
                 if (!Has(Bucket)) { if (first) Missing(680); }
@@ -296,7 +298,7 @@ namespace VRopter.HelicopterControls
 
             for (int m = 0; m < 5; m++) if (Pressed((int)ActionIndex.Megaphone0 + m)) Broadcast(m);
 
-            if (OriginalInput.Down((int)ActionIndex.Bazooka))
+            if (Held((int)ActionIndex.Bazooka))
             {
                 if (IsApache) toolRequest = BazookaToolRequest;
                 else if (Has(TearGas) &&
@@ -304,7 +306,7 @@ namespace VRopter.HelicopterControls
                     toolRequest = TearGasToolRequest;
                 else if (Pressed((int)ActionIndex.Bazooka)) Missing(684);
             }
-            else if (OriginalInput.Down((int)ActionIndex.WaterCannon))
+            else if (Held((int)ActionIndex.WaterCannon))
             {
                 bool first = Pressed((int)ActionIndex.WaterCannon);
                 if (IsApache) toolRequest = MinigunToolRequest;
@@ -312,6 +314,8 @@ namespace VRopter.HelicopterControls
                 else if (waterLoad == 0) { if (first) Missing(679); }
                 else toolRequest = CannonToolRequest;
             }
+            // A press lasts the one step that reads it.
+            latched.Clear();
         }
 
         void UpdateWinch(float dt)

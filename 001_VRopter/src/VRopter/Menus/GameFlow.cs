@@ -129,7 +129,18 @@ namespace VRopter.Menus
             player.AddComponent<StarterAssetsInputs>();
             var walker = player.AddComponent<ThirdPersonController>();
             walker.inVehicle = true;
-            walker.vehicle = () => HelicopterFleet.Instance != null && HelicopterFleet.Instance.Active != null ? HelicopterFleet.Instance.Active.transform : null;
+            // Aboard, the vehicle is the active helicopter; on foot, the owned one nearest, which
+            // boarding makes the active one.
+            walker.vehicle = () =>
+            {
+                var fleet = HelicopterFleet.Instance;
+                HelicopterControl heli = fleet == null ? null : walker.inVehicle ? fleet.Active : fleet.Nearest(player.transform.position);
+                return heli != null ? heli.transform : null;
+            };
+            walker.boarded = ride =>
+            {
+                if (HelicopterFleet.Instance != null) HelicopterFleet.Instance.Board(ride.GetComponent<HelicopterControl>());
+            };
             walker.canStepOut = () => HelicopterFleet.Instance != null && HelicopterFleet.Instance.Active != null && HelicopterFleet.Instance.Active.grounded;
             player.AddComponent<PlayerInput>();
         }

@@ -19,6 +19,7 @@ namespace VRopter.World
         public enum Action
         {
             Fire = 2,
+            Forward = 3, Back = 4, BankLeft = 5, BankRight = 6, TurnLeft = 7, TurnRight = 8, Climb = 9, Descend = 10,
             BucketRelease = 11, BucketStow = 12, BucketLeak = 13, HarnessRelease = 14, HarnessStow = 15, WaterCannon = 16,
             Megaphone0 = 17,    // to 21, one per message
             PreviousMission = 29, NextMission = 30,
@@ -75,6 +76,14 @@ namespace VRopter.World
         {
             new(Section.OnFoot, Action.EnterHangar, "Enter the hangar", "h", Ctrl),
             new(Section.OnFoot, Action.Checkup, "Check-up", "c", Ctrl),
+            new(Section.Helicopter, Action.Forward, "Fly forward", "upArrow"),
+            new(Section.Helicopter, Action.Back, "Fly back", "downArrow"),
+            new(Section.Helicopter, Action.BankLeft, "Bank left", "leftArrow"),
+            new(Section.Helicopter, Action.BankRight, "Bank right", "rightArrow"),
+            new(Section.Helicopter, Action.TurnLeft, "Turn left", "comma"),
+            new(Section.Helicopter, Action.TurnRight, "Turn right", "period"),
+            new(Section.Helicopter, Action.Climb, "Climb", "q"),
+            new(Section.Helicopter, Action.Descend, "Descend", "z"),
             new(Section.Helicopter, Action.Fire, "Fire missile / tear gas", "f"),
             new(Section.Helicopter, Action.WaterCannon, "Gun / water cannon", "x"),
             new(Section.Helicopter, Action.BucketRelease, "Lower bucket", "b"),
@@ -168,6 +177,8 @@ namespace VRopter.World
             if (holdPressFrame.TryGetValue(action, out int at) && at == frame) return true;
             return Any(action, c => c.wasPressedThisFrame);
         }
+
+        public static bool Down(Action action) => Down((int)action);
 
         /// <summary>True while a binding of the action or a hold button holds it.</summary>
         public static bool Down(int action) => held.Contains(action) || Any(action, c => c.isPressed);
