@@ -148,7 +148,9 @@ namespace VRopter.HelicopterControls
             float yaw = transform.eulerAngles.y;
             model.heading = Mathf.Repeat(yaw, 360f) * 10f;
             model.horizontalSpeed = new Vector2(velocity.x, velocity.z).magnitude / wpu;
-            model.forwardSpeed = Mathf.RoundToInt(Vector3.Dot(velocity, Quaternion.Euler(0f, yaw, 0f) * Vector3.forward) / wpu);
+            // The airframe's own speed: the dashboard adds the speed cheat's multiplier.
+            model.forwardSpeed = Mathf.RoundToInt(Vector3.Dot(velocity, Quaternion.Euler(0f, yaw, 0f) * Vector3.forward) / wpu
+                / HelicopterCheats.SpeedMultiplier);
             grounded = model.altitude - TerrainHeight <= GroundSlack;
 
             clock += dt;
@@ -266,7 +268,9 @@ namespace VRopter.HelicopterControls
             motion = ahead * along + right * across + Vector3.up * up;
             if (flying) Heat(dt);
 
-            Vector3 next = sim + motion * dt;
+            // The speed cheat multiplies the way covered over the ground.
+            float warp = HelicopterCheats.SpeedMultiplier;
+            Vector3 next = sim + new Vector3(motion.x * warp, motion.y, motion.z * warp) * dt;
             if (state != HelicopterFlightModel.FlightState.Dead && Wall(sim, next - sim, out Vector3 normal, out Vector3 at))
             {
                 // The wall turns the speed into it round, and the helicopter stays where it was.
