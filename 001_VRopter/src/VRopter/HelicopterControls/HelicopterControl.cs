@@ -129,6 +129,10 @@ namespace VRopter.HelicopterControls
             lastPosition = world;
             model.Restore(state);
             seenState = model.state;
+            // One saved in flight comes back with its rotor running, to fly on rather than fall.
+            Vector3 sim = SimSpace.FromWorld(world);
+            if (model.state == HelicopterFlightModel.FlightState.Flying && sim.y - Floor(sim, out _) > GroundSlack)
+                model.rotorSpeed = HelicopterFlightModel.RotorRunning;
         }
 
         void Update()
@@ -232,7 +236,7 @@ namespace VRopter.HelicopterControls
             float banked = type.maxBank > 0f ? bank / type.maxBank : 0f;
             float carve = HelicopterCheats.EasyFlightModel ? 1f : Mathf.Clamp01(along / CarveSpeed);
             float turnTo = airborne ? Mathf.Clamp(yaw + carve * banked, -1f, 1f) * type.maxYawRate : 0f;
-            turn = state == HelicopterFlightModel.FlightState.Dying ? WreckSpin : Mathf.MoveTowards(turn, turnTo, type.yawRate * dt);
+            turn = state == HelicopterFlightModel.FlightState.Dying && airborne ? WreckSpin : Mathf.MoveTowards(turn, turnTo, type.yawRate * dt);
             heading += turn * dt;
             if (flying && airborne && HelicopterCheats.MouseSteer && Steering && Mouse.current != null && !CursorCapture.CursorFree)
                 heading += Mathf.Clamp(Mouse.current.delta.ReadValue().x * MouseDegreesPerCount, -type.maxYawRate * dt, type.maxYawRate * dt);
