@@ -134,7 +134,7 @@ public static class AudioPlayer
     }
 
     /// <summary>Seconds the sound takes to reach the listener; 0 with the delay switched off.</summary>
-    static float Delay(Vector3 position)
+    public static float Delay(Vector3 position)
     {
         float speed = Spatial.speedOfSound;
         if (!SoundSettings.SpeedOfSoundDelay || speed <= 0f) return 0f;

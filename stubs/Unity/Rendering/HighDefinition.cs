@@ -188,4 +188,22 @@ namespace UnityEngine.Rendering.HighDefinition
     {
         public ClampedIntParameter cascadeShadowSplitCount = new ClampedIntParameter(4, 1, 4);
     }
+
+    public enum SkyType
+    {
+        PhysicallyBased = 4
+    }
+
+    // Which sky the volumes draw.
+    public sealed class VisualEnvironment : VolumeComponent
+    {
+        public VolumeParameter<int> skyType = new VolumeParameter<int>();
+    }
+
+    // The sky's space: its emission (the stars) turned by Euler angles in degrees and scaled.
+    public sealed class PhysicallyBasedSky : VolumeComponent
+    {
+        public VolumeParameter<Vector3> spaceRotation = new VolumeParameter<Vector3>();
+        public FloatParameter spaceEmissionMultiplier = new FloatParameter(1f);
+    }
 }

@@ -1,11 +1,13 @@
 // The stand-in's own host interface, screen side (not Unity's): runs IMGUI each frame, walks the canvases in
-// draw order for the EventSystem's raycasts, and lists what the screen shows.
+// draw order for the EventSystem's raycasts, and lists what the screen shows (with the lights and the sky).
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.UI;
 
 namespace StandIn
@@ -156,6 +158,21 @@ namespace StandIn
             foreach (string item in GUI.drawn) lines.Add("gui " + item);
             Camera main = Camera.main;
             lines.Add(main == null ? "camera: none" : Format("camera \"{0}\" at {1} rotation {2}", main.name, main.transform.position, main.transform.eulerAngles));
+            ListSky(lines);
+        }
+
+        /// <summary>The lights, with the way they point (off when disabled), and the skies of the global volumes.</summary>
+        static void ListSky(List<string> lines)
+        {
+            foreach (Light light in Object.FindObjectsByType<Light>(FindObjectsSortMode.None).Where(l => l.gameObject.activeInHierarchy))
+                lines.Add(Format("light \"{0}\" {1} pointing {2} " + (light.enabled ? "intensity {3:0.###}" : "off"),
+                    light.name, light.type, light.transform.forward, light.intensity));
+            foreach (Volume volume in Object.FindObjectsByType<Volume>(FindObjectsSortMode.None).Where(v => v.isActiveAndEnabled && v.isGlobal))
+            {
+                VolumeProfile profile = volume.HasInstantiatedProfile() ? volume.profile : volume.sharedProfile;
+                if (profile != null && profile.TryGet(out PhysicallyBasedSky sky))
+                    lines.Add(Format("sky \"{0}\" space rotation {1} emission {2:0.###}", volume.name, sky.spaceRotation.value, sky.spaceEmissionMultiplier.value));
+            }
         }
 
         static string Format(string format, params object[] args) => string.Format(CultureInfo.InvariantCulture, format, args);

@@ -12,9 +12,32 @@ namespace VRopter.World
         /// <summary>Full loudness within a tile, silent past 30 tiles (world units of a 16 grid).</summary>
         const float Reach = 16f, Range = 480f;
 
-        // TODO(world): the original's sound table, id to wav file (4 collapse, 5 minigun, 6 missile,
-        // 7 explosion, 9 impact, 10 splash, 13 fire, 21 winch, 31 cannon, 33 photo, ...).
-        static readonly Dictionary<int, string> files = new Dictionary<int, string>();
+        /// <summary>
+        /// The sound files by id, in the game's sound folder. The tear gas and the explosion are the
+        /// sounds the fireworks borrow (OriginalFireworks' launch, burst and bang).
+        /// </summary>
+        static readonly Dictionary<int, string> files = new Dictionary<int, string>
+        {
+            [4] = "collapse.wav",   // a burnt-out building falls
+            [5] = "minigun.wav",    // loop
+            [6] = "missile.wav",    // launch
+            [7] = "boom1.wav",      // explosion
+            [8] = "hitbody.wav",    // a bullet hits a person
+            [9] = "impact.wav",
+            [10] = "splash.wav",
+            [11] = "debris.wav",    // debris lands
+            [13] = "fireloop.wav",  // loop
+            [15] = "hiss.wav",      // water on a flame or on burning debris
+            [16] = "ricochet.wav",  // a bullet hits anything else
+            [21] = "winch.wav",     // loop
+            [22] = "bounce.wav",
+            [23] = "tgshwh.wav",    // tear gas launch
+            [24] = "tgpop.wav",     // the gas released
+            [31] = "cannon.wav",    // water cannon loop
+            [33] = "photo.wav",     // the theater's photo revealed
+            [36] = "ufolaser.wav",
+            [128] = "notool.wav",   // the beep of a tool the helicopter lacks
+        };
 
         static string FileOf(int id) => files.TryGetValue(id, out string name) ? name : null;
 
@@ -26,7 +49,9 @@ namespace VRopter.World
             var anchor = new GameObject("Sound " + id);
             anchor.transform.position = SimSpace.ToWorld(units);
             AudioSource source = AudioPlayer.Play3D(name, anchor, Reach, Range, SoundCategory.Effects);
-            Object.Destroy(anchor, source != null ? source.clip.length / Mathf.Max(0.01f, source.pitch) + 0.5f : 0f);
+            // The anchor outlasts the sound, which a distant listener hears late.
+            Object.Destroy(anchor, source != null
+                ? AudioPlayer.Delay(anchor.transform.position) + source.clip.length / Mathf.Max(0.01f, source.pitch) + 0.5f : 0f);
             return source;
         }
 

@@ -3,27 +3,32 @@ using VRopter2K.LorroliaBMP;
 
 namespace VRopter.World
 {
-    /// <summary>The speckle particles: smoke plumes drawn as specks, and the materials of art-image specks.</summary>
+    /// <summary>The speckle particles: smoke plumes drawn as specks, and the effects' art.</summary>
     public static class Speckles
     {
         /// <summary>A key of ArtKey + n stands for image n of sim3d.bmp rather than a palette entry.</summary>
         public const int ArtKey = 16777216;
+        /// <summary>
+        /// The effects' art, drawn from the first cell of its image: smoke (puffs and specks) and a
+        /// flame. Which images of sim3d.bmp hold them is named nowhere else; these are two that no
+        /// model or city page reads.
+        /// </summary>
+        public const int SmokeArt = ArtKey + 13, FlameArt = ArtKey + 14;
         /// <summary>Specks drawn for one plume each frame, and how high and wide they spread and how big they are, in sim units.</summary>
         const int SpecksPerPlume = 4;
         const float Rise = 64f, Spread = 8f, SpeckSize = 6f;
 
         /// <summary>
-        /// One frame of a smoke plume at a point in sim units: specks scattered above it by the
-        /// random source, shaded by the plume's class. TODO(world): the original's speckle images.
+        /// One frame of a smoke plume at a point in sim units: specks of the smoke art scattered
+        /// above it by the random source; plumes of every class look alike.
         /// </summary>
         public static void Point(Vector3 units, int cls, System.Random random)
         {
-            int shade = WorldFx.ColumnPalette[Mathf.Abs(cls) % WorldFx.ColumnPalette.Length];
             for (int i = 0; i < SpecksPerPlume; i++)
             {
                 var offset = new Vector3((float)(random.NextDouble() * 2 - 1) * Spread, (float)random.NextDouble() * Rise,
                     (float)(random.NextDouble() * 2 - 1) * Spread);
-                FxDraw.Sprite(SimSpace.ToWorld(units + offset), SpeckSize * SimSpace.WorldPerUnit, shade);
+                FxDraw.SpriteKeyed(SimSpace.ToWorld(units + offset), SpeckSize * SimSpace.WorldPerUnit, SmokeArt);
             }
         }
 

@@ -1,3 +1,6 @@
+// The modern look (the Options' "Modern particle effects") is the engine renderer's: visual effect
+// graphs and their assets, which this build has not got. Its part here is the stand-in's: it paints
+// as the original does.
 using UnityEngine;
 
 namespace VRopter.World
@@ -15,19 +18,17 @@ namespace VRopter.World
     }
 
     /// <summary>
-    /// The game's own look: camera-facing palette quads. TODO(world): the original's puff, flame and
-    /// particle sprites; until then puffs and flames take the column palette.
+    /// The game's own look, camera-facing quads: puffs and flames of the effects' art, spark columns
+    /// and particle beams in their palette colours.
     /// </summary>
     public class OriginalWorldFxVisual : IWorldFxVisual
     {
         const float FlameSize = 24f;
         const float ParticleStep = 0.05f;
 
-        static int Shade(float t) => WorldFx.ColumnPalette[Mathf.Clamp((int)(t * WorldFx.ColumnPalette.Length), 0, WorldFx.ColumnPalette.Length - 1)];
-
         public void Puff(Vector3 pos, float radius, int cls, float age01)
         {
-            FxDraw.Sprite(SimSpace.ToWorld(pos), radius * (0.5f + age01) * SimSpace.WorldPerUnit, Shade(age01));
+            FxDraw.SpriteKeyed(SimSpace.ToWorld(pos), radius * (0.5f + age01) * SimSpace.WorldPerUnit, Speckles.SmokeArt);
         }
 
         public void Column(Vector3 pos, float size, int frame)
@@ -41,9 +42,9 @@ namespace VRopter.World
 
         public void Flame(Vector3 pos, int seed)
         {
-            // Flickers through the first four shades, each flame at its own phase.
-            int shade = WorldFx.ColumnPalette[(Time.frameCount / 3 + seed) & 3];
-            FxDraw.Sprite(SimSpace.ToWorld(pos), FlameSize * SimSpace.WorldPerUnit, shade);
+            // Flickers through four sizes, each flame at its own phase.
+            float flicker = 0.85f + 0.1f * ((Time.frameCount / 3 + seed) & 3);
+            FxDraw.SpriteKeyed(SimSpace.ToWorld(pos), FlameSize * flicker * SimSpace.WorldPerUnit, Speckles.FlameArt);
         }
 
         public void Particle(int type, Vector3 pos, Vector3 dir, float speed, int size, float life, int seed)
@@ -55,7 +56,7 @@ namespace VRopter.World
         }
     }
 
-    /// <summary>The modern effects. TODO(world): the Vfx effects; until they come, painted as the original.</summary>
+    /// <summary>The modern effects, painted as the original (see the top of the file).</summary>
     public class VfxWorldFxVisual : OriginalWorldFxVisual
     {
     }

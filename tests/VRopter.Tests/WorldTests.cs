@@ -1,0 +1,90 @@
+using System.IO;
+using System.Linq;
+using NAudio.Wave;
+using StandIn;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.Rendering.HighDefinition;
+using VRopter.Fire;
+using VRopter.HelicopterControls;
+using Xunit;
+
+namespace VRopter.Tests
+{
+    // The world around the player: the sounds its events ask for, and the sky the clock turns.
+    public sealed class WorldTests
+    {
+        [Fact]
+        public void AMissileFiredPlaysTheFileOfItsLaunchSound()
+        {
+            HelicopterCheats.StarterOverride = HelicopterFleetConfig.Instance.TypeAt(2);
+            try
+            {
+                using var game = new TinyCity(files: root =>
+                {
+                    Directory.CreateDirectory(Path.Combine(root, "sound"));
+                    using var wav = new WaveFileWriter(Path.Combine(root, "sound", "missile.wav"), new WaveFormat(11025, 8, 1));
+                    wav.Write(new byte[11025], 0, 11025);
+                });
+                // The Apache's fire key launches a missile.
+                Engine.KeyDown(Key.F);
+                Engine.Frames(3);
+                Engine.KeyUp(Key.F);
+                Engine.Frames(10);
+                AudioSource launch = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Single(s => s.clip != null && s.clip.name == "missile");
+                Assert.True(launch.isPlaying);
+                Assert.Equal(1f, launch.clip.length, 3);
+            }
+            finally
+            {
+                HelicopterCheats.StarterOverride = null;
+            }
+        }
+
+        [Fact]
+        public void TheMeltdownFlashesTheScreenWhiteForAMoment()
+        {
+            using var game = new TinyCity();
+            // Armed as a burnt-out reactor arms it; the fire system's next step sets it off.
+            FireSystem.MeltdownPending = true;
+            Engine.Frames(3);
+            Assert.False(FireSystem.MeltdownPending);
+            Assert.Contains("    image \"\" 1x1 (White) at 0,0 1920x1080", Engine.Screen());
+            Engine.Frames(15);
+            Assert.DoesNotContain(Engine.Screen(), line => line.Contains("(White)"));
+        }
+
+        [Fact]
+        public void TheSunIsUpAtNoonAndDownAtMidnightWhileTheMoonAndStarsTurnAboutThePole()
+        {
+            using var game = new TinyCity();
+            TimeOfDay clock = TimeOfDay.Instance;
+            Light sun = clock.transform.Find("Sun").GetComponent<Light>(), moon = clock.transform.Find("Moon").GetComponent<Light>();
+            Assert.True(TimeOfDay.SkyRotationVolume.profile.TryGet(out PhysicallyBasedSky stars));
+
+            // A user city starts at noon. At latitude 40 the sun then stands 26.5 to 73.5 degrees
+            // over the south (world z is north), whatever the date.
+            Assert.Equal(0.5f, clock.time, 3);
+            Vector3 sunNoon = -sun.transform.forward, moonNoon = -moon.transform.forward;
+            Assert.InRange(sunNoon.y, 0.44f, 0.96f);
+            Assert.True(sunNoon.z < 0f && sun.enabled);
+            Assert.Equal(0f, stars.spaceEmissionMultiplier.value);
+            Quaternion skyNoon = Quaternion.Euler(stars.spaceRotation.value);
+
+            clock.time = 0f;
+            Engine.Frames(1);
+            Vector3 sunMidnight = -sun.transform.forward, moonMidnight = -moon.transform.forward;
+            Assert.InRange(sunMidnight.y, -0.96f, -0.44f);
+            Assert.False(sun.enabled);
+            Assert.True(stars.spaceEmissionMultiplier.value > 0.5f);
+            // Half a day turns the sky half round about the pole, which stays put; the moon turns
+            // with it, keeping nearly its angle from the sun (it moves about 6 degrees a day).
+            Quaternion turn = Quaternion.Euler(stars.spaceRotation.value) * Quaternion.Inverse(skyNoon);
+            var pole = new Vector3(0f, Mathf.Sin(40f * Mathf.Deg2Rad), Mathf.Cos(40f * Mathf.Deg2Rad));
+            Assert.True(Vector3.Dot(turn * pole, pole) > 0.999f);
+            Assert.True(Vector3.Dot(turn * Vector3.right, Vector3.right) < -0.99f);
+            Assert.True(Vector3.Dot(moonNoon, moonMidnight) < 0f);
+            Assert.InRange(Vector3.Dot(sunMidnight, moonMidnight) - Vector3.Dot(sunNoon, moonNoon), -0.15f, 0.15f);
+        }
+    }
+}
