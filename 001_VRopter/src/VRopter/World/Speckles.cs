@@ -9,17 +9,17 @@ namespace VRopter.World
         /// <summary>A key of ArtKey + n stands for image n of sim3d.bmp rather than a palette entry.</summary>
         public const int ArtKey = 16777216;
         /// <summary>
-        /// The effects' art, drawn from the first cell of its image: smoke (puffs and specks) and a
-        /// flame. Which images of sim3d.bmp hold them is named nowhere else; these are two that no
+        /// The effects' art, drawn from the first cell of its image: a plume's speck, a puff and a
+        /// flame. Which images of sim3d.bmp hold them is named nowhere else; these are three that no
         /// model or city page reads.
         /// </summary>
-        public const int SmokeArt = ArtKey + 13, FlameArt = ArtKey + 14;
+        public const int SpeckArt = ArtKey + 13, PuffArt = ArtKey + 14, FlameArt = ArtKey + 15;
         /// <summary>Specks drawn for one plume each frame, and how high and wide they spread and how big they are, in sim units.</summary>
         const int SpecksPerPlume = 4;
         const float Rise = 64f, Spread = 8f, SpeckSize = 6f;
 
         /// <summary>
-        /// One frame of a smoke plume at a point in sim units: specks of the smoke art scattered
+        /// One frame of a smoke plume at a point in sim units: specks of the speck art scattered
         /// above it by the random source; plumes of every class look alike.
         /// </summary>
         public static void Point(Vector3 units, int cls, System.Random random)
@@ -28,7 +28,7 @@ namespace VRopter.World
             {
                 var offset = new Vector3((float)(random.NextDouble() * 2 - 1) * Spread, (float)random.NextDouble() * Rise,
                     (float)(random.NextDouble() * 2 - 1) * Spread);
-                FxDraw.SpriteKeyed(SimSpace.ToWorld(units + offset), SpeckSize * SimSpace.WorldPerUnit, SmokeArt);
+                FxDraw.SpriteKeyed(SimSpace.ToWorld(units + offset), SpeckSize * SimSpace.WorldPerUnit, SpeckArt);
             }
         }
 
@@ -41,7 +41,7 @@ namespace VRopter.World
             int image = key - ArtKey;
             Texture2D texture = Textures.textures.TryGetValue("sim3d", out Texture2D[][] pages) && image >= 0 && image < pages.Length
                 ? pages[image][0] : null;
-            Material material = RuntimeMaterials.Unlit(RuntimeMaterials.UnlitCutout, "Speckle art " + image);
+            Material material = RuntimeMaterials.Unlit(RuntimeMaterials.UnlitCutout, "Effect art " + image);
             material.SetTexture("_UnlitColorMap", texture);
             material.SetTexture("_MainTex", texture);
             material.enableInstancing = true;

@@ -28,7 +28,7 @@ namespace VRopter.World
 
         public void Puff(Vector3 pos, float radius, int cls, float age01)
         {
-            FxDraw.SpriteKeyed(SimSpace.ToWorld(pos), radius * (0.5f + age01) * SimSpace.WorldPerUnit, Speckles.SmokeArt);
+            FxDraw.SpriteKeyed(SimSpace.ToWorld(pos), radius * (0.5f + age01) * SimSpace.WorldPerUnit, Speckles.PuffArt);
         }
 
         public void Column(Vector3 pos, float size, int frame)
