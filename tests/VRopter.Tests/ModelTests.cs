@@ -76,6 +76,9 @@ namespace VRopter.Tests
             Textures.images.Clear();
             typeof(OriginalArt).GetField("palette", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             typeof(CityTextureArray).GetField("material", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            // The materials OBJX made from these textures go too, so a folder loaded later makes its own.
+            foreach (string cache in new[] { "colorMaterials", "translucentMaterials", "terrainCellMaterials" })
+                ((System.Collections.IDictionary)typeof(OBJX).GetField(cache, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             game.Dispose();
         }
 

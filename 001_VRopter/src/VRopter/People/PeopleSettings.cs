@@ -15,7 +15,8 @@ namespace VRopter.People
         // The original's crowd.
         const int DefaultCount = 55;
 
-        // How traffic gives way to people; 0, never, is all PedestrianTraffic.RoomAhead does.
+        // How traffic gives way to people: 0 brakes for people in the lane ahead
+        // (PedestrianTraffic.RoomAhead); any other value never gives way.
         public static int CarMode { get; set; }
 
         // The most ambient people at once, 0..500.

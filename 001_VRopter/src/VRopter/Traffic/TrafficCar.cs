@@ -137,7 +137,8 @@ namespace VRopter.Traffic
 			return tile + Vector2Int.RoundToInt(TrafficNetwork.DirVec(dOut)) * span;
 		}
 
-		public bool PlaceSurface(TrafficNetwork net, Vector2Int t, int d)
+		// Heading d out of the tile, having come in heading entry (d when not given).
+		public bool PlaceSurface(TrafficNetwork net, Vector2Int t, int d, int entry = -1)
 		{
 			this.highway = false;
 			
@@ -147,14 +148,14 @@ namespace VRopter.Traffic
 			}
  
 			tile = t;
-			dIn = d; 
+			dIn = entry < 0 ? d : entry; 
 			dOut = d;
-			SetTileSegment(net, d, d);  s = SegmentLength * 0.5f; 
+			SetTileSegment(net, dIn, d);  s = SegmentLength * 0.5f; 
 			ResetDriving();
 			return true;
 		}
 		
-		public bool PlaceHighway(TrafficNetwork net, Vector2Int block, int d, int laneIndex)
+		public bool PlaceHighway(TrafficNetwork net, Vector2Int block, int d, int laneIndex, int entry = -1)
 		{ 
 			highway = true;
 			
@@ -165,9 +166,9 @@ namespace VRopter.Traffic
 			}
 			
 			tile = block; 
-			dIn = d; 
+			dIn = entry < 0 ? d : entry; 
 			dOut = d; 
-			SetBlockSegment(net, d, d); 
+			SetBlockSegment(net, dIn, d); 
 			s = SegmentLength * 0.5f; 
 			ResetDriving();  
 			return true;

@@ -47,6 +47,9 @@ namespace VRopter.Traffic
 			public Vector3 headlightLeft, headlightRight, forward;
 			public float headlightKelvin = BaseKelvin;
 			public int count;
+			// The model it is drawn from and its paint band (-1 unpainted), as a saved game keeps them.
+			public string name;
+			public int paint;
 		}
 
 		readonly float tileWorldSize;
@@ -92,6 +95,14 @@ namespace VRopter.Traffic
 		public int Named(string name) =>
 			MAX.objectsDict.ContainsKey(name) ? GetVariant(name, -1, -1) : -1;
 
+		// By name in a paint band (-1 unpainted); -1 if it is not loaded.
+		public int Painted(string name, int paintBand)
+		{
+			int car = System.Array.IndexOf(CarNames, name);
+			return paintBand < 0 || car < 0 ? Named(name ?? "")
+				: MAX.objectsDict.ContainsKey(name) ? GetVariant(name, CarBodyBands[car], paintBand) : -1;
+		}
+
 		int GetVariant(string name, int bodyBand, int paintBand)
 		{
 			// Variants are keyed by name and paint band, so each painted variant is built only
@@ -101,7 +112,7 @@ namespace VRopter.Traffic
 			var variant = new Variant
 			{
 				mesh = source.mesh, materials = (Material[])source.materials.Clone(),
-				modelFix = ModelFix(source)
+				modelFix = ModelFix(source), name = name, paint = paintBand
 			};
 			if (paintBand >= 0)
 			{

@@ -9,8 +9,10 @@ namespace VRopter.Traffic
 {
 	// The city's traffic. For a loaded city it builds the road graph, the pathfinder and the lane
 	// network, starts the emergency dispatcher on them, and drives and draws the cars: ordinary
-	// commuters and the dispatcher's units.
-	public class TrafficSystem : MonoBehaviour
+	// commuters in a band round the camera and the dispatcher's units. Each car follows the one
+	// ahead of it in its lane, waits its turn at junctions and gives way to people in the road; a
+	// car held up for long is stuck in a jam.
+	public partial class TrafficSystem : MonoBehaviour
 	{
 		public static TrafficSystem Instance { get; private set; }
 
@@ -24,6 +26,7 @@ namespace VRopter.Traffic
 		const float PullOverOffset = 0.08f;
 		// Half sizes in tiles of a car without a model.
 		const float DefaultHalfLength = 0.15f, DefaultHalfWidth = 0.07f;
+		// Places tried for cars each tick.
 		const int SpawnsPerTick = 4;
 		// How long a car pulls over for a police car, in seconds.
 		const float YieldSeconds = 2f;
@@ -31,9 +34,37 @@ namespace VRopter.Traffic
 		const int RunTicks = 12, HoldTicks = 40;
 		const float SirenNear = 20f, SirenFar = 1500f;
 
+		// Following, in tiles: how far ahead a driver looks; how far to either side of its line a
+		// car counts as in its lane, the margin widening ahead as a lane bends through a corner
+		// (a highway lane runs straight, its neighbour lane near); the gap kept to the car ahead.
+		const float LookAhead = 1f, LaneHalf = 0.09f, LaneBend = 0.3f, HighwayLaneHalf = 0.15f, Gap = 0.06f;
+		// Slower than this, in tiles a second, a car is held up.
+		const float Crawl = 0.05f;
+		// A driver this far from a junction's stop line, in tiles, asks to cross, and crosses only
+		// with this much room behind the car ahead; a road waiting this long, in seconds, is let
+		// onto the junction next.
+		const float GateReach = 0.4f, GateRoom = 0.5f, GateTurn = 2.5f;
+		// A car held up this long is stuck in a jam, and stays stuck this long once the way ahead
+		// is clear, in seconds.
+		const float JamSeconds = 20f, JamHold = 45f;
+		// The commuters drive within a band of tiles round the camera (chessboard): at least
+		// MinBand tiles, wide enough to hold BandDensity of them a tile, and no more than PerRoad
+		// a road tile of it. Past the margin they are taken away and come back after a respawn
+		// wait, on the outer BandEdge rings.
+		const int MinBand = 12, BandMargin = 2, BandEdge = 3;
+		const float BandDensity = 0.4f, PerRoad = 1f;
+		const float RespawnMin = 0.5f, RespawnMax = 2.5f;
+		// Tiles kept clear round a new car.
+		const float SpawnRoom = 0.45f;
+
+		const int Size = TrafficNetwork.Size;
+
 		public RoadGraph Graph { get; private set; }
 		public RoadPathfinder Pathfinder { get; private set; }
 		public TrafficNetwork Network { get; private set; }
+
+		// Every car, the commuters' waiting slots (not alive, counting down respawnTimer) among them.
+		public IReadOnlyList<TrafficCar> Cars => cars;
 
 		TrafficModels models;
 		XBLD xbld;
@@ -43,8 +74,25 @@ namespace VRopter.Traffic
 		readonly List<TrafficCar> cars = new List<TrafficCar>();
 		readonly Dictionary<TrafficCar, (GameObject anchor, AudioSource source)> sirens =
 			new Dictionary<TrafficCar, (GameObject, AudioSource)>();
-		readonly List<Vector2Int> spawnTiles = new List<Vector2Int>();
-		int spawnVersion = -1;
+
+		// Each frame's survey, per tile: the cars on it, the headings a wreck or a jam holds up,
+		// and at a junction the roads on it or let onto it (bit 0 N-S, bit 1 E-W) and the driver
+		// waiting there longest. A cell is read as empty until stamped with the current survey.
+		readonly List<TrafficCar>[] onTile = new List<TrafficCar>[Size * Size];
+		readonly byte[] blocked = new byte[Size * Size];
+		readonly byte[] gateRoads = new byte[Size * Size];
+		readonly TrafficCar[] gateFirst = new TrafficCar[Size * Size];
+		readonly int[] stamp = new int[Size * Size];
+		int survey = 1;
+
+		// The band's centre, radius and road tiles, the frame it last jumped, after which the slots
+		// refill it, and the commuters on the roads.
+		Vector2Int band;
+		int bandRadius, bandRoads;
+		bool banded;
+		int jumpFrame, driving;
+		readonly Plane[] frustum = new Plane[6];
+		bool viewed;
 
 		[RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
 		static void Install()
@@ -63,6 +111,7 @@ namespace VRopter.Traffic
 		void OnDestroy()
 		{
 			GameEvents.OnCityLoaded -= OnCityLoaded;
+			foreach (var car in cars) Unlist(car);
 			if (Instance == this) Instance = null;
 		}
 
@@ -78,14 +127,16 @@ namespace VRopter.Traffic
 			Pathfinder = new RoadPathfinder(graph);
 			Network = network;
 			models = new TrafficModels(network.TileWorldSize);
-			foreach (var car in new List<TrafficCar>(sirens.Keys)) SetSiren(car, null);
+			foreach (var car in cars) Unlist(car);
 			cars.Clear();
 			commuters = 0;
+			banded = false;
 			MissionVehicles.Reset();
 			var dispatch = GetComponent<EmergencyDispatch>();
 			if (dispatch == null) dispatch = gameObject.AddComponent<EmergencyDispatch>();
 			dispatch.Init(xbld, this);
 			ready = true;
+			Restore(WorldSave.Take(ChunkTag));
 		}
 
 		// A fixed-rate gate: true once for every TickSeconds of dt added up. At most one tick is
@@ -103,13 +154,75 @@ namespace VRopter.Traffic
 			if (!ready) return;
 			Network.Refresh();
 			float dt = Time.deltaTime;
+			Survey();
 			if (OriginalTick(ref clock, dt)) SpawnCommuters();
 			for (int i = cars.Count - 1; i >= 0; i--)
-				if (cars[i].alive) Drive(cars[i], dt);
+				if (i < cars.Count && cars[i].alive) Drive(cars[i], dt);
 			foreach (var siren in sirens)
 				if (siren.Value.anchor != null) siren.Value.anchor.transform.position = siren.Key.worldPosition;
 			Draw();
 		}
+
+		// --- the survey ---
+
+		int Cell(Vector2Int t)
+		{
+			int i = Mathf.Clamp(t.x, 0, Size - 1) * Size + Mathf.Clamp(t.y, 0, Size - 1);
+			if (stamp[i] != survey)
+			{
+				stamp[i] = survey;
+				onTile[i]?.Clear();
+				blocked[i] = gateRoads[i] = 0;
+				gateFirst[i] = null;
+			}
+			return i;
+		}
+
+		void Note(TrafficCar car)
+		{
+			int i = Cell(car.MissionTile);
+			(onTile[i] ??= new List<TrafficCar>()).Add(car);
+		}
+
+		void Survey()
+		{
+			survey++;
+			speeders = driving = 0;
+			foreach (var car in cars)
+			{
+				if (!car.alive) continue;
+				car.yielding = false;
+				if (car.kind == CarKind.Commuter) driving++;
+				if (car.speeder && !car.speederReleased) speeders++;
+				Note(car);
+				if (car.highway) continue;
+				if (!car.Free && car.kind == CarKind.Commuter)
+					blocked[Cell(car.tile)] |= (byte)((1 << car.dIn) | (1 << car.dOut));
+				if (IsJunction(car.tile)) gateRoads[Cell(car.tile)] |= Road(car.dIn);
+				else if (car.gateArrival >= 0f)
+				{
+					int j = Cell(car.gateJunction);
+					if (car.ticket != 0) gateRoads[j] |= Road(car.dOut);
+					else if (gateFirst[j] == null || Earlier(car, gateFirst[j])) gateFirst[j] = car;
+				}
+			}
+			// The cars ahead of a unit with its siren on pull over and let it by.
+			foreach (var unit in sirens.Keys)
+			{
+				var ahead = CarAhead(unit, out _);
+				if (ahead != null && !ahead.Special) ahead.yielding = true;
+			}
+		}
+
+		static byte Road(int heading) => (byte)(1 << (heading >> 1));
+
+		static bool Earlier(TrafficCar a, TrafficCar b) =>
+			a.gateArrival < b.gateArrival || a.gateArrival == b.gateArrival && a.gateCoin < b.gateCoin;
+
+		bool IsJunction(Vector2Int t) =>
+			TrafficNetwork.InCity(t.x, t.y) && TrafficNetwork.IsJunctionByte(Network.TileByte(t.x, t.y));
+
+		static int Ring(Vector2Int a, Vector2Int b) => Mathf.Max(Mathf.Abs(a.x - b.x), Mathf.Abs(a.y - b.y));
 
 		// --- driving ---
 
@@ -117,15 +230,19 @@ namespace VRopter.Traffic
 		{
 			car.age += dt;
 			if (car.forcedYield > 0f) car.forcedYield -= dt;
-			if (car.stopRequest) { car.stopRequest = false; car.halted = car.haltedByPolice = true; }
-			// TODO(traffic): following the car ahead (blockedTime, carBlocker), junction tickets and
-			// gates, jams, burning and rolled cars, speeders and criminals, and PedestrianTraffic.RoomAhead.
+			if (car.stopRequest) { car.stopRequest = false; Halt(car, true); }
+			if (!Incidents(car, dt)) return;
 			float target = car.PulledOver || !car.Free ? 0f
 				: !car.highway && TrafficNetwork.IsFastByte(Network.TileByte(car.tile.x, car.tile.y)) ? car.fastCruise
 				: car.cruise;
 			// An arrived unit brakes to a stop in the middle of its last tile.
 			if (car.arrived) target = Mathf.Min(target, Mathf.Sqrt(2f * Braking * car.DistanceToStop));
-			car.speed = Mathf.MoveTowards(car.speed, target, (target > car.speed ? Acceleration : Braking) * dt);
+			// It brakes to stop short of what is ahead: a car, a junction's stop line, people.
+			float room = Room(car);
+			if (room < float.PositiveInfinity) target = Mathf.Min(target, Mathf.Sqrt(2f * Braking * Mathf.Max(0f, room)));
+			Wait(car, target, dt);
+			car.speed = room <= 0f ? 0f
+				: Mathf.MoveTowards(car.speed, target, (target > car.speed ? Acceleration : Braking) * dt);
 			if (car.arrived && car.DistanceToStop <= 1e-3f) car.speed = 0f;
 			car.curbOffset = Mathf.MoveTowards(car.curbOffset, car.PulledOver ? PullOverOffset : 0f, PullOverOffset * 2f * dt);
 			if (car.speed > 0f && !car.Advance(Network, car.speed * dt))
@@ -139,7 +256,110 @@ namespace VRopter.Traffic
 			Place(car);
 		}
 
-		// A car with no way on: a commuter is taken away, a unit's car dies and the dispatcher drops it.
+		// The room in tiles before the car must stand: behind the car ahead, at a junction's
+		// stop line until it is let on, short of people in its lane.
+		float Room(TrafficCar car)
+		{
+			var ahead = CarAhead(car, out float room);
+			car.carBlocker = room < Gap ? ahead : null;
+			if (!car.highway)
+				room = Mathf.Min(room, PedestrianTraffic.RoomAhead(car.position, car.forward, car.halfLength, car.speed));
+			return Mathf.Min(room, Gate(car, room));
+		}
+
+		// The nearest car ahead in the car's lane, and the gap to it; a unit passes cars pulled over.
+		TrafficCar CarAhead(TrafficCar car, out float gap)
+		{
+			gap = float.PositiveInfinity;
+			TrafficCar found = null;
+			var t = car.MissionTile;
+			for (int x = t.x - 1; x <= t.x + 1; x++)
+				for (int y = t.y - 1; y <= t.y + 1; y++)
+				{
+					if (!TrafficNetwork.InCity(x, y)) continue;
+					var list = onTile[Cell(new Vector2Int(x, y))];
+					if (list == null) continue;
+					foreach (var other in list)
+					{
+						if (other == car || !other.alive || other.highway != car.highway) continue;
+						if (car.kind == CarKind.Emergency && other.PulledOver) continue;
+						var d = other.position - car.position;
+						float along = Vector2.Dot(d, car.forward);
+						if (along <= 0f || along > LookAhead) continue;
+						float side = Mathf.Abs(car.forward.x * d.y - car.forward.y * d.x);
+						if (side > (car.highway ? HighwayLaneHalf : LaneHalf + along * LaneBend)) continue;
+						// Oncoming cars are in the other lane; a car crossing in front is waited for.
+						if (Vector2.Dot(other.forward, car.forward) < (car.highway ? 0.7f : -0.2f)) continue;
+						float g = along - car.halfLength - other.halfLength - Gap;
+						if (g < gap) { gap = g; found = other; }
+					}
+				}
+			return found;
+		}
+
+		// A driver coming up to a junction asks for a ticket at the stop line and waits there
+		// until its road is let on: the road of the driver waiting longest when the junction is
+		// clear, and more of the road already on it until the other road has waited GateTurn.
+		// Units carry a ticket always; speeders and fleeing criminals run the junction.
+		float Gate(TrafficCar car, float room)
+		{
+			car.atGate = false;
+			if (car.highway || car.ticket != 0 || RunsJunctions(car)) return float.PositiveInfinity;
+			var next = car.NextTile(Network);
+			if (next == car.tile || !IsJunction(next)) return float.PositiveInfinity;
+			float line = car.Remaining - car.halfLength;
+			if (line > GateReach) return float.PositiveInfinity;
+			if (car.gateArrival < 0f || car.gateJunction != next)
+			{
+				car.gateArrival = Time.time;
+				car.gateJunction = next;
+				car.gateCoin = Random.value;
+			}
+			int j = Cell(next);
+			byte road = Road(car.dOut);
+			var first = gateFirst[j];
+			bool firstHere = first == null || first == car || Road(first.dOut) == road;
+			bool admit = gateRoads[j] == 0 ? firstHere
+				: (gateRoads[j] & ~road) == 0 && (firstHere || Time.time - first.gateArrival < GateTurn);
+			if (!admit || room < GateRoom)
+			{
+				car.atGate = true;
+				return line;
+			}
+			car.ticket = 1;
+			gateRoads[j] |= road;
+			return float.PositiveInfinity;
+		}
+
+		// Held up time and jams. A car waiting JamSeconds is stuck, with the jam of the car ahead;
+		// a stuck car moves on JamHold after the jam ahead of it has gone.
+		void Wait(TrafficCar car, float target, float dt)
+		{
+			bool held = target < Crawl && car.Free && !car.PulledOver && !car.arrived;
+			car.blockedTime = held ? car.blockedTime + dt : 0f;
+			if (car.jammed)
+			{
+				if (car.carBlocker != null && car.carBlocker.jammed) car.jamTimer = JamHold;
+				else if ((car.jamTimer -= dt) <= 0f) { car.jammed = false; car.jamTimer = 0f; }
+			}
+			else if (car.blockedTime > JamSeconds && car.kind == CarKind.Commuter && !car.speeder && !car.criminal)
+			{
+				bool behind = car.carBlocker != null && car.carBlocker.jammed;
+				Jam(car, behind ? car.carBlocker.eventId : car.eventId);
+				if (!behind) Debug.Log($"Traffic: a jam at {car.MissionTile}");
+			}
+		}
+
+		void Jam(TrafficCar car, int eventId)
+		{
+			car.jammed = true;
+			car.jamTimer = JamHold;
+			car.blockedTime = 0f;
+			car.eventId = eventId;
+		}
+
+		// A car with no way on: a commuter waits to come back, a unit's car dies and the dispatcher
+		// drops it.
 		void Lose(TrafficCar car)
 		{
 			if (car.kind == CarKind.Emergency)
@@ -148,7 +368,7 @@ namespace VRopter.Traffic
 				car.speed = 0f;
 				return;
 			}
-			Remove(car);
+			Kill(car);
 		}
 
 		void Place(TrafficCar car)
@@ -156,6 +376,7 @@ namespace VRopter.Traffic
 			var front = Network.ToWorld(car.FrontAxle, car.heightFront);
 			var back = Network.ToWorld(car.BackAxle, car.heightBack);
 			car.worldPosition = (front + back) * 0.5f;
+			car.node.position = SimSpace.FromWorld(car.worldPosition);
 			var along = front - back;
 			if (along.sqrMagnitude < 1e-10f)
 				along = Network.Grid.TransformDirection(TrafficNetwork.ToLocal(car.forward, 0f));
@@ -169,8 +390,19 @@ namespace VRopter.Traffic
 			models.BeginFrame();
 			var scale = Vector3.one * (Network.TileWorldSize / 16f);
 			foreach (var car in cars)
-				if (car.alive && car.variant >= 0 && car.hasRotation)
-					models.Add(car.variant, Matrix4x4.TRS(car.worldPosition, car.rotation * models[car.variant].modelFix, scale));
+			{
+				if (!car.alive || car.variant < 0 || !car.hasRotation) continue;
+				var variant = models[car.variant];
+				var at = car.worldPosition;
+				var rotation = car.rotation;
+				// A rolled car lies on its roof.
+				if (car.rolled)
+				{
+					rotation *= Quaternion.Euler(0f, 0f, 180f);
+					at += Network.Grid.up * (variant.body.max.y * scale.y);
+				}
+				models.Add(car.variant, Matrix4x4.TRS(at, rotation * variant.modelFix, scale));
+			}
 			var centre = Network.ToWorld(new Vector2(TrafficNetwork.Size * 0.5f, TrafficNetwork.Size * 0.5f), 0f);
 			models.Draw(new Bounds(centre, Vector3.one * (Network.TileWorldSize * TrafficNetwork.Size * 2f)));
 		}
@@ -184,56 +416,185 @@ namespace VRopter.Traffic
 			car.halfWidth = variant >= 0 ? models[variant].halfWidth : DefaultHalfWidth;
 			car.cruise = kind == CarKind.Emergency ? EmergencyCruise : Cruise * Random.Range(0.85f, 1.15f);
 			car.fastCruise = car.cruise * FastFactor;
+			car.node = new SimNode
+			{
+				owner = car, radius = car.halfLength * SimSpace.UnitsPerTile, height = CarHeight,
+				interact = (mode, source, eventId, param) => Touched(car, mode, eventId, param)
+			};
 			return car;
 		}
 
-		void Add(TrafficCar car)
+		// A placed car into the world: evaluated, placed, a node of the simulation.
+		void Enlist(TrafficCar car)
 		{
 			car.Evaluate(Network);
 			Place(car);
-			cars.Add(car);
-			if (car.kind != CarKind.Emergency) commuters++;
+			Note(car);
+			SimNodes.Add(car.node);
 		}
 
-		void Remove(TrafficCar car)
+		// Out of the world: no node, no mission vehicle, no siren.
+		void Unlist(TrafficCar car)
 		{
 			SetSiren(car, null);
-			car.alive = false;
-			if (cars.Remove(car) && car.kind != CarKind.Emergency) commuters--;
+			if (car.node != null) SimNodes.Remove(car.node);
 			MissionVehicles.Unregister(car);
 		}
 
-		// Tops the commuters up to the set number on spawn tiles, a few a tick, and takes the
-		// oldest away when the number is turned down.
+		// Taken away for good, a commuter's slot with it.
+		void Remove(TrafficCar car)
+		{
+			Unlist(car);
+			car.alive = false;
+			if (cars.Remove(car) && car.kind != CarKind.Emergency) commuters--;
+		}
+
+		// A commuter gone from the world; its slot brings a new car after the respawn wait.
+		void Kill(TrafficCar car)
+		{
+			Unlist(car);
+			car.alive = false;
+			car.speed = 0f;
+			car.killedFrame = Time.frameCount;
+			car.respawnTimer = Random.Range(RespawnMin, RespawnMax);
+		}
+
+		// Keeps TrafficSettings' number of commuter slots, taking away waiting slots and then the
+		// ordinary cars when the number is turned down. A car outside the band round the camera
+		// (one a mission holds excepted), or one to go once out of sight, is killed; a slot whose
+		// respawn wait is over brings a new car on the band's outer rings, or anywhere in the band
+		// for a slot never filled or killed before the camera jumped.
 		void SpawnCommuters()
 		{
-			// TODO(traffic): the original's spawning: a band round the camera, respawn timers
-			// (respawnTimer), highway cars (PlaceHighway) and speeders when TrafficSettings.Speeders.
 			int wanted = Mathf.Max(0, TrafficSettings.CarCount);
-			for (int i = 0; i < cars.Count && commuters > wanted; i++)
-				if (cars[i].kind != CarKind.Emergency && !cars[i].Special) Remove(cars[i--]);
+			for (int pass = 0; pass < 2 && commuters > wanted; pass++)
+				for (int i = cars.Count - 1; i >= 0 && commuters > wanted; i--)
+					if (cars[i].kind != CarKind.Emergency && (pass == 0 ? !cars[i].alive : !cars[i].Special))
+						Remove(cars[i]);
+			for (; commuters < wanted; commuters++) cars.Add(new TrafficCar { kind = CarKind.Commuter });
 			if (!models.HasCars) return;
-			if (spawnVersion != Graph.Version)
+
+			MissionWorld.CameraTile(out int cx, out int cy);
+			var centre = new Vector2Int(cx, cy);
+			int radius = Mathf.Max(MinBand, Mathf.CeilToInt(Mathf.Sqrt(wanted / BandDensity) * 0.5f));
+			if (!banded || Ring(centre, band) > radius) jumpFrame = Time.frameCount;
+			if (!banded || centre != band || radius != bandRadius) CountRoads(centre, radius);
+			band = centre;
+			bandRadius = radius;
+			banded = true;
+			var eye = Camera.main;
+			viewed = eye != null;
+			if (viewed) GeometryUtility.CalculateFrustumPlanes(eye, frustum);
+
+			int tries = SpawnsPerTick;
+			for (int i = 0; i < cars.Count; i++)
 			{
-				spawnVersion = Graph.Version;
-				spawnTiles.Clear();
-				for (int x = 0; x < TrafficNetwork.Size; x++)
-					for (int y = 0; y < TrafficNetwork.Size; y++)
-						if (TrafficNetwork.IsSpawnByte(Network.TileByte(x, y)) && Network.ExitMask(x, y) != 0)
-							spawnTiles.Add(new Vector2Int(x, y));
+				var car = cars[i];
+				if (car.kind == CarKind.Emergency) continue;
+				if (car.alive)
+				{
+					if (car.age > CullGrace && (car.eventId < 0 && Ring(car.MissionTile, band) > bandRadius + BandMargin
+					    || car.despawnOffscreen && !OnScreen(car)))
+						Kill(car);
+					continue;
+				}
+				if ((car.respawnTimer -= TickSeconds) > 0f || tries <= 0 || driving >= bandRoads * PerRoad) continue;
+				tries--;
+				var fresh = Spawn(car.killedFrame < jumpFrame);
+				if (fresh == null) car.respawnTimer = RespawnMin;
+				else
+				{
+					cars[i] = fresh;
+					driving++;
+				}
 			}
-			for (int n = 0; n < SpawnsPerTick && commuters < wanted && spawnTiles.Count > 0; n++)
+			if (TrafficSettings.Speeders && speeders < MaxSpeeders && Random.Range(0, SpeederOdds) == 0) RollSpeeder();
+		}
+
+		void CountRoads(Vector2Int centre, int radius)
+		{
+			bandRoads = 0;
+			for (int x = centre.x - radius; x <= centre.x + radius; x++)
+				for (int y = centre.y - radius; y <= centre.y + radius; y++)
+					if (Network.ExitMask(x, y) != 0 || Network.IsHighwayBlock(x >> 1, y >> 1)) bandRoads++;
+		}
+
+		bool OnScreen(TrafficCar car) => viewed && GeometryUtility.TestPlanesAABB(frustum,
+			new Bounds(car.worldPosition, Vector3.one * (car.halfLength * 2f * Network.TileWorldSize)));
+
+		// A new commuter on a road tile (or highway block) of the band, with room round it;
+		// null when the tries found none.
+		TrafficCar Spawn(bool anywhere)
+		{
+			for (int attempt = 0; attempt < 8; attempt++)
 			{
-				var tile = spawnTiles[Random.Range(0, spawnTiles.Count)];
-				int mask = Network.ExitMask(tile.x, tile.y);
-				int pick = Random.Range(0, TrafficNetwork.CountBits(mask)), d = 0;
-				for (; d < 4; d++)
-					if ((mask & (1 << d)) != 0 && pick-- == 0) break;
-				int variant = models.RandomCar();
-				if (variant < 0) continue;
-				var car = NewCar(CarKind.Commuter, variant, null);
-				if (car.PlaceSurface(Network, tile, d)) Add(car);
+				var car = SpawnAt(BandTile(anywhere));
+				if (car != null) return car;
 			}
+			return null;
+		}
+
+		Vector2Int BandTile(bool anywhere)
+		{
+			if (anywhere)
+				return band + new Vector2Int(Random.Range(-bandRadius, bandRadius + 1), Random.Range(-bandRadius, bandRadius + 1));
+			int depth = bandRadius - Random.Range(0, BandEdge);
+			int along = Random.Range(-depth, depth + 1);
+			switch (Random.Range(0, 4))
+			{
+				case 0: return band + new Vector2Int(depth, along);
+				case 1: return band + new Vector2Int(-depth, along);
+				case 2: return band + new Vector2Int(along, depth);
+				default: return band + new Vector2Int(along, -depth);
+			}
+		}
+
+		TrafficCar SpawnAt(Vector2Int t)
+		{
+			if (!TrafficNetwork.InCity(t.x, t.y)) return null;
+			var block = new Vector2Int(t.x >> 1, t.y >> 1);
+			bool highway = Network.IsHighwayBlock(block.x, block.y);
+			int mask = highway ? Network.BlockExitMask(block.x, block.y)
+				: TrafficNetwork.IsSpawnByte(Network.TileByte(t.x, t.y)) ? Network.ExitMask(t.x, t.y) : 0;
+			if (mask == 0) return null;
+			int variant = models.RandomCar();
+			if (variant < 0) return null;
+			var car = NewCar(CarKind.Commuter, variant, null);
+			int d = RandomBit(mask);
+			// A car comes onto a junction only while no road is on it.
+			bool junction = !highway && IsJunction(t);
+			if (junction && gateRoads[Cell(t)] != 0) return null;
+			if (!(highway ? car.PlaceHighway(Network, block, d, Random.Range(0, TrafficNetwork.HighwayLanes.Length))
+			              : car.PlaceSurface(Network, t, d)))
+				return null;
+			car.Evaluate(Network);
+			if (Crowded(car)) return null;
+			if (junction) gateRoads[Cell(t)] |= Road(d);
+			Enlist(car);
+			return car;
+		}
+
+		static int RandomBit(int mask)
+		{
+			int pick = Random.Range(0, TrafficNetwork.CountBits(mask)), d = 0;
+			for (; d < 4; d++)
+				if ((mask & (1 << d)) != 0 && pick-- == 0) break;
+			return d;
+		}
+
+		bool Crowded(TrafficCar car)
+		{
+			var t = car.MissionTile;
+			for (int x = t.x - 1; x <= t.x + 1; x++)
+				for (int y = t.y - 1; y <= t.y + 1; y++)
+				{
+					var list = TrafficNetwork.InCity(x, y) ? onTile[Cell(new Vector2Int(x, y))] : null;
+					if (list == null) continue;
+					foreach (var other in list)
+						if (other.alive && other.highway == car.highway && (other.position - car.position).sqrMagnitude < SpawnRoom * SpawnRoom)
+							return true;
+				}
+			return false;
 		}
 
 		// A dispatcher's unit placed in the middle of route[0], heading for route[1], with the route
@@ -258,7 +619,8 @@ namespace VRopter.Traffic
 			if (!car.PlaceSurface(Network, start, d)) return null;
 			car.SetRoute(route, 0);
 			car.arrived = route.Count == 1;
-			Add(car);
+			Enlist(car);
+			cars.Add(car);
 			MissionVehicles.Register(model == TrafficModels.Ambulance ? MissionVehicles.Ambulance
 				: model == TrafficModels.PoliceCar ? MissionVehicles.Police
 				: model == TrafficModels.FireTruck ? MissionVehicles.FireTruck : -1, car);
@@ -290,14 +652,15 @@ namespace VRopter.Traffic
 		public void ReverseCar(TrafficCar car) => car.TryReverse(Network);
 
 		// Whether a unit may drive from one node to the next: the lane network has that exit and it
-		// reaches that node.
+		// reaches that node, and no wreck or jam holds up that way out of the first tile (a unit
+		// may still drive onto such a tile, the scene of a car fire, say).
 		public bool CanEmergencyTraverse(RoadNode from, RoadNode to)
 		{
-			// TODO(traffic): also refuse a tile blocked by a wreck or a jam.
 			var f = from.gridPosition;
 			var step = to.gridPosition - f;
 			int d = TrafficNetwork.DirFromVector(new Vector2(step.x, step.y));
-			return Network.HasExit(f.x, f.y, d) && Network.ExitSpan(f.x, f.y, d) == Mathf.Abs(step.x) + Mathf.Abs(step.y);
+			return (blocked[Cell(f)] & (1 << d)) == 0
+				&& Network.HasExit(f.x, f.y, d) && Network.ExitSpan(f.x, f.y, d) == Mathf.Abs(step.x) + Mathf.Abs(step.y);
 		}
 
 		// --- the dispatcher's orders ---
@@ -341,17 +704,6 @@ namespace VRopter.Traffic
 					other.forcedYield = Mathf.Max(other.forcedYield, YieldSeconds);
 		}
 
-		public void PoliceChase(TrafficCar car, Vector2Int tile)
-		{
-			// TODO(traffic): the chased car's flight (criminalState, criminalTimer) as the police close in.
-		}
-
-		// The target stops at once and stays halted.
-		public void PoliceStopOrder(TrafficCar target)
-		{
-			if (target != null) target.stopRequest = true;
-		}
-
 		// --- queries ---
 
 		public TrafficCar FirstCarAt(Vector2Int tile)
@@ -371,7 +723,7 @@ namespace VRopter.Traffic
 			{
 				if (!car.alive || !(car.speeder && !car.speederReleased || car.criminal && car.criminalState < 4)) continue;
 				var t = car.MissionTile;
-				if (Mathf.Max(Mathf.Abs(t.x - near.x), Mathf.Abs(t.y - near.y)) > radius) continue;
+				if (Ring(t, near) > radius) continue;
 				int cost = SimSpace.OctagonTiles(near.x, near.y, t.x, t.y);
 				if (cost < bestCost) { bestCost = cost; best = car; }
 			}
@@ -381,22 +733,16 @@ namespace VRopter.Traffic
 		// The nearest burning car within rings tiles (chessboard) of a sim point.
 		public TrafficCar FindBurningCar(Vector3 near, int rings)
 		{
-			int tx = SimSpace.TileX(near), ty = SimSpace.TileY(near);
+			var at = new Vector2Int(SimSpace.TileX(near), SimSpace.TileY(near));
 			TrafficCar best = null;
 			int bestRing = int.MaxValue;
 			foreach (var car in cars)
 			{
 				if (!car.alive || !car.burning) continue;
-				var t = car.MissionTile;
-				int ring = Mathf.Max(Mathf.Abs(t.x - tx), Mathf.Abs(t.y - ty));
+				int ring = Ring(car.MissionTile, at);
 				if (ring <= rings && ring < bestRing) { bestRing = ring; best = car; }
 			}
 			return best;
-		}
-
-		public static void SaveChunks(List<WorldSave.Chunk> chunks)
-		{
-			// TODO(traffic): the cars of a saved game (the original's traffic chunks).
 		}
 	}
 }
