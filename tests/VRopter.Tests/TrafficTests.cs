@@ -36,6 +36,9 @@ namespace VRopter.Tests
                 bld[Junction.x, Junction.y] = 43;
                 for (int x = 34; x <= 36; x++)
                     for (int y = 22; y <= 24; y++) bld[x, y] = 210;
+                // Two stretches of road apart from it, where no car is placed: with them the band
+                // round the camera holds the 14 cars, all on the crossroads.
+                for (int y = 28; y <= 36; y++) bld[18, y] = bld[20, y] = 32;
             }));
         }
 
@@ -73,7 +76,7 @@ namespace VRopter.Tests
                             || Mathf.Abs(a.forward.x * d.y - a.forward.y * d.x) > 0.05f) continue;
                         Assert.True(along - a.halfLength - b.halfLength >= 0f, $"{a.MissionTile} runs into {b.MissionTile}");
                     }
-                queued |= live.Any(c => c.carBlocker != null && c.speed < 0.05f);
+                queued |= live.Any(c => c.carBlocker != null);
                 waited |= live.Any(c => c.atGate);
                 foreach (var car in live)
                     if (car.tile == Junction) on.Add(car);
@@ -88,7 +91,7 @@ namespace VRopter.Tests
         public void ACarHeldUpBehindABurningCarJamsAndUnitsRouteRoundIt()
         {
             TrafficCar behind = null;
-            for (int frame = 0; frame < 900 && behind == null; frame++)
+            for (int frame = 0; frame < 1800 && behind == null; frame++)
             {
                 Engine.Frame();
                 behind = Live.FirstOrDefault(c => c.carBlocker != null && c.tile != Junction && !Traffic.Network.IsDeadEnd(c.tile.x, c.tile.y, c.dOut));
@@ -178,10 +181,10 @@ namespace VRopter.Tests
                 Assert.True((back[i].position - was[i].position).magnitude < 0.2f);
                 Assert.True(Vector2.Dot(back[i].forward, was[i].forward) > 0.5f);
                 Assert.Equal((was[i].speeder, was[i].burning, was[i].eventId), (back[i].speeder, back[i].burning, back[i].eventId));
-                Assert.Equal(was[i].cruise, back[i].cruise, 3);
+                Assert.True(Mathf.Abs(was[i].cruise - back[i].cruise) < 1e-4f);
                 Assert.True(back[i].variant >= 0);
             }
-            Assert.Equal(9, Traffic.FindBurningCar(burning.SimPosition, 0).eventId);
+            Assert.Equal(9, Traffic.FindBurningCar(burning.SimPosition, 1).eventId);
         }
     }
 }

@@ -40,19 +40,19 @@ namespace VRopter.Traffic
 		const float LookAhead = 1f, LaneHalf = 0.09f, LaneBend = 0.3f, HighwayLaneHalf = 0.15f, Gap = 0.06f;
 		// Slower than this, in tiles a second, a car is held up.
 		const float Crawl = 0.05f;
-		// A driver this far from a junction's stop line, in tiles, asks to cross, and crosses only
-		// with this much room behind the car ahead; a road waiting this long, in seconds, is let
-		// onto the junction next.
-		const float GateReach = 0.4f, GateRoom = 0.5f, GateTurn = 2.5f;
-		// A car held up this long is stuck in a jam, and stays stuck this long once the way ahead
-		// is clear, in seconds.
-		const float JamSeconds = 20f, JamHold = 45f;
+		// A driver this far from a junction's stop line, in tiles, asks to cross (and does not
+		// while a car stands in its lane ahead, so as not to stop on the junction); a road waiting
+		// this long, in seconds, is let onto the junction next.
+		const float GateReach = 0.4f, GateTurn = 2.5f;
+		// A car held up JamSeconds is stuck in a jam; it drives on once the way ahead has been
+		// open JamRoom tiles for JamRestart seconds.
+		const float JamSeconds = 20f, JamRestart = 2f, JamRoom = 0.25f;
 		// The commuters drive within a band of tiles round the camera (chessboard): at least
 		// MinBand tiles, wide enough to hold BandDensity of them a tile, and no more than PerRoad
 		// a road tile of it. Past the margin they are taken away and come back after a respawn
 		// wait, on the outer BandEdge rings.
 		const int MinBand = 12, BandMargin = 2, BandEdge = 3;
-		const float BandDensity = 0.4f, PerRoad = 1f;
+		const float BandDensity = 0.4f, PerRoad = 0.6f;
 		const float RespawnMin = 0.5f, RespawnMax = 2.5f;
 		// Tiles kept clear round a new car.
 		const float SpawnRoom = 0.45f;
@@ -240,7 +240,7 @@ namespace VRopter.Traffic
 			// It brakes to stop short of what is ahead: a car, a junction's stop line, people.
 			float room = Room(car);
 			if (room < float.PositiveInfinity) target = Mathf.Min(target, Mathf.Sqrt(2f * Braking * Mathf.Max(0f, room)));
-			Wait(car, target, dt);
+			Wait(car, target, room, dt);
 			car.speed = room <= 0f ? 0f
 				: Mathf.MoveTowards(car.speed, target, (target > car.speed ? Acceleration : Braking) * dt);
 			if (car.arrived && car.DistanceToStop <= 1e-3f) car.speed = 0f;
@@ -264,7 +264,7 @@ namespace VRopter.Traffic
 			car.carBlocker = room < Gap ? ahead : null;
 			if (!car.highway)
 				room = Mathf.Min(room, PedestrianTraffic.RoomAhead(car.position, car.forward, car.halfLength, car.speed));
-			return Mathf.Min(room, Gate(car, room));
+			return Mathf.Min(room, Gate(car, ahead != null && ahead.speed < Crawl));
 		}
 
 		// The nearest car ahead in the car's lane, and the gap to it; a unit passes cars pulled over.
@@ -301,7 +301,7 @@ namespace VRopter.Traffic
 		// until its road is let on: the road of the driver waiting longest when the junction is
 		// clear, and more of the road already on it until the other road has waited GateTurn.
 		// Units carry a ticket always; speeders and fleeing criminals run the junction.
-		float Gate(TrafficCar car, float room)
+		float Gate(TrafficCar car, bool standing)
 		{
 			car.atGate = false;
 			if (car.highway || car.ticket != 0 || RunsJunctions(car)) return float.PositiveInfinity;
@@ -321,7 +321,7 @@ namespace VRopter.Traffic
 			bool firstHere = first == null || first == car || Road(first.dOut) == road;
 			bool admit = gateRoads[j] == 0 ? firstHere
 				: (gateRoads[j] & ~road) == 0 && (firstHere || Time.time - first.gateArrival < GateTurn);
-			if (!admit || room < GateRoom)
+			if (!admit || standing)
 			{
 				car.atGate = true;
 				return line;
@@ -331,16 +331,16 @@ namespace VRopter.Traffic
 			return float.PositiveInfinity;
 		}
 
-		// Held up time and jams. A car waiting JamSeconds is stuck, with the jam of the car ahead;
-		// a stuck car moves on JamHold after the jam ahead of it has gone.
-		void Wait(TrafficCar car, float target, float dt)
+		// Held up time and jams. A car waiting JamSeconds is stuck, with the jam of the car ahead
+		// (its event, if any); a stuck car moves on a while after the way ahead has opened.
+		void Wait(TrafficCar car, float target, float room, float dt)
 		{
 			bool held = target < Crawl && car.Free && !car.PulledOver && !car.arrived;
 			car.blockedTime = held ? car.blockedTime + dt : 0f;
 			if (car.jammed)
 			{
-				if (car.carBlocker != null && car.carBlocker.jammed) car.jamTimer = JamHold;
-				else if ((car.jamTimer -= dt) <= 0f) { car.jammed = false; car.jamTimer = 0f; }
+				car.jamTimer = room > JamRoom ? car.jamTimer + dt : 0f;
+				if (car.jamTimer >= JamRestart) car.jammed = false;
 			}
 			else if (car.blockedTime > JamSeconds && car.kind == CarKind.Commuter && !car.speeder && !car.criminal)
 			{
@@ -353,7 +353,7 @@ namespace VRopter.Traffic
 		void Jam(TrafficCar car, int eventId)
 		{
 			car.jammed = true;
-			car.jamTimer = JamHold;
+			car.jamTimer = 0f;
 			car.blockedTime = 0f;
 			car.eventId = eventId;
 		}
@@ -461,7 +461,7 @@ namespace VRopter.Traffic
 
 		// Keeps TrafficSettings' number of commuter slots, taking away waiting slots and then the
 		// ordinary cars when the number is turned down. A car outside the band round the camera
-		// (one a mission holds excepted), or one to go once out of sight, is killed; a slot whose
+		// (one a mission holds excepted; see Reach), or one to go once out of sight, is killed; a slot whose
 		// respawn wait is over brings a new car on the band's outer rings, or anywhere in the band
 		// for a slot never filled or killed before the camera jumped.
 		void SpawnCommuters()
@@ -493,7 +493,7 @@ namespace VRopter.Traffic
 				if (car.kind == CarKind.Emergency) continue;
 				if (car.alive)
 				{
-					if (car.age > CullGrace && (car.eventId < 0 && Ring(car.MissionTile, band) > bandRadius + BandMargin
+					if (car.age > CullGrace && (car.eventId < 0 && Ring(car.MissionTile, band) > Reach(car)
 					    || car.despawnOffscreen && !OnScreen(car)))
 						Kill(car);
 					continue;
@@ -518,6 +518,10 @@ namespace VRopter.Traffic
 				for (int y = centre.y - radius; y <= centre.y + radius; y++)
 					if (Network.ExitMask(x, y) != 0 || Network.IsHighwayBlock(x >> 1, y >> 1)) bandRoads++;
 		}
+
+		// How far from the band's centre a car may drive: a speeder or criminal on the run, for
+		// the player to chase, twice as far as the others.
+		int Reach(TrafficCar car) => (bandRadius + BandMargin) * (OnTheRun(car) ? 2 : 1);
 
 		bool OnScreen(TrafficCar car) => viewed && GeometryUtility.TestPlanesAABB(frustum,
 			new Bounds(car.worldPosition, Vector3.one * (car.halfLength * 2f * Network.TileWorldSize)));
@@ -706,12 +710,21 @@ namespace VRopter.Traffic
 
 		// --- queries ---
 
+		// The car on a tile: a dispatcher's unit before the others there.
 		public TrafficCar FirstCarAt(Vector2Int tile)
 		{
+			TrafficCar first = null;
 			foreach (var car in cars)
-				if (car.alive && car.MissionTile == tile) return car;
-			return null;
+				if (car.alive && car.MissionTile == tile)
+				{
+					if (car.kind == CarKind.Emergency) return car;
+					first ??= car;
+				}
+			return first;
 		}
+
+		// A speeder not yet let go, or a criminal not yet given up or arrested.
+		static bool OnTheRun(TrafficCar car) => car.speeder && !car.speederReleased || car.criminal && car.criminalState < 4;
 
 		// The nearest speeder or criminal still on the run within radius tiles (chessboard), by
 		// the dispatcher's octile estimate.
@@ -721,7 +734,7 @@ namespace VRopter.Traffic
 			int bestCost = int.MaxValue;
 			foreach (var car in cars)
 			{
-				if (!car.alive || !(car.speeder && !car.speederReleased || car.criminal && car.criminalState < 4)) continue;
+				if (!car.alive || !OnTheRun(car)) continue;
 				var t = car.MissionTile;
 				if (Ring(t, near) > radius) continue;
 				int cost = SimSpace.OctagonTiles(near.x, near.y, t.x, t.y);
