@@ -54,6 +54,14 @@ namespace VRopter.Tests
 
         static List<TrafficCar> Live => Traffic.Cars.Where(c => c.alive).ToList();
 
+        /// <summary>The car nearest the junction made a speeder, as a speeder event makes one.</summary>
+        static TrafficCar Speeder()
+        {
+            TrafficCar car = Live.OrderBy(c => (c.position - new Vector2(Junction.x, Junction.y)).sqrMagnitude).First();
+            (car.speeder, car.eventId) = (true, 5);
+            return car;
+        }
+
         [Fact]
         public void CarsFollowEachOtherAndTakeTheJunctionARoadAtATime()
         {
@@ -123,11 +131,31 @@ namespace VRopter.Tests
         }
 
         [Fact]
+        public void AJamAnEventHoldsClearsOnlyWhenThePoliceCome()
+        {
+            Engine.Frames(60);
+            // A traffic jam event on a car's tile jams it.
+            TrafficCar car = Speeder();
+            car.speeder = false;
+            car.eventId = MissionSystem.CreateIncident(MissionType.TrafficJam);
+            MissionSystem.RaiseCoords(0, car.eventId, car.MissionTile.x, car.MissionTile.y);
+            car.jammed = true;
+            Engine.Frames(150);
+            Assert.True(car.jammed);
+            Assert.Equal(0f, car.speed);
+
+            EmergencyDispatch.Instance.DispatchTo(EmergencyDispatch.Service.Police, car.MissionTile);
+            for (int frame = 0; frame < 900 && car.jammed; frame++) Engine.Frame();
+            Assert.False(car.jammed);
+            Assert.Contains(Traffic.Cars, c => c.alive && c.model == TrafficModels.PoliceCar
+                && Mathf.Max(Mathf.Abs(c.MissionTile.x - car.MissionTile.x), Mathf.Abs(c.MissionTile.y - car.MissionTile.y)) <= 1);
+        }
+
+        [Fact]
         public void APoliceChaseCatchesASpeeder()
         {
             Engine.Frames(60);
-            TrafficCar speeder = Traffic.StartSpeeder(Junction, 5);
-            Assert.True(speeder.speeder);
+            TrafficCar speeder = Speeder();
 
             // The pilot keeps the lamp on the speeder and calls the chase (F4).
             var heli = MissionWorld.Helicopter;
@@ -159,7 +187,7 @@ namespace VRopter.Tests
         public void ASavedGameBringsTheCarsBack()
         {
             for (int frame = 0; frame < 300 && Live.Count < 14; frame++) Engine.Frame();
-            TrafficCar speeder = Traffic.StartSpeeder(Junction, 5);
+            TrafficCar speeder = Speeder();
             TrafficCar burning = Live.First(c => c != speeder);
             SimNodes.Interact(3, null, burning.node, 9);
             Engine.Frames(1);

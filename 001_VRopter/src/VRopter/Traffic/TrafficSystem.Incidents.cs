@@ -7,16 +7,18 @@ using VRopter.World;
 namespace VRopter.Traffic
 {
 	// The trouble on the roads: speeders, criminals on the run and the police chase, burning and
-	// rolled cars, what a car does when something touches it (fire, water, a missile, the
-	// megaphone), the missions' ways of starting such trouble, and the cars of a saved game.
+	// rolled cars, jams a mission holds, what a car does when something touches it (fire, water,
+	// a missile, falling wreckage, the megaphone), and the cars of a saved game. A mission makes
+	// its own trouble by setting a car's fields (speeder, jammed, burning) and its eventId.
 	public partial class TrafficSystem
 	{
 		// A car's height in sim units, as things touching it see it.
 		const float CarHeight = 8f;
 		// While fewer than MaxSpeeders are about, one tick in SpeederOdds makes a commuter a
-		// speeder; it drives SpeederFactor faster. A halted speeder no police car is near drives on
-		// after ReleaseSeconds.
-		const int SpeederOdds = 1200, MaxSpeeders = 1;
+		// speeder; while no criminal is about, one in CriminalOdds of the cars coming into the
+		// band from outside it is a criminal. A speeder drives SpeederFactor faster; halted, with
+		// no police car near, it drives on after ReleaseSeconds.
+		const int SpeederOdds = 1200, MaxSpeeders = 1, CriminalOdds = 300;
 		const float SpeederFactor = 1.3f, ReleaseSeconds = 40f;
 		// A criminal within ChaseRadius tiles of a chasing police car flees for FleeSeconds at
 		// FleeFactor its pace; a fleeing car the police comes within CatchDistance tiles of stops.
@@ -29,17 +31,15 @@ namespace VRopter.Traffic
 		const float BurnSeconds = 60f, DouseSeconds = 1.5f, FlameSeconds = 0.5f;
 		// The node flag of something burning, as the emitters and the helicopter know it.
 		const int Torching = 4096;
-		// Interaction modes: the megaphone, fire, water, a missile, the train; and the megaphone's
-		// "stop criminal".
-		const int Megaphone = 2, Incendiary = 3, Water = 4, Missile = 7, TrainHit = 10;
+		// Interaction modes: falling wreckage, the megaphone, fire, water, a missile, the train;
+		// and the megaphone's "stop criminal".
+		const int Wreckage = 0, Megaphone = 2, Incendiary = 3, Water = 4, Missile = 7, TrainHit = 10;
 		const int StopCriminal = 1;
-		// How far from its tile a mission looks for a car, in tiles (chessboard).
-		const int StartRadius = 8;
 		// A car restored or just placed is not taken away for being outside the band this soon, in
 		// seconds, while the camera finds its place.
 		const float CullGrace = 1f;
 
-		int speeders;
+		int speeders, criminals;
 
 		// The car's own trouble for a frame; false when it has burnt out and gone.
 		bool Incidents(TrafficCar car, float dt)
@@ -51,18 +51,18 @@ namespace VRopter.Traffic
 				return true;
 			}
 			if (car.speeder) Speeding(car, dt);
-			if (car.criminal) Fleeing(car, dt);
+			if (car.criminal) Running(car, dt);
+			if (car.burning) car.node.flags |= Torching;
 			return true;
 		}
 
-		static void Pace(TrafficCar car, float factor)
-		{
-			car.cruise *= factor;
-			car.fastCruise *= factor;
-		}
+		// How much faster than its own pace a car drives: a speeder, a criminal in flight.
+		static float Pace(TrafficCar car) =>
+			car.speeder && !car.speederReleased && !car.halted ? SpeederFactor : Fleeing(car) ? FleeFactor : 1f;
 
-		static bool RunsJunctions(TrafficCar car) =>
-			car.speeder && !car.halted || car.criminal && (car.criminalState == 1 || car.criminalState == 2);
+		static bool Fleeing(TrafficCar car) => car.criminal && (car.criminalState == 1 || car.criminalState == 2);
+
+		static bool RunsJunctions(TrafficCar car) => Pace(car) > 1f;
 
 		// Pulled over, by the police or otherwise; a criminal holds there.
 		static void Halt(TrafficCar car, bool byPolice)
@@ -70,32 +70,33 @@ namespace VRopter.Traffic
 			car.haltedByPolice |= byPolice;
 			if (car.halted) return;
 			car.halted = true;
-			if (car.criminal && car.criminalState < 3)
-			{
-				if (car.criminalState > 0) Pace(car, 1f / FleeFactor);
-				car.criminalState = 3;
-			}
+			if (car.criminal && car.criminalState < 3) car.criminalState = 3;
 			if (car.speeder || car.criminal)
 				Debug.Log($"Traffic: the {(car.speeder ? "speeder" : "criminal")} at {car.MissionTile} is stopped");
 		}
 
-		// The first ordinary car on the surface roads from a random slot on.
+		// Now and then an ordinary car on the surface roads, the first from a random slot on,
+		// turns speeder.
 		void RollSpeeder()
 		{
+			if (!TrafficSettings.Speeders || speeders >= MaxSpeeders || Random.Range(0, SpeederOdds) != 0) return;
 			for (int n = 0, i = Random.Range(0, cars.Count); n < cars.Count; n++, i = (i + 1) % cars.Count)
 				if (cars[i].alive && cars[i].kind == CarKind.Commuter && !cars[i].Special && !cars[i].highway)
 				{
-					MakeSpeeder(cars[i], -1);
+					cars[i].speeder = true;
+					Debug.Log($"Traffic: a speeder at {cars[i].MissionTile}");
 					return;
 				}
 		}
 
-		void MakeSpeeder(TrafficCar car, int eventId)
+		// A new car from outside the band, on the surface roads, is a criminal now and then.
+		void RollCriminal(TrafficCar car)
 		{
-			car.speeder = true;
-			car.eventId = eventId;
-			Pace(car, SpeederFactor);
-			Debug.Log($"Traffic: a speeder at {car.MissionTile}");
+			if (car.highway || criminals > 0 || Random.Range(0, CriminalOdds) != 0) return;
+			car.criminal = true;
+			criminals++;
+			MissionVehicles.Register(MissionVehicles.Criminal, car);
+			Debug.Log($"Traffic: a criminal at {car.MissionTile}");
 		}
 
 		// A speeder let go, or left halted with no police near, drives on as an ordinary car and
@@ -105,30 +106,29 @@ namespace VRopter.Traffic
 			if (!car.speederReleased)
 			{
 				car.speederStill = car.halted ? car.speederStill + dt : 0f;
-				if (car.speederStill > ReleaseSeconds && !PoliceNear(car)) car.speederReleased = true;
+				if (car.speederStill > ReleaseSeconds && !PoliceNear(car, ChaseRadius)) car.speederReleased = true;
 				return;
 			}
 			car.speeder = false;
 			car.wasSpeeder = true;
 			car.halted = car.haltedByPolice = false;
 			car.despawnOffscreen = true;
-			Pace(car, 1f / SpeederFactor);
 			Debug.Log($"Traffic: the speeder at {car.MissionTile} drives on");
 		}
 
-		bool PoliceNear(TrafficCar car)
+		bool PoliceNear(TrafficCar car, int radius)
 		{
 			foreach (var unit in cars)
-				if (unit.alive && unit.model == TrafficModels.PoliceCar && Ring(unit.MissionTile, car.MissionTile) <= ChaseRadius)
+				if (unit.alive && unit.model == TrafficModels.PoliceCar && Ring(unit.MissionTile, car.MissionTile) <= radius)
 					return true;
 			return false;
 		}
 
 		// A criminal runs until its time is up (the shot that stops it); arrested, it is taken
 		// away a while later.
-		static void Fleeing(TrafficCar car, float dt)
+		static void Running(TrafficCar car, float dt)
 		{
-			if (car.criminalState == 1 || car.criminalState == 2)
+			if (Fleeing(car))
 			{
 				if ((car.criminalTimer -= dt) <= 0f) Halt(car, false);
 			}
@@ -177,18 +177,20 @@ namespace VRopter.Traffic
 			car.burnTimer = car.flameTimer = 0f;
 			car.speed = 0f;
 			if (eventId >= 0) car.eventId = eventId;
-			car.node.flags |= Torching;
 			Debug.Log($"Traffic: a car burning at {car.MissionTile}");
 		}
 
-		// What touches a car through its node: fire sets it burning, a missile or the train rolls
-		// it over burning, water puts a fire out bit by bit, and the megaphone's "stop criminal"
-		// pulls a speeder or a criminal over.
-		void Touched(TrafficCar car, int mode, int eventId, int param)
+		// What touches a car through its node: fire or burning wreckage sets it burning, a missile
+		// or the train rolls it over burning, water puts a fire out bit by bit, and the megaphone's
+		// "stop criminal" pulls a speeder or a criminal over.
+		void Touched(TrafficCar car, SimNode source, int mode, int eventId, int param)
 		{
 			if (!car.alive || car.kind == CarKind.Emergency) return;
 			switch (mode)
 			{
+				case Wreckage:
+					if (source != null && (source.flags & Torching) != 0) Ignite(car, eventId);
+					break;
 				case Incendiary:
 					Ignite(car, eventId);
 					break;
@@ -223,7 +225,6 @@ namespace VRopter.Traffic
 			{
 				quarry.criminalState = 1;
 				quarry.criminalTimer = FleeSeconds;
-				Pace(quarry, FleeFactor);
 				Debug.Log($"Traffic: the criminal at {quarry.MissionTile} flees");
 			}
 			else if (quarry.criminal && quarry.criminalState == 1)
@@ -238,45 +239,6 @@ namespace VRopter.Traffic
 		public void PoliceStopOrder(TrafficCar target)
 		{
 			if (target != null) target.stopRequest = true;
-		}
-
-		// --- the missions' trouble ---
-
-		// The ordinary car nearest a tile, within StartRadius tiles, made a speeder; a criminal
-		// the police can chase; set on fire; stuck in a jam with the ordinary cars on its tile. Each
-		// carries the event's id and gives null when no car is near.
-		public TrafficCar StartSpeeder(Vector2Int near, int eventId) => Start(near, car => MakeSpeeder(car, eventId));
-
-		public TrafficCar StartCriminal(Vector2Int near, int eventId) => Start(near, car =>
-		{
-			car.criminal = true;
-			car.eventId = eventId;
-			MissionVehicles.Register(MissionVehicles.Criminal, car);
-		});
-
-		public TrafficCar StartCarFire(Vector2Int near, int eventId) => Start(near, car => Ignite(car, eventId));
-
-		public TrafficCar StartJam(Vector2Int near, int eventId) => Start(near, car =>
-		{
-			foreach (var other in cars)
-				if (other.alive && other.kind == CarKind.Commuter && !other.Special && other.MissionTile == car.MissionTile)
-					Jam(other, eventId);
-			Jam(car, eventId);
-			Debug.Log($"Traffic: a jam at {car.MissionTile}");
-		});
-
-		TrafficCar Start(Vector2Int near, System.Action<TrafficCar> start)
-		{
-			TrafficCar best = null;
-			int bestCost = int.MaxValue;
-			foreach (var car in cars)
-			{
-				if (!car.alive || car.kind != CarKind.Commuter || car.Special || Ring(car.MissionTile, near) > StartRadius) continue;
-				int cost = SimSpace.OctagonTiles(near.x, near.y, car.MissionTile.x, car.MissionTile.y);
-				if (cost < bestCost) { bestCost = cost; best = car; }
-			}
-			if (best != null) start(best);
-			return best;
 		}
 
 		// --- saved games ---

@@ -187,13 +187,14 @@ namespace VRopter.Traffic
 		void Survey()
 		{
 			survey++;
-			speeders = driving = 0;
+			speeders = criminals = driving = 0;
 			foreach (var car in cars)
 			{
 				if (!car.alive) continue;
 				car.yielding = false;
 				if (car.kind == CarKind.Commuter) driving++;
 				if (car.speeder && !car.speederReleased) speeders++;
+				if (car.criminal && car.criminalState < 6) criminals++;
 				Note(car);
 				if (car.highway) continue;
 				if (!car.Free && car.kind == CarKind.Commuter)
@@ -233,8 +234,8 @@ namespace VRopter.Traffic
 			if (car.stopRequest) { car.stopRequest = false; Halt(car, true); }
 			if (!Incidents(car, dt)) return;
 			float target = car.PulledOver || !car.Free ? 0f
-				: !car.highway && TrafficNetwork.IsFastByte(Network.TileByte(car.tile.x, car.tile.y)) ? car.fastCruise
-				: car.cruise;
+				: (!car.highway && TrafficNetwork.IsFastByte(Network.TileByte(car.tile.x, car.tile.y)) ? car.fastCruise
+				: car.cruise) * Pace(car);
 			// An arrived unit brakes to a stop in the middle of its last tile.
 			if (car.arrived) target = Mathf.Min(target, Mathf.Sqrt(2f * Braking * car.DistanceToStop));
 			// It brakes to stop short of what is ahead: a car, a junction's stop line, people.
@@ -331,31 +332,26 @@ namespace VRopter.Traffic
 			return float.PositiveInfinity;
 		}
 
-		// Held up time and jams. A car waiting JamSeconds is stuck, with the jam of the car ahead
-		// (its event, if any); a stuck car moves on a while after the way ahead has opened.
+		// Held up time and jams. A car waiting JamSeconds is stuck in a jam (the first of it is
+		// logged), and moves on once the way ahead has been open a while; but a jam a live event
+		// holds (the car's eventId) lasts until a police car comes to it.
 		void Wait(TrafficCar car, float target, float room, float dt)
 		{
 			bool held = target < Crawl && car.Free && !car.PulledOver && !car.arrived;
 			car.blockedTime = held ? car.blockedTime + dt : 0f;
 			if (car.jammed)
 			{
-				car.jamTimer = room > JamRoom ? car.jamTimer + dt : 0f;
-				if (car.jamTimer >= JamRestart) car.jammed = false;
+				if (car.eventId >= 0 && MissionSystem.Find(car.eventId) != null)
+					car.jammed = !PoliceNear(car, 1);
+				else if ((car.jamTimer = room > JamRoom ? car.jamTimer + dt : 0f) >= JamRestart)
+					car.jammed = false;
 			}
 			else if (car.blockedTime > JamSeconds && car.kind == CarKind.Commuter && !car.speeder && !car.criminal)
 			{
-				bool behind = car.carBlocker != null && car.carBlocker.jammed;
-				Jam(car, behind ? car.carBlocker.eventId : car.eventId);
-				if (!behind) Debug.Log($"Traffic: a jam at {car.MissionTile}");
+				car.jammed = true;
+				car.jamTimer = car.blockedTime = 0f;
+				if (car.carBlocker == null || !car.carBlocker.jammed) Debug.Log($"Traffic: a jam at {car.MissionTile}");
 			}
-		}
-
-		void Jam(TrafficCar car, int eventId)
-		{
-			car.jammed = true;
-			car.jamTimer = 0f;
-			car.blockedTime = 0f;
-			car.eventId = eventId;
 		}
 
 		// A car with no way on: a commuter waits to come back, a unit's car dies and the dispatcher
@@ -419,7 +415,7 @@ namespace VRopter.Traffic
 			car.node = new SimNode
 			{
 				owner = car, radius = car.halfLength * SimSpace.UnitsPerTile, height = CarHeight,
-				interact = (mode, source, eventId, param) => Touched(car, mode, eventId, param)
+				interact = (mode, source, eventId, param) => Touched(car, source, mode, eventId, param)
 			};
 			return car;
 		}
@@ -508,7 +504,7 @@ namespace VRopter.Traffic
 					driving++;
 				}
 			}
-			if (TrafficSettings.Speeders && speeders < MaxSpeeders && Random.Range(0, SpeederOdds) == 0) RollSpeeder();
+			RollSpeeder();
 		}
 
 		void CountRoads(Vector2Int centre, int radius)
@@ -526,14 +522,16 @@ namespace VRopter.Traffic
 		bool OnScreen(TrafficCar car) => viewed && GeometryUtility.TestPlanesAABB(frustum,
 			new Bounds(car.worldPosition, Vector3.one * (car.halfLength * 2f * Network.TileWorldSize)));
 
-		// A new commuter on a road tile (or highway block) of the band, with room round it;
-		// null when the tries found none.
+		// A new commuter on a road tile (or highway block) of the band, with room round it (one
+		// coming in on its outer rings may be a criminal); null when the tries found none.
 		TrafficCar Spawn(bool anywhere)
 		{
 			for (int attempt = 0; attempt < 8; attempt++)
 			{
 				var car = SpawnAt(BandTile(anywhere));
-				if (car != null) return car;
+				if (car == null) continue;
+				if (!anywhere) RollCriminal(car);
+				return car;
 			}
 			return null;
 		}
