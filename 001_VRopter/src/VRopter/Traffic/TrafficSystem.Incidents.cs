@@ -52,7 +52,6 @@ namespace VRopter.Traffic
 			}
 			if (car.speeder) Speeding(car, dt);
 			if (car.criminal) Running(car, dt);
-			if (car.burning) car.node.flags |= Torching;
 			return true;
 		}
 
@@ -157,6 +156,7 @@ namespace VRopter.Traffic
 		// Smoke rises from a burning car until it has burnt out and goes.
 		bool Burn(TrafficCar car, float dt)
 		{
+			car.node.flags |= Torching;
 			car.burnTimer += dt;
 			if ((car.flameTimer -= dt) <= 0f)
 			{
@@ -248,11 +248,10 @@ namespace VRopter.Traffic
 
 		// One chunk a commuter on the roads (little-endian): s16 tile x and y as files count tiles
 		// (127 - t; a highway car's block), u8 heading out, u8 highway lane, u8 criminal state, u8
-		// heading in, s32
-		// flags @8 (highway, speeder, let go, was a speeder, criminal, burning, rolled, jammed,
-		// halted, by the police, to go out of sight), s32 event @12, the position @16 in the
-		// original's 16.16 axes, 16.16 speed, cruise, burn, jam, flight and halted times @28..48,
-		// s16 paint band @52 and the model's name @54.
+		// heading in, s32 flags @8 (highway, speeder, let go, was a speeder, criminal, burning,
+		// rolled, jammed, halted, by the police, to go out of sight), s32 event @12, the position
+		// @16 in the original's 16.16 axes, 16.16 speed, cruise, burn, jam, flight and halted
+		// times @28..48, s16 paint band @52 and the model's name @54.
 		public static void SaveChunks(List<WorldSave.Chunk> chunks)
 		{
 			var traffic = Instance;
@@ -310,7 +309,6 @@ namespace VRopter.Traffic
 				Enlist(car);
 				cars.Add(car);
 				commuters++;
-				if (car.burning) car.node.flags |= Torching;
 				if (car.criminal) MissionVehicles.Register(MissionVehicles.Criminal, car);
 			}
 		}
