@@ -15,8 +15,9 @@ using static VRopter.Tests.GameFolder;
 namespace VRopter.Tests
 {
     // The test city (CityTests) with a crossroads by the airport, its junction at (32, 20), and a
-    // police station beside it, driven by the model folder's cars: 14 commuters spawned round the
-    // camera as the game spawns them, no speeders unless a test makes one.
+    // police station beside it, and a highway loop away from it, driven by the model folder's
+    // cars: 14 commuters spawned round the camera as the game spawns them, no speeders unless a
+    // test makes one.
     public sealed class TrafficTests : IDisposable
     {
         static readonly Vector2Int Junction = new Vector2Int(32, 20);
@@ -39,6 +40,9 @@ namespace VRopter.Tests
                 // Two stretches of road apart from it, where no car is placed: with them the band
                 // round the camera holds the 14 cars, all on the crossroads.
                 for (int y = 28; y <= 36; y++) bld[18, y] = bld[20, y] = 32;
+                // A highway loop two tiles wide, far from the airport, (60, 60) to (71, 71).
+                for (int a = 60; a <= 71; a++)
+                    foreach (int b in new[] { 60, 61, 70, 71 }) bld[a, b] = bld[b, a] = 97;
             }));
         }
 
@@ -93,6 +97,29 @@ namespace VRopter.Tests
             Assert.Equal(14, Live.Count);
             Assert.True(queued, "queued"); Assert.True(waited, "waited");
             Assert.True(crossed.Count >= 2);
+        }
+
+        [Fact]
+        public void CarsComeToTheHighwayWhereTheHelicopterFliesAndKeepToIt()
+        {
+            Engine.Frames(60);
+            Assert.DoesNotContain(Live, c => c.highway);
+            // The pilot flies over the loop; the cars round the airport are left behind and new
+            // ones fill the band round the camera, on the highway.
+            MissionWorld.Helicopter.transform.position = MissionWorld.TileToWorld(66, 66, 30f);
+            var moved = new Dictionary<TrafficCar, Vector2>();
+            for (int frame = 0; frame < 600; frame++)
+            {
+                Engine.Frame();
+                foreach (var car in Live.Where(c => c.highway))
+                {
+                    Assert.True(TrafficNetwork.IsHighwayByte(Traffic.Network.TileByte(car.MissionTile.x, car.MissionTile.y)));
+                    if (!moved.ContainsKey(car)) moved[car] = car.position;
+                }
+            }
+            Assert.DoesNotContain(Live, c => !c.highway);
+            Assert.True(moved.Count >= 5);
+            Assert.All(Live, c => Assert.True((c.position - moved[c]).magnitude > 1f));
         }
 
         [Fact]

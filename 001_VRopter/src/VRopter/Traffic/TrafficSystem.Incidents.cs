@@ -16,8 +16,8 @@ namespace VRopter.Traffic
 		const float CarHeight = 8f;
 		// While fewer than MaxSpeeders are about, one tick in SpeederOdds makes a commuter a
 		// speeder; while no criminal is about, one in CriminalOdds of the cars coming into the
-		// band from outside it is a criminal. A speeder drives SpeederFactor faster; halted, with
-		// no police car near, it drives on after ReleaseSeconds.
+		// band from outside it is a criminal. A speeder drives SpeederFactor faster. Halted, with
+		// no police car near, a speeder or a criminal drives on after ReleaseSeconds.
 		const int SpeederOdds = 1200, MaxSpeeders = 1, CriminalOdds = 300;
 		const float SpeederFactor = 1.3f, ReleaseSeconds = 40f;
 		// A criminal within ChaseRadius tiles of a chasing police car flees for FleeSeconds at
@@ -69,7 +69,7 @@ namespace VRopter.Traffic
 			car.haltedByPolice |= byPolice;
 			if (car.halted) return;
 			car.halted = true;
-			if (car.criminal && car.criminalState < 3) car.criminalState = 3;
+			if (car.criminal && car.criminalState < 3) (car.criminalState, car.holdTimer) = (3, 0f);
 			if (car.speeder || car.criminal)
 				Debug.Log($"Traffic: the {(car.speeder ? "speeder" : "criminal")} at {car.MissionTile} is stopped");
 		}
@@ -123,13 +123,23 @@ namespace VRopter.Traffic
 			return false;
 		}
 
-		// A criminal runs until its time is up (the shot that stops it); arrested, it is taken
-		// away a while later.
-		static void Running(TrafficCar car, float dt)
+		// A criminal runs until its time is up (the shot that stops it). Stopped and left alone
+		// with no police car near for ReleaseSeconds, it leaves; arrested, it is taken away a
+		// while later; either goes once out of sight.
+		void Running(TrafficCar car, float dt)
 		{
 			if (Fleeing(car))
 			{
 				if ((car.criminalTimer -= dt) <= 0f) Halt(car, false);
+			}
+			else if (car.criminalState == 3)
+			{
+				car.holdTimer = PoliceNear(car, ChaseRadius) ? 0f : car.holdTimer + dt;
+				if (car.holdTimer < ReleaseSeconds) return;
+				car.criminalState = 5;
+				car.halted = car.haltedByPolice = false;
+				car.despawnOffscreen = true;
+				Debug.Log($"Traffic: the criminal at {car.MissionTile} gets away");
 			}
 			else if (car.criminalState == 6 && (car.holdTimer -= dt) <= 0f)
 				car.despawnOffscreen = true;

@@ -457,9 +457,9 @@ namespace VRopter.Traffic
 
 		// Keeps TrafficSettings' number of commuter slots, taking away waiting slots and then the
 		// ordinary cars when the number is turned down. A car outside the band round the camera
-		// (one a mission holds excepted; see Reach), or one to go once out of sight, is killed; a slot whose
-		// respawn wait is over brings a new car on the band's outer rings, or anywhere in the band
-		// for a slot never filled or killed before the camera jumped.
+		// (see Reach; one a mission holds excepted), or one to go once out of sight, is killed. A
+		// slot whose respawn wait is over brings a new car on the band's outer rings, or anywhere
+		// in the band for a slot never filled or killed by the time the camera last jumped.
 		void SpawnCommuters()
 		{
 			int wanted = Mathf.Max(0, TrafficSettings.CarCount);
@@ -496,7 +496,7 @@ namespace VRopter.Traffic
 				}
 				if ((car.respawnTimer -= TickSeconds) > 0f || tries <= 0 || driving >= bandRoads * PerRoad) continue;
 				tries--;
-				var fresh = Spawn(car.killedFrame < jumpFrame);
+				var fresh = Spawn(car.killedFrame <= jumpFrame);
 				if (fresh == null) car.respawnTimer = RespawnMin;
 				else
 				{
