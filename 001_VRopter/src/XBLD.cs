@@ -16,7 +16,9 @@ public class XBLD : IFFSection
     /// <summary> World size of a tile: the grid's scale. </summary>
     public const float TileSize = 16f;
     /// <summary> Bytes from here up are buildings. </summary>
-    const byte FirstBuilding = 112;
+    public const byte FirstBuilding = 112;
+    /// <summary> Trees, which burn as buildings do and leave a burnt tree, each alone on its tile (FireSystem). </summary>
+    const byte FirstTree = 6, LastTree = 12;
     /// <summary> Zone-grid corner bits: the file's top corner is the building's far corner on the grid. </summary>
     const byte TopCorner = 0x10, AnyCorner = 0xF0;
     /// <summary> The model every building byte takes from an object file without one per byte. </summary>
@@ -257,12 +259,14 @@ public class XBLD : IFFSection
 
     /// <summary>
     /// The anchor of the building covering a tile: its far corner (highest x and y), from which the
-    /// footprint, at most 4x4, reaches back. False off the map and on tiles without a building.
+    /// footprint, at most 4x4, reaches back; a tree is its own anchor. False off the map and on
+    /// tiles without a building or a tree.
     /// </summary>
     public bool TryGetBuildingAt(int x, int y, out Vector2Int anchor)
     {
         anchor = new Vector2Int(x, y);
-        if (!SimSpace.OnMap(x, y) || bytes[x, y] < FirstBuilding) return false;
+        if (!SimSpace.OnMap(x, y)) return false;
+        if (bytes[x, y] < FirstBuilding) return bytes[x, y] >= FirstTree && bytes[x, y] <= LastTree;
         // Without zone data no corners are known, so each tile stands alone.
         if (ZoneGrid == null) return true;
         byte b = bytes[x, y];

@@ -171,7 +171,7 @@ namespace VRopter.Tests
         public void EventsTakeARecordAndALogLineUntilThePoolIsFull()
         {
             int free = MissionSystem.Capacity - MissionSystem.Records.Count(r => r.live);
-            int riot = MissionSystem.Create(40, 41, MissionType.Riot);
+            int riot = MissionSystem.CreateIncident(MissionType.Riot);
             MissionLog.Entry logged = MissionLog.Entries[^1];
             Assert.Equal((MissionLog.MissionStarted, riot, 571 - 570), (logged.type, logged.eventId, logged.a));
             // Code 0 moves the event, code 30 sets its second tile.
@@ -183,8 +183,8 @@ namespace VRopter.Tests
             // A road does not burn: the fire does not start, and its record goes back to the pool.
             Assert.Equal(-1, MissionSystem.Create(10, 12, MissionType.BuildingFire));
             Assert.Same(logged, MissionLog.Entries[^1]);
-            for (int i = 1; i < free; i++) Assert.NotEqual(-1, MissionSystem.Create(0, 0, MissionType.Medevac));
-            Assert.Equal(-1, MissionSystem.Create(0, 0, MissionType.Medevac));
+            for (int i = 1; i < free; i++) Assert.NotEqual(-1, MissionSystem.CreateIncident(MissionType.Medevac));
+            Assert.Equal(-1, MissionSystem.CreateIncident(MissionType.Medevac));
         }
     }
 }

@@ -68,6 +68,13 @@ namespace VRopter.Tests
 
         public void Dispose()
         {
+            Forget();
+            game.Dispose();
+        }
+
+        /// <summary>Forgets the models and textures loaded, so the next test's city reads its own folder.</summary>
+        internal static void Forget()
+        {
             MAX.objectsDict.Clear();
             MAX.objectIndiceNames = Array.Empty<string>();
             MAX.colors = null;
@@ -76,7 +83,6 @@ namespace VRopter.Tests
             Textures.images.Clear();
             typeof(OriginalArt).GetField("palette", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             typeof(CityTextureArray).GetField("material", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            game.Dispose();
         }
 
         // Sheets (256 x 256) at the given images, 1 x 1 images elsewhere. A sheet's pixel is 16 + its cell,

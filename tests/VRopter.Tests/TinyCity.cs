@@ -99,7 +99,7 @@ namespace VRopter.Tests
             return walker;
         }
 
-        static string Stub(string file, [CallerFilePath] string here = "") =>
+        internal static string Stub(string file, [CallerFilePath] string here = "") =>
             Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs", "GameData", file);
     }
 }

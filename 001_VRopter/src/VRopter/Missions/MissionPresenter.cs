@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using UnityEngine;
 using VRopter.UI;
 
 namespace VRopter.Missions {
@@ -16,6 +17,16 @@ public static class MissionPresenter {
 	public static void Status(int stringId) {
 		string text = GameStrings.Get(stringId, "");
 		if (text.Length > 0) HudMessages.Show(text);
+	}
+
+	/// <summary>
+	/// Tells the player a line of the missions: on the ticker and in the log, and on the status
+	/// line too when it matters (an event opened or ended).
+	/// </summary>
+	public static void Tell(string line, bool status) {
+		HudTicker.Add(line);
+		Debug.Log("Missions: " + line);
+		if (status) HudMessages.Enqueue(line);
 	}
 
 	/// <summary>

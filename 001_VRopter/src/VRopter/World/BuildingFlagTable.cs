@@ -1,4 +1,5 @@
 using UnityEngine;
+using VRopter.People;
 using VRopter2K.MAX;
 
 namespace VRopter.World

@@ -1,0 +1,202 @@
+using System;
+using System.IO;
+using System.Linq;
+using StandIn;
+using UnityEngine;
+using VRopter.Fire;
+using VRopter.Hangar;
+using VRopter.Menus;
+using VRopter.Missions;
+using Xunit;
+
+namespace VRopter.Tests
+{
+    // The missions on Tiny, or on the test city (CityTests) whose two 2x2 buildings burn.
+    public sealed class MissionTests
+    {
+        /// <summary>The test city with the stub's models, so its buildings stand and burn; the models
+        /// are forgotten afterwards.</summary>
+        sealed class Burnable : IDisposable
+        {
+            public readonly TinyCity Game = new TinyCity(city: CityTests.CityFile(), files: root =>
+            {
+                // The models and the city art they are drawn with.
+                foreach (string file in new[] { "x/sim3d.max", "bmp/sim3d.bmp", "bmp/sky.bmp", "bmp/skydark.bmp" })
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, file)));
+                    File.Copy(TinyCity.Stub(file), Path.Combine(root, file));
+                }
+            });
+
+            public void Dispose()
+            {
+                Game.Dispose();
+                ModelFolder.Forget();
+            }
+        }
+
+        /// <summary>Waters every flame of the event until none is left, as the cannon's hits do.</summary>
+        static void PutOut(int eventId)
+        {
+            for (int n = 0; n < 100 && FireSystem.LiveFlames().Any(f => f.eventId == eventId); n++)
+            {
+                foreach (var f in FireSystem.LiveFlames().Where(f => f.eventId == eventId).ToList())
+                    FireSystem.Douse(f.tx, f.ty, f.pos, 0.5f);
+                Engine.Frames(1);
+            }
+            Engine.Frames(2);
+        }
+
+        static MissionLog.Entry Logged(int type, int eventId) => MissionLog.Entries.Last(e => e.type == type && e.eventId == eventId);
+
+        [Fact]
+        public void TheSchedulerOpensAFireThatPaysWhenPutOutAndEnds()
+        {
+            var (interval, maxEasy, weights) = (MissionTweaks.EasyInterval, MissionTweaks.MaxEasy, Session.UserWeights.ToArray());
+            (MissionTweaks.EasyInterval, MissionTweaks.MaxEasy) = (2f, 2);
+            try
+            {
+                using var city = new Burnable();
+                // Fire only: a building fire or a crash every second or so, at most two at once.
+                new[] { 100, 0, 0, 0, 0, 0, 0 }.CopyTo(Session.UserWeights, 0);
+                for (int n = 0; n < 30 && MissionSystem.FindEventOfType(MissionType.BuildingFire) < 0; n++)
+                {
+                    Engine.Frames(30);
+                    Assert.InRange(MissionSystem.Records.Count(r => r.live), 0, 2);
+                }
+                MissionRecord fire = MissionSystem.Find(MissionSystem.FindEventOfType(MissionType.BuildingFire));
+                Assert.True(FireSystem.IsTileBurning(fire.x, fire.y));
+                Logged(MissionLog.MissionStarted, fire.eventId);
+
+                int id = fire.eventId, cash = Session.Cash, score = Session.Score;
+                PutOut(id);
+                Assert.Null(MissionSystem.Find(id));
+                Assert.False(FireSystem.IsTileBurning(fire.x, fire.y));
+                // A 2x2 building is worth twice the fire's points and money, and each flame doused
+                // and the building saved are paid on the spot.
+                MissionLog.Entry ended = Logged(MissionLog.MissionEnded, id);
+                Assert.Equal((2 * MissionTweaks.FireEndPoints, 2 * MissionTweaks.FireEndMoney), (ended.b, ended.c));
+                Assert.Equal(score + 2 * MissionTweaks.FireEndPoints, Session.Score);
+                Assert.Equal(cash + 2 * MissionTweaks.FireEndMoney + fire.flamesDoused * MissionTweaks.FlameDousedMoney
+                    + MissionTweaks.BuildingSavedMoney, Session.Cash);
+            }
+            finally
+            {
+                (MissionTweaks.EasyInterval, MissionTweaks.MaxEasy) = (interval, maxEasy);
+                weights.CopyTo(Session.UserWeights, 0);
+            }
+        }
+
+        [Fact]
+        public void TheCodesKeepTheBooksPayAndEndTheirEvents()
+        {
+            using var game = new TinyCity();
+            int cash = Session.Cash, score = Session.Score;
+
+            // A fire's books: its award comes with its building, a spreading flame and a building
+            // burned down come off it; a doused flame is paid at once. As much put out as burned out wins.
+            int fire = MissionSystem.CreateIncident(MissionType.BuildingFire);
+            MissionSystem.Raise(35, fire, 300, true);
+            MissionSystem.Raise(34, fire, 200, true);
+            MissionSystem.Raise(1, fire, silent: true);
+            MissionSystem.Raise(1, fire);
+            MissionSystem.Raise(2, fire);
+            MissionSystem.Raise(3, fire);
+            MissionSystem.Raise(4, fire);
+            Assert.Equal(cash + MissionTweaks.FlameDousedMoney, Session.Cash);
+            Engine.Frames(2);
+            MissionLog.Entry ended = Logged(MissionLog.MissionEnded, fire);
+            int fireMoney = 300 - MissionTweaks.FlameNewPenalty - MissionTweaks.BuildingDestroyedPenalty;
+            Assert.Equal((200, fireMoney), (ended.b, ended.c));
+
+            // A plane down on its own site goes on with its debris; one handed to another event is cancelled.
+            int handed = MissionSystem.CreateIncident(MissionType.PlaneCrash);
+            MissionSystem.Raise(29, handed, 4);
+            Assert.Null(MissionSystem.Find(handed));
+            Logged(MissionLog.MissionCanceled, handed);
+            int crash = MissionSystem.CreateIncident(MissionType.PlaneCrash);
+            MissionSystem.Raise(29, crash, 0);
+            Assert.Equal(MissionType.PlaneCrash | MissionType.Debris, MissionSystem.Find(crash).type);
+            MissionSystem.Raise(7, crash);
+            MissionSystem.Raise(7, crash);
+            MissionSystem.Raise(9, crash);
+            Engine.Frames(2);
+            Assert.NotNull(MissionSystem.Find(crash));
+            MissionSystem.Raise(32, crash);
+            Engine.Frames(2);
+            ended = Logged(MissionLog.MissionEnded, crash);
+            Assert.Equal((MissionTweaks.PlaneCrashPoints, MissionTweaks.PlaneCrashMoney - 2 * MissionTweaks.NewDebrisPenalty), (ended.b, ended.c));
+
+            // A medevac ends when its victim is brought in; one whose victim dies pays nothing.
+            int saved = MissionSystem.CreateIncident(MissionType.Medevac);
+            MissionSystem.Raise(18, saved);
+            int died = MissionSystem.CreateIncident(MissionType.Medevac);
+            MissionSystem.Raise(19, died);
+            Engine.Frames(2);
+            Assert.Equal((MissionTweaks.MedevacEndPoints, MissionTweaks.MedevacEndMoney), (Logged(MissionLog.MissionEnded, saved).b, Logged(MissionLog.MissionEnded, saved).c));
+            Assert.Equal((0, 0), (Logged(MissionLog.MissionEnded, died).b, Logged(MissionLog.MissionEnded, died).c));
+
+            // The city's own code 39 ends the UFO's event with its award.
+            int ufo = MissionSystem.CreateIncident(MissionType.Ufo);
+            MissionSystem.Raise(39, -1);
+            Assert.Null(MissionSystem.Find(ufo));
+
+            Assert.Equal(score + 200 + MissionTweaks.PlaneCrashPoints + MissionTweaks.MedevacEndPoints + MissionTweaks.UfoPoints, Session.Score);
+            Assert.Equal(cash + MissionTweaks.FlameDousedMoney + fireMoney + MissionTweaks.DebrisDousedMoney
+                + MissionTweaks.PlaneCrashMoney - 2 * MissionTweaks.NewDebrisPenalty
+                + MissionTweaks.MedevacIncMoney + MissionTweaks.MedevacEndMoney + MissionTweaks.UfoMoney, Session.Cash);
+        }
+
+        [Fact]
+        public void ARiotNotPutDownFailsOnItsTimer()
+        {
+            float timer = MissionTweaks.RiotTimer;
+            MissionTweaks.RiotTimer = 1f;
+            try
+            {
+                using var game = new TinyCity();
+                int score = Session.Score;
+                int riot = MissionSystem.CreateIncident(MissionType.Riot);
+                for (int i = 0; i < 3; i++) MissionSystem.Raise(11, riot);
+                MissionSystem.Raise(21, riot);
+                Engine.Frames(20);
+                Assert.NotNull(MissionSystem.Find(riot));
+                Engine.Frames(20);
+                Assert.Null(MissionSystem.Find(riot));
+                Assert.Equal(-MissionTweaks.RiotEndPointsPenalty, Logged(MissionLog.MissionEnded, riot).b);
+                Assert.Equal(score - MissionTweaks.RiotEndPointsPenalty, Session.Score);
+            }
+            finally { MissionTweaks.RiotTimer = timer; }
+        }
+
+        [Fact]
+        public void ASavedGameBringsItsLiveEventsBack()
+        {
+            using var city = new Burnable();
+            int fire = MissionSystem.Create(40, 40, MissionType.BuildingFire);
+            int medevac = MissionSystem.CreateIncident(MissionType.Medevac);
+            MissionSystem.RaiseCoords(0, medevac, 12, 34);
+            MissionRecord burning = MissionSystem.Find(fire);
+            var (flames, money, points) = (burning.flames, burning.endMoneyScaled, burning.endPointsScaled);
+            float left = MissionSystem.Find(medevac).timer;
+            string save = Path.Combine(city.Game.Root, "saves", "test.sc2.scu");
+            SaveGame.Save(save);
+
+            Assert.Null(SaveGame.Load(save));
+            GameFlow.ReloadCity();
+            Engine.Frames(2);
+            MissionRecord back = MissionSystem.Find(fire);
+            Assert.Equal((MissionType.BuildingFire, 40, 40, flames, money, points),
+                (back.type, back.x, back.y, back.flames, back.endMoneyScaled, back.endPointsScaled));
+            Assert.Equal((12, 34), (MissionSystem.Find(medevac).x, MissionSystem.Find(medevac).y));
+            Assert.InRange(MissionSystem.Find(medevac).timer, left - 0.2f, left);
+            // New events take ids after the restored ones.
+            Assert.True(MissionSystem.CreateIncident(MissionType.Riot) > medevac);
+
+            // The restored flames still belong to the restored fire, which ends with its award.
+            PutOut(fire);
+            Assert.Null(MissionSystem.Find(fire));
+            Assert.Equal(points, Logged(MissionLog.MissionEnded, fire).b);
+        }
+    }
+}
