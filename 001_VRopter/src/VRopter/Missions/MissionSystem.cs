@@ -29,7 +29,7 @@ public static class MissionSystem {
 	/// <summary>Seconds before the scheduler tries again when an event could not be opened.</summary>
 	const float Retry = 5f;
 	/// <summary>Strings of the award lines and of the city's own events.</summary>
-	const int AwardedString = 542, NoDropString = 544, VehicleString = 545, MissileString = 531;
+	const int AwardedString = 542, MissileString = 543, NoDropString = 544, VehicleString = 545;
 	const string RecordTag = "MSSN", StateTag = "MSST";
 	/// <summary>A saved record is its name in 32 bytes, then each other field in 4, in the order
 	/// MissionRecord declares them.</summary>
@@ -81,8 +81,8 @@ public static class MissionSystem {
 	[RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
 	static void Install() {
 		if (GameFlow.InMenu) return;
-		Reset();
 		MissionTweaks.Load();
+		Reset();
 		if (UnityEngine.Object.FindAnyObjectByType<Driver>() == null)
 			new GameObject("Missions").AddComponent<Driver>();
 	}
