@@ -104,7 +104,13 @@ public static class MissionSystem {
 		var r = Allocate(type);
 		if (r == null) return -1;
 		r.x = x; r.y = y;
-		if (!Start(r)) { cars.Remove(r.eventId); r.Clear(); return -1; }
+		if (!Start(r)) {
+			// The id of an event that never started goes to the next one.
+			if (nextEventId == r.eventId + 1) nextEventId--;
+			cars.Remove(r.eventId);
+			r.Clear();
+			return -1;
+		}
 		Logged(r);
 		return r.eventId;
 	}
@@ -402,6 +408,7 @@ public static class MissionSystem {
 			line = MissionLog.AddMission(MissionLog.MissionEnded, text, r.eventId, points, money);
 		}
 		MissionPresenter.Tell(MissionLog.FormatBody(line), true);
+		Debug.Log($"Missions: event {r.eventId} {(succeeded == null ? "cancelled" : succeeded.Value ? "succeeded" : "failed")}");
 	}
 
 	/// <summary>
