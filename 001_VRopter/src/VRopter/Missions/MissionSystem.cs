@@ -546,11 +546,13 @@ public static class MissionSystem {
 	/// <summary>
 	/// A traffic event follows its car: a speeder is won once pulled over, lost when it gets
 	/// away; a burning car is won when put out, lost when burned out; a jam is won when it clears.
+	/// An event whose car is not found (a saved game without it) is cancelled.
 	/// </summary>
 	static bool? CarOutcome(MissionRecord r) {
-		// A restored event finds its car again by the id the car keeps.
+		// A restored event finds its car again by the id the car keeps; without it, it is cancelled.
 		if (!cars.TryGetValue(r.eventId, out var car)) cars[r.eventId] = car = CarNear(r, c => c.eventId == r.eventId);
-		bool gone = car == null || !car.alive;
+		if (car == null) { End(r, null); return null; }
+		bool gone = !car.alive;
 		if (!gone) (r.x, r.y) = (car.MissionTile.x, car.MissionTile.y);
 		if (r.type == Speeder) return gone ? false : car.halted || car.speederReleased ? true : null;
 		if (!gone && Troubled(car, r.type)) return null;
@@ -602,11 +604,13 @@ public static class MissionSystem {
 			r.name = c.Text(0, NameBytes);
 			nextEventId = Mathf.Max(nextEventId, r.eventId + 1);
 		}
-		if (state == null) return;
-		var s = new ChunkReader(state[0]);
-		nextEventId = Mathf.Max(nextEventId, s.Int(0));
-		schedule = s.Fixed(4);
-		selected = Mathf.Clamp(s.Int(8), -1, Capacity - 1);
+		if (state != null) {
+			var s = new ChunkReader(state[0]);
+			nextEventId = Mathf.Max(nextEventId, s.Int(0));
+			schedule = s.Fixed(4);
+			selected = Mathf.Clamp(s.Int(8), -1, Capacity - 1);
+		}
+		Debug.Log("Missions: restored " + string.Join(", ", pool.Where(r => r.live).Select(r => $"{r.name} at ({r.x}, {r.y})")));
 	}
 
 	/// <summary>Runs the engine each frame in the city scene.</summary>
