@@ -514,14 +514,14 @@ public static class MissionSystem {
 	}
 
 	/// <summary>The UFO in the sky is an event: opened when it shows, on its tile while it flies,
-	/// cancelled when it leaves; shot down it pays (code 39).</summary>
+	/// failed when it leaves; shot down it pays (code 39).</summary>
 	static void WatchUfo() {
 		var ufo = Planes.Ufo;
 		var r = Find(FindEventOfType(Ufo));
 		if (r == null) {
 			if (ufo != null && !ufo.crashing) Create(0, 0, Ufo);
 		}
-		else if (ufo == null) End(r, null);
+		else if (ufo == null) End(r, false);
 		else At(r, ufo.pos);
 	}
 
