@@ -18,7 +18,8 @@ namespace VRopter.Tests
         /// are forgotten afterwards.</summary>
         sealed class Burnable : IDisposable
         {
-            public readonly TinyCity Game = new TinyCity(city: CityTests.CityFile(), files: root =>
+            // A tree (byte 7) stands alone at (20, 20).
+            public readonly TinyCity Game = new TinyCity(city: CityTests.CityFile((bld, zon) => bld[20, 20] = 7), files: root =>
             {
                 // The models and the city art they are drawn with.
                 foreach (string file in new[] { "x/sim3d.max", "bmp/sim3d.bmp", "bmp/sky.bmp", "bmp/skydark.bmp" })
@@ -173,7 +174,8 @@ namespace VRopter.Tests
         public void ASavedGameBringsItsLiveEventsBack()
         {
             using var city = new Burnable();
-            int fire = MissionSystem.Create(40, 40, MissionType.BuildingFire);
+            // Trees burn as buildings do.
+            int fire = MissionSystem.Create(20, 20, MissionType.BuildingFire);
             int medevac = MissionSystem.CreateIncident(MissionType.Medevac);
             MissionSystem.RaiseCoords(0, medevac, 12, 34);
             MissionRecord burning = MissionSystem.Find(fire);
@@ -186,7 +188,7 @@ namespace VRopter.Tests
             GameFlow.ReloadCity();
             Engine.Frames(2);
             MissionRecord back = MissionSystem.Find(fire);
-            Assert.Equal((MissionType.BuildingFire, 40, 40, flames, money, points),
+            Assert.Equal((MissionType.BuildingFire, 20, 20, flames, money, points),
                 (back.type, back.x, back.y, back.flames, back.endMoneyScaled, back.endPointsScaled));
             Assert.Equal((12, 34), (MissionSystem.Find(medevac).x, MissionSystem.Find(medevac).y));
             Assert.InRange(MissionSystem.Find(medevac).timer, left - 0.2f, left);
