@@ -182,7 +182,7 @@ public static class MissionSystem {
 	static bool Start(MissionRecord r) {
 		if (!Begin(r)) return false;
 		var service = (r.type & (BuildingFire | CarFire)) != 0 ? EmergencyDispatch.Service.Fire
-			: (r.type & CrimeMask) != 0 || r.type is Riot or Speeder ? EmergencyDispatch.Service.Police
+			: (r.type & CrimeMask) != 0 || r.type is Riot or Speeder or TrafficJam ? EmergencyDispatch.Service.Police
 			: r.type == Medevac ? EmergencyDispatch.Service.Ambulance : (EmergencyDispatch.Service?)null;
 		var dispatch = EmergencyDispatch.Instance;
 		var tile = new Vector2Int(r.x, r.y);
@@ -545,7 +545,8 @@ public static class MissionSystem {
 
 	/// <summary>
 	/// A traffic event follows its car: a speeder is won once pulled over, lost when it gets
-	/// away; a burning car is won when put out, lost when burned out; a jam is won when it clears.
+	/// away; a burning car is won when put out (it stops burning, or water made it burn out before
+	/// its time), lost when it burned out; a jam is won when it clears.
 	/// An event whose car is not found (a saved game without it) is cancelled.
 	/// </summary>
 	static bool? CarOutcome(MissionRecord r) {
@@ -557,7 +558,8 @@ public static class MissionSystem {
 		if (r.type == Speeder) return gone ? false : car.halted || car.speederReleased ? true : null;
 		if (!gone && Troubled(car, r.type)) return null;
 		if (r.type == TrafficJam) { r.carsCleared++; return true; }
-		if (gone) { r.carsBurned++; return false; }
+		// Water hastens a burning car's end: one gone before its own time was put out.
+		if (gone && car.burnTimer <= MissionTweaks.BaseTimer - r.timer + 1f) { r.carsBurned++; return false; }
 		r.carsDoused++;
 		Award(r, MissionTweaks.CarDousedMoney);
 		return true;
