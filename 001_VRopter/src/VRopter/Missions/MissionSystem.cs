@@ -195,11 +195,14 @@ public static class MissionSystem {
 		switch (r.type) {
 		case BuildingFire:
 			return MissionHooks.StartBuildingFireHook != null && MissionHooks.StartBuildingFireHook(r.x, r.y, r.eventId);
-		// A crash needs the craft in the sky or the train on its rails; it comes down once seen.
-		case PlaneCrash: return Planes.Pool[0].spawned && Planes.RequestCrash(r.eventId) && At(r, Planes.Pool[0].pos);
+		// A crash needs the plane in the sky or the train on its rails, in the player's view, where it
+		// comes down.
+		case PlaneCrash:
+			var plane = Planes.Pool[0];
+			return plane.spawned && AmbientVehicles.InView(plane.pos) && Planes.RequestCrash(r.eventId) && At(r, plane.pos);
 		case TrainCrash:
 			var train = SimNodes.All.FirstOrDefault(n => Equals(n.owner, typeof(Train)));
-			return train != null && Train.RequestCrash(r.eventId) && At(r, train.position);
+			return train != null && AmbientVehicles.InView(train.position) && Train.RequestCrash(r.eventId) && At(r, train.position);
 		// The boat and the train report their riders and tile themselves (codes 0 and 14).
 		case BoatRescue: return Boats.StartRescue(r.x, r.y, r.eventId, r.timer);
 		case TrainRescue: return Train.StartRescue(r.eventId, r.timer);
