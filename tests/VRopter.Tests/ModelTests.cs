@@ -83,6 +83,9 @@ namespace VRopter.Tests
             Textures.images.Clear();
             typeof(OriginalArt).GetField("palette", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             typeof(CityTextureArray).GetField("material", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            // The materials OBJX made from these textures go too, so a folder loaded later makes its own.
+            foreach (string cache in new[] { "colorMaterials", "translucentMaterials", "terrainCellMaterials" })
+                ((System.Collections.IDictionary)typeof(OBJX).GetField(cache, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
         }
 
         // Sheets (256 x 256) at the given images, 1 x 1 images elsewhere. A sheet's pixel is 16 + its cell,
