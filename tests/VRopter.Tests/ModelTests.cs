@@ -68,6 +68,13 @@ namespace VRopter.Tests
 
         public void Dispose()
         {
+            Forget();
+            game.Dispose();
+        }
+
+        /// <summary>Forgets the models and textures loaded, so the next test's city reads its own folder.</summary>
+        internal static void Forget()
+        {
             MAX.objectsDict.Clear();
             MAX.objectIndiceNames = Array.Empty<string>();
             MAX.colors = null;
@@ -79,7 +86,6 @@ namespace VRopter.Tests
             // The materials OBJX made from these textures go too, so a folder loaded later makes its own.
             foreach (string cache in new[] { "colorMaterials", "translucentMaterials", "terrainCellMaterials" })
                 ((System.Collections.IDictionary)typeof(OBJX).GetField(cache, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-            game.Dispose();
         }
 
         // Sheets (256 x 256) at the given images, 1 x 1 images elsewhere. A sheet's pixel is 16 + its cell,

@@ -99,7 +99,7 @@ namespace VRopter.Tests
             return walker;
         }
 
-        static string Stub(string file, [CallerFilePath] string here = "") =>
+        internal static string Stub(string file, [CallerFilePath] string here = "") =>
             Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs", "GameData", file);
 
         /// <summary>Copies files or whole folders of the shipped game data into a game folder.</summary>
