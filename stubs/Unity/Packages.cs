@@ -37,7 +37,7 @@ namespace KWS
 }
 
 // Stand-in for the project's modified copy of Unity's Starter Assets sample (the third-person player):
-// the walker's keys, stepping out of and back into the vehicle the game names, and walking on flat ground.
+// the walker's keys, stepping out of and back into the vehicle the game names, walking on flat ground, and its follow camera.
 namespace StarterAssets
 {
     using UnityEngine.InputSystem;
@@ -105,6 +105,17 @@ namespace StarterAssets
             Vector2 m = inputs.move.sqrMagnitude > 1f ? inputs.move.normalized : inputs.move;
             float speed = inputs.sprint ? SprintSpeed : WalkSpeed;
             body.Move(new Vector3(m.x, 0f, m.y) * (speed * Time.deltaTime));
+        }
+
+        // The sample's follow camera: while Cinemachine has the main camera back and the walker is on
+        // foot, the camera stands behind and above the walker and looks at it.
+        void LateUpdate()
+        {
+            Camera eye = Camera.main;
+            var brain = eye != null ? eye.GetComponent<Cinemachine.CinemachineBrain>() : null;
+            if (inVehicle || brain == null || !brain.enabled) return;
+            eye.transform.position = transform.position + new Vector3(0f, 2.5f, -5f);
+            eye.transform.LookAt(transform.position + Vector3.up * 1.5f);
         }
     }
 }
