@@ -149,6 +149,28 @@ namespace VRopter.Tests
         }
 
         [Fact]
+        public void ATransportsPassengerWaitsFarFromWhereTheRideGoes()
+        {
+            var (interval, weights) = (MissionTweaks.EasyInterval, Session.UserWeights.ToArray());
+            MissionTweaks.EasyInterval = 2f;
+            try
+            {
+                using var game = new TinyCity(files: root => TinyCity.Shipped(root, "x/people.df"));
+                new[] { 0, 0, 0, 0, 0, 0, 100 }.CopyTo(Session.UserWeights, 0);
+                for (int n = 0; n < 30 && MissionSystem.FindEventOfType(MissionType.Transport) < 0; n++) Engine.Frames(30);
+                MissionRecord ride = MissionSystem.Find(MissionSystem.FindEventOfType(MissionType.Transport));
+                // Picked up on the second tile, set down on the first, which stays marked.
+                Assert.Equal((1, ride.x3, ride.y3), (ride.passengers, ride.x, ride.y));
+                Assert.True(Mathf.Abs(ride.x2 - ride.x) + Mathf.Abs(ride.y2 - ride.y) > 16);
+            }
+            finally
+            {
+                MissionTweaks.EasyInterval = interval;
+                weights.CopyTo(Session.UserWeights, 0);
+            }
+        }
+
+        [Fact]
         public void ARiotNotPutDownFailsOnItsTimer()
         {
             float timer = MissionTweaks.RiotTimer;

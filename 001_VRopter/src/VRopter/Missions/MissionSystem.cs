@@ -214,9 +214,13 @@ public static class MissionSystem {
 			ToHospital(r);
 			return r.medevacVictims > 0;
 		case Transport:
-			// The passenger waits at the second tile for a ride to the first, which stays marked.
-			r.passengers = Place(r, PassengerMode, 1);
+			// The passenger waits at the second tile for a ride to the first, which stays marked; the
+			// spawn wants more than 16 tiles between them, and may start up to three off the tile asked.
 			r.x3 = r.x; r.y3 = r.y;
+			var stand = Fits(Transport);
+			if (MissionHooks.SpawnPersonHook == null || !FirstTile((x, y) => Mathf.Abs(x - r.x) + Mathf.Abs(y - r.y) > 19 && stand(x, y), out int px, out int py))
+				return false;
+			r.passengers = MissionHooks.SpawnPersonHook(MissionParty.CIVILIAN, PassengerMode, px, py, r.eventId) ? 1 : 0;
 			return r.passengers > 0;
 		case Robber: case Arsonist: case Burglar: case Mugger: return (r.target = Place(r, CriminalMode, 1)) > 0;
 		case Speeder: case TrafficJam: case CarFire: case CarFireEvent: return TakeCar(r);
@@ -272,8 +276,9 @@ public static class MissionSystem {
 		TrafficCar found = null;
 		if (traffic != null)
 			AmbientVehicles.SquareSpiral(r.x, r.y, Reach, (x, y) => {
-				var car = traffic.FirstCarAt(new Vector2Int(x, y));
-				if (car == null || !wanted(car)) return false;
+				// Any car on the tile, as cars queue several to a tile.
+				var car = traffic.Cars.FirstOrDefault(c => c.alive && c.MissionTile == new Vector2Int(x, y) && wanted(c));
+				if (car == null) return false;
 				found = car;
 				return true;
 			});
@@ -488,6 +493,12 @@ public static class MissionSystem {
 		var fits = Fits(type);
 		x = y = -1;
 		if (fits == null) { MissionWorld.CameraTile(out x, out y); return true; }
+		return FirstTile(fits, out x, out y);
+	}
+
+	/// <summary>The first tile that fits, from a random one.</summary>
+	static bool FirstTile(Func<int, int, bool> fits, out int x, out int y) {
+		x = y = -1;
 		const int Tiles = 128 * 128;
 		int start = MsvcRand.Next(Tiles);
 		// An odd stride visits every tile once.
