@@ -5,8 +5,10 @@ using StandIn;
 using UnityEngine;
 using VRopter.Fire;
 using VRopter.Hangar;
+using VRopter.HelicopterControls;
 using VRopter.Menus;
 using VRopter.Missions;
+using VRopter.People;
 using Xunit;
 
 namespace VRopter.Tests
@@ -149,7 +151,7 @@ namespace VRopter.Tests
         }
 
         [Fact]
-        public void ATransportsPassengerWaitsFarFromWhereTheRideGoes()
+        public void ATransportsPassengerWaitsFarFromWhereTheRideGoesAndPaysWhenPickedUp()
         {
             var (interval, weights) = (MissionTweaks.EasyInterval, Session.UserWeights.ToArray());
             MissionTweaks.EasyInterval = 2f;
@@ -162,6 +164,16 @@ namespace VRopter.Tests
                 // Picked up on the second tile, set down on the first, which stays marked.
                 Assert.Equal((1, ride.x3, ride.y3), (ride.passengers, ride.x, ride.y));
                 Assert.True(Mathf.Abs(ride.x2 - ride.x) + Mathf.Abs(ride.y2 - ride.y) > 16);
+
+                // The helicopter set down where the passenger waits takes it aboard, which pays.
+                int cash = Session.Cash;
+                var people = PedestrianSystem.Instance;
+                Person passenger = people.People.Single(p => p.OwnerEvent == ride.eventId);
+                HelicopterControl heli = TinyCity.Fleet.Active;
+                heli.transform.position = people.Grid.TransformPoint(passenger.Local);
+                for (int n = 0; n < 300 && !heli.Tools.seats.Contains(passenger); n++) Engine.Frame();
+                Assert.Contains(passenger, heli.Tools.seats);
+                Assert.Equal(cash + MissionTweaks.PickupIncMoney, Session.Cash);
             }
             finally
             {
