@@ -73,10 +73,10 @@ namespace StarterAssets
     {
         public bool inVehicle;
         // Set by the game: the vehicle to step out of and board, whether it may be left now, and
-        // what boarding one does.
+        // what boarding one and stepping out of one do.
         public System.Func<Transform> vehicle;
         public System.Func<bool> canStepOut;
-        public System.Action<Transform> boarded;
+        public System.Action<Transform> boarded, steppedOut;
 
         const float WalkSpeed = 2f, SprintSpeed = 5.335f, BoardReach = 6f, StepAside = 4f;
 
@@ -93,6 +93,7 @@ namespace StarterAssets
                     inVehicle = false;
                     Vector3 beside = ride.position + ride.rotation * Vector3.right * StepAside;
                     transform.position = new Vector3(beside.x, ride.position.y, beside.z);
+                    steppedOut?.Invoke(ride);
                 }
                 else if (ride != null && !inVehicle && Vector3.Distance(transform.position, ride.position) <= BoardReach)
                 {

@@ -9,6 +9,7 @@ using UnityEngine.InputSystem;
 using VRopter.Career;
 using VRopter.Hangar;
 using VRopter.Menus;
+using VRopter.People;
 using Xunit;
 
 namespace VRopter.Tests
@@ -59,6 +60,13 @@ namespace VRopter.Tests
             Assert.Equal((0, false), (Session.GraduationPhase, CareerEvents.CelebrationOn));
             Assert.Equal("Exited City: Sea Cliff", MissionLog.FormatBody(MissionLog.Entries.Last()));
             Assert.Equal("CatNip Cove", GameObject.Find("City name").GetComponent<TextMeshProUGUI>().text);
+        }
+
+        [Fact]
+        public void TheCareersLastCityOpensThePeoplesEggGate()
+        {
+            using var game = new TinyCity(PeopleEgg.CityGate);
+            Assert.Equal(PeopleEgg.EggDivisor, PeopleRules.Divisor);
         }
 
         [Fact]

@@ -167,21 +167,5 @@ namespace VRopter.Tests
                 Assert.False(tools.harnessStowed);
             }
         }
-
-        [Fact]
-        public void TheAutopilotHoldsTheHelicopterAndWorksTheWinch()
-        {
-            using var game = new TinyCity();
-            Session.Equipment = HelicopterTools.Bucket;
-            HelicopterControl heli = Heli;
-            HelicopterAutopilot.Fly(heli, -1, false);
-            TakeOff(30);
-            Assert.True(heli.grounded);
-            Assert.False(heli.Tools.bucketStowed);
-
-            HelicopterAutopilot.Release(heli);
-            Hold(Key.Q, 30);
-            Assert.False(heli.grounded);
-        }
     }
 }

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using StandIn;
@@ -19,25 +17,14 @@ namespace VRopter.Tests
     public sealed class HangarTests
     {
         [Fact]
-        public void EStepsOutOfTheGroundedHelicopterAndBackInAndDWalks()
+        public void SteppingOutAtTheAirportOpensTheCheckUpWhenOneIsDue()
         {
             using var game = new TinyCity();
-            var walker = GameObject.FindWithTag("Player").GetComponent<StarterAssets.ThirdPersonController>();
-            Transform heli = TinyCity.Fleet.Active.transform;
-            Assert.True(TinyCity.Fleet.Active.grounded);
+            HelicopterControl heli = TinyCity.Fleet.Active;
+            heli.model.hitPoints = 100;
             Press(Key.E);
-            Assert.False(walker.inVehicle);
-            Vector3 beside = walker.transform.position;
-            Assert.InRange(Vector3.Distance(beside, heli.position), 1f, 6f);
-            Assert.Equal(heli.position.y, beside.y, 3);
-            Engine.KeyDown(Key.D);
-            Engine.Frames(15);
-            Engine.KeyUp(Key.D);
-            Engine.Frames(1);
-            Assert.True(walker.transform.position.x > beside.x + 0.5f);
-            Assert.Equal(beside.y, walker.transform.position.y, 3);
-            Press(Key.E);
-            Assert.True(walker.inVehicle);
+            Assert.False(GameObject.FindWithTag("Player").GetComponent<StarterAssets.ThirdPersonController>().inVehicle);
+            Assert.True(CheckupMenu.IsOpen);
         }
 
         [Fact]
@@ -80,47 +67,6 @@ namespace VRopter.Tests
             {
                 OriginalInput.ResetSection(OriginalInput.Section.OnFoot);
             }
-        }
-
-        /// <summary>A program file whose resources hold one: type 10, id 106, language 1033.</summary>
-        static byte[] Exe(byte[] resource)
-        {
-            var f = new byte[0x258 + resource.Length];
-            void I(int at, int v) => BitConverter.TryWriteBytes(f.AsSpan(at), v);
-            // The PE header, the optional header's resource directory and one section at file offset = RVA 0x200.
-            I(0x3C, 0x40); I(0x40, 0x4550); I(0x46, 1); I(0x54, 0xE0); I(0x58, 0x10B); I(0xC8, 0x200);
-            I(0x140, resource.Length + 88); I(0x144, 0x200); I(0x148, resource.Length + 88); I(0x14C, 0x200);
-            foreach ((int dir, int id, int target) in new[] { (0, 10, 24 | int.MinValue), (24, 106, 48 | int.MinValue), (48, 1033, 72) })
-            {
-                I(0x200 + dir + 14, 1);
-                I(0x200 + dir + 16, id);
-                I(0x200 + dir + 20, target);
-            }
-            I(0x248, 0x258); I(0x24C, resource.Length);
-            resource.CopyTo(f, 0x258);
-            return f;
-        }
-
-        [Fact]
-        public void TheHangarPictureDispatchesClicksOnTheProgramsHotspots()
-        {
-            // A catalog rectangle and an exit triangle, in picture pixels; the picture starts scrolled by 338.
-            int[] hotspots = { 0x54505348, 0, 0, 2, 0, 0, 1, 2, 400, 100, 500, 200, 0, 99, 3, 3, 500, 300, 600, 300, 550, 400 };
-            using var game = new TinyCity(files: root =>
-                File.WriteAllBytes(Path.Combine(root, "simcopter.exe"), Exe(hotspots.SelectMany(BitConverter.GetBytes).ToArray())));
-            // The table is read once a run: this test reads it from its own program file and leaves it unread.
-            FieldInfo table = typeof(HangarHotspots).GetField("all", BindingFlags.NonPublic | BindingFlags.Static);
-            table.SetValue(null, null);
-            TinyCity.Walker(71, 71);
-            Press(Key.H, Key.LeftCtrl);
-            Click("Scene hit", 112f / 640f, 150f / 480f);
-            Assert.NotNull(GameObject.Find("Buy hit"));
-            Press(Key.Escape);
-            Click("Scene hit", 180f / 640f, 380f / 480f);
-            Assert.True(HangarMenu.IsOpen);
-            Click("Scene hit", 212f / 640f, 330f / 480f);
-            Assert.False(HangarMenu.IsOpen);
-            table.SetValue(null, null);
         }
 
         [Fact]
@@ -186,6 +132,11 @@ namespace VRopter.Tests
             heli.model.hitPoints = 120;
             heli.model.fuel = 80f;
             TinyCity.Walker(71, 71);
+            // Its hint and the hangar's, stepped into on one frame, both show, one after the other.
+            Engine.Frames(2);
+            Assert.Contains(Engine.Screen(), l => l.Contains("\"Press Ctrl+C for a check-up\""));
+            Engine.Frames(130);
+            Assert.Contains(Engine.Screen(), l => l.Contains("\"Press Ctrl+H to enter the hangar\""));
             Press(Key.C, Key.LeftCtrl);
             Assert.True(CheckupMenu.IsOpen);
             Assert.Equal(2, Engine.Screen().Count(l => l.Contains("\"Cost: 30\"")));

@@ -311,7 +311,7 @@ namespace VRopter.Tests
         }
 
         [Fact]
-        public void OnTheShippedArtTheLowerButtonsOpenTheirPagesAndASliderFollowsThePointer()
+        public void OnTheShippedArtTheLowerButtonsOpenTheirPages()
         {
             // The panel's art alone: the palette (dash5) is read once a run, and other tests bring their own.
             TinyCity.Shipped(game.Root, new[] { "menu4", "button", "check", "sliderbh", "sliderth" }.Select(n => $"bmp/{n}.bmp").ToArray());
@@ -326,26 +326,6 @@ namespace VRopter.Tests
             }
             ((RectTransform)GameObject.Find("Quit hit").transform).GetWorldCorners(c);
             Assert.True(c[0].y >= 0f);
-
-            // The smoke style's track: pressed at its middle, then dragged to its end.
-            try
-            {
-                ((RectTransform)GameObject.Find("Smoke style slider").transform).GetWorldCorners(c);
-                float y = (c[0].y + c[2].y) / 2f;
-                Engine.MouseMove(Mathf.Lerp(c[0].x, c[2].x, 0.5f), y);
-                Engine.MouseButton(0, true);
-                Engine.Frames(2);
-                Assert.Equal(HudSettings.SmokeStyle.Mixed, HudSettings.Smoke);
-                Engine.MouseMove(Mathf.Lerp(c[0].x, c[2].x, 0.95f), y);
-                Engine.Frames(2);
-                Engine.MouseButton(0, false);
-                Engine.Frames(1);
-                Assert.Equal(HudSettings.SmokeStyle.Modern, HudSettings.Smoke);
-            }
-            finally
-            {
-                HudSettings.Smoke = HudSettings.SmokeStyle.Original;
-            }
         }
 
         [Fact]

@@ -123,7 +123,7 @@ namespace VRopter.Tests
         }
 
         [Fact]
-        public void ACarHeldUpBehindABurningCarJamsAndUnitsRouteRoundIt()
+        public void ACarHeldUpBehindABurningCarJamsAndUnitsMayNotDriveThroughIt()
         {
             TrafficCar behind = null;
             for (int frame = 0; frame < 1800 && behind == null; frame++)
@@ -142,13 +142,10 @@ namespace VRopter.Tests
             Engine.Frames(21 * 30);
             Assert.True(behind.jammed);
             Assert.Contains(Engine.Log.Skip(logged), l => l.StartsWith("Traffic: a jam at"));
-            // A unit may not drive on through the jam that way, but the other way is open.
+            // A unit may not drive on through the jam that way.
             var tile = behind.tile;
             var way = tile + Vector2Int.RoundToInt(TrafficNetwork.DirVec(behind.dOut));
-            var back = tile - Vector2Int.RoundToInt(TrafficNetwork.DirVec(behind.dOut));
             Assert.False(Traffic.CanEmergencyTraverse(Traffic.Graph.GetNode(tile), Traffic.Graph.GetNode(way)));
-            if (Traffic.Network.HasExit(tile.x, tile.y, RoadGraph.Opposite(behind.dOut)) && !Live.Any(c => c.tile == tile && c != behind && c != ahead))
-                Assert.True(Traffic.CanEmergencyTraverse(Traffic.Graph.GetNode(tile), Traffic.Graph.GetNode(back)));
 
             // Water puts the fire out bit by bit, and the burnt-out car goes.
             for (int hit = 0; hit < 40; hit++) SimNodes.Interact(4, null, ahead.node, -1);

@@ -62,9 +62,9 @@ namespace VRopter.Hangar
             // to offer.
             bool inReach = onFoot && fleet.IsAtHangar(player.transform.position)
                         && Hangar.Checkup.IsOffered(heli);
-            // The hint shows once on stepping into reach, not on every frame.
+            // The hint shows once on stepping into reach, not on every frame; queued, so the hangar's hint does not replace it.
             if (inReach && !wasInReach)
-                HudMessages.Show(Hint);
+                HudMessages.Enqueue(Hint);
             wasInReach = inReach;
 
             // The key opens the screen anywhere on foot, not only in reach, and does not wait for

@@ -66,7 +66,7 @@ namespace VRopter.Hangar
             if (inReach && !wasInReach)
             {
                 Debug.Log("HangarEntrance: in reach of the terminal");
-                HudMessages.Show(Hint);
+                HudMessages.Enqueue(Hint);
             }
             wasInReach = inReach;
 

@@ -95,6 +95,7 @@ namespace VRopter.Menus
                 LoadMenu(MenuStart.NewGame, false);
                 return;
             }
+            if (Session.Mode == SessionMode.Career) People.PeopleEgg.NoteCity(Session.CareerCityIndex);
             if (Session.CashFromCity)
             {
                 Session.CashFromCity = false;
@@ -141,6 +142,7 @@ namespace VRopter.Menus
             {
                 if (HelicopterFleet.Instance != null) HelicopterFleet.Instance.Board(ride.GetComponent<HelicopterControl>());
             };
+            walker.steppedOut = ride => Hangar.Checkup.OfferOnExit(ride.GetComponent<HelicopterControl>());
             walker.canStepOut = () => HelicopterFleet.Instance != null && HelicopterFleet.Instance.Active != null && HelicopterFleet.Instance.Active.grounded;
             player.AddComponent<PlayerInput>();
         }
