@@ -151,7 +151,7 @@ namespace VRopter.Tests
         }
 
         [Fact]
-        public void ATransportsPassengerWaitsFarFromWhereTheRideGoesAndPaysWhenPickedUp()
+        public void ATransportsPassengerWaitsFarFromWhereTheRideGoesBoardsAndPaysOnEachLeg()
         {
             var (interval, weights) = (MissionTweaks.EasyInterval, Session.UserWeights.ToArray());
             MissionTweaks.EasyInterval = 2f;
@@ -165,15 +165,22 @@ namespace VRopter.Tests
                 Assert.Equal((1, ride.x3, ride.y3), (ride.passengers, ride.x, ride.y));
                 Assert.True(Mathf.Abs(ride.x2 - ride.x) + Mathf.Abs(ride.y2 - ride.y) > 16);
 
-                // The helicopter set down where the passenger waits takes it aboard, which pays.
-                int cash = Session.Cash;
+                // The helicopter set down beside the passenger, after it has called for help a while,
+                // takes it aboard, which pays; set down at the first tile, it gets off there, which
+                // pays and wins the event.
+                int cash = Session.Cash, score = Session.Score;
                 var people = PedestrianSystem.Instance;
                 Person passenger = people.People.Single(p => p.OwnerEvent == ride.eventId);
+                Engine.Frames(60);
                 HelicopterControl heli = TinyCity.Fleet.Active;
-                heli.transform.position = people.Grid.TransformPoint(passenger.Local);
+                heli.transform.position = people.Grid.TransformPoint(passenger.Local + new Vector3(0.5f, 0f, 0f));
                 for (int n = 0; n < 300 && !heli.Tools.seats.Contains(passenger); n++) Engine.Frame();
                 Assert.Contains(passenger, heli.Tools.seats);
                 Assert.Equal(cash + MissionTweaks.PickupIncMoney, Session.Cash);
+                heli.transform.position = TinyCity.Tile(ride.x, ride.y);
+                for (int n = 0; n < 300 && MissionSystem.Find(ride.eventId) != null; n++) Engine.Frame();
+                Assert.Equal(cash + MissionTweaks.PickupIncMoney + MissionTweaks.TransportIncMoney + MissionTweaks.TransportEndMoney, Session.Cash);
+                Assert.Equal(score + MissionTweaks.TransportEndPoints, Session.Score);
             }
             finally
             {
