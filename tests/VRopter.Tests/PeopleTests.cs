@@ -7,6 +7,7 @@ using UnityEngine.InputSystem;
 using VRopter.HelicopterControls;
 using VRopter.Menus;
 using VRopter.People;
+using VRopter.Traffic;
 using Xunit;
 
 namespace VRopter.Tests
@@ -141,6 +142,20 @@ namespace VRopter.Tests
                 Assert.InRange(new Vector2(person.Local.x - heliLocal.x, person.Local.z - heliLocal.z).magnitude * 64f, 9f, 27f);
             }
             finally { PeopleSettings.Count = 55; }
+        }
+
+        [Fact]
+        public void UnitsSentTogetherToOneSpotEachBringOutTheirCrew()
+        {
+            using var game = new TinyCity(files: root => TinyCity.Shipped(root, "x/people.df"));
+            // On foot on the cross road at 64, where the police car comes up behind the other two.
+            TinyCity.Walker(70, 64);
+            foreach (Key key in new[] { Key.F1, Key.F2, Key.F3 }) GameFolder.Press(key);
+            var units = TrafficSystem.Instance.Cars.Where(c => c.kind == CarKind.Emergency).ToList();
+            Assert.Equal(3, units.Count);
+            bool Crewed(TrafficCar unit) => PedestrianSystem.Instance.People.Any(p => p.OwnerVehicle == unit);
+            for (int n = 0; n < 900 && !units.All(Crewed); n++) Engine.Frame();
+            Assert.All(units, unit => Assert.True(Crewed(unit)));
         }
 
         [Fact]

@@ -268,7 +268,8 @@ namespace VRopter.Traffic
 			return Mathf.Min(room, Gate(car, ahead != null && ahead.speed < Crawl));
 		}
 
-		// The nearest car ahead in the car's lane, and the gap to it; a unit passes cars pulled over.
+		// The nearest car ahead in the car's lane, and the gap to it; a unit passes cars pulled over
+		// and units arrived at their scene.
 		TrafficCar CarAhead(TrafficCar car, out float gap)
 		{
 			gap = float.PositiveInfinity;
@@ -283,7 +284,7 @@ namespace VRopter.Traffic
 					foreach (var other in list)
 					{
 						if (other == car || !other.alive || other.highway != car.highway) continue;
-						if (car.kind == CarKind.Emergency && other.PulledOver) continue;
+						if (car.kind == CarKind.Emergency && (other.PulledOver || other.arrived)) continue;
 						var d = other.position - car.position;
 						float along = Vector2.Dot(d, car.forward);
 						if (along <= 0f || along > LookAhead) continue;
