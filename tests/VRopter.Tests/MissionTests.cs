@@ -9,6 +9,8 @@ using VRopter.HelicopterControls;
 using VRopter.Menus;
 using VRopter.Missions;
 using VRopter.People;
+using VRopter.World;
+using VRopter.World.Vehicles;
 using Xunit;
 
 namespace VRopter.Tests
@@ -180,6 +182,33 @@ namespace VRopter.Tests
                 MissionTweaks.EasyInterval = interval;
                 weights.CopyTo(Session.UserWeights, 0);
             }
+        }
+
+        [Fact]
+        public void APlaneCrashOpensOnThePlaneInTheSkyWhichComesDownOnceSeen()
+        {
+            using var game = new TinyCity();
+            // The plane takes to the sky high over the airport, above the view of the helicopter
+            // parked there.
+            Engine.Frames(2);
+            Planes.Plane plane = Planes.Pool[0];
+            Assert.True(plane.spawned);
+            Assert.False(AmbientVehicles.InView(plane.pos));
+            int crash = MissionSystem.Create(0, 0, MissionType.PlaneCrash);
+            Assert.True(crash >= 0);
+            Engine.Frames(30);
+            Assert.True(plane.crashRequested && !plane.crashing);
+
+            // The helicopter up at its height eight tiles short of it sees it ahead: it dives and comes
+            // down, on the event's own site with its debris, or on one handed to an event of its own.
+            TinyCity.Fleet.Active.transform.position = SimSpace.ToWorld(plane.pos) - new Vector3(0f, 0f, 8 * 16f);
+            Engine.Frames(2);
+            Assert.True(plane.crashing);
+            for (int n = 0; n < 600 && plane.spawned; n++) Engine.Frame();
+            Assert.False(plane.spawned);
+            MissionRecord down = MissionSystem.Find(crash);
+            if (down == null) Logged(MissionLog.MissionCanceled, crash);
+            else Assert.Equal(MissionType.PlaneCrash | MissionType.Debris, down.type);
         }
 
         [Fact]

@@ -195,11 +195,11 @@ public static class MissionSystem {
 		switch (r.type) {
 		case BuildingFire:
 			return MissionHooks.StartBuildingFireHook != null && MissionHooks.StartBuildingFireHook(r.x, r.y, r.eventId);
-		// A crash needs the plane in the sky or the train on its rails, in the player's view, where it
-		// comes down.
+		// A crash needs the plane in the sky, which comes down once seen, or the train on its rails in
+		// the player's view, where it comes down.
 		case PlaneCrash:
 			var plane = Planes.Pool[0];
-			return plane.spawned && AmbientVehicles.InView(plane.pos) && Planes.RequestCrash(r.eventId) && At(r, plane.pos);
+			return plane.spawned && Planes.RequestCrash(r.eventId) && At(r, plane.pos);
 		case TrainCrash:
 			var train = SimNodes.All.FirstOrDefault(n => Equals(n.owner, typeof(Train)));
 			return train != null && AmbientVehicles.InView(train.position) && Train.RequestCrash(r.eventId) && At(r, train.position);
