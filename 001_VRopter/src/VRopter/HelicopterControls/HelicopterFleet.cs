@@ -36,6 +36,10 @@ namespace VRopter.HelicopterControls
         {
             Instance = this;
             GameEvents.OnCityLoaded += OnCityLoaded;
+            // A pilot who owns none owns the starter before the city's systems start: Planes asks
+            // then whether the Apache, which brings the UFO, is owned.
+            HelicopterType starter = HelicopterCheats.Starter;
+            if (Session.OwnedHelicopters == 0 && starter != null) Session.OwnedHelicopters = 1 << starter.typeIndex;
         }
 
         void OnDestroy()
@@ -44,8 +48,7 @@ namespace VRopter.HelicopterControls
             if (Instance == this) Instance = null;
         }
 
-        /// <summary>Parks the owned helicopters, the saved ones where they were saved. A pilot who
-        /// owns none is given the starting helicopter.</summary>
+        /// <summary>Parks the owned helicopters, the saved ones where they were saved.</summary>
         void OnCityLoaded()
         {
             if (spawned) return;
@@ -53,7 +56,6 @@ namespace VRopter.HelicopterControls
             Restore(WorldSave.Take(ChunkTag));
             var config = HelicopterFleetConfig.Instance;
             HelicopterType starter = HelicopterCheats.Starter;
-            if (Session.OwnedHelicopters == 0 && starter != null) Session.OwnedHelicopters = 1 << starter.typeIndex;
             for (int t = 0; t < 31; t++)
             {
                 HelicopterType type = config.TypeAt(t);
