@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using StandIn;
@@ -209,6 +210,31 @@ namespace VRopter.Tests
             MissionRecord down = MissionSystem.Find(crash);
             if (down == null) Logged(MissionLog.MissionCanceled, crash);
             else Assert.Equal(MissionType.PlaneCrash | MissionType.Debris, down.type);
+        }
+
+        [Fact]
+        public void ACriminalIsCaughtByThePoliceSentAndPays()
+        {
+            using var game = new TinyCity(files: root => TinyCity.Shipped(root, "x/people.df"));
+            int cash = Session.Cash, score = Session.Score;
+            // A mugger west of the airport, within reach of the police station at (60..62, 76..78),
+            // which sends its car; the helicopter hovers over it, so the people there move.
+            int mugger = MissionSystem.Create(65, 69, MissionType.Mugger);
+            MissionRecord record = MissionSystem.Find(mugger);
+            var routes = new List<EmergencyDispatch.ServiceRoute>();
+            EmergencyDispatch.Instance.CollectRoutes(routes);
+            Assert.Equal(1, Assert.Single(routes).type);
+            Person criminal = PedestrianSystem.Instance.People.Single(p => p.OwnerEvent == mugger);
+            TinyCity.Fleet.Active.transform.position = MissionWorld.TileToWorld(record.x, record.y, 20f);
+
+            // The officer out of the car catches it and takes it away; the event pays its award.
+            for (int n = 0; n < 60 * 30 && MissionSystem.Find(mugger) != null; n++) Engine.Frame();
+            Assert.Null(MissionSystem.Find(mugger));
+            Assert.False(criminal.Alive);
+            Assert.Equal(1, record.caught);
+            MissionLog.Entry ended = Logged(MissionLog.MissionEnded, mugger);
+            Assert.Equal((MissionTweaks.CriminalEndPoints, MissionTweaks.CriminalEndMoney), (ended.b, ended.c));
+            Assert.Equal((cash + MissionTweaks.CriminalEndMoney, score + MissionTweaks.CriminalEndPoints), (Session.Cash, Session.Score));
         }
 
         [Fact]
