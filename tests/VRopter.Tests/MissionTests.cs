@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using StandIn;
@@ -9,6 +10,8 @@ using VRopter.HelicopterControls;
 using VRopter.Menus;
 using VRopter.Missions;
 using VRopter.People;
+using VRopter.World;
+using VRopter.World.Vehicles;
 using Xunit;
 
 namespace VRopter.Tests
@@ -187,6 +190,58 @@ namespace VRopter.Tests
                 MissionTweaks.EasyInterval = interval;
                 weights.CopyTo(Session.UserWeights, 0);
             }
+        }
+
+        [Fact]
+        public void APlaneCrashOpensOnThePlaneInTheSkyWhichComesDownOnceSeen()
+        {
+            using var game = new TinyCity();
+            // The plane takes to the sky high over the airport, above the view of the helicopter
+            // parked there.
+            Engine.Frames(2);
+            Planes.Plane plane = Planes.Pool[0];
+            Assert.True(plane.spawned);
+            Assert.False(AmbientVehicles.InView(plane.pos));
+            int crash = MissionSystem.Create(0, 0, MissionType.PlaneCrash);
+            Assert.True(crash >= 0);
+            Engine.Frames(30);
+            Assert.True(plane.crashRequested && !plane.crashing);
+
+            // The helicopter up at its height eight tiles short of it sees it ahead: it dives and comes
+            // down, on the event's own site with its debris, or on one handed to an event of its own.
+            TinyCity.Fleet.Active.transform.position = SimSpace.ToWorld(plane.pos) - new Vector3(0f, 0f, 8 * 16f);
+            Engine.Frames(2);
+            Assert.True(plane.crashing);
+            for (int n = 0; n < 600 && plane.spawned; n++) Engine.Frame();
+            Assert.False(plane.spawned);
+            MissionRecord down = MissionSystem.Find(crash);
+            if (down == null) Logged(MissionLog.MissionCanceled, crash);
+            else Assert.Equal(MissionType.PlaneCrash | MissionType.Debris, down.type);
+        }
+
+        [Fact]
+        public void ACriminalIsCaughtByThePoliceSentAndPays()
+        {
+            using var game = new TinyCity(files: root => TinyCity.Shipped(root, "x/people.df"));
+            int cash = Session.Cash, score = Session.Score;
+            // A mugger west of the airport, within reach of the police station at (60..62, 76..78),
+            // which sends its car; the helicopter hovers over it, so the people there move.
+            int mugger = MissionSystem.Create(65, 69, MissionType.Mugger);
+            MissionRecord record = MissionSystem.Find(mugger);
+            var routes = new List<EmergencyDispatch.ServiceRoute>();
+            EmergencyDispatch.Instance.CollectRoutes(routes);
+            Assert.Equal(1, Assert.Single(routes).type);
+            Person criminal = PedestrianSystem.Instance.People.Single(p => p.OwnerEvent == mugger);
+            TinyCity.Fleet.Active.transform.position = MissionWorld.TileToWorld(record.x, record.y, 20f);
+
+            // The officer out of the car catches it and takes it away; the event pays its award.
+            for (int n = 0; n < 60 * 30 && MissionSystem.Find(mugger) != null; n++) Engine.Frame();
+            Assert.Null(MissionSystem.Find(mugger));
+            Assert.False(criminal.Alive);
+            Assert.Equal(1, record.caught);
+            MissionLog.Entry ended = Logged(MissionLog.MissionEnded, mugger);
+            Assert.Equal((MissionTweaks.CriminalEndPoints, MissionTweaks.CriminalEndMoney), (ended.b, ended.c));
+            Assert.Equal((cash + MissionTweaks.CriminalEndMoney, score + MissionTweaks.CriminalEndPoints), (Session.Cash, Session.Score));
         }
 
         [Fact]
