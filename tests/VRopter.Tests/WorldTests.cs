@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using NAudio.Wave;
 using StandIn;
 using UnityEngine;
@@ -26,6 +28,8 @@ namespace VRopter.Tests
                     using var wav = new WaveFileWriter(Path.Combine(root, "sound", "missile.wav"), new WaveFormat(11025, 8, 1));
                     wav.Write(new byte[11025], 0, 11025);
                 });
+                // Clips are read once a run: this test's launch sound is read from its own folder.
+                ((Dictionary<string, AudioClip>)typeof(AudioPlayer).GetField("cache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Remove("missile.wav");
                 // The Apache's fire key launches a missile.
                 Engine.KeyDown(Key.F);
                 Engine.Frames(3);
@@ -38,6 +42,30 @@ namespace VRopter.Tests
             finally
             {
                 HelicopterCheats.StarterOverride = null;
+            }
+        }
+
+        [Fact]
+        public void AMissileFiredLevelIntoABuildingsWallSetsThatBuildingAlight()
+        {
+            HelicopterCheats.StarterOverride = HelicopterFleetConfig.Instance.TypeAt(2);
+            try
+            {
+                using var game = new TinyCity(files: root => TinyCity.Shipped(root, "x/sim3d.max", "bmp/sim3d.bmp", "bmp/sky.bmp", "bmp/skydark.bmp"));
+                // The Apache over the trees at (71, 58), nose toward the building at (62, 58), below
+                // its roof: the missile strikes the wall facing it, on that tile's far side.
+                Vector3 from = TinyCity.Tile(71, 58), to = TinyCity.Tile(62, 58);
+                TinyCity.Fleet.Active.transform.SetPositionAndRotation(from + Vector3.up * 14f, Quaternion.LookRotation(to - from));
+                Engine.KeyDown(Key.F);
+                Engine.Frames(3);
+                Engine.KeyUp(Key.F);
+                Engine.Frames(60);
+                Assert.True(FireSystem.IsTileBurning(62, 58));
+            }
+            finally
+            {
+                HelicopterCheats.StarterOverride = null;
+                ModelFolder.Forget();
             }
         }
 
