@@ -181,7 +181,8 @@ namespace VRopter.Tests
                 Assert.Contains(passenger, heli.Tools.seats);
                 Assert.Equal(cash + MissionTweaks.PickupIncMoney, Session.Cash);
                 heli.transform.position = TinyCity.Tile(ride.x, ride.y);
-                for (int n = 0; n < 300 && MissionSystem.Find(ride.eventId) != null; n++) Engine.Frame();
+                // Its ride program gets off on a roll of 1 in 10 a try, so this may take a good while.
+                for (int n = 0; n < 3000 && MissionSystem.Find(ride.eventId) != null; n++) Engine.Frame();
                 Assert.Equal(cash + MissionTweaks.PickupIncMoney + MissionTweaks.TransportIncMoney + MissionTweaks.TransportEndMoney, Session.Cash);
                 Assert.Equal(score + MissionTweaks.TransportEndPoints, Session.Score);
             }
