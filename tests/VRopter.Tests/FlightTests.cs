@@ -1,7 +1,5 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using StandIn;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -45,9 +43,6 @@ namespace VRopter.Tests
                 Directory.CreateDirectory(Path.Combine(root, "sound"));
                 File.WriteAllBytes(Path.Combine(root, "sound", "heli0.wav"), SilentWav(11025));
             });
-            // Clips are read once a run: this test's engine loop is read from its own folder.
-            var clips = (Dictionary<string, AudioClip>)typeof(AudioPlayer).GetField("cache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            clips.Remove("heli0.wav");
             HelicopterControl heli = Heli;
             Vector3 start = heli.transform.position;
             Assert.True(heli.grounded);

@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.IO;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using StandIn;
 using StarterAssets;
@@ -58,6 +60,8 @@ namespace VRopter.Tests
         public void Dispose()
         {
             Engine.Shutdown();
+            // Clips are read once a run, from the folder of the time: the next test reads its own.
+            ((IDictionary)typeof(AudioPlayer).GetField("cache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             Directory.SetCurrentDirectory(savedFolder);
             GameFiles.Root = savedRoot;
             Directory.Delete(Root, true);

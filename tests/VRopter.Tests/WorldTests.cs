@@ -1,7 +1,5 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using NAudio.Wave;
 using StandIn;
 using UnityEngine;
@@ -28,8 +26,6 @@ namespace VRopter.Tests
                     using var wav = new WaveFileWriter(Path.Combine(root, "sound", "missile.wav"), new WaveFormat(11025, 8, 1));
                     wav.Write(new byte[11025], 0, 11025);
                 });
-                // Clips are read once a run: this test's launch sound is read from its own folder.
-                ((Dictionary<string, AudioClip>)typeof(AudioPlayer).GetField("cache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Remove("missile.wav");
                 // The Apache's fire key launches a missile.
                 Engine.KeyDown(Key.F);
                 Engine.Frames(3);
