@@ -24,15 +24,7 @@ namespace VRopter.Tests
         sealed class Burnable : IDisposable
         {
             // A tree (byte 7) stands alone at (20, 20).
-            public readonly TinyCity Game = new TinyCity(city: CityTests.CityFile((bld, zon) => bld[20, 20] = 7), files: root =>
-            {
-                // The models and the city art they are drawn with.
-                foreach (string file in new[] { "x/sim3d.max", "bmp/sim3d.bmp", "bmp/sky.bmp", "bmp/skydark.bmp" })
-                {
-                    Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, file)));
-                    File.Copy(TinyCity.Stub(file), Path.Combine(root, file));
-                }
-            });
+            public readonly TinyCity Game = new TinyCity(city: CityTests.CityFile((bld, zon) => bld[20, 20] = 7), files: root => TinyCity.Shipped(root, TinyCity.Models));
 
             public void Dispose()
             {

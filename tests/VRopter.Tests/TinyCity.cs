@@ -92,6 +92,9 @@ namespace VRopter.Tests
 
         public static HelicopterFleet Fleet => HelicopterFleet.Instance;
 
+        /// <summary>The shipped models and the city art they are drawn with.</summary>
+        public static readonly string[] Models = { "x/sim3d.max", "bmp/sim3d.bmp", "bmp/sky.bmp", "bmp/skydark.bmp" };
+
         public static Vector3 Tile(int x, int y) => MissionWorld.TileToWorld(x, y, 2f);
 
         /// <summary>The scene's player, the walker tagged Player, stepped out on foot on a tile.</summary>

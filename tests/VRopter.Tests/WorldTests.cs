@@ -47,7 +47,7 @@ namespace VRopter.Tests
             HelicopterCheats.StarterOverride = HelicopterFleetConfig.Instance.TypeAt(2);
             try
             {
-                using var game = new TinyCity(files: root => TinyCity.Shipped(root, "x/sim3d.max", "bmp/sim3d.bmp", "bmp/sky.bmp", "bmp/skydark.bmp"));
+                using var game = new TinyCity(files: root => TinyCity.Shipped(root, TinyCity.Models));
                 // The Apache over the trees at (71, 58), nose toward the building at (62, 58), below
                 // its roof: the missile strikes the wall facing it, on that tile's far side.
                 Vector3 from = TinyCity.Tile(71, 58), to = TinyCity.Tile(62, 58);
