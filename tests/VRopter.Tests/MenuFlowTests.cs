@@ -103,6 +103,10 @@ namespace VRopter.Tests
                 Assert.Null(UnityEngine.Object.FindAnyObjectByType<MenuScene>());
                 Assert.NotNull(GameObject.Find("City"));
                 Assert.Equal(1, announced);
+                // Unity runs the installers after the first scene, the menu, alone: the city's load runs them again.
+                foreach (string system in new[] { "Career Tracker", "Celebration", "Checkup Entrance", "Helicopter Camera" })
+                    Assert.NotNull(GameObject.Find(system));
+                Assert.Contains(MissionLog.Entries, e => e.s1 == "Tiny");
             }
             finally
             {

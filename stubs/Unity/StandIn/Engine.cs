@@ -163,8 +163,8 @@ namespace StandIn
             foreach (GameObject go in RootObjects().ToList())
                 if (!go.keepOnLoad) DestroyNow(go);
             destroyQueue.RemoveAll(d => d.target == null);
+            // As in Unity, the AfterSceneLoad methods ran after the first scene alone.
             SceneManager.Activate();
-            RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
         }
 
         static void RunInitializers(RuntimeInitializeLoadType when)

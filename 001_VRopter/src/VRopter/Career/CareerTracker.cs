@@ -12,8 +12,8 @@ namespace VRopter.Career
     public class CareerTracker : MonoBehaviour
     {
         /// <summary>
-        /// Runs once at startup and adds a single tracker outside the menu; an existing tracker is
-        /// kept and no second one is added.
+        /// Runs after each scene load and adds a single tracker outside the menu; an existing
+        /// tracker is kept and no second one is added.
         /// </summary>
         [RuntimeInitializeOnLoadMethod]
         static void Install()

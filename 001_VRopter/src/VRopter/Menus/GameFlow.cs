@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Cinemachine;
 using Privavik;
 using StarterAssets;
@@ -14,9 +15,9 @@ namespace VRopter.Menus
     /// <summary>
     /// The way through the game: the menu at launch, the city once one is chosen, and back.
     /// Each change loads a scene, which holds nothing of its own, so everything of the old one
-    /// goes; on the load this builds the new one before the AfterSceneLoad installers run, which
-    /// read InMenu. OnCityLoaded follows on the city's first frame, once every installed system
-    /// has started.
+    /// goes; on the load this builds the new one, then runs the AfterSceneLoad installers, which
+    /// read InMenu: Unity runs them after the first scene alone. OnCityLoaded follows on the
+    /// city's first frame, once every installed system has started.
     /// </summary>
     public static class GameFlow
     {
@@ -27,7 +28,7 @@ namespace VRopter.Menus
         /// <summary>The career select shows the first cities of a new career, not the next ones.</summary>
         public static bool NewCareer { get; internal set; }
 
-        static bool loadingMenu;
+        static bool loadingMenu, launched;
         static MenuStart start;
 
         /// <summary>What the first scene did: at launch the menu opens on the main screen.</summary>
@@ -35,6 +36,7 @@ namespace VRopter.Menus
         static void Launch()
         {
             loadingMenu = InMenu = true;
+            launched = false;
             start = MenuStart.NewGame;
             NewCareer = false;
             SceneManager.sceneLoaded -= OnSceneLoaded;
@@ -66,6 +68,20 @@ namespace VRopter.Menus
         {
             InMenu = loadingMenu;
             if (InMenu) OpenMenu(); else BuildCity();
+            if (launched) RunInstallers();
+            launched = true;
+        }
+
+        /// <summary>The AfterSceneLoad installers again, for a scene loaded after the first.</summary>
+        static void RunInstallers()
+        {
+            foreach (Type type in typeof(GameFlow).Assembly.GetTypes())
+                foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    var attribute = method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
+                    if (attribute != null && attribute.loadType == RuntimeInitializeLoadType.AfterSceneLoad)
+                        method.Invoke(null, null);
+                }
         }
 
         static void OpenMenu()

@@ -25,8 +25,8 @@ namespace VRopter.World
         static void ResetStatics() { CheatOn = true; instance = null; }
 
         /// <summary>
-        /// Runs once after the first scene loads; the menu scene gets no instance, and an existing
-        /// one is never duplicated.
+        /// Runs after each scene load; the menu scene gets no instance, and an existing one is
+        /// never duplicated.
         /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Install()
