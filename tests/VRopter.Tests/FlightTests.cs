@@ -150,6 +150,8 @@ namespace VRopter.Tests
             using var game = new TinyCity();
             Session.Equipment = HelicopterTools.Harness;
             HelicopterTools tools = Heli.Tools;
+            // A second helicopter of the fleet stands idle, and its update follows the active one's.
+            TinyCity.Fleet.Give(HelicopterFleetConfig.Instance.TypeAt(3));
             // Each round takes four frames, so the press falls in each phase of the 20 Hz steps.
             for (int round = 0; round < 3; round++)
             {

@@ -40,7 +40,9 @@ namespace VRopter.HelicopterControls
         const int BazookaToolRequest = 1, MinigunToolRequest = 2, TearGasToolRequest = 3, CannonToolRequest = 5;
         const float FootballMuzzleVelocity = 450, MinigunMuzzleVelocity = 600, TearGasMuzzleVelocity = 50;
 
-        static readonly HashSet<int> latched = new();
+        // Each helicopter latches its own presses, so an idle one clearing its latch loses none of
+        // the player's.
+        readonly HashSet<int> latched = new();
         static float fireCooldown;
         static readonly RaycastHit[] floorHits = new RaycastHit[16];
         static ALTM altm;
@@ -206,10 +208,10 @@ namespace VRopter.HelicopterControls
             Latch((int)ActionIndex.Bazooka);
             Latch((int)ActionIndex.WaterCannon);
         }
-        static void Latch(int action) { if (OriginalInput.Pressed(action)) latched.Add(action); }
-        static bool Pressed(int action) => latched.Remove(action);
+        void Latch(int action) { if (OriginalInput.Pressed(action)) latched.Add(action); }
+        bool Pressed(int action) => latched.Remove(action);
         // A latched press holds its key for the step that reads it, though the key is up again.
-        static bool Held(int action) => OriginalInput.Down(action) || latched.Contains(action);
+        bool Held(int action) => OriginalInput.Down(action) || latched.Contains(action);
 
         void Frame(float dt)
         {
