@@ -21,10 +21,10 @@ namespace VRopter.Tests
     {
         /// <summary>The test city with the stub's models, so its buildings stand and burn; the models
         /// are forgotten afterwards.</summary>
-        sealed class Burnable : IDisposable
+        sealed class Burnable(Action<byte[,], byte[,]> trees = null) : IDisposable
         {
-            // A tree (byte 7) stands alone at (20, 20).
-            public readonly TinyCity Game = new TinyCity(city: CityTests.CityFile((bld, zon) => bld[20, 20] = 7), files: root => TinyCity.Shipped(root, TinyCity.Models));
+            // A tree (byte 7) stands alone at (20, 20), unless other trees are given.
+            public readonly TinyCity Game = new TinyCity(city: CityTests.CityFile(trees ?? ((bld, zon) => bld[20, 20] = 7)), files: root => TinyCity.Shipped(root, TinyCity.Models));
 
             public void Dispose()
             {
@@ -82,6 +82,35 @@ namespace VRopter.Tests
             {
                 (MissionTweaks.EasyInterval, MissionTweaks.MaxEasy) = (interval, maxEasy);
                 weights.CopyTo(Session.UserWeights, 0);
+            }
+        }
+
+        [Fact]
+        public void TheFlamesOfEveryFireShareOneSpreadInterval()
+        {
+            int spreadProb = FireSystem.SpreadProb;
+            // Trees three deep, four of them lit apart from each other: each spread lights a tree.
+            using var city = new Burnable((bld, zon) =>
+            {
+                for (int x = 30; x <= 38; x++)
+                    for (int y = 19; y <= 21; y++) bld[x, y] = 7;
+            });
+            try
+            {
+                // Every spread rolled comes.
+                FireSystem.SpreadProb = 1 - (1 - MissionSystem.Tier) * 10;
+                foreach (int x in new[] { 31, 33, 35, 37 }) MissionSystem.Create(x, 20, MissionType.BuildingFire);
+                int Burning() => Enumerable.Range(30, 9).Sum(x => Enumerable.Range(19, 3).Count(y => FireSystem.IsTileBurning(x, y)));
+                Assert.Equal(4, Burning());
+                // However many flames burn, one interval of about 35 s passes before the first spread.
+                Engine.Frames(30 * 20);
+                Assert.Equal(4, Burning());
+                Engine.Frames(30 * 25);
+                Assert.Equal(5, Burning());
+            }
+            finally
+            {
+                FireSystem.SpreadProb = spreadProb;
             }
         }
 

@@ -489,6 +489,10 @@ namespace VRopter.Fire
                 return;
             }
             int tier = Tier;
+            // The spread timer is shared by all flames and gains the tick once, so one interval
+            // passes for the whole fire, and the burning flame that finds it crossed gets the
+            // spread roll.
+            spreadAccumulator += dt;
             Flame nearest = null;
             float nearestD = float.PositiveInfinity;
             Vector3 at = Camera.main != null ? SimSpace.FromWorld(Camera.main.transform.position) : Vector3.zero;
@@ -538,9 +542,6 @@ namespace VRopter.Fire
                         f.sweep = 0.5f;
                         DamageSweep(f, 6);
                     }
-                    // The spread timer is shared by all flames, so one interval passes for the
-                    // whole fire, and the flame that crosses it gets the spread roll.
-                    spreadAccumulator += dt;
                     if (spreadAccumulator > SpreadInterval + (1 - tier) * 4f)
                     {
                         spreadAccumulator = 0;
