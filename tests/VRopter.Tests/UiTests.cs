@@ -99,8 +99,8 @@ namespace VRopter.Tests
         [Fact]
         public void MenuButtonFiresOnAReleaseInsideOnly()
         {
-            // Three 100x28 frames side by side.
-            WriteBmp(Path.Combine(GameFiles.Bmp, "button.bmp"), 300, 28, (x, y) => 1, default, Red);
+            // Three 100x28 frames side by side, on a page taller than a frame.
+            WriteBmp(Path.Combine(GameFiles.Bmp, "button.bmp"), 300, 32, (x, y) => 1, default, Red);
             int fired = 0;
             var button = new MenuButton(MenuCanvas(), OriginalArt.Load("button"), 100, 28, 10, 10, "Play", () => fired++);
             // Page (10,10) is screen (10,1042)..(110,1070), the screen counting y up.

@@ -18,7 +18,7 @@ namespace VRopter.Menus
         public readonly TextMeshProUGUI label;
         public readonly PointerArea area;
         readonly ArtPage art;
-        readonly int frameWidth;
+        readonly int frameWidth, frameHeight;
         bool enabled = true;
 
         public bool Enabled { get => enabled; set { enabled = value; Refresh(); } }
@@ -28,6 +28,7 @@ namespace VRopter.Menus
         {
             this.art = art;
             this.frameWidth = frameWidth;
+            this.frameHeight = frameHeight;
             // The face starts on the first frame; Refresh below sets the state frame.
             face = HudUi.Image(text, parent, art.Sprite(0, 0, frameWidth, frameHeight), x, y, frameWidth, frameHeight);
             label = HudUi.Text(text + " label", parent, x, y, frameWidth, frameHeight,
@@ -60,8 +61,7 @@ namespace VRopter.Menus
             // Pressed shows only while the pointer is still inside; a disabled button always shows
             // frame 0. Frame 2 starts at x = 2 * frameWidth.
             int frame = !enabled ? 0 : area.Held && area.Inside ? 2 : area.Inside ? 1 : 0;
-            // Uses the full art height rather than the frameHeight given to the constructor.
-            face.sprite = art.Sprite(frame * frameWidth, 0, frameWidth, art.height);
+            face.sprite = art.Sprite(frame * frameWidth, 0, frameWidth, frameHeight);
             label.alpha = enabled ? 1f : 0.4f;
         }
     }
