@@ -94,6 +94,12 @@ namespace VRopter.Tests
             text.Text = "AB";
             Assert.True(text.GetComponent<Image>().enabled);
             Assert.Contains(Engine.Screen(), l => l.Contains("image") && l.Contains("(Text) at 10,1064 40x6"));
+
+            // A sheet the reader cannot decode leaves the font without glyphs.
+            File.Copy(Path.Combine(GameFiles.Fonts, "tiny.def"), Path.Combine(GameFiles.Fonts, "blank.def"));
+            File.WriteAllText(Path.Combine(GameFiles.Fonts, "blank.bmp"), "not a bitmap");
+            BitmapText.Create(MenuCanvas(), "blank", 10, 10, 40, 6).Text = "AB";
+            Assert.Equal(2, BitmapFont.Load("blank").Measure("AB"));
         }
 
         [Fact]

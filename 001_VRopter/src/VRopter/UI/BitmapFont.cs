@@ -77,7 +77,8 @@ namespace VRopter.UI
                 }
             }
             var tex = OriginalArt.DecodeBmp(File.ReadAllBytes(bmp));
-            if (tex == null) return font;
+            // A sheet that cannot be decoded leaves the font without glyphs, as a missing one does.
+            if (tex == null) { font.rects = new RectInt[0]; return font; }
             font.sheetWidth = tex.width;
             font.sheetHeight = tex.height;
             var px = tex.GetPixels32();
@@ -160,7 +161,9 @@ namespace VRopter.UI
                 foreach (char c in line)
                 {
                     int idx = c - first;
-                    if (idx < 0 || idx >= rects.Length) continue;
+                    // A character outside the glyph table advances by the pitch alone, as Measure
+                    // counts it.
+                    if (idx < 0 || idx >= rects.Length) { x += pitch; continue; }
                     var r = rects[idx];
                     for (int gy = 0; gy < r.height; gy++)
                     {
