@@ -116,6 +116,7 @@ namespace VRopter.World
                 case 0x040F: return 23;                 // is_IS
                 case 0x0410: case 0x0810:
                     return 5;                           // it_IT, it_CH
+                case 0x0411: return Japanese;           // ja_JP
                 case 0x0413: return 7;                  // nl_NL
                 case 0x0414: case 0x0814:
                     return 20;                          // nb_NO, nn_NO
