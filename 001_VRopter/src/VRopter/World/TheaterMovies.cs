@@ -138,7 +138,7 @@ namespace VRopter.World
                 Array.Sort(found, StringComparer.OrdinalIgnoreCase);
                 files.AddRange(found);
             }
-            // With no movies found, nothing is captured, so OnDestroy has nothing to restore.
+            // With no movies found, nothing is captured, so Stop has nothing to restore.
             if (files.Count == 0) return;
             // Capture must run before the first frame is shown, since ShowFrame writes into the
             // captured textures.
@@ -163,13 +163,19 @@ namespace VRopter.World
         {
             player?.Dispose();
             player = null;
-            if (video != null) video.Pause();
+            // The film's screens are hidden and the captured screen put back, so no movie frame
+            // stays frozen on the theater.
+            if (video != null) video.HideScreens();
+            if (!started) return;
+            if (slice >= 0) CityTextureArray.WriteSlice(slice, savedSlice);
+            if (cellTexture != null && savedCell != null) { cellTexture.SetPixels32(savedCell); cellTexture.Apply(updateMipmaps: true, makeNoLongerReadable: false); }
         }
 
         // The mp4 film player, when there is one.
         TheaterVideo video;
 
-        // One screen of the theater, captured in both textures it appears in and put back on quit.
+        // One screen of the theater, captured in both textures it appears in and put back when the
+        // movies stop.
         Texture2D cell, savedSlice;
         int slice = -1;
         Texture2D cellTexture;
@@ -207,8 +213,8 @@ namespace VRopter.World
             if (frame == null || frame.width != cell.width || frame.height != cell.height) return;
             Color32[] pixels = frame.GetPixels32();
             cell.SetPixels32(pixels);
-            // Stays readable so the next frame can be written and the saved pixels put back on
-            // quit.
+            // Stays readable so the next frame can be written and the saved pixels put back when
+            // the movies stop.
             cell.Apply(updateMipmaps: true, makeNoLongerReadable: false);
             if (slice >= 0) CityTextureArray.WriteSlice(slice, cell);
             if (cellTexture != null)
@@ -222,10 +228,8 @@ namespace VRopter.World
         {
             Stop();
             if (instance == this) instance = null;
-            // Without a capture there is no saved image, so the screens were never changed.
+            // Without a capture there are no copies to destroy; Stop put the screen back.
             if (!started) return;
-            if (slice >= 0) CityTextureArray.WriteSlice(slice, savedSlice);
-            if (cellTexture != null && savedCell != null) { cellTexture.SetPixels32(savedCell); cellTexture.Apply(updateMipmaps: true, makeNoLongerReadable: false); }
             Destroy(cell);
             Destroy(savedSlice);
         }

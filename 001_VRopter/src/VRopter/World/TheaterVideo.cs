@@ -52,11 +52,14 @@ namespace VRopter.World
 
         public bool Begin(List<string> mp4s)
         {
+            // An empty list keeps the files of a film still running.
+            if (mp4s.Count == 0) return false;
             files.Clear();
             files.AddRange(mp4s);
-            if (files.Count == 0) return false;
             if (screens.Count == 0) BuildScreens();
             if (screens.Count == 0) return false;
+            // Screens hidden by HideScreens show the film again.
+            foreach (GameObject screen in screens) if (screen != null) screen.SetActive(true);
             if (player == null) CreatePlayer();
             failures = 0;
             running = true;
