@@ -7,11 +7,13 @@ using UnityEngine.InputSystem;
 using UnityEngine.Rendering.HighDefinition;
 using VRopter.Fire;
 using VRopter.HelicopterControls;
+using VRopter.World.Vehicles;
 using Xunit;
 
 namespace VRopter.Tests
 {
-    // The world around the player: the sounds its events ask for, and the sky the clock turns.
+    // The world around the player: the sounds its events ask for, the boats on its water and the sky
+    // the clock turns.
     public sealed class WorldTests
     {
         [Fact]
@@ -76,6 +78,29 @@ namespace VRopter.Tests
             Assert.Contains("    image \"\" 1x1 (White) at 0,0 1920x1080", Engine.Screen());
             Engine.Frames(15);
             Assert.DoesNotContain(Engine.Screen(), line => line.Contains("(White)"));
+        }
+
+        [Fact]
+        public void ABoatTurningIntoAChannelKeepsToItsNewCourse()
+        {
+            using var game = new TinyCity(city: CityTests.CityFile());
+            // A canal north from (30, 28) to a corner at (30, 30), then west (x up) to (38, 30).
+            XTER xter = Object.FindAnyObjectByType<XTER>();
+            for (int y = 28; y <= 30; y++) xter.data[30, y] = 0x10;
+            for (int x = 31; x <= 38; x++) xter.data[x, 30] = 0x10;
+            // A launch heading north from the canal's start; the other one stays away.
+            Boats.Pool[2].respawn = float.MinValue;
+            Boats.Boat boat = Boats.Pool[1];
+            (boat.spawned, boat.tile, boat.target, boat.heading, boat.remaining, boat.baseSpeed) = (true, new Vector2Int(30, 28), new Vector2Int(30, 28), 1, 0f, 16f);
+            boat.pos = World.SimSpace.TileCentre(30, 28, 0f);
+            int farthest = 30;
+            for (int n = 0; n < 1500 && farthest < 38; n++)
+            {
+                Engine.Frames(1);
+                Assert.True(boat.tile.x >= farthest, "the boat turned back toward the corner");
+                farthest = boat.tile.x;
+            }
+            Assert.Equal(38, farthest);
         }
 
         [Fact]

@@ -288,14 +288,18 @@ namespace VRopter.World.Vehicles
         {
             int bit = b.heading;
             // Takes the column for the heading's first matching bit, testing N, then S, then E,
-            // then W. A heading of 0 gives -1 and leaves target unchanged.
+            // then W; the leg taken becomes the heading. A heading of 0 gives -1 and leaves target
+            // unchanged.
             int column = (bit & 0x11) != 0 ? 0
                        : (bit & 0x22) != 0 ? 1
                        : (bit & 0x44) != 0 ? 2
                        : (bit & 0x88) != 0 ? 3
                        : -1;
             if (column >= 0)
-                b.target = b.tile + Step(Turns[turn, column]);
+            {
+                b.heading = Turns[turn, column];
+                b.target = b.tile + Step(b.heading);
+            }
         }
 
         // Re-aim at the centre of the target tile, for the new Y level.
