@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using NAudio.Wave;
 using StandIn;
 using UnityEngine;
 using VRopter.Fire;
@@ -217,7 +218,12 @@ namespace VRopter.Tests
         [Fact]
         public void APlaneCrashOpensOnThePlaneInTheSkyWhichComesDownOnceSeen()
         {
-            using var game = new TinyCity();
+            using var game = new TinyCity(files: root =>
+            {
+                Directory.CreateDirectory(Path.Combine(root, "sound"));
+                using var wav = new WaveFileWriter(Path.Combine(root, "sound", "cesslp1.wav"), new WaveFormat(11025, 8, 1));
+                wav.Write(new byte[11025], 0, 11025);
+            });
             // The plane takes to the sky high over the airport, above the view of the helicopter
             // parked there.
             Engine.Frames(2);
@@ -236,6 +242,9 @@ namespace VRopter.Tests
             Assert.True(plane.crashing);
             for (int n = 0; n < 600 && plane.spawned; n++) Engine.Frame();
             Assert.False(plane.spawned);
+            // Its engine is heard no more.
+            Engine.Frames(2);
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None), s => s.clip != null && s.clip.name == "cesslp1");
             MissionRecord down = MissionSystem.Find(crash);
             if (down == null) Logged(MissionLog.MissionCanceled, crash);
             else Assert.Equal(MissionType.PlaneCrash | MissionType.Debris, down.type);

@@ -106,7 +106,8 @@ namespace VRopter.World.Vehicles
                     Move(p, dt);
                 }
                 if (p.flash > 0) p.flash--;
-                UpdateNode(p);
+                // A craft that came down or flew off this tick starts no engine loop where it was.
+                if (p.spawned) UpdateNode(p);
             }
         }
 
