@@ -95,7 +95,9 @@ namespace VRopter2K.MAX
 
                 Material[] sharedMaterials = meshRenderer.sharedMaterials;
 
-                for (int i = 0; i < meshFilter.sharedMesh.subMeshCount; i++)
+                // A submesh past the renderer's materials is not drawn, and is left out so each
+                // submesh keeps its own material.
+                for (int i = 0; i < meshFilter.sharedMesh.subMeshCount && i < sharedMaterials.Length; i++)
                 {
                     CombineInstance ci = new CombineInstance
                     {
@@ -204,6 +206,8 @@ namespace VRopter2K.MAX
         public static Mesh CombineMeshes(List<Mesh> meshes)
         {
             var combinedMesh = new Mesh();
+            // The offset indices may pass 65535, the 16-bit index limit.
+            combinedMesh.indexFormat = IndexFormat.UInt32;
 
             var combinedVertices = new List<Vector3>();
             var combinedTriangles = new List<int>();
@@ -504,6 +508,8 @@ namespace VRopter2K.MAX
                 MeshRenderer combinedMeshRenderer = combinedObject.AddComponent<MeshRenderer>();
 
                 Mesh combinedMesh = new Mesh();
+                // A group of many buildings easily passes 65535 vertices, the 16-bit index limit.
+                combinedMesh.indexFormat = IndexFormat.UInt32;
                 combinedMesh.CombineMeshes(combineInstances.ToArray(), true, true);
 
                 combinedMeshFilter.mesh = combinedMesh;
@@ -961,8 +967,9 @@ namespace VRopter2K.MAX
         {
             [ReadOnly] public NativeArray<bool> isVertexMarkedForDeletion;
             [ReadOnly] public NativeArray<int> triangles;
-            public NativeArray<int> newTriangles;
-            [NativeDisableParallelForRestriction] public NativeArray<int> triangleIndices;
+            // Written at three indices for each job index.
+            [NativeDisableParallelForRestriction] public NativeArray<int> newTriangles;
+            public NativeArray<int> triangleIndices;
 
             public void Execute(int index)
             {
