@@ -35,7 +35,7 @@ namespace VRopter.Tests
             WriteImages("skydark", 4);
 
             var models = new MemoryStream();
-            // HOUSE: a textured wall (page 2, cell 13), a colour wall, a wall with sim3d image 0, a light
+            // HOUSE: a textured wall (page 2, cell 13), a colour wall, a wall with sim3d image 3, a light
             // and a smoke marker.
             var house = new[]
             {
@@ -45,7 +45,7 @@ namespace VRopter.Tests
                 new Vector3(3, 0, 0), new Vector3(3, 0, 1), new Vector3(3, 2, 1), new Vector3(3, 2, 0),
             };
             Record(models, "HOUSE", house, Face(18, 13, 2, 0, 1, 2, 3), Face(15, 20, 0, 4, 5, 6, 7),
-                Face(25, 5, 0, 8), Face(26, 3, 0, 9), Face(13, 0, 0, 10, 11, 12, 13));
+                Face(25, 5, 0, 8), Face(26, 3, 0, 9), Face(13, 3, 0, 10, 11, 12, 13));
             // Cars: a body in the model's paint band, a window, a headlight beam, white headlights in
             // front (+z) and a red rear lamp.
             var car = new[]
@@ -169,7 +169,7 @@ namespace VRopter.Tests
             Assert.Null(MAX.GetMesh(8));
 
             // One submesh per face group, in file order; markers give no geometry.
-            Assert.Equal("18,2,13|15,0,20|13,0,0", house.mesh.name);
+            Assert.Equal("18,2,13|15,0,20|13,0,3", house.mesh.name);
             Assert.Equal(3, house.mesh.subMeshCount);
             Assert.Equal(12, house.mesh.vertexCount);
             Assert.All(Enumerable.Range(0, 3), s => Assert.Equal(6, house.mesh.GetIndices(s).Length));
@@ -183,7 +183,7 @@ namespace VRopter.Tests
             Assert.Equal((Color32)Palette(28), house.styles[1].color);
             Assert.Equal(Palette(28), RuntimeMaterials.GetBaseColor(house.materials[1]));
             Assert.False(house.styles[2].UsesArray);
-            Assert.Same(Textures.materials["sim3d"][0][0], house.materials[2]);
+            Assert.Same(Textures.materials["sim3d"][3][0], house.materials[2]);
 
             Assert.Equal(new[] { new Vector3(1, 3, 0) }, house.lightVertices);
             Assert.Equal(new[] { Palette(5) }, house.lightColors);
@@ -233,7 +233,7 @@ namespace VRopter.Tests
             var materials = new List<Material>();
             MeshUtil.BuildCombinedMesh(instances, target, materials);
 
-            // The array faces of both houses share the atlas material; the image-0 walls share one
+            // The array faces of both houses share the atlas material; the image-3 walls share one
             // merged copy of their material.
             Assert.Equal(24, target.vertexCount);
             Assert.Equal(2, target.subMeshCount);
@@ -241,7 +241,7 @@ namespace VRopter.Tests
             Assert.Equal(24, target.GetIndices(0).Length);
             Assert.Contains(target.GetIndices(0), i => i >= 12);
             Assert.NotSame(house.materials[2], materials[1]);
-            Assert.Same(Textures.textures["sim3d"][0][0], RuntimeMaterials.GetBaseMap(materials[1]));
+            Assert.Same(Textures.textures["sim3d"][3][0], RuntimeMaterials.GetBaseMap(materials[1]));
             Assert.Equal(12, target.GetIndices(1).Length);
             Assert.Equal(new Vector3(13, 2, 1), target.bounds.max);
             Assert.Equal(Vector3.zero, target.bounds.min);

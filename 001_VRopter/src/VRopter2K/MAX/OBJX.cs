@@ -428,7 +428,8 @@ namespace VRopter2K.MAX
                     }
                     else if (type == FaceType.DedicatedTexture)
                     {
-                        materials[n] = Textures.materials["sim3d"][texFile][0];
+                        // The face's own sim3d image, whole, as a translucent face's.
+                        materials[n] = Textures.materials["sim3d"][texNum][0];
                     }
                 }
                 else
