@@ -232,12 +232,12 @@ namespace VRopter.People
             var person = go.AddComponent<Person>();
             person.system = system;
             person.Init(behaviourClass, state, gridLocal, rng);
-            // A look with no visual can't be shown, so the object is destroyed and the caller gets
-            // null.
+            // A look with no visual can't be shown, so the person is removed, its node and tile
+            // entry with it, and the caller gets null.
             if (person.visual == null)
             {
                 // No visual for this look: drop the person.
-                Destroy(go);
+                person.Remove();
                 return null;
             }
             return person;
