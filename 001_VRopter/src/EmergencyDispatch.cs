@@ -543,9 +543,13 @@ public class EmergencyDispatch : MonoBehaviour
         var path = start == end
             ? new List<RoadNode> { traffic.Graph.GetNode(end) }
             : traffic.Pathfinder.FindPath(start, end, traffic.CanEmergencyTraverse);
-        // With no path the old route is kept and the next recheck, one second later, tries again.
+        // With no path the old route is kept and the next recheck, one second later, tries again;
+        // a car that arrived lets it go, so the end of its old route is not taken for the goal.
         if (path == null || path.Count == 0 || path[0] == null)
+        {
+            if (car.arrived) car.SetRoute(null);
             return;                                  // try again next check
+        }
 
         car.SetRoute(path);
     }
@@ -575,7 +579,7 @@ public class EmergencyDispatch : MonoBehaviour
     /// <returns>False when no spot around the car took a crew member.</returns>
     private bool DeployCrew(Unit unit)
     {
-        AudioPlayer.Play3D("dorcls.wav", gameObject, 12f, 1000f, SoundCategory.Effects);
+        AudioPlayer.Play3DAt("dorcls.wav", unit.car.worldPosition, 12f, 1000f, SoundCategory.Effects);
         var ai = PedestrianSystem.Instance;
         // Without pedestrians the unit still stays on scene, with an empty crew.
         if (ai == null)
