@@ -44,7 +44,7 @@ namespace VRopter.Hangar
                 || OptionsMenu.IsOpen || MartianScreen.IsOpen || CursorCapture.MenuOpen)
                 return;
 
-            if (player == null)
+            if (player == null || walker == null || input == null)
             {
                 player = GameObject.FindWithTag("Player");
                 walker = player != null ? player.GetComponent<ThirdPersonController>() : null;
