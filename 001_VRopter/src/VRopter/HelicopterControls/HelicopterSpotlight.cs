@@ -207,7 +207,7 @@ namespace VRopter.HelicopterControls
                         float distance = Mathf.Sqrt(fromFurthest * fromFurthest + fromCenter * fromCenter);   // 0 at the centre
                         // Full brightness out to 0.15 of the radius, smoothly falling to zero at
                         // the edge; corners beyond 1 stay black.
-                        byte intensity = (byte)(255f * (1f - Mathf.SmoothStep(0.15f, 1f, distance)));
+                        byte intensity = (byte)(255f * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.15f, 1f, distance))));
                         pixels[row * 64 + column] = new Color32(intensity, intensity, intensity, 255);
                     }
                 texture.SetPixels32(pixels);
