@@ -5,9 +5,9 @@ namespace VRopter.People
         ushort state;
 
         /// <summary>
-        /// A zero state would stay zero forever, so seed 0 is replaced.
+        /// A zero state would stay zero forever, so a seed whose low 16 bits are 0 is replaced.
         /// </summary>
-        public PeopleRandom(int seed) => state = (ushort)(seed == 0 ? 0x2a2a : seed);
+        public PeopleRandom(int seed) => state = (ushort)((ushort)seed == 0 ? 0x2a2a : seed);
 
         public ushort Raw()
         {
