@@ -176,11 +176,11 @@ namespace VRopter.World.Vehicles
       next = tile;
       switch (piece)
       {
-        case 44: if (heading == N) Go(N, N); else Go(S, S); break;
+        case 44: if (heading == N) Go(S, S); else Go(N, N); break;
         case 45: if (heading == E) Go(W, W); else Go(E, E); break;
         case 46: if (heading == E) Go(16 | W, W); else Go(E, E); break;
         case 47: if (heading == S) Go(16 | N, N); else Go(S, S); break;
-        case 48: if (heading == (16 | W)) Go(W, W); else Go(16 | E, E); break;
+        case 48: if (heading == (16 | E)) Go(W, W); else Go(16 | E, E); break;
         case 49: if (heading == (16 | S)) Go(N, N); else Go(16 | S, S); break;
         case 50: if (heading == (E | S)) Go(N | W, N); else Go(E | S, E); break;
         case 51: if (heading == (S | W)) Go(N | E, E); else Go(S | W, S); break;
@@ -188,7 +188,7 @@ namespace VRopter.World.Vehicles
         case 53: if (heading == (S | W)) Go(N | E, N); else Go(S | W, W); break;
         case 59: if (heading == E) Go(16 | W, W); else Go(E, E); break;
         case 60: if (heading == S) Go(16 | N, N); else Go(S, S); break;
-        case 61: if (heading == (16 | W)) Go(W, W); else Go(16 | E, E); break;
+        case 61: if (heading == (16 | E)) Go(W, W); else Go(16 | E, E); break;
         case 62: if (heading == (16 | S)) Go(N, N); else Go(16 | S, S); break;
         default: FirstLeg(piece); break;
       }
