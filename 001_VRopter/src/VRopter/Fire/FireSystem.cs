@@ -200,6 +200,10 @@ namespace VRopter.Fire
             // Reset runs only once both chunk kinds are present, so a save lacking either keeps
             // the running fire state.
             Reset();
+            // Each object's rescue flag comes back from its CFID chunk, so a crew already sent is not
+            // sent again.
+            for (int i = 0; i < MaxFlames && i < objectChunks.Count; i++)
+                objects[i].rescueSpawned = new ChunkReader(objectChunks[i]).Int(0x8) != 0;
             for (int i = 0; i < MaxFlames && i < flameChunks.Count; i++)
             {
                 var fc = new ChunkReader(flameChunks[i]);
