@@ -27,6 +27,8 @@ namespace VRopter.Tests
         [Fact]
         public void AUserGamePaysABonusEachTimeTheScorePassesItsGoal()
         {
+            // A career finished earlier in the run holds nothing back.
+            Session.CareerFinished = true;
             using var game = new TinyCity();
             Session.Score = Session.UserPointsNeeded + 1;
             Engine.Frames(100);
@@ -63,10 +65,18 @@ namespace VRopter.Tests
         }
 
         [Fact]
-        public void TheCareersLastCityOpensThePeoplesEggGate()
+        public void TheCareersLastCityOpensThePeoplesEggGateAndItsCeremonyEndsTheCareer()
         {
             using var game = new TinyCity(PeopleEgg.CityGate);
             Assert.Equal(PeopleEgg.EggDivisor, PeopleRules.Divisor);
+
+            // Graduated and stepped out at the hangar: the career is won, and with the graduation
+            // over the radio is no longer ducked at the airport.
+            Session.Score = Session.PointsNeeded + 1;
+            Engine.Frames(100);
+            TinyCity.Walker(71, 71);
+            Engine.Frames(310);
+            Assert.Equal((true, 0), (Session.CareerFinished, Session.GraduationPhase));
         }
 
         [Fact]

@@ -238,6 +238,8 @@ namespace VRopter.Career
             }
             else
             {
+                // The phase ends here too, so the radio is no longer ducked near an airport.
+                Session.GraduationPhase = 0;
                 Session.CareerFinished = true;
                 CareerEvents.RaiseCareerFinished();
             }

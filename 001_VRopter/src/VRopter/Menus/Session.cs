@@ -93,6 +93,7 @@ namespace VRopter.Menus
         {
             Active = true;
             Mode = SessionMode.User;
+            CareerFinished = false;
             CityFile = path;
             SavePath = null;
             if (fresh) StartFresh();
