@@ -55,7 +55,8 @@ namespace VRopter.World
             CityTextureArray.PhotoRevealed = true;
             MeshUtil.ForgetSourceMeshes();
             if (SimSpace.Xbld != null) SimSpace.Xbld.RebuildChunksUsingSlice(CityTextureArray.PhotoSlice, CityTextureArray.ScreenSlice);
-            if (instance != null) { instance.Stop(); if (instance.video != null) instance.video.HideScreens(); }
+            // Stop hides the film's screens too.
+            if (instance != null) instance.Stop();
             SimSound.Play2D(33);
         }
 

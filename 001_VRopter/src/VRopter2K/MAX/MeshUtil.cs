@@ -106,11 +106,7 @@ namespace VRopter2K.MAX
                         transform = meshRenderer.transform.localToWorldMatrix
                     };
                     combine.Add(ci);
-
-                    if (i < sharedMaterials.Length)
-                    {
-                        materials.Add(sharedMaterials[i]);
-                    }
+                    materials.Add(sharedMaterials[i]);
                 }
             }
 
