@@ -37,12 +37,8 @@ namespace VRopter.Tests
         [Fact]
         public void TakesOffFliesTurnsAndLandsElsewhereWithTheEngineHeard()
         {
-            using var game = new TinyCity(files: root =>
-            {
-                // A second of silence for the Jet Ranger's engine loop.
-                Directory.CreateDirectory(Path.Combine(root, "sound"));
-                File.WriteAllBytes(Path.Combine(root, "sound", "heli0.wav"), SilentWav(11025));
-            });
+            // A second of silence for the Jet Ranger's engine loop.
+            using var game = new TinyCity(files: root => TinyCity.Silence(root, "heli0.wav"));
             HelicopterControl heli = Heli;
             Vector3 start = heli.transform.position;
             Assert.True(heli.grounded);
@@ -68,15 +64,6 @@ namespace VRopter.Tests
             Assert.True(heli.model.fuel < fuel);
             Assert.True(Vector3.Distance(heli.transform.position, start) > 10f);
             Assert.Equal(heli.type.maxDamage, heli.model.hitPoints);
-        }
-
-        static byte[] SilentWav(int samples)
-        {
-            var w = new BinaryWriter(new MemoryStream());
-            w.Write("RIFF"u8); w.Write(36 + samples); w.Write("WAVEfmt "u8); w.Write(16);
-            w.Write((short)1); w.Write((short)1); w.Write(11025); w.Write(11025); w.Write((short)1); w.Write((short)8);
-            w.Write("data"u8); w.Write(samples); w.Write(Enumerable.Repeat((byte)128, samples).ToArray());
-            return ((MemoryStream)w.BaseStream).ToArray();
         }
 
         [Fact]

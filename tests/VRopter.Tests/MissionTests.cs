@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using NAudio.Wave;
 using StandIn;
 using UnityEngine;
 using VRopter.Fire;
@@ -218,12 +217,7 @@ namespace VRopter.Tests
         [Fact]
         public void APlaneCrashOpensOnThePlaneInTheSkyWhichComesDownOnceSeen()
         {
-            using var game = new TinyCity(files: root =>
-            {
-                Directory.CreateDirectory(Path.Combine(root, "sound"));
-                using var wav = new WaveFileWriter(Path.Combine(root, "sound", "cesslp1.wav"), new WaveFormat(11025, 8, 1));
-                wav.Write(new byte[11025], 0, 11025);
-            });
+            using var game = new TinyCity(files: root => TinyCity.Silence(root, "cesslp1.wav"));
             // The plane takes to the sky high over the airport, above the view of the helicopter
             // parked there.
             Engine.Frames(2);

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
+using NAudio.Wave;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using StandIn;
@@ -108,6 +110,14 @@ namespace VRopter.Tests
 
         internal static string Stub(string file, [CallerFilePath] string here = "") =>
             Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs", "GameData", file);
+
+        /// <summary>A second of silence in a game folder's sound folder, under the file name a sound is asked by.</summary>
+        public static void Silence(string root, string name)
+        {
+            Directory.CreateDirectory(Path.Combine(root, "sound"));
+            using var wav = new WaveFileWriter(Path.Combine(root, "sound", name), new WaveFormat(11025, 8, 1));
+            wav.Write(Enumerable.Repeat((byte)128, 11025).ToArray(), 0, 11025);
+        }
 
         /// <summary>Copies files or whole folders of the shipped game data into a game folder.</summary>
         public static void Shipped(string root, params string[] names)

@@ -1,6 +1,4 @@
-using System.IO;
 using System.Linq;
-using NAudio.Wave;
 using StandIn;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -22,12 +20,7 @@ namespace VRopter.Tests
             HelicopterCheats.StarterOverride = HelicopterFleetConfig.Instance.TypeAt(2);
             try
             {
-                using var game = new TinyCity(files: root =>
-                {
-                    Directory.CreateDirectory(Path.Combine(root, "sound"));
-                    using var wav = new WaveFileWriter(Path.Combine(root, "sound", "missile.wav"), new WaveFormat(11025, 8, 1));
-                    wav.Write(new byte[11025], 0, 11025);
-                });
+                using var game = new TinyCity(files: root => TinyCity.Silence(root, "missile.wav"));
                 // The Apache's fire key launches a missile.
                 Engine.KeyDown(Key.F);
                 Engine.Frames(3);
