@@ -66,16 +66,16 @@ namespace VRopter.Tests
                 Assert.True(FireSystem.IsTileBurning(fire.x, fire.y));
                 Logged(MissionLog.MissionStarted, fire.eventId);
 
-                int id = fire.eventId, cash = Session.Cash, score = Session.Score;
+                int id = fire.eventId, cash = Session.Cash, score = Session.Score, size = FireSystem.CellAt(fire.x, fire.y).size;
                 PutOut(id);
                 Assert.Null(MissionSystem.Find(id));
                 Assert.False(FireSystem.IsTileBurning(fire.x, fire.y));
-                // A 2x2 building is worth twice the fire's points and money, and each flame doused
-                // and the building saved are paid on the spot.
+                // A building is worth the fire's points and money times its footprint, and each flame
+                // doused and the building saved are paid on the spot.
                 MissionLog.Entry ended = Logged(MissionLog.MissionEnded, id);
-                Assert.Equal((2 * MissionTweaks.FireEndPoints, 2 * MissionTweaks.FireEndMoney), (ended.b, ended.c));
-                Assert.Equal(score + 2 * MissionTweaks.FireEndPoints, Session.Score);
-                Assert.Equal(cash + 2 * MissionTweaks.FireEndMoney + fire.flamesDoused * MissionTweaks.FlameDousedMoney
+                Assert.Equal((size * MissionTweaks.FireEndPoints, size * MissionTweaks.FireEndMoney), (ended.b, ended.c));
+                Assert.Equal(score + size * MissionTweaks.FireEndPoints, Session.Score);
+                Assert.Equal(cash + size * MissionTweaks.FireEndMoney + fire.flamesDoused * MissionTweaks.FlameDousedMoney
                     + MissionTweaks.BuildingSavedMoney, Session.Cash);
             }
             finally
