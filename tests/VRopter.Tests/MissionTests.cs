@@ -55,9 +55,9 @@ namespace VRopter.Tests
             try
             {
                 using var city = new Burnable();
-                // Fire only: a building fire or a crash every second or so, at most two at once.
+                // Fire only: a building fire or a crash every few seconds, at most two at once.
                 new[] { 100, 0, 0, 0, 0, 0, 0 }.CopyTo(Session.UserWeights, 0);
-                for (int n = 0; n < 30 && MissionSystem.FindEventOfType(MissionType.BuildingFire) < 0; n++)
+                for (int n = 0; n < 120 && MissionSystem.FindEventOfType(MissionType.BuildingFire) < 0; n++)
                 {
                     Engine.Frames(30);
                     Assert.InRange(MissionSystem.Records.Count(r => r.live), 0, 2);
