@@ -61,10 +61,10 @@ namespace VRopter.Hangar
         public static int TearGasMax()
         {
             // Equipment 3 is the teargas; without it the slider has no range.
-            if (!HangarShop.OwnsEquipment(3))
+            if (!HangarShop.OwnsEquipment(HangarShop.TearGasBit))
                 return 0;
             // Ten places in all; never negative when more rounds are held.
-            return Mathf.Max(0, 10 - Session.TearGasRounds);
+            return Mathf.Max(0, HangarShop.TearGasCapacity - Session.TearGasRounds);
         }
 
         public static int FuelMax(HelicopterControl heli)
@@ -91,7 +91,7 @@ namespace VRopter.Hangar
             // A cost of 20 or less on both counts is not worth offering.
             if (DamageMax(heli) >= OfferThreshold || FuelMax(heli) >= OfferThreshold)
                 return true;
-            return HangarShop.OwnsEquipment(3)
+            return HangarShop.OwnsEquipment(HangarShop.TearGasBit)
                 && Session.TearGasRounds < TearGasLow;
         }
 
