@@ -35,17 +35,17 @@ namespace VRopter.Hangar
         /// helicopter, never less than half the new cost.</summary>
         public static int TradeInValue(int type)
         {
-            int newer = NewCost(type);
+            int newCost = NewCost(type);
             var fleet = HelicopterFleet.Instance;
             var owned = fleet != null ? fleet.Get(type) : null;
             // An unowned or untracked helicopter is valued at half its new cost.
-            if (owned == null) return newer / 2;
+            if (owned == null) return newCost / 2;
             var config = HelicopterFleetConfig.Instance;
             float depreciate = config != null ? config.depreciate : 0f;
             int wear = UnityEngine.Mathf.RoundToInt(owned.model.flightSeconds * depreciate);
             // Example: new cost 10000, 3000 flight seconds at 2 per second gives 4000 of wear and
             // a value of 6000; wear of 6000 or more floors the value at 5000.
-            return UnityEngine.Mathf.Max(newer / 2, newer - wear);
+            return UnityEngine.Mathf.Max(newCost / 2, newCost - wear);
         }
 
         public static int HelicopterValue(int row)
