@@ -48,12 +48,12 @@ namespace VRopter.Hangar
             {
                 var label = BitmapText.Create(Root, "sans_s_5", 0f, 0f, 100f, 13f, VRopter.UI.BitmapFont.Align.Left);
                 label.Text = GameStrings.Get(ColumnString[i], names[i]);
-                var label_rect = (RectTransform)label.transform;
-                label_rect.pivot = new Vector2(0f, 0f);
+                var labelRect = (RectTransform)label.transform;
+                labelRect.pivot = new Vector2(0f, 0f);
                 // Each label's bottom-left pivot sits 6 pixels right of its column's tick, so the
                 // 67 degree rotation leans the text up from there.
-                label_rect.anchoredPosition = new Vector2((float)(TickX[ColumnBit[i]] + 6), -238f);
-                label_rect.localRotation = Quaternion.Euler(0f, 0f, ColumnLabelAngle);
+                labelRect.anchoredPosition = new Vector2(TickX[ColumnBit[i]] + 6, -238f);
+                labelRect.localRotation = Quaternion.Euler(0f, 0f, ColumnLabelAngle);
             }
 
             rows = HudUi.Node("Rows", Root, 0f, 0f, 640f, 480f);
