@@ -105,8 +105,8 @@ namespace VRopter.Hangar
             // is flipped to grow downward. Example: local (-320, 240) gives (0, 0).
             RectTransformUtility.ScreenPointToLocalPointInRectangle(Page,
                 mouse.position.ReadValue(), null, out var local);
-            var scene = new Vector2(local.x + 320f, 240f - local.y);
-            return scene.x < 0f || scene.y < 0f || scene.x > 640f || scene.y > 480f ? (Vector2?)null : scene;
+            var point = new Vector2(local.x + 320f, 240f - local.y);
+            return point.x < 0f || point.y < 0f || point.x > 640f || point.y > 480f ? (Vector2?)null : point;
         }
 
         void Update()
