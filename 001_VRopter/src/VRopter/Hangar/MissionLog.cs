@@ -414,10 +414,10 @@ namespace VRopter.Hangar
 
         public override void OnShown() => Sort(false);
 
-        private void Sort(bool type)
+        private void Sort(bool grouped)
         {
-            byType = type;
-            shown = type ? MissionLog.ByType() : MissionLog.ByTime();
+            byType = grouped;
+            shown = grouped ? MissionLog.ByType() : MissionLog.ByTime();
             top = 0;
             Redraw();
         }
@@ -440,8 +440,8 @@ namespace VRopter.Hangar
             float fraction = range == 0 ? 0f : (float)top / range;
             // The thumb moves over 250 units so that its 20-unit height stays inside the 270-unit
             // track: top at 84, bottom at 334 + 20 = 354.
-            float trackHeight = 250f; // track 84..354; the thumb is 20 of 270
-            HudUi.Place(thumb, 560f, 84f + fraction * trackHeight, 6f, 20f);
+            float thumbTravel = 250f; // track 84..354; the thumb is 20 of 270
+            HudUi.Place(thumb, 560f, 84f + fraction * thumbTravel, 6f, 20f);
             thumb.gameObject.SetActive(range > 0);
         }
 
