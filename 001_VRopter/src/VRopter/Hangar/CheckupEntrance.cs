@@ -71,7 +71,7 @@ namespace VRopter.Hangar
             // IsOffered.
             if (!onFoot)
                 return;
-            if (!OriginalInput.Pressed(64))
+            if (!OriginalInput.Pressed(OriginalInput.Action.Checkup))
                 return;
 
             CheckupMenu.Open(heli);

@@ -70,7 +70,7 @@ namespace VRopter.Hangar
             }
             wasInReach = inReach;
 
-            bool hStruck = OriginalInput.Pressed(50);
+            bool hStruck = OriginalInput.Pressed(OriginalInput.Action.EnterHangar);
             // The key is read on every frame, but it opens the menu only in reach with no
             // helicopter within 3 units.
             if (!inReach || !hStruck || HelicopterNearby(player.transform.position))
