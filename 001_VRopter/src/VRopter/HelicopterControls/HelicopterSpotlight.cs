@@ -202,9 +202,9 @@ namespace VRopter.HelicopterControls
                 for (int row = 0; row < 64; row++)
                     for (int column = 0; column < 64; column++)
                     {
-                        float fromFurthest = ((column + 0.5f) / 64f) * 2f - 1f;
-                        float fromCenter   = ((row    + 0.5f) / 64f) * 2f - 1f;
-                        float distance = Mathf.Sqrt(fromFurthest * fromFurthest + fromCenter * fromCenter);   // 0 at the centre
+                        float x = ((column + 0.5f) / 64f) * 2f - 1f;
+                        float y = ((row    + 0.5f) / 64f) * 2f - 1f;
+                        float distance = Mathf.Sqrt(x * x + y * y);   // 0 at the centre
                         // Full brightness out to 0.15 of the radius, smoothly falling to zero at
                         // the edge; corners beyond 1 stay black.
                         byte intensity = (byte)(255f * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.15f, 1f, distance))));
