@@ -96,10 +96,10 @@ namespace VRopter.HelicopterControls
 
             // The puff kind follows the point in the cycle.
             float phase = dyingTimer;
-            int flare = -1;
-            if (phase <= 1f) { if (phase >= 0.9f) flare = 4; else if (phase < 0.1f) flare = 2; else if (phase <= 0.2f) flare = 1; }
-            else flare = 5;
-            if (flare >= 0) WorldFx.SpawnPuff(pos, flare);
+            int kind = -1;
+            if (phase <= 1f) { if (phase >= 0.9f) kind = 4; else if (phase < 0.1f) kind = 2; else if (phase <= 0.2f) kind = 1; }
+            else kind = 5;
+            if (kind >= 0) WorldFx.SpawnPuff(pos, kind);
 
             columnTimer -= Frame;
             // A column follows every 0.8 s, on its own clock that is independent of the puff
@@ -113,10 +113,10 @@ namespace VRopter.HelicopterControls
                 : pos + new Vector3(10 - MsvcRand.Next(20), 10 - MsvcRand.Next(20), 10 - MsvcRand.Next(20));
 
             // 1 to 4 columns, taken from the low two bits.
-            int golds = (MsvcRand.Next() & 3) + 1;
+            int columns = (MsvcRand.Next() & 3) + 1;
             // 1-in-6 throws the wreck's own debris.
             if (MsvcRand.Next(6) == 0) ThrowDebris(origin);
-            WorldFx.SpawnColumn(origin, golds);
+            WorldFx.SpawnColumn(origin, columns);
             SimSound.Play(EmitterData.SmokeGold, origin);
         }
 
@@ -138,10 +138,10 @@ namespace VRopter.HelicopterControls
         }
 
         /// <summary>A bounce on the ground: a puff at the hit.</summary>
-        public static void GroundBounce(Vector3 pos) => WorldFx.SpawnPuff(pos, 1);
+        public static void GroundBounce(Vector3 pos) => WorldFx.SpawnPuff(pos, Part.Smoke);
 
         /// <summary>A bounce in the water: the splash puff.</summary>
-        public static void WaterBounce(Vector3 pos) => WorldFx.SpawnPuff(pos, 9);
+        public static void WaterBounce(Vector3 pos) => WorldFx.SpawnPuff(pos, Part.Splash);
 
         void DamageSmoke(HelicopterControl heli, HelicopterFlightModel m, Vector3 pos)
         {
@@ -164,7 +164,7 @@ namespace VRopter.HelicopterControls
                             warning = AudioPlayer.Play3D("motorold.wav", heli.gameObject, 12f, 1000f, SoundCategory.Effects);
                         smokeCounter = 0;
                     }
-                    else WorldFx.SpawnPuff(pos, 1);       // the aircraft's own smoke
+                    else WorldFx.SpawnPuff(pos, Part.Smoke);       // the aircraft's own smoke
                     break;
                 case HelicopterFlightModel.FlightState.Flying:
                     // Back above half, the cycle restarts from its puff phase.
