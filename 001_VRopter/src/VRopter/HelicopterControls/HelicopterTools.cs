@@ -37,8 +37,8 @@ namespace VRopter.HelicopterControls
 
         public const int Bucket = 1, Megaphone = 2, Harness = 4, TearGas = 8, WaterCannon = 16;
 
-        const int BazookaToolRequest = 1, MinigunToolRequest = 2, TearGasToolRequest = 3, CannonToolRequest = 5;
-        const float FootballMuzzleVelocity = 450, MinigunMuzzleVelocity = 600, TearGasMuzzleVelocity = 50;
+        const int BazookaToolRequest = Emitters.Missile, MinigunToolRequest = Emitters.Gun, TearGasToolRequest = Emitters.TearGas, CannonToolRequest = Emitters.Cannon;
+        const float MissileMuzzleVelocity = 450, MinigunMuzzleVelocity = 600, TearGasMuzzleVelocity = 50;
 
         // Each helicopter latches its own presses, so an idle one clearing its latch loses none of
         // the player's.
@@ -601,7 +601,7 @@ namespace VRopter.HelicopterControls
             // randomly by 1 or 2.
             step.x += (1 + MsvcRand.Next(2)) * (ropeEndPrev.x - tip.x) * throwFactor;
             step.z += (1 + MsvcRand.Next(2)) * (ropeEndPrev.z - tip.z) * throwFactor;
-            Emitters.Spawn(6, step, -ropeDir, 1, ropeEnd, 15, -1);
+            Emitters.Spawn(Emitters.Drip, step, -ropeDir, 1, ropeEnd, 15, -1);
         }
 
         void Muzzle()
@@ -616,7 +616,7 @@ namespace VRopter.HelicopterControls
             float speed;
             switch (toolRequest)
             {
-                case BazookaToolRequest: speed = FootballMuzzleVelocity; break;
+                case BazookaToolRequest: speed = MissileMuzzleVelocity; break;
                 case MinigunToolRequest: speed = MinigunMuzzleVelocity; break;
                 case TearGasToolRequest: speed = TearGasMuzzleVelocity; break;
                 default: speed = CannonForce; break;
