@@ -104,8 +104,8 @@ namespace VRopter.HelicopterControls
 
         HelicopterControl Aboard()
         {
-            var area = HelicopterFleet.Instance;
-            var heli = area != null ? area.Active : null;
+            var fleet = HelicopterFleet.Instance;
+            var heli = fleet != null ? fleet.Active : null;
             return heli != null && heli.PlayerOnBoard && heli.model != null ? heli : null;
         }
 
@@ -291,13 +291,13 @@ namespace VRopter.HelicopterControls
         static float TopSurface(Vector3 world)
         {
             // The highest static surface under the point, ignoring bodies, characters and the player.
-            const int BelowHeli = 400;
-            const int HeliHeight = 1000;
+            const int StartAbove = 400;
+            const int FallbackDepth = 1000;
             const int RayLength = 2000;
 
             // The ray starts 400 above the point and reaches 2000 down. Surfaces more than 400
             // above the eye are therefore missed.
-            var hits = Physics.RaycastAll(new Vector3(world.x, world.y + BelowHeli, world.z),
+            var hits = Physics.RaycastAll(new Vector3(world.x, world.y + StartAbove, world.z),
                                           Vector3.down, RayLength, ~0, QueryTriggerInteraction.Ignore);
             float top = float.NegativeInfinity;
             foreach (var hit in hits)
@@ -314,7 +314,7 @@ namespace VRopter.HelicopterControls
                 if (xter != null && xter.RaycastGround(world, out var ground))
                     top = ground.point.y;
                 else
-                    top = world.y - HeliHeight;
+                    top = world.y - FallbackDepth;
             }
             return top;
         }
