@@ -38,13 +38,13 @@ namespace VRopter.Menus
             // Centred on the 640x480 board at the clip's own shape, cornered on even
             // pixels.
             float scale = 640f / first.width;
-            // A 320x200 clip scales by 2 to 400 high, giving x = 40 and a 400-pixel screen from 40
+            // A 320x200 clip scales by 2 to 400 high, giving top = 40 and a 400-pixel screen from 40
             // to 440.
             int height = (int)(first.height * scale);
             // The & applies after the subtraction, clearing the low bit so the top edge is even.
-            int x = 240 - height / 2 & ~1;
-            int bottom = (x + height) & ~1;
-            screen = Movies.Screen("Intro", Page, 0, x, 640, bottom - x);
+            int top = 240 - height / 2 & ~1;
+            int bottom = (top + height) & ~1;
+            screen = Movies.Screen("Intro", Page, 0, top, 640, bottom - top);
             Movies.Show(screen, movie);
         }
 
