@@ -24,13 +24,13 @@ public sealed class CareerCity {
 		return all;
 	} }
 	private static void Build(){
-		string[] n={"Sea Cliff","Islandtown","Diabloville","CatNip Cove","Cypress","Berkeley","Treeton","Keithly","Circlopolis",
+		string[] names={"Sea Cliff","Islandtown","Diabloville","CatNip Cove","Cypress","Berkeley","Treeton","Keithly","Circlopolis",
 			"River Rail","Cumberland","Scotville","Kentown","Tigger Town","Terraton","Happyland","Roseland","Waterton",
 			"Myrtle Dam","River Valley","Canyon","Hidden Valley","Cancer","Calebopolis","Valley","Whattheheck",
 			"Four Cities","Toronto","Conville","Metropolis"};
 		// Level numbers by index; LevelName prints levels below 12 as numbers and 12 as "Final
 		// Level".
-		int[] l={1,1,1,2,2,2,3,3,3,4,4,4,5,5,5,6,6,6,7,7,7,8,8,9,9,10,10,11,11,12};
+		int[] levels={1,1,1,2,2,2,3,3,3,4,4,4,5,5,5,6,6,6,7,7,7,8,8,9,9,10,10,11,11,12};
 		// Successor indices for each city; the last city has none.
 		int[][] next={new[]{3,4,1},new[]{3,4,5},new[]{1,4,5},new[]{4,6,7},new[]{6,7,8},new[]{4,7,8},new[]{7,9,10},
 			new[]{9,10,11},new[]{7,10,11},new[]{10,12,13},new[]{12,13,14},new[]{10,13,14},new[]{13,15,16},new[]{15,16,17},
@@ -38,7 +38,7 @@ public sealed class CareerCity {
 			new[]{23,24},new[]{23,24},new[]{25,26},new[]{25,26},new[]{27,28},new[]{27,28},new[]{29},new[]{29},Array.Empty<int>()};
 		all=new CareerCity[Count];
 		// Default difficulty i*4/30 in integer math gives 0..3, e.g. city 8 -> 1 and city 29 -> 3.
-		for (int i=0;i<Count;i++) all[i]=new CareerCity{ index=i, name=n[i], level=l[i], successors=next[i], difficulty=i*4/Count};
+		for (int i=0;i<Count;i++) all[i]=new CareerCity{ index=i, name=names[i], level=levels[i], successors=next[i], difficulty=i*4/Count};
 		// Runs after the table exists, because Apply writes into all[].
 		LoadTweaks();
 	}
