@@ -414,7 +414,7 @@ namespace VRopter.Menus
             else if (keyboard.endKey.wasPressedThisFrame) Select(active, active.entries.Count - 1);
             else if (keyboard.leftArrowKey.wasPressedThisFrame) SwitchTo(folders);
             else if (keyboard.rightArrowKey.wasPressedThisFrame) SwitchTo(files);
-            else if (keyboard.tabKey.wasPressedThisFrame) SwitchTo(active == files ? folders : (Column)files);
+            else if (keyboard.tabKey.wasPressedThisFrame) SwitchTo(active == files ? folders : files);
             else if (keyboard.enterKey.wasPressedThisFrame || keyboard.numpadEnterKey.wasPressedThisFrame) Open();
             else if (keyboard.backspaceKey.wasPressedThisFrame) Up();
             else if (keyboard.escapeKey.wasPressedThisFrame) Cancel();
