@@ -112,7 +112,7 @@ namespace VRopter.Menus
             // The scale is capped at 2.25, which puts the 640x480 page at 1440x1080.
             float s = Mathf.Min(HudSettings.PageScale, 2.25f);
             Page.localScale = new Vector3(s, s, 1);
-            foreach (var screen in corners) screen.localScale = new Vector3(s, s, 1);
+            foreach (var corner in corners) corner.localScale = new Vector3(s, s, 1);
         }
 
         readonly List<RectTransform> corners = new List<RectTransform>();
