@@ -282,7 +282,7 @@ namespace Smacker
             }
 
             SmackerAudioTrack info = tracks[track];
-            this.file.EnableAll( (byte)( 1 << track ) );
+            this.file.EnableAll( 1 << track );
 
             var samples = new System.Collections.Generic.List<float>();
             bool sixteen = info.BitDepth == 16;
