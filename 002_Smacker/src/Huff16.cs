@@ -115,23 +115,23 @@ namespace Smacker
             }
 
             /* Read cache values */
-            int a = bitstream.Read8();
-            int b = bitstream.Read8();
-            int w = bitstream.Read8();
-            int x = bitstream.Read8();
-            int y = bitstream.Read8();
-            int z = bitstream.Read8();
+            int lo0 = bitstream.Read8();
+            int hi0 = bitstream.Read8();
+            int lo1 = bitstream.Read8();
+            int hi1 = bitstream.Read8();
+            int lo2 = bitstream.Read8();
+            int hi2 = bitstream.Read8();
 
-            if( ( a | b | w | x | y | z ) < 0 )
+            if( ( lo0 | hi0 | lo1 | hi1 | lo2 | hi2 ) < 0 )
             {
                 SmackerFile.Log?.Invoke( ( "libsmacker: huff16 cache values ran"
                     + " out of bits" ) );
                 return false;
             }
 
-            this.cache0 = (ushort)( a | ( b << 8 ) );
-            this.cache1 = (ushort)( w | ( x << 8 ) );
-            this.cache2 = (ushort)( y | ( z << 8 ) );
+            this.cache0 = (ushort)( lo0 | ( hi0 << 8 ) );
+            this.cache1 = (ushort)( lo1 | ( hi1 << 8 ) );
+            this.cache2 = (ushort)( lo2 | ( hi2 << 8 ) );
 
             if( allocSize < 12 || ( allocSize % 4 ) != 0
                 || allocSize > int.MaxValue )
