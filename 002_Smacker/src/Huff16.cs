@@ -40,14 +40,14 @@ namespace Smacker
             return false;
         }
 
-        int hibit = bitstream.Read1();
-        if( hibit < 0 )
+        int branch = bitstream.Read1();
+        if( branch < 0 )
         {
             /* Data insufficient. */
             return false;
         }
 
-        if( hibit != 0 )
+        if( branch != 0 )
         {
             /* Have a branch */
             int my_offset = this.size++;
