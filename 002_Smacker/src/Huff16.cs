@@ -50,10 +50,10 @@ namespace Smacker
         if( branch != 0 )
         {
             /* Have a branch */
-            int my_offset = this.size++;
+            int at = this.size++;
 
             if( !BuildRec( ref bitstream, low8, hi8, limit ) ) return false;
-            tree[my_offset] = ( Branch | (uint)this.size );
+            tree[at] = ( Branch | (uint)this.size );
 
             if( !BuildRec( ref bitstream, low8, hi8, limit ) ) return false;
         }
