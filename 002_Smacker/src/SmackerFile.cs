@@ -298,7 +298,7 @@ namespace Smacker
             int p = this.Read( this.offsets[this.current], size );
             int end = p + size;
             byte[] d = this.data;
-            bool video = ( this.enabled & 0x80 ) != 0;
+            bool videoEnabled = ( this.enabled & 0x80 ) != 0;
 
             if( ( frameFlags & 1 ) != 0 )
             {
@@ -307,7 +307,7 @@ namespace Smacker
                 {
                     return this.Fail( "bad palette chunk" );
                 }
-                if( video )
+                if( videoEnabled )
                 {
                     this.DecodePalette( d, p + 1, p + length );
                 }
@@ -334,7 +334,7 @@ namespace Smacker
                 p += length;
             }
 
-            if( video && !this.DecodeVideo( d, p, end - p ) )
+            if( videoEnabled && !this.DecodeVideo( d, p, end - p ) )
             {
                 return this.Fail( "video data ran out" );
             }
