@@ -180,17 +180,16 @@ namespace Smacker
     public int Lookup( ref BitStream bitstream )
     {
         int val;
-        var treeArr = this.tree;
         int i = 0;
 
-        while( ( treeArr[i] & Branch ) != 0 )
+        while( ( this.tree[i] & Branch ) != 0 )
         {
             int b = bitstream.Read1();
             if( b < 0 ) { return -1; }
-            i = ( b != 0 ) ? (int)( treeArr[i] & LeafMask ) : i + 1;
+            i = ( b != 0 ) ? (int)( this.tree[i] & LeafMask ) : i + 1;
         }
 
-        uint leaf = treeArr[i];
+        uint leaf = this.tree[i];
         val = (int)( ( leaf & Cache ) != 0 ?
             CacheAt( leaf & LeafMask ) : leaf );
 
