@@ -62,18 +62,18 @@ namespace VRopter.UI
 				canisters[i] = HudUi.Image("Canister" + i, flaps[3].transform, canisterFull,
 					18 + 12 * (i % 5), 12 + 13 * (i / 5), 4, 4);
 
-			Transform heliActions = flaps[0].transform;
+			Transform waterFlap = flaps[0].transform;
 			// The last argument is the input action held while the area is pressed. The other four
 			// numbers are x, y, width and height in flap-local pixels.
-			Hold(heliActions, 102, 10, 17, 14, 12);
-			Hold(heliActions, 102, 24, 17, 15, 11);
-			Hold(heliActions, 77, 4, 21, 22, 13);
-			Hold(heliActions, 10, 14, 22, 22, 16);
-			Transform cpActions = flaps[2].transform;
-			Hold(cpActions, 80, 10, 19, 15, 15);
-			Hold(cpActions, 80, 25, 19, 16, 14);
-			Transform copterActions = flaps[3].transform;
-			Hold(copterActions, 77, 9, 25, 31, 2);
+			Hold(waterFlap, 102, 10, 17, 14, 12);
+			Hold(waterFlap, 102, 24, 17, 15, 11);
+			Hold(waterFlap, 77, 4, 21, 22, 13);
+			Hold(waterFlap, 10, 14, 22, 22, 16);
+			Transform harnessFlap = flaps[2].transform;
+			Hold(harnessFlap, 80, 10, 19, 15, 15);
+			Hold(harnessFlap, 80, 25, 19, 16, 14);
+			Transform weaponFlap = flaps[3].transform;
+			Hold(weaponFlap, 77, 9, 25, 31, 2);
 
 			// The megaphone is a five-order menu rather than a single message button.
 			HudUi.Area("Megaphone", flaps[1].transform, 77, 9, 25, 31).down = delegate
