@@ -65,15 +65,15 @@ namespace VRopter.UI
 			Transform waterFlap = flaps[0].transform;
 			// The last argument is the input action held while the area is pressed. The other four
 			// numbers are x, y, width and height in flap-local pixels.
-			Hold(waterFlap, 102, 10, 17, 14, 12);
-			Hold(waterFlap, 102, 24, 17, 15, 11);
-			Hold(waterFlap, 77, 4, 21, 22, 13);
-			Hold(waterFlap, 10, 14, 22, 22, 16);
+			Hold(waterFlap, 102, 10, 17, 14, (int)OriginalInput.Action.BucketStow);
+			Hold(waterFlap, 102, 24, 17, 15, (int)OriginalInput.Action.BucketRelease);
+			Hold(waterFlap, 77, 4, 21, 22, (int)OriginalInput.Action.BucketLeak);
+			Hold(waterFlap, 10, 14, 22, 22, (int)OriginalInput.Action.WaterCannon);
 			Transform harnessFlap = flaps[2].transform;
-			Hold(harnessFlap, 80, 10, 19, 15, 15);
-			Hold(harnessFlap, 80, 25, 19, 16, 14);
+			Hold(harnessFlap, 80, 10, 19, 15, (int)OriginalInput.Action.HarnessStow);
+			Hold(harnessFlap, 80, 25, 19, 16, (int)OriginalInput.Action.HarnessRelease);
 			Transform weaponFlap = flaps[3].transform;
-			Hold(weaponFlap, 77, 9, 25, 31, 2);
+			Hold(weaponFlap, 77, 9, 25, 31, (int)OriginalInput.Action.Fire);
 
 			// The megaphone is a five-order menu rather than a single message button.
 			HudUi.Area("Megaphone", flaps[1].transform, 77, 9, 25, 31).down = delegate
