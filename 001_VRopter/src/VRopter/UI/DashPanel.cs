@@ -113,10 +113,10 @@ namespace VRopter.UI
         // and the dot inside it shows where the spotlight points.
         void BuildSpotlight(Transform dash6)
         {
-            Strip(dash6, 222, 7, 36, 11, 46);    // above the box
-            Strip(dash6, 258, 18, 10, 43, 49);   // right of the box
-            Strip(dash6, 221, 60, 37, 11, 47);   // below the box
-            Strip(dash6, 210, 17, 11, 53, 48);   // left of the box
+            Strip(dash6, 222, 7, 36, 11, (int)OriginalInput.Action.LaserPitchUp);    // above the box
+            Strip(dash6, 258, 18, 10, 43, (int)OriginalInput.Action.LaserYawRight);   // right of the box
+            Strip(dash6, 221, 60, 37, 11, (int)OriginalInput.Action.LaserPitchDown);   // below the box
+            Strip(dash6, 210, 17, 11, 53, (int)OriginalInput.Action.LaserYawLeft);   // left of the box
 
             aimDotImage = HudUi.Rect("SpotlightAim", dash6, Color.white, BoxX, BoxY, 3, 3);
             aimDotImage.raycastTarget = false;   // the strips the dot sits above are the clickable things
