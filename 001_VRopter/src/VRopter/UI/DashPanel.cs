@@ -211,13 +211,13 @@ namespace VRopter.UI
             compassStrip.anchoredPosition = new Vector2(18.5f - headingPixel, 0);
 
             money.text = context.HasCash ? "$" + context.Cash : "";
-            int points = context.PointsNeeded;
+            int needed = context.PointsNeeded;
             // With no points needed the whole counter is hidden.
-            bool visible = points > 0;
+            bool visible = needed > 0;
             // Points are capped at the number needed and scaled to 15 slots. 3 of 6 lights 7
             // slots, and slot 7 shows the current frame. When every slot is lit, no slot shows the
             // current frame.
-            int lit = visible ? Mathf.Min(context.Points, points) * 15 / points : 0;
+            int lit = visible ? Mathf.Min(context.Points, needed) * 15 / needed : 0;
             for (int slot = 0; slot < 15; slot++)
             {
                 pointCells[slot].gameObject.SetActive(visible);
