@@ -143,7 +143,7 @@ namespace VRopter.UI
             // Only negative pitch moves the dot. Pitch 0 to -900 maps to 0 to 39 pixels, clamped
             // outside that range.
             float up = Mathf.Clamp01(-tools.spotPitch / 900f) * 39f;
-            aimDot.anchoredPosition = new Vector2(x, -(18 + up));
+            aimDot.anchoredPosition = new Vector2(x, -(BoxY + up));
             aimDotImage.color = HelicopterSpotlight.SwitchedOn ? new Color(1, 0.9f, 0.4f) : new Color(0.45f, 0.45f, 0.45f);
         }
 
