@@ -272,7 +272,7 @@ namespace VRopter.UI
 
             // Volume fader: the marker's height maps to gain on a logarithmic scale, and at or
             // below the off detent the radio switches off.
-            PointerArea volume = HudUi.Area("RadioVolume", parent, 98, 13, 12, 32);
+            PointerArea volume = HudUi.Area("RadioVolume", parent, FaderX, FaderTop, 12, FaderBottom - FaderTop);
             void SetVolume(float panelY)
             {
                 RadioPlayer radio = RadioPlayer.Instance;
@@ -290,8 +290,8 @@ namespace VRopter.UI
                 radio.SetVolume(level);
             }
             // As with the tuner, the fader's top (13) turns the area-local y into panel y.
-            volume.down = (p, b) => SetVolume(13 + p.y);
-            volume.drag = p => SetVolume(13 + p.y);
+            volume.down = (p, b) => SetVolume(FaderTop + p.y);
+            volume.drag = p => SetVolume(FaderTop + p.y);
         }
 
         void RefreshRadio()
