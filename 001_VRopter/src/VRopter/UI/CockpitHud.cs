@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.UI;
-using EventSystemsCanvas = UnityEngine.EventSystems.EventSystem;
+using EventSystem = UnityEngine.EventSystems.EventSystem;
 
 namespace VRopter.UI
 {
@@ -164,16 +164,16 @@ namespace VRopter.UI
             {
                 // The game's account menu ships its own; two at once spam
                 // "More than one EventSystem" and leave "current" arbitrary.
-                if (Object.FindObjectsByType<EventSystemsCanvas>(FindObjectsSortMode.None).Length > 1)
+                if (Object.FindObjectsByType<EventSystem>(FindObjectsSortMode.None).Length > 1)
                     Destroy(ownEventSystem.gameObject);
                 return;
             }
             // An EventSystem is made only when none exists and the cursor is free, since HUD
             // clicks need a free cursor.
-            if (EventSystemsCanvas.current != null || !CursorCapture.CursorFree) return;
+            if (EventSystem.current != null || !CursorCapture.CursorFree) return;
             var go = new GameObject("HUD EventSystem",
-                typeof(EventSystemsCanvas), typeof(InputSystemUIInputModule));
-            ownEventSystem = go.GetComponent<EventSystemsCanvas>();
+                typeof(EventSystem), typeof(InputSystemUIInputModule));
+            ownEventSystem = go.GetComponent<EventSystem>();
         }
 
         private readonly DashPanel dash = new DashPanel();
@@ -183,6 +183,6 @@ namespace VRopter.UI
         private readonly HudMessages messages = new HudMessages();
         private readonly HudTicker ticker = new HudTicker();
         private readonly HudContext context = new HudContext();
-        private EventSystemsCanvas ownEventSystem;
+        private EventSystem ownEventSystem;
     }
 }
