@@ -41,13 +41,13 @@ namespace VRopter.UI
             corner = Group("Corner", new Vector2(0, 1), cornerArt.width, cornerArt.height);
             HudUi.Page(cornerArt, corner, 0, 0);
 
-            toolColumn = Group("ToolColumn", new Vector2(1, 1), 146, 292);
+            toolColumn = Group("ToolColumn", new Vector2(1, 1), FlapPanel.Width, FlapPanel.Height);
             flaps.Build(toolColumn);
 
-            instruments = Group("Instruments", new Vector2(0, 0), 458, 125);
+            instruments = Group("Instruments", new Vector2(0, 0), DashPanel.Width, DashPanel.Height);
             dash.Build(instruments);
 
-            mapAndSeats = Group("MapAndSeats", new Vector2(1, 0), 186, 148);
+            mapAndSeats = Group("MapAndSeats", new Vector2(1, 0), 186, MapPanel.Height);
             map.Build(mapAndSeats, 1f, 0f);
             seats.Build(mapAndSeats);
 
