@@ -153,7 +153,7 @@ namespace VRopter.UI
             float seatHeight = seats.Window.sizeDelta.y;
             // The map's 148px height minus MapOverlap, so the seat window overlaps the map by one
             // pixel.
-            float mapTop = 147f;
+            float mapTop = MapPanel.Height - MapOverlap;
             mapAndSeats.sizeDelta = new Vector2(186, mapTop + seatHeight);
             HudUi.Place(seats.Window, 0, mapTop, 186, seatHeight);
         }
