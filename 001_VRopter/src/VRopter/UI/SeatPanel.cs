@@ -61,8 +61,8 @@ namespace VRopter.UI
             for (int i = 0; i < portraits.Length; i++)
             {
                 portraits[i] = HudUi.Image("Seat" + i, window, Portrait(0, 0),
-                    (float)PortraitLeft + (float)PortraitSpacing * (i % SeatsPerRow),
-                    (float)PortraitTop + (float)RowSpacing * (i / SeatsPerRow), PortraitWidth, PortraitHeight);
+                    PortraitLeft + PortraitSpacing * (i % SeatsPerRow),
+                    PortraitTop + RowSpacing * (i / SeatsPerRow), PortraitWidth, PortraitHeight);
             }
             // The drag area always covers three rows, so a press anywhere on a taller strip is
             // still caught.
@@ -119,8 +119,8 @@ namespace VRopter.UI
             // Only seats that are shown can be hit; hidden portraits are never matched.
             for (int i = 0; i < seats && i < shown.Length; i++)
             {
-                float x = (float)PortraitLeft + (float)PortraitSpacing * (i % SeatsPerRow);
-                float y = (float)PortraitTop + (float)RowSpacing * (i / SeatsPerRow);
+                float x = PortraitLeft + PortraitSpacing * (i % SeatsPerRow);
+                float y = PortraitTop + RowSpacing * (i / SeatsPerRow);
                 if (p.x >= x && p.x < x + PortraitWidth && p.y >= y && p.y < y + PortraitHeight)
                 {
                     // A seat holding something other than a Person gives null, so it cannot be
