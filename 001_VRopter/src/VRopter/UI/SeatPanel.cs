@@ -137,8 +137,8 @@ namespace VRopter.UI
             int needRows = Mathf.Clamp((needSeats + SeatsPerRow - 1) / SeatsPerRow, 1, MaxRows);
             // The return value tells the caller that the strip's height changed and the layout
             // must be redone.
-            bool first = (needRows != rows);
-            if (first || needSeats != seats)
+            bool resized = (needRows != rows);
+            if (resized || needSeats != seats)
             {
                 rows = needRows;
                 seats = needSeats;
@@ -183,7 +183,7 @@ namespace VRopter.UI
                     }
                 }
             }
-            return first;
+            return resized;
         }
     }
 }
