@@ -48,7 +48,7 @@ namespace VRopter.UI
         private static int RowsHeight(int rowCount)
         {
             // The top margin plus one 35 pixel row each: one row is 45 high, three are 115.
-            return PortraitTop + rowCount * 35;
+            return PortraitTop + rowCount * RowSpacing;
         }
 
         public void Build(Transform parent)
