@@ -163,8 +163,8 @@ namespace VRopter.UI
             if(keyboard!=null && !CursorCapture.MenuOpen){
                 if(keyboard.equalsKey.wasPressedThisFrame || keyboard.numpadPlusKey.wasPressedThisFrame) Press(1);
                 if(keyboard.minusKey.wasPressedThisFrame || keyboard.numpadMinusKey.wasPressedThisFrame) Press(0);
-                if(OriginalInput.Pressed(29)) Press(2);
-                if(OriginalInput.Pressed(30)) Press(3);
+                if(OriginalInput.Pressed(OriginalInput.Action.PreviousMission)) Press(2);
+                if(OriginalInput.Pressed(OriginalInput.Action.NextMission)) Press(3);
             }
             MissionSystem.EnsureSelection(HasIcon);
             var current = MissionSystem.Current;
