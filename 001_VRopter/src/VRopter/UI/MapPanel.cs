@@ -239,24 +239,24 @@ namespace VRopter.UI
             // last row at zoom 3.
             int lastBold = zoom==2 ? 1 : Mathf.Max(cell-1, 0);
             for(int vy=0; vy<viewRows; vy++){
-                int x=ViewY+vy*cell;
+                int top=ViewY+vy*cell;
                 for(int vx=0; vx<viewCols; vx++){
                     Vector2Int t= tile+east*(vx-viewCols/2)+ north*(viewRows/2-vy);
                     // At zoom 2 and up the centre tile is filled with the heading colour to mark
                     // the heli.
-                    byte column=traces&&vx==viewCols/2&&vy==viewRows/2 ? Heading : TileColor(xbld, xter, t.x,t.y);
+                    byte colour=traces&&vx==viewCols/2&&vy==viewRows/2 ? Heading : TileColor(xbld, xter, t.x,t.y);
                     int pixX=ViewX+vx*cell;
-                    for(int u=0;u<cell;u++) Set(pixX+u, x, traces&&u==0 ? Grid : column);
+                    for(int u=0;u<cell;u++) Set(pixX+u, top, traces&&u==0 ? Grid : colour);
                 }
                 // The remaining rows of each cell copy the first one, with a gridline
                 // when zoomed in.
                 for(int u=1;u<cell;u++){
                     // Rows beyond the buffer are skipped; the lower cells can run past the bottom
                     // edge.
-                    int y=x+u; if(y>=BufferHeight) break;
+                    int y=top+u; if(y>=BufferHeight) break;
                     for(int column=0; column<ViewTilesX; column++)
                         Set(ViewX+column, y, traces&&u==lastBold
-                            ? Grid : buffer[x*BufferWidth+ViewX+column]);
+                            ? Grid : buffer[top*BufferWidth+ViewX+column]);
                 }
             }
         }
