@@ -287,8 +287,8 @@ namespace VRopter.UI
                 byte ground=xter.GroundTypeAt(x,y);
                 if(ground<10) return Water;
                 // The height sample is shifted down by 6 and clamped to a band of 0..15.
-                int h2=Mathf.Clamp(xter.HeightSampleAt(x,y)>>6,0,15);
-                return (byte)((ground>=32 && ground<=47 ? LandRamp : GroundRamp) + h2);
+                int band=Mathf.Clamp(xter.HeightSampleAt(x,y)>>6,0,15);
+                return (byte)((ground>=32 && ground<=47 ? LandRamp : GroundRamp) + band);
             }
             if(chunk>=112) return Building;
             return Network;
