@@ -476,10 +476,9 @@ namespace VRopter.UI
             int top=Mathf.Clamp(at.y-h/2,0,BufferHeight-h);
             for(int y=0;y<h;y++)
             {
-                int row=y;
                 for(int x=0;x<h;x++)
                 {
-                    byte c=sheet.Index(cell*h+x,row);
+                    byte c=sheet.Index(cell*h+x,y);
                     if(c!=0) Set(left+x,top+y,c);
                 }
             }
