@@ -271,7 +271,7 @@ namespace VRopter.UI
         {
             // Tiles outside the 128x128 grid read as chunk 0 and fall through to terrain
             // colouring.
-            bool inside = x>=0 && x<128 && y>=0 && y<128;
+            bool inside = x>=0 && x<XBLD.Size && y>=0 && y<XBLD.Size;
             byte chunk = inside ? xbld.bytes[x,y] : (byte)0;
 
             if(chunk==209) return Hospital;
@@ -300,13 +300,13 @@ namespace VRopter.UI
             // The mask is rebuilt only when the building data or airport origin changes.
             if(airportTiles!=null && airportXbld==xbld && airportOrigin==origin) return;
             airportXbld=xbld; airportOrigin=origin;
-            airportTiles=new bool[128,128];
+            airportTiles=new bool[XBLD.Size,XBLD.Size];
             if(global::Airport.IsFallback(origin)) return;
             // The airport covers a 4x4 block in file coordinates; each block is mapped to a grid
             // tile, and tiles off the grid are dropped.
             for(int c=0;c<4;c++) for(int r=0;r<4;r++){
                 var t=global::Airport.FileToGrid(origin.x+c,origin.y+r);
-                if(t.x>=0 && t.x<128 && t.y>=0 && t.y<128) airportTiles[t.x,t.y]=true;
+                if(t.x>=0 && t.x<XBLD.Size && t.y>=0 && t.y<XBLD.Size) airportTiles[t.x,t.y]=true;
             }
         }
 
