@@ -290,7 +290,7 @@ namespace VRopter.UI
                 int band=Mathf.Clamp(xter.HeightSampleAt(x,y)>>6,0,15);
                 return (byte)((ground>=32 && ground<=47 ? LandRamp : GroundRamp) + band);
             }
-            if(chunk>=112) return Building;
+            if(chunk>=XBLD.FirstBuilding) return Building;
             return Network;
         }
 
