@@ -188,7 +188,7 @@ namespace VRopter.UI
                 return null;
             }
             int dataOffset = BitConverter.ToInt32(data, 10);
-            int dibOffset = BitConverter.ToInt32(data, 14);
+            int infoHeaderSize = BitConverter.ToInt32(data, 14);
             int width = BitConverter.ToInt32(data, 18);
             int h = BitConverter.ToInt32(data, 22);
             int bpp = BitConverter.ToInt16(data, 28);
@@ -210,7 +210,7 @@ namespace VRopter.UI
                 pal = new Color32[256];
                 // A colour count of 0 in the header means the full 256 entries.
                 int count = colors > 0 ? colors : 256;
-                int p = 14 + dibOffset;
+                int p = 14 + infoHeaderSize;
                 for (int i = 0; i < count && i < 256; i++)
                 {
                     pal[i] = new Color32(data[p + i * 4 + 2], data[p + i * 4 + 1], data[p + i * 4], 255);
