@@ -207,10 +207,10 @@ namespace VRopter.UI {
         void BuildCharacter() {
             charPage = HudUi.Node("Character page", root, 0f, 0f, root.sizeDelta.x, root.sizeDelta.y);
 
-            var list = HudUi.Text("Figure header", charPage, 60f, 92f, CharListWidth, 16f, 11f, Ink,
+            var header = HudUi.Text("Figure header", charPage, 60f, 92f, CharListWidth, 16f, 11f, Ink,
                 TextAlignmentOptions.MidlineLeft);
-            list.text = "Figure";
-            list.fontStyle = FontStyles.Bold;
+            header.text = "Figure";
+            header.fontStyle = FontStyles.Bold;
 
             var view = HudUi.Node("Figure list", charPage, 55f, 112f, CharListWidth, 192f);
             view.gameObject.AddComponent<RectMask2D>();
@@ -1441,10 +1441,10 @@ namespace VRopter.UI {
         void BuildResolution() {
             resPage = HudUi.Node("Resolution page", root, 0f, 0f, root.sizeDelta.x, root.sizeDelta.y);
 
-            var list = HudUi.Text("Sizes header", resPage, 60f, ResColumnY, 205f, 16f, 11f, Ink,
+            var header = HudUi.Text("Sizes header", resPage, 60f, ResColumnY, 205f, 16f, 11f, Ink,
                 TextAlignmentOptions.MidlineLeft);
-            list.text = "Size";
-            list.fontStyle = FontStyles.Bold;
+            header.text = "Size";
+            header.fontStyle = FontStyles.Bold;
 
             var modeHeader = HudUi.Text("Mode header", resPage, ResColumnX, ResColumnY, 150f, 16f, 11f, Ink,
                 TextAlignmentOptions.MidlineLeft);
