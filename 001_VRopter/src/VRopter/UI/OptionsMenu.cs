@@ -212,9 +212,9 @@ namespace VRopter.UI {
             header.text = "Figure";
             header.fontStyle = FontStyles.Bold;
 
-            var view = HudUi.Node("Figure list", charPage, 55f, 112f, CharListWidth, 192f);
+            var view = HudUi.Node("Figure list", charPage, CharListX, CharListY, CharListWidth, CharListHeight);
             view.gameObject.AddComponent<RectMask2D>();
-            charContent = HudUi.Node("Content", view, 0f, 0f, CharListWidth, 192f);
+            charContent = HudUi.Node("Content", view, 0f, 0f, CharListWidth, CharListHeight);
             BuildCharacterRows();
             BuildCharacterScrollbar();
 
