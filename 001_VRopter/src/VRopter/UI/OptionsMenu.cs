@@ -253,12 +253,12 @@ namespace VRopter.UI {
                 int cls = entries[i];
                 float y = i * CharRowHeight;
                 var fill = HudUi.Rect($"Row {i} fill", charContent, Color.clear,
-                    0f, y + 1f, CharListWidth, CharListHeight / 12f - 2f);
+                    0f, y + 1f, CharListWidth, CharRowHeight - 2f);
                 var text = HudUi.Text($"Row {i}", charContent, 6f, y,
                     144f, 16f, 12f, Ink, TextAlignmentOptions.MidlineLeft);
                 text.text = PlayerLook.Label(cls);
                 var area = HudUi.Area($"Row {i} hit", charContent, 0f, y + 1f,
-                    CharListWidth, CharListHeight / 12f - 2f);
+                    CharListWidth, CharRowHeight - 2f);
 
                 Action refresh = () => {
                     bool current = PlayerLook.Class == cls;
