@@ -847,7 +847,7 @@ namespace VRopter.UI {
         void DrawSpeedersPrompt() {
             var rect = new Rect(Screen.width * 0.5f - 220f, Screen.height * 0.35f, 440f, 130f);
             GUI.Box(rect, "Turn off speeders");
-            GUI.Label(new Rect(rect.x + RowIndent, rect.y + 24f, rect.width - 24f, SlotWidth),
+            GUI.Label(new Rect(rect.x + 12f, rect.y + 24f, rect.width - 24f, 70f),
                 "Turning speeders off is a huge deviation from the original gameplay.\n\nAre you sure?");
             if (GUI.Button(new Rect(rect.x + rect.width - 140f, rect.y + 98f, 60f, 24f), "Yes")) {
                 TrafficSettings.Speeders = false;
@@ -868,7 +868,7 @@ namespace VRopter.UI {
 
             var rect = new Rect(Screen.width * 0.5f - 220f, Screen.height * 0.35f, 440f, 150f);
             GUI.Box(rect, first ? "Reload city" : "Save first");
-            GUI.Label(new Rect(rect.x + RowIndent, rect.y + 24f, rect.width - 24f, 90f), message);
+            GUI.Label(new Rect(rect.x + 12f, rect.y + 24f, rect.width - 24f, 90f), message);
 
             if (GUI.Button(new Rect(rect.x + rect.width - 140f, rect.y + 118f, 60f, 24f), first ? "Yes" : "Save")) {
                 // Yes on the first step asks about saving next. On the second step, Save saves and
@@ -989,7 +989,7 @@ namespace VRopter.UI {
                 : GameStrings.Get(49, "Do you want to save the game?");
             var rect = new Rect(Screen.width * 0.5f - 200f, Screen.height * 0.4f, 400f, 90f);
             GUI.Box(rect, "Leave City");
-            GUI.Label(new Rect(rect.x + RowIndent, rect.y + 24f, rect.width - 24f, WheelStep), message);
+            GUI.Label(new Rect(rect.x + 12f, rect.y + 24f, rect.width - 24f, 36f), message);
             if (GUI.Button(new Rect(rect.x + rect.width - 140f, rect.y + 58f, 60f, 24f), "Yes")) {
                 // Yes on the second step sets leaveAfterSave before saving, so WriteSave, or
                 // cancelling the name box, goes on to Leave.
@@ -1650,7 +1650,7 @@ namespace VRopter.UI {
             HudUi.Rect("Box", confirmRoot, new Color(0.08f, 0.08f, 0.1f, 0.95f),
                 90f, 150f, 330f, 130f);
 
-            confirmText = HudUi.Text("Message", confirmRoot, 100f, 160f, ResColumnX, 50f,
+            confirmText = HudUi.Text("Message", confirmRoot, 100f, 160f, 310f, 50f,
                 16f, TitleInk, TextAlignmentOptions.Center);
             BuildButton(confirmRoot, 140f, 232f, "Keep", KeepResolution);
             BuildButton(confirmRoot, 270f, 232f, "Revert", RevertResolution);
