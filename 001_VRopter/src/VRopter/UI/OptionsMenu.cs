@@ -1178,8 +1178,8 @@ namespace VRopter.UI {
             Action refresh = () => {
                 // The check art holds four 32 px frames in a row: off, off pressed, on, on
                 // pressed.
-                int row = (get() ? 2 : 0) + (area.Held && area.Inside ? 1 : 0);
-                box.sprite = checkArt.Sprite(row * 32, 0, 32, 32);
+                int frame = (get() ? 2 : 0) + (area.Held && area.Inside ? 1 : 0);
+                box.sprite = checkArt.Sprite(frame * 32, 0, 32, 32);
             };
             area.down = (p, _) => refresh();
             area.hover = _ => refresh();
@@ -1293,8 +1293,8 @@ namespace VRopter.UI {
             Action refresh = () => {
                 // The button frames are plain, lit and pressed, each 100 px wide. Pressed wins
                 // over lit.
-                int row = area.Held && area.Inside ? 2 : area.Inside || (lit != null && lit()) ? 1 : 0;
-                face.sprite = buttonArt.Sprite(row * 100, 0, 100, 28);
+                int frame = area.Held && area.Inside ? 2 : area.Inside || (lit != null && lit()) ? 1 : 0;
+                face.sprite = buttonArt.Sprite(frame * 100, 0, 100, 28);
             };
             area.down = (p, _) => refresh();
             area.hover = _ => refresh();
@@ -1469,8 +1469,8 @@ namespace VRopter.UI {
                 var area = HudUi.Area($"{name} hit", resPage, ResColumnX, modeY,
                     150f, 32f);
                 Action refresh = () => {
-                    int row = (resMode == modeValue ? 2 : 0) + (area.Held && area.Inside ? 1 : 0);
-                    box.sprite = checkArt.Sprite(row * 32, 0, 32, 32);
+                    int frame = (resMode == modeValue ? 2 : 0) + (area.Held && area.Inside ? 1 : 0);
+                    box.sprite = checkArt.Sprite(frame * 32, 0, 32, 32);
                 };
                 area.down = (p, b) => {
                     if (b == PointerEventData.InputButton.Left) { resMode = modeValue; RefreshResolution(); }
