@@ -1460,7 +1460,6 @@ namespace VRopter.UI {
             // One radio per display mode: a check box and its name.
             float modeY = ResColumnY + 20f;
             foreach (var (mode, name) in ResModes) {
-                var modeValue = mode;
                 var box = HudUi.Image(name, resPage, checkArt.Sprite(0, 0, 32, 32),
                     ResColumnX, modeY, 32f, 32f);
                 var label = HudUi.Text($"{name} label", resPage, 348f, modeY + 5f, 110f,
@@ -1469,11 +1468,11 @@ namespace VRopter.UI {
                 var area = HudUi.Area($"{name} hit", resPage, ResColumnX, modeY,
                     150f, 32f);
                 Action refresh = () => {
-                    int frame = (resMode == modeValue ? 2 : 0) + (area.Held && area.Inside ? 1 : 0);
+                    int frame = (resMode == mode ? 2 : 0) + (area.Held && area.Inside ? 1 : 0);
                     box.sprite = checkArt.Sprite(frame * 32, 0, 32, 32);
                 };
                 area.down = (p, b) => {
-                    if (b == PointerEventData.InputButton.Left) { resMode = modeValue; RefreshResolution(); }
+                    if (b == PointerEventData.InputButton.Left) { resMode = mode; RefreshResolution(); }
                 };
                 area.hover = _ => refresh();
                 area.up = (p, _) => refresh();
