@@ -82,7 +82,7 @@ namespace VRopter.UI
                 lamps[lamp] = HudUi.Image("Damage" + lamp, dash6, lampFrames[0], 11 + lamp * 14, 63, 15, 14);
 
             ArtPage fuelcolr = OriginalArt.Load("fuelcolr");
-            for (int lamp = 0; lamp < 3; lamp++) fuelFrames[lamp] = fuelcolr.Sprite(0, lamp * 7, 12, 7);
+            for (int frame = 0; frame < 3; frame++) fuelFrames[frame] = fuelcolr.Sprite(0, frame * 7, 12, 7);
             fuelLamp = HudUi.Image("FuelLamp", dash6, fuelFrames[0], 136, 59, 12, 7);
 
             // The altimeter digit drum scrolls behind a small masked window.
