@@ -244,7 +244,7 @@ namespace VRopter.UI
         void BuildRadio(Transform parent)
         {
             Color colour = OriginalArt.PaletteColor(RadioColor);
-            tunerImage = HudUi.Rect("TunerNeedle", parent, colour, 22, 24, 1, 7);
+            tunerImage = HudUi.Rect("TunerNeedle", parent, colour, TunerFirstX, 24, 1, 7);
             tunerNeedle = tunerImage.rectTransform;
             volumeImage = HudUi.Rect("VolumeMarker", parent, colour, 100, 19, 2, 2);
             volumeMarker = volumeImage.rectTransform;
