@@ -112,12 +112,12 @@ namespace VRopter.UI
                 int cx=(i&1)*16, cy=(i>>1)*16;
                 buttonFaces[i,0]=sheet.Sprite(cx,cy,16,16);
                 buttonFaces[i,1]=sheet.Sprite(cx+32,cy,16,16);
-                int p=ButtonOrigins[i,0], q=ButtonOrigins[i,1];
-                buttons[i]=HudUi.Image("Button"+i,root,buttonFaces[i,0],p,q,16,16);
+                int left=ButtonOrigins[i,0], top=ButtonOrigins[i,1];
+                buttons[i]=HudUi.Image("Button"+i,root,buttonFaces[i,0],left,top,16,16);
                 int index=i;
                 // The hit area is 15x15 and the release must land inside it, so dragging off a
                 // button cancels the press.
-                var area=HudUi.Area("ButtonHit"+i,root,p,q,15,15);
+                var area=HudUi.Area("ButtonHit"+i,root,left,top,15,15);
                 area.up=(at,b)=>{ if(b==PointerEventData.InputButton.Left && at.x>=0&&at.y>=0
                     &&at.x<15&&at.y<15) Press(index); };
                 buttonAreas[i]=area;
