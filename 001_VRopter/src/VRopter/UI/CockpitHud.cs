@@ -155,7 +155,7 @@ namespace VRopter.UI
             // pixel.
             float mapTop = MapPanel.Height - MapOverlap;
             mapAndSeats.sizeDelta = new Vector2(186, mapTop + seatHeight);
-            HudUi.Place(seats.Window, 0, mapTop, 186, seatHeight);
+            HudUi.Place(seats.Window, 0, mapTop, SeatPanel.Width, seatHeight);
         }
 
         private void EnsureEventSystem()
