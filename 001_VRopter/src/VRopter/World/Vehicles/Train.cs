@@ -288,20 +288,20 @@ namespace VRopter.World.Vehicles
         else if (north == 51) heading = E | S;
       }
       fixedHeading = heading;
-      bool ns = (fixedHeading & (16 | N)) != 0;
-      bool we = (fixedHeading & (16 | S)) != 0;
+      bool northward = (fixedHeading & (16 | N)) != 0;
+      bool southward = (fixedHeading & (16 | S)) != 0;
 
-      if (ns && (fixedHeading & (16 | E)) != 0)
+      if (northward && (fixedHeading & (16 | E)) != 0)
         return Leg(north, N, 1) | Leg(east, E, 4);
-      if (ns && (fixedHeading & (16 | W)) != 0)
+      if (northward && (fixedHeading & (16 | W)) != 0)
         return Leg(north, N, 1) | Leg(west, W, 2);
-      if (we && (fixedHeading & (16 | E)) != 0)
+      if (southward && (fixedHeading & (16 | E)) != 0)
         return Leg(south, S, 1) | Leg(east, E, 2);
-      if (we && (fixedHeading & (16 | W)) != 0)
+      if (southward && (fixedHeading & (16 | W)) != 0)
         return Leg(south, S, 1) | Leg(west, W, 4);
-      if (ns)
+      if (northward)
         return Leg(north, N, 1) | Leg(west, W, 2) | Leg(east, E, 4);
-      if (we)
+      if (southward)
         return Leg(south, S, 1) | Leg(east, E, 2) | Leg(west, W, 4);
       if ((fixedHeading & (16 | E)) != 0)
         return Leg(east, E, 1) | Leg(north, N, 2) | Leg(south, S, 4);
@@ -353,14 +353,14 @@ namespace VRopter.World.Vehicles
         return;
       spinning = true;
       spin = 0;
-      bool ns = (h & (16 | N)) != 0;
-      bool we = (h & (16 | S)) != 0;
-      if (ns && (h & (16 | E)) != 0) reverseHeading = S | W;
-      else if (ns && (h & (16 | W)) != 0) reverseHeading = E | S;
-      else if (we && (h & (16 | E)) != 0) reverseHeading = N | W;
-      else if (we && (h & (16 | W)) != 0) reverseHeading = N | E;
-      else if (ns) reverseHeading = S;
-      else if (we) reverseHeading = N;
+      bool northward = (h & (16 | N)) != 0;
+      bool southward = (h & (16 | S)) != 0;
+      if (northward && (h & (16 | E)) != 0) reverseHeading = S | W;
+      else if (northward && (h & (16 | W)) != 0) reverseHeading = E | S;
+      else if (southward && (h & (16 | E)) != 0) reverseHeading = N | W;
+      else if (southward && (h & (16 | W)) != 0) reverseHeading = N | E;
+      else if (northward) reverseHeading = S;
+      else if (southward) reverseHeading = N;
       else if ((h & (16 | E)) != 0) reverseHeading = W;
       else if ((h & (16 | W)) != 0) reverseHeading = E;
     }
