@@ -705,7 +705,7 @@ namespace VRopter.World.Vehicles
         }
       }
       AudioPlayer.Play3DAt("crsh2.wav", SimSpace.ToWorld(carPos[0]),
-        CarSpacing, 2000, SoundCategory.Vehicles);
+        40, 2000, SoundCategory.Vehicles);
       AmbientVehicles.RemovePeople(eventId);
       // eventId is copied before being cleared, so the final raise still reports the right
       // mission.
