@@ -15,7 +15,7 @@ namespace VRopter.World
             public int cls;
         }
 
-        static readonly Puff[] puffs = new Puff[100];
+        static readonly Puff[] puffs = new Puff[PuffSlots];
         /// <summary>
         /// Must equal the array's length of 100, as every loop walks PuffSlots.
         /// </summary>
