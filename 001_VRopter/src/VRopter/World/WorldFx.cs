@@ -60,7 +60,7 @@ namespace VRopter.World
                 case 3: return 13f;
                 case 4: return 30f;
                 case 5: return 25f;
-                case 10: return PuffRadius;
+                case 10: return 20f;
                 default: return 15f;
             }
         }
@@ -136,7 +136,7 @@ namespace VRopter.World
                     int mode = columns[i].mode & 31;
                     Vector3 at = columns[i].pos + Vector3.up * 32f;
                     foreach (var dir in SparkDirs)
-                        Emitters.Spawn(9, at, dir, mode, null, WorldFx.PuffRadius, columns[i].eventId);
+                        Emitters.Spawn(9, at, dir, mode, null, 20f, columns[i].eventId);
                 }
                 // A column lasts 9 ticks.
                 if (columns[i].frame >= ColumnFrames) columns[i].live = false;
