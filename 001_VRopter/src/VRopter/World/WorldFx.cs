@@ -136,7 +136,7 @@ namespace VRopter.World
                     int mode = columns[i].mode & 31;
                     Vector3 at = columns[i].pos + Vector3.up * 32f;
                     foreach (var dir in SparkDirs)
-                        Emitters.Spawn(9, at, dir, mode, null, 20f, columns[i].eventId);
+                        Emitters.Spawn(Emitters.Spark, at, dir, mode, null, 20f, columns[i].eventId);
                 }
                 // A column lasts 9 ticks.
                 if (columns[i].frame >= ColumnFrames) columns[i].live = false;
