@@ -40,7 +40,7 @@ namespace VRopter.World {
             if (materials.TryGetValue(paletteIndex, out Material m) && m != null) return m;
             // Art-image keys bypass the palette lookup entirely and never reach the clut clamp
             // below.
-            if (paletteIndex >= 16777216) return materials[paletteIndex] = Speckles.MaterialFor(paletteIndex);
+            if (paletteIndex >= Speckles.ArtKey) return materials[paletteIndex] = Speckles.MaterialFor(paletteIndex);
             Color[] clut = VRopter2K.MAX.MAX.colors;
             // *colors lacks the full 256-record screen palette (a shelled install for instance) — clamping into it would tint every
             // title logo and flame and debug line the same swatch, so recolour through VRopter.UI.OriginalArt's shared palette
