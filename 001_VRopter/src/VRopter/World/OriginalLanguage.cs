@@ -36,7 +36,7 @@ namespace VRopter.World
         public static bool DrivesOnRight
         {
             // UK English (2) and Japanese (44) drive on the left.
-            get { return Index != 2 && Index != 44; }
+            get { return Index != UKEnglish && Index != Japanese; }
         }
 
         private static int Detect()
