@@ -753,7 +753,7 @@ namespace VRopter.Fire
                 float pitch = (650 + MsvcRand.Next(200)) / 10f;
                 float yawDeg = MsvcRand.Next(3600) / 10f;
                 Vector3 dir = Quaternion.Euler(0, yawDeg, 0) * (Quaternion.Euler(-pitch, 0, 0) * Vector3.forward);
-                Emitters.Spawn(4, top, dir, cell.size * 2, null, MsvcRand.Next(100) + 50, f.eventId);
+                Emitters.Spawn(Emitters.Debris, top, dir, cell.size * 2, null, MsvcRand.Next(100) + 50, f.eventId);
             }
         }
 

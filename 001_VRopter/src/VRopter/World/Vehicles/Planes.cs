@@ -198,7 +198,7 @@ namespace VRopter.World.Vehicles
                     p.beamTimer = BeamInterval;
                     // Every 180 seconds the UFO fires emitter type 11 straight down, tied to its
                     // node.
-                    Emitters.Spawn(11, p.pos, Vector3.down, 1, p.node, 300, -1);
+                    Emitters.Spawn(Emitters.UfoLaser, p.pos, Vector3.down, 1, p.node, 300, -1);
                 }
             }
         }
@@ -363,7 +363,7 @@ namespace VRopter.World.Vehicles
                 float spin = MsvcRand.Next(3600) / 10f;
                 var dir = Quaternion.Euler(0, spin, 0) * (Quaternion.Euler(-tilt, 0, 0) * Vector3.forward);
                 int life = 25 + MsvcRand.Next(30);
-                Emitters.Spawn(4, at + Vector3.up * 8, dir, 8, null, life, eventId);
+                Emitters.Spawn(Emitters.Debris, at + Vector3.up * 8, dir, 8, null, life, eventId);
             }
         }
 

@@ -699,7 +699,7 @@ namespace VRopter.World.Vehicles
           float turn = MsvcRand.Next(3600) / 10f;
           Vector3 spread = Quaternion.Euler(0, turn, 0) *
             (Quaternion.Euler(-angle, 0, 0) * Vector3.forward);
-          Emitters.Spawn(4, carPos[i] + Vector3.up * 8,
+          Emitters.Spawn(Emitters.Debris, carPos[i] + Vector3.up * 8,
             spread, 2, null, 50 + MsvcRand.Next(50),
             eventId);
         }
