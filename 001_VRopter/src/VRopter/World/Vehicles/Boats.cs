@@ -81,9 +81,9 @@ namespace VRopter.World.Vehicles
             // route.
             switch (bit)
             {
-                case 1: return new Vector2Int(0, 1);
-                case 2: return new Vector2Int(0, -1);
-                case 4: return new Vector2Int(-1, 0);
+                case N: return new Vector2Int(0, 1);
+                case S: return new Vector2Int(0, -1);
+                case E: return new Vector2Int(-1, 0);
                 default: return new Vector2Int(1, 0);
             }
         }
