@@ -538,7 +538,7 @@ namespace VRopter.World
                 {
                     s.timer = 0.5f;
                     WorldFx.SpawnPuff(s.pos, s.size < 3 ? 4 : 1);
-                    WorldFx.SpawnPuff(s.pos, 5);
+                    WorldFx.SpawnPuff(s.pos, Part.Shard);
                 }
                 // Burning debris ignores its life while in flight; inert debris can run out of its
                 // 4 s mid-air.
