@@ -196,9 +196,9 @@ namespace VRopter.World
             // When the slice cannot be read, slice becomes -1 and neither frames nor the restore
             // write to it.
             if (!CityTextureArray.ReadSlice(slice, savedSlice)) slice = -1;
-            if (Textures.textures.TryGetValue("sim3d", out Texture2D[][] page) && page.Length > Page && page[Page].Length > Cell)
+            if (Textures.textures.TryGetValue("sim3d", out Texture2D[][] pages) && pages.Length > Page && pages[Page].Length > Cell)
             {
-                cellTexture = page[Page][Cell];
+                cellTexture = pages[Page][Cell];
                 // Only a readable texture can be read back and restored; otherwise that target is
                 // dropped.
                 if (cellTexture != null && cellTexture.isReadable) savedCell = cellTexture.GetPixels32();
