@@ -254,19 +254,19 @@ namespace VRopter.World
         static Mesh FaceMesh(Mesh source, int submesh, Matrix4x4 matrix, float nudge, out Vector3 centre)
         {
             centre = Vector3.zero;
-            int[] source_triangles = source.GetTriangles(submesh);
-            if (source_triangles.Length < 3) return null;
+            int[] sourceTriangles = source.GetTriangles(submesh);
+            if (sourceTriangles.Length < 3) return null;
             Vector3[] v = source.vertices;
             Vector2[] uv = source.uv;
             // Vertices are unshared, three per triangle, so each keeps its own uv after being
             // pulled out of the source.
-            var vertices = new Vector3[source_triangles.Length];
-            var texture = new Vector2[source_triangles.Length];
-            var triangles = new int[source_triangles.Length];
-            for (int i = 0; i < source_triangles.Length; i++)
+            var vertices = new Vector3[sourceTriangles.Length];
+            var texture = new Vector2[sourceTriangles.Length];
+            var triangles = new int[sourceTriangles.Length];
+            for (int i = 0; i < sourceTriangles.Length; i++)
             {
-                vertices[i] = matrix.MultiplyPoint3x4(v[source_triangles[i]]);
-                texture[i] = uv.Length != 0 ? uv[source_triangles[i]] : Vector2.zero;
+                vertices[i] = matrix.MultiplyPoint3x4(v[sourceTriangles[i]]);
+                texture[i] = uv.Length != 0 ? uv[sourceTriangles[i]] : Vector2.zero;
                 triangles[i] = i;
             }
             // The face normal of the first triangle is used for the whole piece, which assumes it
