@@ -741,8 +741,8 @@ namespace VRopter.World.Vehicles
       float scale = SimSpace.WorldPerUnit * 64 / 16;
       for (int i = 0; i < Cars; i++)
       {
-        Vector3 x = SimSpace.DirectionToWorld(AmbientVehicles.Dir(carYaw[i]));
-        FxDraw.Model(Models[i], SimSpace.ToWorld(carPos[i]), Quaternion.LookRotation(x), scale);
+        Vector3 forward = SimSpace.DirectionToWorld(AmbientVehicles.Dir(carYaw[i]));
+        FxDraw.Model(Models[i], SimSpace.ToWorld(carPos[i]), Quaternion.LookRotation(forward), scale);
       }
     }
 
@@ -839,8 +839,8 @@ namespace VRopter.World.Vehicles
       for (int i = 0; i < Cars; i++)
       {
         // Car headings are not saved; each is rebuilt from the vector to the car ahead.
-        Vector3 x = i == 0 ? dir : carPos[i - 1] - carPos[i];
-        carDir[i] = x.sqrMagnitude > 1e-6f ? x.normalized : dir;
+        Vector3 ahead = i == 0 ? dir : carPos[i - 1] - carPos[i];
+        carDir[i] = ahead.sqrMagnitude > 1e-6f ? ahead.normalized : dir;
       }
       SyncCars();
       tile = new Vector2Int(OriginalSpace.Tile(r.Int(53)), OriginalSpace.Tile(r.Int(57)));
