@@ -303,21 +303,21 @@ namespace VRopter.Fire
         /// footprint size, origin and height.</summary>
         public static Cell CellAt(int x, int y)
         {
-            var read = SimSpace.Xbld;
-            if (read == null || !SimSpace.OnMap(x, y) || !read.TryGetBuildingAt(x, y, out var anchor))
+            var xbld = SimSpace.Xbld;
+            if (xbld == null || !SimSpace.OnMap(x, y) || !xbld.TryGetBuildingAt(x, y, out var anchor))
                 return null;
             int key = Key(anchor.x, anchor.y);
             // A cached cell is reused only while the building byte at its anchor is unchanged, so
             // a rebuilt or replaced building gets a fresh cell.
-            if (cells.TryGetValue(key, out var cell) && cell.building == read.bytes[anchor.x, anchor.y])
+            if (cells.TryGetValue(key, out var cell) && cell.building == xbld.bytes[anchor.x, anchor.y])
                 return cell;
-            var placement = read.placements[anchor.x, anchor.y];
+            var placement = xbld.placements[anchor.x, anchor.y];
             if (!placement.exists) return null;
             cell = new Cell
             {
                 ax = anchor.x,
                 ay = anchor.y,
-                building = read.bytes[anchor.x, anchor.y],
+                building = xbld.bytes[anchor.x, anchor.y],
             };
             // A footprint of 0 or less is treated as 1 so seats and climb steps stay valid.
             cell.size = Mathf.Max(1, PeopleRules.FootprintSize(cell.building));
