@@ -649,10 +649,10 @@ namespace VRopter.Fire
                     {
                         var node = list[i];
                         if ((node.flags & 96) != 0) continue;
-                        if (mode == 16)
+                        if (mode == Interaction.Destroyed)
                         {
                             if (node.position.y < top)
-                                SimNodes.Interact(16, null, node, f.eventId);
+                                SimNodes.Interact(Interaction.Destroyed, null, node, f.eventId);
                             continue;
                         }
                         // the player's helicopter is spared
@@ -738,7 +738,7 @@ namespace VRopter.Fire
             float yaw = xbld.placements[cell.ax, cell.ay].yaw;
             // The demolition sweep runs before the building is removed, so nodes below the flame's
             // top 30 are still found on its tiles.
-            DamageSweep(f, 16);
+            DamageSweep(f, Interaction.Destroyed);
             xbld.RemoveBuilding(cell.ax, cell.ay);
             if (cell.size >= 1 && cell.size <= 4)
                 Remains("GRUBBLE" + cell.size, origin, yaw);
