@@ -103,8 +103,8 @@ namespace VRopter.World.Vehicles
 
         private static float WaterHeight(Vector3 at)
         {
-            bool pool;
-            return SimSpace.SurfaceHeight(at, out pool);
+            bool water;
+            return SimSpace.SurfaceHeight(at, out water);
         }
 
         private static Vector3 Centre(Vector2Int t, float y)
