@@ -636,8 +636,7 @@ namespace VRopter.World.Vehicles
                     SimNodes.Add(b.node);
                     if (b.capsized)
                     {
-                        Boat self2 = b;
-                        b.carrier = new HostCarrier(() => self2.pos, () => self2.spawned, 32f);
+                        b.carrier = new HostCarrier(() => self.pos, () => self.spawned, 32f);
                     }
                 }
             }
