@@ -288,7 +288,7 @@ namespace VRopter.World.Vehicles
             // trace between the pre-move and post-move positions
             var a = SimSpace.ToWorld(from);
             var b = SimSpace.ToWorld(p.pos);
-            bool object_hit = false;
+            bool objectHit = false;
             var impact = p.pos;
             var segment = b - a;
             // A zero-length step skips the raycast and leaves only the ground test.
@@ -304,15 +304,15 @@ namespace VRopter.World.Vehicles
                     var xter = SimSpace.Xter;
                     if (xter != null
                         && hit.collider.transform.IsChildOf(xter.transform)) continue;
-                    object_hit = true;
+                    objectHit = true;
                     impact = SimSpace.FromWorld(hit.point);
                     break;
                 }
             }
             float ground = SimSpace.SurfaceHeight(p.pos, out bool water);
             // The craft is still airborne, so the crash keeps going next tick.
-            if (!object_hit && p.pos.y > ground) return;
-            if (!object_hit)
+            if (!objectHit && p.pos.y > ground) return;
+            if (!objectHit)
                 impact = new Vector3(p.pos.x, ground, p.pos.z);
             int tx = SimSpace.TileX(impact);
             int ty = SimSpace.TileY(impact);
@@ -322,12 +322,12 @@ namespace VRopter.World.Vehicles
 
             int eventId = p.eventId;
             // A landing in water creates mission type 144 at the tile, with no debris.
-            if (!object_hit && (water || SimSpace.IsWater(tx, ty)))
+            if (!objectHit && (water || SimSpace.IsWater(tx, ty)))
             {
                 MissionSystem.Create(tx, ty, 144);
                 MissionSystem.Raise(29, eventId, 4);
             }
-            else if (object_hit && FireSystem.IsTileBurnable(tx, ty)
+            else if (objectHit && FireSystem.IsTileBurnable(tx, ty)
                 && !FireSystem.IsBurningNearby(tx, ty))
             {
                 // Hitting burnable scenery with no fire nearby starts a type 1 mission, and the
