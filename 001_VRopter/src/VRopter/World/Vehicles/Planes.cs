@@ -483,9 +483,9 @@ namespace VRopter.World.Vehicles
                 c.Int(116, wy);
                 c.Int(120, wz);
                 // the flight heading goes into the record's rotation matrix
-                float roll = Mathf.Atan2(dx, dz) * Mathf.Rad2Deg * 10f;
+                float heading = Mathf.Atan2(dx, dz) * Mathf.Rad2Deg * 10f;
                 float pitch = -Mathf.Asin(Mathf.Clamp(dy / 65536f, -1f, 1f)) * Mathf.Rad2Deg * 10f;
-                var matrix = OriginalFrame.AttitudeMatrix(roll, pitch, 0f);
+                var matrix = OriginalFrame.AttitudeMatrix(heading, pitch, 0f);
                 for (int m = 0; m < 16; m++)
                     c.Fixed(124 + m * 4, matrix[m]);
                 WorldSave.Add(chunks, "PLAN", c.Data);
