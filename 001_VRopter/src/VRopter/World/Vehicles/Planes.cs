@@ -517,9 +517,9 @@ namespace VRopter.World.Vehicles
                 if (p.crashing) p.puffTimer = anim;
                 else p.beamTimer = anim;
                 p.flash = c.Int(76);
-                int mission = c.Int(80);
-                if (p.ufo) p.hits = mission;
-                else p.forced = mission != 0;
+                int hitsOrForced = c.Int(80);
+                if (p.ufo) p.hits = hitsOrForced;
+                else p.forced = hitsOrForced != 0;
                 p.pos = OriginalSpace.ToSim(
                     c.Int(112),
                     c.Int(116),
