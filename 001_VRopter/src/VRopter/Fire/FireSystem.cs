@@ -396,12 +396,12 @@ namespace VRopter.Fire
                     bound |= Bind(obj, x, y, OffsetToSim(s.dx, s.dz), s.side, eventId, silent);
             if (bound)
             {
-                MissionSystem.Raise(5, eventId, silent: silent);
+                MissionSystem.Raise(MissionEvent.BuildingLit, eventId, silent: silent);
                 if (silent)
                 {
-                    MissionSystem.Raise(35, eventId,
+                    MissionSystem.Raise(MissionEvent.AwardMoney, eventId,
                         cell.size * MissionTweaks.FireEndMoney, true);
-                    MissionSystem.Raise(34, eventId,
+                    MissionSystem.Raise(MissionEvent.AwardPoints, eventId,
                         cell.size * MissionTweaks.FireEndPoints, true);
                 }
             }
@@ -438,7 +438,7 @@ namespace VRopter.Fire
             obj.flames++;
             ActiveFlames++;
             cell.burning = true;
-            MissionSystem.Raise(1, eventId, silent: silent);
+            MissionSystem.Raise(MissionEvent.FlameLit, eventId, silent: silent);
             return true;
         }
 
@@ -589,12 +589,12 @@ namespace VRopter.Fire
         private static void BurnOut(Flame f)
         {
             RemoveFlame(f);
-            MissionSystem.Raise(3, f.eventId);
+            MissionSystem.Raise(MissionEvent.FlameOut, f.eventId);
             // Other flames of the building keep burning; only the last flame ends the fire and
             // demolishes it.
             if (f.obj.flames > 0) return;
             f.obj.cell.burning = false;
-            MissionSystem.Raise(4, f.eventId);
+            MissionSystem.Raise(MissionEvent.BuildingBurned, f.eventId);
             RetargetPrimary(f);
             Demolish(f);
         }
@@ -610,7 +610,7 @@ namespace VRopter.Fire
             foreach (var f in flames)
             {
                 if (!f.live || f.eventId != gone.eventId) continue;
-                MissionSystem.RaiseCoords(0, gone.eventId, f.tx, f.ty);
+                MissionSystem.RaiseCoords(MissionEvent.WaveEnter, gone.eventId, f.tx, f.ty);
                 return;
             }
         }
@@ -699,11 +699,11 @@ namespace VRopter.Fire
                 // it went out.
                 if (f.hp >= 0) return;
                 RemoveFlame(f);
-                MissionSystem.Raise(2, f.eventId);
+                MissionSystem.Raise(MissionEvent.FlameDoused, f.eventId);
                 if (f.obj.flames == 0)
                 {
                     cell.burning = false;
-                    MissionSystem.Raise(6, f.eventId);
+                    MissionSystem.Raise(MissionEvent.BuildingSaved, f.eventId);
                     RetargetPrimary(f);
                 }
                 return;
