@@ -286,9 +286,9 @@ namespace VRopter.World
                     s.life = 30f; // upper bound while sliding
                     puff = size < 3 ? 4 : 1;
                     if (eventId != -1)
-                        MissionSystem.Raise(7, eventId, 1, false);
+                        MissionSystem.Raise(MissionEvent.DebrisThrown, eventId, 1, false);
                     else
-                        MissionSystem.Raise(7, -1, 1, false);
+                        MissionSystem.Raise(MissionEvent.DebrisThrown, -1, 1, false);
                     break;
                 case InertDebris:
                     s.life = 4f;
@@ -374,7 +374,7 @@ namespace VRopter.World
             // and returns early.
             s.node.flags = s.node.flags & ~Torching;
             SimSound.Play(15, s.pos);
-            MissionSystem.Raise(9, s.eventId, 1, false);
+            MissionSystem.Raise(MissionEvent.DebrisDoused, s.eventId, 1, false);
             Kill(s);
         }
 
@@ -610,7 +610,7 @@ namespace VRopter.World
                 else if (MsvcRand.Next(8 - tier) == 0)
                     FireSystem.Ignite(x, y, s.eventId, 0);
             }
-            MissionSystem.Raise(8, s.eventId, 1,
+            MissionSystem.Raise(MissionEvent.DebrisOut, s.eventId, 1,
                 false);
         }
 
@@ -718,7 +718,7 @@ namespace VRopter.World
                     if ((s.cls & (1 << 7)) == 0)
                         SimSound.Play(15, g);
                     if (s.type == Debris)
-                        MissionSystem.Raise(32,
+                        MissionSystem.Raise(MissionEvent.DebrisFell,
                             s.eventId, 1, false);
                     Kill(s);
                     return 2;
@@ -850,7 +850,7 @@ namespace VRopter.World
                     if (s.type == Missile)
                     {
                         FireSystem.Ignite(wx, wy, s.eventId, 0);
-                        MissionSystem.Raise(53, -1, 1, false);
+                        MissionSystem.Raise(MissionEvent.MissileFire, -1, 1, false);
                     }
                     else if (!FireSystem.IsBurningNearby(wx, wy))
                     {
