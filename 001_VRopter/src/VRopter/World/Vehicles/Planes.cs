@@ -241,7 +241,7 @@ namespace VRopter.World.Vehicles
             // The UFO raises event 39 each tick its crash is pending, before the visibility test,
             // so it repeats until the crash starts.
             if (p.ufo)
-                MissionSystem.Raise(39, -1, 1);
+                MissionSystem.Raise(MissionEvent.UfoDown, -1, 1);
             // An unforced crash waits until the craft is in view; crashRequested stays set, so it
             // is retried every tick.
             if (!p.forced && !AmbientVehicles.InView(p.pos))
@@ -325,7 +325,7 @@ namespace VRopter.World.Vehicles
             if (!objectHit && (water || SimSpace.IsWater(tx, ty)))
             {
                 MissionSystem.Create(tx, ty, 144);
-                MissionSystem.Raise(29, eventId, 4);
+                MissionSystem.Raise(MissionEvent.Crashed, eventId, 4);
             }
             else if (objectHit && FireSystem.IsTileBurnable(tx, ty)
                 && !FireSystem.IsBurningNearby(tx, ty))
@@ -333,14 +333,14 @@ namespace VRopter.World.Vehicles
                 // Hitting burnable scenery with no fire nearby starts a type 1 mission, and the
                 // debris carries that mission's id instead of the crash's own event id.
                 int spawned = MissionSystem.Create(tx, ty, 1);
-                MissionSystem.Raise(29, eventId, 4);
+                MissionSystem.Raise(MissionEvent.Crashed, eventId, 4);
                 Debris(impact, spawned);
             }
             else
             {
                 Debris(impact, eventId);
-                MissionSystem.Raise(29, eventId, 0);
-                MissionSystem.RaiseCoords(0, eventId, tx, ty);
+                MissionSystem.Raise(MissionEvent.Crashed, eventId, 0);
+                MissionSystem.RaiseCoords(MissionEvent.WaveEnter, eventId, tx, ty);
             }
             p.eventId = -1;
             p.timer = 0;
@@ -379,7 +379,7 @@ namespace VRopter.World.Vehicles
                     p.forced = true;
                     p.crashRequested = true;
                     p.eventId = -1;
-                    MissionSystem.Raise(48, -1, 1);
+                    MissionSystem.Raise(MissionEvent.ShowRespons, -1, 1);
                 }
                 return;
             }
