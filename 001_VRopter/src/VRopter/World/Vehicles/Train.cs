@@ -551,7 +551,7 @@ namespace VRopter.World.Vehicles
       tile = next;
       // During a rescue, every tile reached is reported to the mission.
       if (rescue)
-        MissionSystem.RaiseCoords(0, eventId, tile.x, tile.y);
+        MissionSystem.RaiseCoords(MissionEvent.WaveEnter, eventId, tile.x, tile.y);
       ApplyExitChoice(ChooseExitLeg());
       if (!spinning) { AimAtNextTile(); DragCars(); }
     }
@@ -656,8 +656,8 @@ namespace VRopter.World.Vehicles
       for (int i = MsvcRand.Next(3) + 1; i > 0 && people != null; i--)
         if (people.SpawnMission(-1, 19, tile.x, tile.y, id, carrier) != null)
           bound++;
-      MissionSystem.RaiseCoords(0, id, tile.x, tile.y);
-      MissionSystem.Raise(14, id, bound, false);
+      MissionSystem.RaiseCoords(MissionEvent.WaveEnter, id, tile.x, tile.y);
+      MissionSystem.Raise(MissionEvent.MapPickup, id, bound, false);
       rescue = true;
       rescueTimer = timer;
       eventId = id;
@@ -713,7 +713,7 @@ namespace VRopter.World.Vehicles
       eventId = -1;
       Despawn();
       respawn = 0;
-      MissionSystem.Raise(29, e, 0, false);
+      MissionSystem.Raise(MissionEvent.Crashed, e, 0, false);
     }
 
     static AudioSource loop;
