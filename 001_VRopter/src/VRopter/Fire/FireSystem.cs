@@ -508,7 +508,7 @@ namespace VRopter.Fire
                 if (!f.obj.rescueSpawned && tier > 1
                     && f.ttl < (tier * 5 + 15) * 4f
                     && (BuildingFlagTable.Flags(SimSpace.Building(f.tx, f.ty)) & 4) != 0
-                    && MissionSystem.Create(f.tx, f.ty, 524304) >= 0)
+                    && MissionSystem.Create(f.tx, f.ty, MissionType.RooftopRescue) >= 0)
                 {
                     f.obj.rescueSpawned = true;
                 }
