@@ -605,7 +605,7 @@ namespace VRopter.World
                     // often. This needs tier to stay below 8, because Next needs a positive bound.
                     if (MsvcRand.Next(8 - tier) == 0
                         && !FireSystem.IsBurningNearby(x, y))
-                        MissionSystem.Create(x, y, 1);
+                        MissionSystem.Create(x, y, MissionType.BuildingFire);
                 }
                 else if (MsvcRand.Next(8 - tier) == 0)
                     FireSystem.Ignite(x, y, s.eventId, 0);
@@ -856,7 +856,7 @@ namespace VRopter.World
                     {
                         // Spawn debris from buildings hit by non-missile incendiaries is tagged
                         // with the newly created mission.
-                        s.eventId = MissionSystem.Create(wx, wy, 1);
+                        s.eventId = MissionSystem.Create(wx, wy, MissionType.BuildingFire);
                     }
                     WorldFx.SpawnColumn(at, 4, s.eventId);
                     SimSound.Play(7, at);

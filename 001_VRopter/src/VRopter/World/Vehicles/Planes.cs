@@ -332,7 +332,7 @@ namespace VRopter.World.Vehicles
             {
                 // Hitting burnable scenery with no fire nearby starts a type 1 mission, and the
                 // debris carries that mission's id instead of the crash's own event id.
-                int spawned = MissionSystem.Create(tx, ty, 1);
+                int spawned = MissionSystem.Create(tx, ty, MissionType.BuildingFire);
                 MissionSystem.Raise(MissionEvent.Crashed, eventId, 4);
                 Debris(impact, spawned);
             }
