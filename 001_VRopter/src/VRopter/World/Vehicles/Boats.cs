@@ -586,10 +586,10 @@ namespace VRopter.World.Vehicles
                 w.Int(0x97, mx); w.Int(0x9B, my); w.Int(0x9F, mz);
                 OriginalSpace.FromSim(b.facing, out int hx, out int _, out int hz);
                 // The heading angle is stored in tenths of a degree.
-                float angx = Mathf.Atan2(hx, hz) * Mathf.Rad2Deg * 10;
-                float[] cube = OriginalFrame.AttitudeMatrix(angx, 0, 0);
+                float heading = Mathf.Atan2(hx, hz) * Mathf.Rad2Deg * 10;
+                float[] matrix = OriginalFrame.AttitudeMatrix(heading, 0, 0);
                 for (int e = 0; e < 16; e++)
-                    w.Fixed(0xA3 + e * 4, cube[e]);
+                    w.Fixed(0xA3 + e * 4, matrix[e]);
                 WorldSave.Add(chunks, "BOAT", w.Data);
             }
         }
