@@ -126,13 +126,13 @@ namespace VRopter.World.Vehicles
     /// True only if the current piece has a leg in the given direction and the neighbour has the
     /// opposite leg facing back.
     /// </summary>
-    static bool Connects(int cur, int neighbour, int dir)
+    static bool Connects(int cur, int neighbour, int bit)
     {
       int a = Legs(cur), b = Legs(neighbour);
-      return (dir & N) != 0 && (a & N) != 0 && (b & S) != 0 ||
-             (dir & S) != 0 && (a & S) != 0 && (b & N) != 0 ||
-             (dir & W) != 0 && (a & W) != 0 && (b & E) != 0 ||
-             (dir & E) != 0 && (a & E) != 0 && (b & W) != 0;
+      return (bit & N) != 0 && (a & N) != 0 && (b & S) != 0 ||
+             (bit & S) != 0 && (a & S) != 0 && (b & N) != 0 ||
+             (bit & W) != 0 && (a & W) != 0 && (b & E) != 0 ||
+             (bit & E) != 0 && (a & E) != 0 && (b & W) != 0;
     }
 
     static bool IsRailPiece(int p)
