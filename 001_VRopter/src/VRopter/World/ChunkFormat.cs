@@ -35,24 +35,24 @@ namespace VRopter.World
 
     public readonly struct ChunkReader
     {
-        private readonly byte[] d;
-        public ChunkReader(byte[] data) { d = data; }
+        private readonly byte[] bytes;
+        public ChunkReader(byte[] data) { bytes = data; }
 
-        public int Length { get { return d.Length; } }
+        public int Length { get { return bytes.Length; } }
 
         /// <summary>
         /// Reading past the end gives 0 instead of throwing; a negative offset still throws.
         /// </summary>
-        public int Int(int at) { return at + 4 > d.Length ? 0 : BitConverter.ToInt32(d, at); }
-        public int Short(int at) { return at + 2 > d.Length ? 0 : BitConverter.ToInt16(d, at); }
-        public int Byte(int at) { return at >= d.Length ? 0 : d[at]; }
+        public int Int(int at) { return at + 4 > bytes.Length ? 0 : BitConverter.ToInt32(bytes, at); }
+        public int Short(int at) { return at + 2 > bytes.Length ? 0 : BitConverter.ToInt16(bytes, at); }
+        public int Byte(int at) { return at >= bytes.Length ? 0 : bytes[at]; }
         public float Fixed(int at) { return OriginalSpace.Unfix(Int(at)); }
 
         public string Text(int at, int max)
         {
             int n = 0;
-            while (n < max && at + n < d.Length && d[at + n] != 0) n++;
-            return Encoding.ASCII.GetString(d, at, n);
+            while (n < max && at + n < bytes.Length && bytes[at + n] != 0) n++;
+            return Encoding.ASCII.GetString(bytes, at, n);
         }
     }
 }
