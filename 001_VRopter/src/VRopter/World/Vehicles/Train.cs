@@ -575,8 +575,8 @@ namespace VRopter.World.Vehicles
               (other.flags & 32) != 0)
             continue;
           Vector3 d = ahead - other.position;
-          float g = other.radius + 5;
-          if (Mathf.Abs(d.x) > g || Mathf.Abs(d.y) > g || Mathf.Abs(d.z) > g)
+          float reach = other.radius + 5;
+          if (Mathf.Abs(d.x) > reach || Mathf.Abs(d.y) > reach || Mathf.Abs(d.z) > reach)
             continue;
           // Outside a rescue, contact halts the train; during one it triggers an interaction and
           // keeps moving.
