@@ -321,7 +321,7 @@ namespace VRopter.Fire
             };
             // A footprint of 0 or less is treated as 1 so seats and climb steps stay valid.
             cell.size = Mathf.Max(1, PeopleRules.FootprintSize(cell.building));
-            Vector3 local = placement.localPosition * 64f;
+            Vector3 local = placement.localPosition * SimSpace.UnitsPerTile;
             cell.origin = local;
             var mesh = MAX.GetMesh(placement.model);
             // Without a mesh the building is taken as 32 units tall.
@@ -456,7 +456,7 @@ namespace VRopter.Fire
             if (dir.sqrMagnitude < 1e-4f) return seat;
             // The ray starts one footprint width (size * 64) outward from the centre, 2 units up,
             // so it begins outside the walls.
-            Vector3 from = SimSpace.ToWorld(mid + dir.normalized * (cell.size * 64f) + Vector3.up * 2f);
+            Vector3 from = SimSpace.ToWorld(mid + dir.normalized * (cell.size * SimSpace.UnitsPerTile) + Vector3.up * 2f);
             Vector3 to = SimSpace.ToWorld(mid + Vector3.up * 2f);
             var xter = SimSpace.Xter;
             var hits = Physics.RaycastAll(from, (to - from).normalized, (to - from).magnitude, ~0, QueryTriggerInteraction.Ignore);
