@@ -321,8 +321,7 @@ namespace VRopter.Fire
             };
             // A footprint of 0 or less is treated as 1 so seats and climb steps stay valid.
             cell.size = Mathf.Max(1, PeopleRules.FootprintSize(cell.building));
-            Vector3 local = placement.localPosition * SimSpace.UnitsPerTile;
-            cell.origin = local;
+            cell.origin = placement.localPosition * SimSpace.UnitsPerTile;
             var mesh = MAX.GetMesh(placement.model);
             // Without a mesh the building is taken as 32 units tall.
             cell.height = mesh != null ? mesh.bounds.max.y * placement.scale * (1f / SimSpace.WorldPerUnit) : 32f;
