@@ -22,7 +22,7 @@ namespace VRopter.World {
         static Mesh Quad {
             get {
                 if (quad != null) return quad;
-                Mesh m = new Mesh(); m.name = "FxQuad"; quad = m;
+                quad = new Mesh(); quad.name = "FxQuad";
                 quad.vertices  = new[] { new Vector3(-.5f,-.5f,0), new Vector3(.5f,-.5f,0), new Vector3(.5f,.5f,0), new Vector3(-.5f,.5f,0) };
                 quad.triangles = new[] { 0,2,1, 0,3,2, 0,1,2, 0,2,3 };       // both windings — the material still decides whether back faces draw
                 quad.uv        = new[] { new Vector2(0,0), new Vector2(1,0), new Vector2(1,1), new Vector2(0,1) };
