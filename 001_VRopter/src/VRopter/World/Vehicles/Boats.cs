@@ -435,10 +435,9 @@ namespace VRopter.World.Vehicles
             Spawn(b, ex, ey);
             b.eventId = eventId;
             b.timer = timer;
-            Boat boat = b;
             // The carrier reads position and spawned state live, so the people aboard follow the
             // boat and let go when it despawns.
-            b.carrier = new HostCarrier(() => boat.pos, () => boat.spawned, 32f);
+            b.carrier = new HostCarrier(() => b.pos, () => b.spawned, 32f);
 
             int count = 0;
             PedestrianSystem people = PedestrianSystem.Instance;
@@ -453,7 +452,7 @@ namespace VRopter.World.Vehicles
             // start by the false return.
             if (count == 0)
             {
-                Despawn(boat);
+                Despawn(b);
                 return false;
             }
             // The entry event comes before MapPickup, so the count is reported once the start tile
