@@ -320,13 +320,13 @@ namespace VRopter.Traffic
 			}
 			
 			//two-way highway, so can go in 3 directions. 
-			int forward = RoadGraph.Opposite(heading); 
+			int backward = RoadGraph.Opposite(heading); 
 			int exits = net.BlockExitMask(tile.x, tile.y); 
 			
-			int choices = exits & ~(1 << forward); 
+			int choices = exits & ~(1 << backward); 
 			
 			int exit;
-			if (choices == 0) exit = forward;
+			if (choices == 0) exit = backward;
 			else {
 				// This picks the pick-th set bit of choices in order. With choices = 0b1010 and
 				// pick 1, the exit is 3.
