@@ -364,13 +364,13 @@ namespace VRopter.Traffic
 			// Can't stop so have to leave
 			if (TrafficNetwork.CountBits(choices) == 1) { return LowestBit(choices);}
 
-			int heading0 = choices; 
+			int allChoices = choices; 
 			
 			// Each dead-end exit is dropped with a 75% chance. If all of them drop, the full set
 			// comes back so a way out remains.
 			for (int d = 0; d < 4; d++)
 			{
-				if ((heading0 & (1 << d)) == 0) continue;
+				if ((allChoices & (1 << d)) == 0) continue;
 				
 				// Dead ends are mostly avoided.
 				if (net.IsDeadEnd(tile.x, tile.y, d) && Random.value < 0.75f)
@@ -382,7 +382,7 @@ namespace VRopter.Traffic
 
 			if (choices == 0)
 			{
-				choices = heading0; //edge case 
+				choices = allChoices; //edge case 
 			}
 			
 			
