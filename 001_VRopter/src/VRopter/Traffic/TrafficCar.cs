@@ -389,32 +389,32 @@ namespace VRopter.Traffic
 			int right = net.rightOf[heading];
 			int left = net.LeftOf(heading);
 			
-			bool headingBool = (choices & (1 << heading)) != 0;
-			bool rightBool = (choices & (1 << right)) != 0;
-			bool leftBool = (choices & (1 << left)) != 0;
+			bool straightOpen = (choices & (1 << heading)) != 0;
+			bool rightOpen = (choices & (1 << right)) != 0;
+			bool leftOpen = (choices & (1 << left)) != 0;
 
 			float f = Random.value; 
 			
 			// With all three open, the split is 75% straight, 12.5% left and 12.5% right. With
 			// straight and one side open, it is 75% straight and 25% to that side.
-			if (headingBool && leftBool && rightBool)
+			if (straightOpen && leftOpen && rightOpen)
 			{
 				if (f < 0.75f)  return heading;
 				if (f < 0.875f) return left;
 				return right;
 			}
 
-			if (headingBool && (leftBool || rightBool))
+			if (straightOpen && (leftOpen || rightOpen))
 			{
 				if (f < 0.75f)  return heading; 
-				if (!leftBool)
+				if (!leftOpen)
 				{
 					return right;
 				}
 				return left;
 			}
 
-			if (leftBool && rightBool)
+			if (leftOpen && rightOpen)
 			{
 				if (f < 0.5f)  return left;
 				return right;
