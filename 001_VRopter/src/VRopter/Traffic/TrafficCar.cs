@@ -500,13 +500,13 @@ namespace VRopter.Traffic
 		public void Evaluate(TrafficNetwork net)
 		{
 			Vector2 planar;
-			Vector2 instantaneousDifference;
+			Vector2 direction;
 			// Paths are stored in unit tiles. s is divided by scale, and the result is multiplied
 			// back, so a highway block with scale 2 covers two tiles.
-			path.Evaluate(s / scale, out planar, out instantaneousDifference);
+			path.Evaluate(s / scale, out planar, out direction);
 			position = origin + planar * scale;
-			forward = instantaneousDifference;
-			if (curbOffset != 0f) position += net.RightOf(instantaneousDifference) * curbOffset;
+			forward = direction;
+			if (curbOffset != 0f) position += net.RightOf(direction) * curbOffset;
 			if (OnFixedHeight) { heightFront = heightBack = fixedHeight; grounded = true; }
 			else if (!grounded)
 			{
