@@ -252,7 +252,7 @@ namespace VRopter.Traffic
 				
 				Vector2 dir = TrafficNetwork.DirVec(dOut);
 				// The straight cuts the corner, measured on the lane driven along.
-				Vector2 start = new Vector2(tile.x + 0.5f, tile.y + 0.5f) + net.Right(dOut) * 0.125f;
+				Vector2 start = new Vector2(tile.x + 0.5f, tile.y + 0.5f) + net.Right(dOut) * TrafficNetwork.SurfaceLane;
 				
 				segment = TrafficCar.Segment.Tunnel;
 				
@@ -478,12 +478,12 @@ namespace VRopter.Traffic
 			for (int i = 0; i <= steps; i++)
 			{
 				float a = Mathf.PI * i / steps;
-				turn[i] = around + dir * (0.125f * Mathf.Sin(a))
-				                 + right * (0.125f * Mathf.Cos(a));
+				turn[i] = around + dir * (TrafficNetwork.SurfaceLane * Mathf.Sin(a))
+				                 + right * (TrafficNetwork.SurfaceLane * Mathf.Cos(a));
 			}
 			// The extra point carries the turn to the tile's far edge on the opposite lane, so the
 			// next EndSegment leaves heading the new way.
-			turn[steps + 1] = mid - dir * 0.5f - right * 0.125f;  // out along the opposite lane
+			turn[steps + 1] = mid - dir * 0.5f - right * TrafficNetwork.SurfaceLane;  // out along the opposite lane
 			
 			
 			segment = Segment.Custom; path = LanePath.FromPoints(turn); origin = Vector2.zero;
