@@ -74,10 +74,10 @@ namespace VRopter.Career
                 // This value is true when the player is not on foot. The ceremony starts on the
                 // check where the player was not on foot last time, is on foot now, and is at the
                 // hangar.
-                bool onFoot = !PlayerOnFoot();
-                if (wasInVehicle && !onFoot && Session.GraduationPhase == 1 && PlayerAtHangar())
+                bool inVehicle = !PlayerOnFoot();
+                if (wasInVehicle && !inVehicle && Session.GraduationPhase == 1 && PlayerAtHangar())
                     Session.GraduationPhase = 2;
-                wasInVehicle = onFoot;
+                wasInVehicle = inVehicle;
             }
 
             if (now >= nextGoalTick)
