@@ -388,7 +388,7 @@ namespace VRopter.Traffic {
         private readonly int[] resampleAfter = new int[Size * Size];
         private float RaycastRoad(Vector2 g, float expected, float scale, bool deck, bool buildingChunks) {
             surfaces.Clear();
-            var up = -grid.up;  //< down, whatever the grid's rotation
+            var down = -grid.up;  //< down, whatever the grid's rotation
             // The ray starts 2 local units above the expected height and runs 4 units scaled, so
             // it reaches about 2 units below.
             var origin = ToWorld(g, expected + 2f);
@@ -397,12 +397,12 @@ namespace VRopter.Traffic {
                 RaycastHit info;
                 // Layer mask -5 leaves out only layer 2, Unity's Ignore Raycast layer. Triggers
                 // are skipped.
-                if (!Physics.Raycast(origin, up, out info, distance, -5, QueryTriggerInteraction.Ignore)) break;
+                if (!Physics.Raycast(origin, down, out info, distance, -5, QueryTriggerInteraction.Ignore)) break;
                 float step = 0.001f * scale;  //< past the thin face itself
                 distance -= info.distance + step;
                 // Each hit restarts the ray just past the face it hit, so stacked surfaces are all
                 // collected, up to 16 of them.
-                origin = info.point + up * step;
+                origin = info.point + down * step;
                 var parent = info.collider.transform.parent;
                 if (parent != xbld.RoadsRoot
                     && !(buildingChunks && parent == xbld.BuildingsRoot)) continue;  //< ground, vehicles
