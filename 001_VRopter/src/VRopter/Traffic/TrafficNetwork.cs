@@ -329,8 +329,8 @@ namespace VRopter.Traffic {
             // This maps the point into the inset sample grid, which runs from 0.03 to 0.97 of the
             // tile. Points in the edge strip clamp to the outer samples, so a tile centre (0.5)
             // gives fx = 2.
-            float fx = Mathf.Clamp01((g.x - x - 0.03f) / 0.94f) * (Samples - 1);
-            float fy = Mathf.Clamp01((g.y - y - 0.03f) / 0.94f) * (Samples - 1);
+            float fx = Mathf.Clamp01((g.x - x - Inset) / 0.94f) * (Samples - 1);
+            float fy = Mathf.Clamp01((g.y - y - Inset) / 0.94f) * (Samples - 1);
             // Indices are capped at Samples - 2 so the ix + 1 and iy + 1 neighbours stay inside
             // the 5x5 grid.
             int ix = Mathf.Min((int)fx, Samples - 2), iy = Mathf.Min((int)fy, Samples - 2);
