@@ -686,7 +686,7 @@ namespace VRopter.Traffic
 				if (person.CanClearRoad)
 				{
 					// Grid-local x is the tile y and z the tile x.
-					var local = ((ICarrier)person).Local;
+					var local = person.Local;
 					var offset = new Vector2(local.z, local.x) - car.position;
 					var away = Vector2.Dot(offset, right) < 0f ? -right : right;
 					person.ClearRoad(new Vector3(away.y, 0f, away.x), RunTicks, HoldTicks);
