@@ -4,6 +4,6 @@ namespace VRopter.Missions {
 /// crew to be carried from the water to the quay or a building: a boat rescue.
 /// </summary>
 public static class MissionTypes {
-	public const int ToQuayToBulding = MissionType.BoatRescue;
+	public const int ToQuayToBuilding = MissionType.BoatRescue;
 }
 }

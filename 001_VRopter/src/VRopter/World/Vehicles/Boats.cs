@@ -526,7 +526,7 @@ namespace VRopter.World.Vehicles
             Vector2Int at = b.tile;
             // The tile is read before Despawn, and the new mission is created on that tile.
             Despawn(b);
-            MissionSystem.Create(at.x, at.y, MissionTypes.ToQuayToBulding);
+            MissionSystem.Create(at.x, at.y, MissionTypes.ToQuayToBuilding);
         }
 
         // Each spawned boat's model, turned toward its facing.
