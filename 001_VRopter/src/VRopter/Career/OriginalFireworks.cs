@@ -151,8 +151,8 @@ namespace VRopter.Career
         void Launch(Slot s)
         {
             // Launch heading tilted up to 10° off vertical on two axes.
-            var tilt = Quaternion.Euler(Random.Range(-10f, LaunchTiltDegrees), 0f,
-                Random.Range(-10f, LaunchTiltDegrees));
+            var tilt = Quaternion.Euler(Random.Range(-LaunchTiltDegrees, LaunchTiltDegrees), 0f,
+                Random.Range(-LaunchTiltDegrees, LaunchTiltDegrees));
             Spawn(s, rocket: true, launchPoint,
                 tilt * Vector3.up * LaunchSpeed, RocketLife, rocketMaterial);
             // The hiss is skipped while the previous one is still playing.
