@@ -27,8 +27,8 @@ public static class MissionVehicles {
 	/// the earlier-registered vehicle wins.
 	/// </summary>
 	public static IMissionVehicle FindNearest(int kind,int x,int y){
-		if(kind<0||kind>3) return null; IMissionVehicle best=null; int bd=int.MaxValue;
-		foreach(var m in lists[kind]){ if(m==null||!m.Spawned)continue; var p=m.SimPosition; int d=SimSpace.OctagonTiles(SimSpace.TileX(p),SimSpace.TileY(p),x,y); if(d<bd){bd=d;best=m;} }
+		if(kind<0||kind>3) return null; IMissionVehicle best=null; int bestDistance=int.MaxValue;
+		foreach(var m in lists[kind]){ if(m==null||!m.Spawned)continue; var p=m.SimPosition; int d=SimSpace.OctagonTiles(SimSpace.TileX(p),SimSpace.TileY(p),x,y); if(d<bestDistance){bestDistance=d;best=m;} }
 		return best;
 	}
 }
