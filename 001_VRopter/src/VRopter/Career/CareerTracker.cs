@@ -151,7 +151,7 @@ namespace VRopter.Career
             // helicopter. If neither exists, the player is treated as not near an airport.
             Vector3? anchor = PlayerOnFoot()
                 ? GameObject.FindWithTag("Player")?.transform.position
-                : (Vector3?)fleet.Active?.transform.position;
+                : fleet.Active?.transform.position;
             bool nearAirport = anchor.HasValue && fleet.IsNearAirport(anchor.Value);
 
             // Duck and restore never happen on the same call: ducking needs nearAirport and a
