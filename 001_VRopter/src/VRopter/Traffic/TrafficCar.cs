@@ -471,8 +471,8 @@ namespace VRopter.Traffic
 			Vector2 mid = new Vector2(tile.x + 0.5f, tile.y + 0.5f);
 			// The U-turn is centred at the car's projection on the tile axis, no more than 0.3
 			// tiles behind the middle. This keeps the half circle of radius 0.125 inside the tile.
-			float keep = Mathf.Max(Vector2.Dot(position - mid, dir), -0.3f);
-			Vector2 around = mid + dir * keep;
+			float along = Mathf.Max(Vector2.Dot(position - mid, dir), -0.3f);
+			Vector2 around = mid + dir * along;
 			const int steps = 12;   // a half circle in fifteen-degree steps
 			Vector2[] turn = new Vector2[steps + 2];
 			for (int i = 0; i <= steps; i++)
