@@ -241,9 +241,9 @@ namespace VRopter.Traffic
 			for (int i = 0; i < sections.Length && i < materials.Length; i++)
 			{
 				string[] f = sections[i].Split(',');
-				if (f.Length == 3 && int.TryParse(f[0], out int submesh)
+				if (f.Length == 3 && int.TryParse(f[0], out int flag)
 				                  && int.TryParse(f[1], out int body) && int.TryParse(f[2], out int group)
-				                  && submesh == 15 && body == 0 && group >= bodyBand && group < bodyBand + 16)
+				                  && flag == 15 && body == 0 && group >= bodyBand && group < bodyBand + 16)
 				{
 					// The band offset is kept, so each shade within the body's 16-shade band maps
 					// onto the same shade of the paint band.
