@@ -38,7 +38,7 @@ public class XBIT : IFFSection
             for (int y = 127; y >= 0; y--)
             {
                 byte val = reader.ReadByte();
-                Color col = new Color((float)val/255f, (float)val/255f, (float)val/255f);
+                Color col = new Color(val/255f, val/255f, val/255f);
                 // SetPixels takes row-major order (index = y*width + x), so x*128+y puts data[x,
                 // y] at pixel column y, row x.
                 pixelColors[x*128+y] = col;
