@@ -164,17 +164,17 @@ public static class NightGlow
 
     static bool ReadHeights(Transform grid)
     {
-        XTER X = MissionWorld.Xter;
+        XTER xter = MissionWorld.Xter;
         if (heights == null)
         {
             heights = new float[Size * Size];
         }
-        if (X == null)
+        if (xter == null)
         {
             return false;
         }
 
-        float ySk = grid.lossyScale.y;
+        float yScale = grid.lossyScale.y;
         float ground = grid.position.y;
         bool changed = false;
         for (int x = 0; x < Size; x++)
@@ -183,7 +183,7 @@ public static class NightGlow
             {
                 // Heights are in world units: grid base plus the surface height scaled by the
                 // grid's vertical scale.
-                changed |= Set(heights, x, y, ground + X.SurfaceHeightAt(x, y) * ySk);
+                changed |= Set(heights, x, y, ground + xter.SurfaceHeightAt(x, y) * yScale);
             }
         }
         return changed;
