@@ -138,7 +138,7 @@ public class MeshWaveEffect : MonoBehaviour
         public void Execute(int i)
         {
             Vector3 originalVertex = baselineVertices[i];
-            Vector3 snoiseOffset = Vector3.zero; // Accumulate wave offsets
+            Vector3 waveOffset = Vector3.zero; // Accumulate wave offsets
 
             // Apply each wave from the structs
             for (int waveIndex = 0; waveIndex < settings.Length; waveIndex++)
@@ -147,11 +147,11 @@ public class MeshWaveEffect : MonoBehaviour
 
                 // Calculate wave offset
                 float waveStrength = strengthMultiplier * wave.amplitude * math.sin(wave.frequency * math.dot(new float2(originalVertex.x, originalVertex.z), wave.direction) + time * wave.speed);
-                snoiseOffset.y += waveStrength;
+                waveOffset.y += waveStrength;
             }
 
             // Apply the accumulated offset to the original vertex
-            modifiedVertices[i] = new Vector3(originalVertex.x, originalVertex.y + snoiseOffset.y, originalVertex.z);
+            modifiedVertices[i] = new Vector3(originalVertex.x, originalVertex.y + waveOffset.y, originalVertex.z);
 
         }
     }
