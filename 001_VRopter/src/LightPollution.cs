@@ -12,7 +12,7 @@ using VRopter.Missions;
 public static class LightPollution
 {
     public const int Window = 12;
-    private const int K = 144; // Window * Window
+    private const int WindowArea = 144; // Window * Window
 
     private static XBLD xbld = null;
     private static XPLT xplt = null;
@@ -49,8 +49,8 @@ public static class LightPollution
                 }
             }
         }
-        lit /= K;
-        poll = Mathf.Clamp01(poll / K / pollutionScale);
+        lit /= WindowArea;
+        poll = Mathf.Clamp01(poll / WindowArea / pollutionScale);
         // pollutionBias keeps lit windows counting when pollution is zero.
         return Mathf.Clamp01(lit * (pollutionBias + poll));
     }
