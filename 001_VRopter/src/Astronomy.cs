@@ -29,11 +29,10 @@ public static class Astronomy {
 	public static Vector3d SunEquatorial(double d) {
 		double M = (357.528 + 0.9856003 * d) * Deg;
 		// The sun's ecliptic latitude is taken as 0. The result is a unit vector.
-		var ecl = EclipticToEquatorial(
+		return EclipticToEquatorial(
 			(SunMeanLongitudeDeg(d) + 1.915 * Math.Sin(M) + 0.020 * Math.Sin(2 * M)) * Deg,
 			0,
 			ObliquityDeg(d) * Deg);
-		return ecl;
 	}
 
 	/// <summary> Geocentric moon, equatorial, principal terms only (~1 deg). </summary>
@@ -45,8 +44,7 @@ public static class Astronomy {
 		double lambda = l + 6.289 * Deg * Math.Sin(m);
 		double beta = 5.128 * Deg * Math.Sin(f);
 		double eb = ObliquityDeg(d) * Deg;
-		var ecl = EclipticToEquatorial(lambda, beta, eb);
-		return ecl;
+		return EclipticToEquatorial(lambda, beta, eb);
 	}
 
 	/// <summary> Local sidereal time, deg: the sun's mean longitude plus 15 deg per UT hour
