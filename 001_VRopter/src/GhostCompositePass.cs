@@ -24,7 +24,7 @@ public class GhostCompositePass : CustomPass
     Material material;
 
     readonly MaterialPropertyBlock block = new();
-    readonly Vector4[] offsets = new Vector4[3];
+    readonly Vector4[] offsets = new Vector4[GhostCameraStack.MaxGhosts];
 
     protected override void Setup(ScriptableRenderContext renderContext, CommandBuffer cmd)
     {
