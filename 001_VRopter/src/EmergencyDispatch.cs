@@ -598,8 +598,8 @@ public class EmergencyDispatch : MonoBehaviour
         // Spots lie on rings around the car, ten degrees apart, starting on the kerb side;
         // the nearest ring is tried first and the first spot that takes a person wins.
         var centre = unit.car.SimPosition;
-        const float PedestrianLabelDistance = 8f;
-        const float PedestrianLabelStep = PylonHeight;        // thirty-six spots, a full circle
+        const float RingSpacing = 8f;
+        const float SpotDegrees = 10f;                // thirty-six spots, a full circle
         // The car's forward vector is read with its axes swapped into world x and z.
         float forwardX = unit.car.forward.y;
         float forwardZ = unit.car.forward.x;
@@ -607,10 +607,10 @@ public class EmergencyDispatch : MonoBehaviour
 
         // Four rings at 8, 16, 24 and 32 units out, each with 36 spots ten degrees apart, 144
         // spots in all.
-        for (float outwards = PedestrianLabelDistance; outwards <= PedestrianLabelDistance * 4f; outwards += PedestrianLabelDistance)
+        for (float outwards = RingSpacing; outwards <= RingSpacing * 4f; outwards += RingSpacing)
         for (int i = 0; i < 36; i++)
         {
-            float angle = (sideAngle + i * PedestrianLabelStep) * Mathf.Deg2Rad;
+            float angle = (sideAngle + i * SpotDegrees) * Mathf.Deg2Rad;
             float cos = Mathf.Cos(angle), sin = Mathf.Sin(angle);
             Vector3 point = centre + new Vector3(forwardX * cos - forwardZ * sin, 0f, forwardX * sin + forwardZ * cos) * outwards;
             // Positions are passed divided by 64, the pedestrian system's scale.
