@@ -168,7 +168,7 @@ public class EmergencyDispatch : MonoBehaviour
         // working or driving to is refused, so one incident draws one unit.
         foreach (var u in units)
             if (u.service == service && u.phase != Phase.Returning && u.phase != Phase.Boarding &&
-                Mathf.Max(Mathf.Abs(u.scene.x - scene.x), Mathf.Abs(u.scene.y - scene.y)) <= 2)
+                Mathf.Max(Mathf.Abs(u.scene.x - scene.x), Mathf.Abs(u.scene.y - scene.y)) <= DuplicateTiles)
                 return false;
 
         // A returning unit can take the call without a free station, matching the candidates
