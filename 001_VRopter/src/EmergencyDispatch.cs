@@ -92,20 +92,20 @@ public class EmergencyDispatch : MonoBehaviour
         {
             if (VRopter.World.OriginalInput.ShiftHeld)
             {
-                if (VRopter.World.OriginalInput.Pressed(InputActionName.InteractWhileDriving))
+                if (VRopter.World.OriginalInput.Pressed(InputActionName.SendFireEngine))
                     Recall(Fire);
-                else if (VRopter.World.OriginalInput.Pressed(InputActionName.AccessInvestigation))
+                else if (VRopter.World.OriginalInput.Pressed(InputActionName.SendAmbulance))
                     Recall(Hospital);
-                else if (VRopter.World.OriginalInput.Pressed(InputActionName.AccessBribes) || VRopter.World.OriginalInput.Pressed(InputActionName.AccessBountyState))
+                else if (VRopter.World.OriginalInput.Pressed(InputActionName.SendPolice) || VRopter.World.OriginalInput.Pressed(InputActionName.PoliceChase))
                     Recall(Police);
             }
-            else if (VRopter.World.OriginalInput.Pressed(InputActionName.AccessBribes))
+            else if (VRopter.World.OriginalInput.Pressed(InputActionName.SendPolice))
                 Dispatch(Police, "CARPOLIC", PoliceSiren, new Color(0.25f, 0.45f, 1f));
-            else if (VRopter.World.OriginalInput.Pressed(InputActionName.AccessBountyState))
+            else if (VRopter.World.OriginalInput.Pressed(InputActionName.PoliceChase))
                 Dispatch(Police, "CARPOLIC", PoliceSiren, new Color(0.25f, 0.45f, 1f), true);
-            else if (VRopter.World.OriginalInput.Pressed(InputActionName.InteractWhileDriving))
+            else if (VRopter.World.OriginalInput.Pressed(InputActionName.SendFireEngine))
                 Dispatch(Fire, "CARFIRET", FireSiren, Color.red);
-            else if (VRopter.World.OriginalInput.Pressed(InputActionName.AccessInvestigation))
+            else if (VRopter.World.OriginalInput.Pressed(InputActionName.SendAmbulance))
                 Dispatch(Hospital, "CARAMBUL", AmbulanceSiren, Color.white);
         }
 

@@ -6,8 +6,8 @@ using VRopter.World;
 /// </summary>
 public enum InputActionName
 {
-    AccessBribes = (int)OriginalInput.Action.AccessBribes,
-    AccessBountyState = (int)OriginalInput.Action.AccessBountyState,
-    InteractWhileDriving = (int)OriginalInput.Action.InteractWhileDriving,
-    AccessInvestigation = (int)OriginalInput.Action.AccessInvestigation,
+    SendPolice = (int)OriginalInput.Action.SendPolice,
+    PoliceChase = (int)OriginalInput.Action.PoliceChase,
+    SendFireEngine = (int)OriginalInput.Action.SendFireEngine,
+    SendAmbulance = (int)OriginalInput.Action.SendAmbulance,
 }

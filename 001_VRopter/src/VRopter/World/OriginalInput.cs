@@ -25,7 +25,7 @@ namespace VRopter.World
             PreviousMission = 29, NextMission = 30,
             RaiseCamera = 31, CameraView = 32, BackUp = 33, TakeUp = 34, BubbleUp = 35, BubbleDown = 36,
             RotateRightWithPan = 37, RotateLeftWithPan = 38,
-            AccessBribes = 39, AccessBountyState = 40, InteractWhileDriving = 41, AccessInvestigation = 42,
+            SendPolice = 39, PoliceChase = 40, SendFireEngine = 41, SendAmbulance = 42,
             LaserPitchUp = 46, LaserPitchDown = 47, LaserYawLeft = 48, LaserYawRight = 49,
             EnterHangar = 50, Checkup = 64,
         }
@@ -110,10 +110,10 @@ namespace VRopter.World
             new(Section.Helicopter, Action.RotateLeftWithPan, "Aim lower", "numpadDivide"),
             new(Section.Helicopter, Action.PreviousMission, "Previous mission", "leftBracket"),
             new(Section.Helicopter, Action.NextMission, "Next mission", "rightBracket"),
-            new(Section.Helicopter, Action.InteractWhileDriving, "Send a fire engine", "f1"),
-            new(Section.Helicopter, Action.AccessInvestigation, "Send an ambulance", "f2"),
-            new(Section.Helicopter, Action.AccessBribes, "Send the police", "f3"),
-            new(Section.Helicopter, Action.AccessBountyState, "Police chase", "f4"),
+            new(Section.Helicopter, Action.SendFireEngine, "Send a fire engine", "f1"),
+            new(Section.Helicopter, Action.SendAmbulance, "Send an ambulance", "f2"),
+            new(Section.Helicopter, Action.SendPolice, "Send the police", "f3"),
+            new(Section.Helicopter, Action.PoliceChase, "Police chase", "f4"),
         };
 
         /// <summary>The keys the Controls page lists but cannot change: label and keys.</summary>
