@@ -31,7 +31,7 @@ namespace VRopter2K.MAX
         public static Color[] colors;
         public static Dictionary<string, MeshAndMaterials> objectsDict = new Dictionary<string, MeshAndMaterials>();
         public static string[] objectIndiceNames = Array.Empty<string>();
-        public static Material translucentMateiral;
+        public static Material translucentMaterial;
         /// <summary>The shared building smoke plume; without one, plumes are drawn as speckles.</summary>
         public static GameObject smokePrefab;
 
@@ -85,14 +85,14 @@ namespace VRopter2K.MAX
 
             // Translucent faces copy this material. Without the project's asset, an unlit transparent
             // one stands in, queued past the opaque range so city chunks keep it apart.
-            if (translucentMateiral == null)
+            if (translucentMaterial == null)
             {
-                translucentMateiral = Resources.Load<Material>("TranslucentMat");
+                translucentMaterial = Resources.Load<Material>("TranslucentMat");
             }
-            if (translucentMateiral == null)
+            if (translucentMaterial == null)
             {
-                translucentMateiral = RuntimeMaterials.Unlit(RuntimeMaterials.UnlitTransparentFog, "TranslucentMat");
-                translucentMateiral.renderQueue = 3000;
+                translucentMaterial = RuntimeMaterials.Unlit(RuntimeMaterials.UnlitTransparentFog, "TranslucentMat");
+                translucentMaterial.renderQueue = 3000;
             }
 
             var names = new List<string>();

@@ -317,12 +317,12 @@ namespace VRopter2K.MAX
                 return material;
             }
 
-            if (MAX.translucentMateiral == null)
+            if (MAX.translucentMaterial == null)
             {
-                MAX.translucentMateiral = Resources.Load<Material>("TranslucentMat");
+                MAX.translucentMaterial = Resources.Load<Material>("TranslucentMat");
             }
 
-            material = UnityEngine.Object.Instantiate(MAX.translucentMateiral);
+            material = UnityEngine.Object.Instantiate(MAX.translucentMaterial);
             material.SetTexture(RuntimeMaterials.BaseColorMap, RuntimeMaterials.GetBaseMap(Textures.materials["sim3d"][texNum][0]));
             // These two cells are drawn as black at the shade alpha instead of with their texture
             // colour.
