@@ -91,7 +91,7 @@ namespace VRopter2K.MAX
 
             // Names beginning with LAMP get special handling: their translucent faces only give
             // cone points for the lamp head and never become geometry.
-            var isCOBRA = OBJXname.StartsWith("LAMP");
+            var isLamp = OBJXname.StartsWith("LAMP");
             // Where the spotlight loop is emitted: the points of its cone faces, topped out and
             // collapsed to a single point - the head of the lamp.
             var coneCoord = new List<Vector3>();
@@ -176,7 +176,7 @@ namespace VRopter2K.MAX
 
                 if (vertexCount != 1)
                 {
-                    if (isCOBRA && faceType == FaceType.Translucent)
+                    if (isLamp && faceType == FaceType.Translucent)
                     {
                         coneCoord.AddRange(pointCoord);
                     }
@@ -261,7 +261,7 @@ namespace VRopter2K.MAX
                 smokeClasses = smokeTypes.ToArray(),
                 treePoints = treeCoord.ToArray(),
                 treeTypes = treeTypes.ToArray(),
-                spotVertices = isCOBRA ? LampHead(coneCoord) : Array.Empty<Vector3>()
+                spotVertices = isLamp ? LampHead(coneCoord) : Array.Empty<Vector3>()
             };
 
             MAX.objectsDict.Add(OBJXname, mesh);
