@@ -204,8 +204,8 @@ namespace VRopter2K.MAX
                         var md = new MeshData
                         {
                             mesh = m,
-                            texNum = (byte)texNum,
-                            texFile = (byte)texFile
+                            texNum = texNum,
+                            texFile = texFile
                         };
                         meshDataList.Add(md);
                     }
