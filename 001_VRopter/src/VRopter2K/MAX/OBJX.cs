@@ -59,9 +59,9 @@ namespace VRopter2K.MAX
             var numPolys = reader.ReadUInt16();
             // The skipped fields and the 88-byte name block keep the stream aligned with the point
             // table that follows.
-            var dummy1 = reader.BaseStream.Seek(4, SeekOrigin.Current);
+            reader.BaseStream.Seek(4, SeekOrigin.Current);
             var bitWidth = reader.ReadInt32();
-            var dummy2 = reader.BaseStream.Seek(4, SeekOrigin.Current);
+            reader.BaseStream.Seek(4, SeekOrigin.Current);
 
             head = new char[88];
             readCount = reader.Read(head, 0, head.Length);
@@ -69,7 +69,7 @@ namespace VRopter2K.MAX
             var name2 = new string(head, 0, head.Length);
 
             var coordinates = new Vector3[numPoints];
-            var dummyReader = reader.BaseStream.Seek(12, SeekOrigin.Current);
+            reader.BaseStream.Seek(12, SeekOrigin.Current);
             for (int p = 0; p < numPoints; p++)
             {
                 var x = reader.ReadInt32() / scaleFactor * overallScale;
