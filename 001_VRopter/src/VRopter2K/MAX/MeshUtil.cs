@@ -976,10 +976,9 @@ namespace VRopter2K.MAX
                     !isVertexMarkedForDeletion[triangles[start + 1]] &&
                     !isVertexMarkedForDeletion[triangles[start + 2]])
                 {
-                    int index3 = index * 3;
-                    newTriangles[index3] = triangles[start];
-                    newTriangles[index3 + 1] = triangles[start + 1];
-                    newTriangles[index3 + 2] = triangles[start + 2];
+                    newTriangles[start] = triangles[start];
+                    newTriangles[start + 1] = triangles[start + 1];
+                    newTriangles[start + 2] = triangles[start + 2];
                     triangleIndices[index] = 1;
                 }
                 else
