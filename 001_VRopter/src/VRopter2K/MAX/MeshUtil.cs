@@ -897,14 +897,14 @@ namespace VRopter2K.MAX
 
                 NativeArray<int> nativeTriangles = new NativeArray<int>(triangles, Allocator.TempJob);
                 NativeArray<int> newTriangles = new NativeArray<int>(triangles.Length, Allocator.TempJob);
-                NativeArray<int> triangleIndices = new NativeArray<int>(triangles.Length / 3, Allocator.TempJob);
+                NativeArray<int> keptFlags = new NativeArray<int>(triangles.Length / 3, Allocator.TempJob);
 
                 var filterTriangles = new FilterTrianglesJob
                 {
                     isVertexMarkedForDeletion = isVertexMarkedForDeletion,
                     triangles = nativeTriangles,
                     newTriangles = newTriangles,
-                    triangleIndices = triangleIndices
+                    keptFlags = keptFlags
                 };
 
                 // There is one job index per triangle, in batches of 64. Each writes only its own
@@ -915,9 +915,9 @@ namespace VRopter2K.MAX
                 List<int> updatedTriangles = new List<int>();
                 // Kept triangles are packed in their original order. For example, flags 1,0,1 keep
                 // triangles 0 and 2.
-                for (int i = 0; i < triangleIndices.Length; i++)
+                for (int i = 0; i < keptFlags.Length; i++)
                 {
-                    if (triangleIndices[i] == 1)
+                    if (keptFlags[i] == 1)
                     {
                         int index = i * 3;
                         updatedTriangles.Add(newTriangles[index]);
@@ -931,7 +931,7 @@ namespace VRopter2K.MAX
 
                 nativeTriangles.Dispose();
                 newTriangles.Dispose();
-                triangleIndices.Dispose();
+                keptFlags.Dispose();
             }
 
             nativeVertices.Dispose();
@@ -965,7 +965,7 @@ namespace VRopter2K.MAX
             [ReadOnly] public NativeArray<int> triangles;
             // Written at three indices for each job index.
             [NativeDisableParallelForRestriction] public NativeArray<int> newTriangles;
-            public NativeArray<int> triangleIndices;
+            public NativeArray<int> keptFlags;
 
             public void Execute(int index)
             {
@@ -979,11 +979,11 @@ namespace VRopter2K.MAX
                     newTriangles[start] = triangles[start];
                     newTriangles[start + 1] = triangles[start + 1];
                     newTriangles[start + 2] = triangles[start + 2];
-                    triangleIndices[index] = 1;
+                    keptFlags[index] = 1;
                 }
                 else
                 {
-                    triangleIndices[index] = 0;
+                    keptFlags[index] = 0;
                 }
             }
         }
