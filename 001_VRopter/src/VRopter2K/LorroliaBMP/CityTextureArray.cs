@@ -223,12 +223,11 @@ namespace VRopter2K.LorroliaBMP
             }
             emission.Apply(true, true);
 
-            var atlasMaterial = new Material(Resources.Load<Shader>("Shaders/CityAtlas"))
+            material = new Material(Resources.Load<Shader>("Shaders/CityAtlas"))
             {
                 name = "City Atlas",
                 enableInstancing = true
             };
-            material = atlasMaterial;
             material.SetTexture("_BaseArray", albedo);
             material.SetTexture("_EmissionArray", emission);
 
