@@ -43,8 +43,8 @@ public static class Astronomy {
 
 		double lambda = l + 6.289 * Deg * Math.Sin(m);
 		double beta = 5.128 * Deg * Math.Sin(f);
-		double eb = ObliquityDeg(d) * Deg;
-		return EclipticToEquatorial(lambda, beta, eb);
+		double eps = ObliquityDeg(d) * Deg;
+		return EclipticToEquatorial(lambda, beta, eps);
 	}
 
 	/// <summary> Local sidereal time, deg: the sun's mean longitude plus 15 deg per UT hour
