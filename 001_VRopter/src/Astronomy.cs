@@ -58,14 +58,14 @@ public static class Astronomy {
 	/// <summary> Equatorial-to-world rotation for a local sidereal time and site latitude. </summary>
 	public static Matrix4x4 EquatorialToWorld(double lstDeg, double latitudeDeg) {
 		double a = Math.Sin(lstDeg * Deg), b = Math.Cos(lstDeg * Deg);
-		double lat = Math.Sin(latitudeDeg * Deg), cl = Math.Cos(latitudeDeg * Deg);
+		double sl = Math.Sin(latitudeDeg * Deg), cl = Math.Cos(latitudeDeg * Deg);
 
 		// The rows are the east, zenith and north unit vectors in equatorial axes, giving world x
 		// east, y up and z north. The matrix is orthonormal, so its transpose inverts it.
 		Matrix4x4 m = Matrix4x4.identity;
 		m.SetRow(0, new Vector4((float)-a, (float)b, 0, 0));
-		m.SetRow(1, new Vector4((float)(cl * b), (float)(cl * a), (float)lat, 0));
-		m.SetRow(2, new Vector4((float)(-lat * b), (float)(-lat * a), (float)cl, 0));
+		m.SetRow(1, new Vector4((float)(cl * b), (float)(cl * a), (float)sl, 0));
+		m.SetRow(2, new Vector4((float)(-sl * b), (float)(-sl * a), (float)cl, 0));
 		return m;
 	}
 
