@@ -108,15 +108,15 @@ namespace VRopter2K.LorroliaBMP
                     materials.Add(mats);
                     continue;
                 }
-                var tex1 = new Color32[image.width * image.height];
+                var imagePixels = new Color32[image.width * image.height];
                 for (int row = 0; row < image.height; row++)
                 {
                     int source = row * image.width;
                     int target = (image.height - 1 - row) * image.width;
-                    for (int c = 0; c < image.width; c++) tex1[target + c] = palette[image.indices[source + c]];
+                    for (int c = 0; c < image.width; c++) imagePixels[target + c] = palette[image.indices[source + c]];
                 }
                 var texture = new Texture2D(image.width, image.height, TextureFormat.RGB24, true) { filterMode = FilterMode.Point };
-                texture.SetPixels32(tex1);
+                texture.SetPixels32(imagePixels);
                 texture.Apply();
                 result.Add(new Texture2D[] { texture });
                 var material = RuntimeMaterials.Lit(Color.white, texture);
