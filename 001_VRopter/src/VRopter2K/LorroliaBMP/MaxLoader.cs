@@ -56,10 +56,10 @@ namespace VRopter2K.LorroliaBMP
 
         public static Color32[] Palette32()
         {
-            var palette = new Color32[AtlasSize];
+            var palette = new Color32[256];
             // Expects the palette to have at least 256 colours; the indices are bytes, so 256
             // covers every value.
-            for (int i = 0; i < AtlasSize; i++) palette[i] = MAX.MAX.colors[i];
+            for (int i = 0; i < 256; i++) palette[i] = MAX.MAX.colors[i];
             return palette;
         }
 
