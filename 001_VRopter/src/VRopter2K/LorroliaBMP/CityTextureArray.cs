@@ -307,7 +307,7 @@ namespace VRopter2K.LorroliaBMP
             return mask.GetPixels32();
         }
 
-        private static void MaskCell(Color32[] night, Color32[] mask, int cell, Color32[] dest)
+        private static void MaskCell(Color32[] nightPixels, Color32[] mask, int cell, Color32[] dest)
         {
             var size = MaxTextureLoader.CellSize;
             var left = cell % MaxTextureLoader.CellsPerRow * size;
@@ -320,7 +320,7 @@ namespace VRopter2K.LorroliaBMP
                 var target = (size - 1 - r) * size;
                 for (int c = 0; c < size; c++)
                 {
-                    var pixel = night[target + c];
+                    var pixel = nightPixels[target + c];
                     // The red channel scales the night colour and also becomes the alpha; a red of
                     // 128 roughly halves the colour.
                     int weight = mask[source + c].r;
