@@ -266,14 +266,12 @@ namespace VRopter2K.MAX
 
             MAX.objectsDict.Add(OBJXname, mesh);
 
-            var obj = new ObjData
+            return new ObjData
             {
                 name = OBJXname,
                 name2 = name2,
                 meshData = meshDataList
             };
-
-            return obj;
         }
 
         /// <summary>
