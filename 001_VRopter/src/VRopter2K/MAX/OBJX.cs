@@ -250,7 +250,7 @@ namespace VRopter2K.MAX
 
             var materials = CalculateMaterials(combinedMesh.name, out var styles);
 
-            var mesh = new MAX.MeshAndMaterials
+            var model = new MAX.MeshAndMaterials
             {
                 mesh = combinedMesh,
                 materials = materials,
@@ -264,7 +264,7 @@ namespace VRopter2K.MAX
                 spotVertices = isLamp ? LampHead(coneCoord) : Array.Empty<Vector3>()
             };
 
-            MAX.objectsDict.Add(OBJXname, mesh);
+            MAX.objectsDict.Add(OBJXname, model);
 
             return new ObjData
             {
