@@ -41,7 +41,7 @@ public static class LightPollution
                 // Pollution grid is half resolution; tiles 10 and 11 both read cell 5.
                 poll += pollution[i >> 1, j >> 1];
                 int v = bytes[i, j];
-                if (v >= 112 && v < 224)
+                if (v >= XBLD.FirstBuilding && v < 224)
                 {
                     int code = zone[i, j] & 0xF;
                     if (code >= 1 && code <= 6)

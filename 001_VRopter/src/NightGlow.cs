@@ -121,7 +121,7 @@ public static class NightGlow
                 {
                     airport = settings.airportWeight;
                 }
-                else if (v >= 112 && v < 224 && z >= 1 && z <= 6)
+                else if (v >= XBLD.FirstBuilding && v < 224 && z >= 1 && z <= 6)
                 {
                     // Even codes 2, 4 and 6 take the dense weight, odd 1, 3 and 5 the light one.
                     w = (z & 1) == 0 ? settings.denseWeight : settings.lightWeight;
