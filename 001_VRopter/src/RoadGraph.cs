@@ -170,11 +170,11 @@ public class RoadGraph {
 
 	/// <summary> The cave mouth each mouth tunnels to. </summary>
 	static byte PartnerByte(byte b) => b switch {
-		63 => (byte)65,
-		64 => (byte)66,
-		65 => (byte)63,
-		66 => (byte)64,
-		_ => (byte)0,
+		63 => 65,
+		64 => 66,
+		65 => 63,
+		66 => 64,
+		_ => 0,
 	};
 
 	/// <summary> Which directions each byte's piece joins toward; unlisted bytes join all four. </summary>
