@@ -166,7 +166,7 @@ namespace VRopter.Tests
             PedestrianSystem people = PedestrianSystem.Instance;
             Engine.Frames(3);
             HelicopterControl heli = TinyCity.Fleet.Active;
-            Person rider = people.SpawnScripted(7, PS.OP_62, TinyCity.Tile(71, 72));
+            Person rider = people.SpawnScripted(7, PS.HOST_PASSENGER, TinyCity.Tile(71, 72));
             rider.Context.attrs[31] = 1;
             Engine.Frames(3);
             Assert.True(rider.AttachTo(HeliBodyCarrier.For(heli.Tools)));
@@ -179,7 +179,7 @@ namespace VRopter.Tests
             Engine.Frames(8);
             people = PedestrianSystem.Instance;
             Assert.Equal(saved, people.People.Select(p => (p.Context.State, p.BehaviourClass, p.TileX, p.TileY)).OrderBy(p => p).ToList());
-            Person back = people.People.Single(p => p.Context.State == PS.OP_62);
+            Person back = people.People.Single(p => p.Context.State == PS.HOST_PASSENGER);
             // Its stack of two programs, its seat in the new helicopter, counted once.
             Assert.Equal(new[] { 1019, 1001 }, back.Context.stack.Select(f => f.program));
             Assert.Same(back, TinyCity.Fleet.Active.Tools.seats.Single());

@@ -215,7 +215,7 @@ namespace VRopter.People
             {
                 int b = Context.attrs[(int)PA.BuildingClass];
                 return (b == 209 || b == 210)
-                    && (Context.State == PS.OP_51 || Context.State == PS.OP_56);
+                    && (Context.State == PS.PARAMEDIC_CREW || Context.State == PS.POLICE_CREW);
             }
         }
 
@@ -1285,9 +1285,9 @@ namespace VRopter.People
                     // A success is reported by state; any other state raises nothing.
                     switch (Context.State)
                     {
-                        case PS.OP_73:
-                        case PS.OP_81:
-                        case PS.OP_62:
+                        case PS.ROOF_VICTIM:
+                        case PS.BOAT_CIVILIAN:
+                        case PS.HOST_PASSENGER:
                             MissionSystem.Raise(16, owner, 1, false); break;
                         case PS.RIOT_MILLING_AROUND:
                             MissionSystem.Raise(21, owner, 1, false); break;
@@ -1622,7 +1622,7 @@ namespace VRopter.People
                     return true;
                 }
             }
-            if (Context.State == PS.OP_51)
+            if (Context.State == PS.PARAMEDIC_CREW)
             {
                 string roster = "";
                 foreach (object occupant in boarded.seats)
@@ -1644,7 +1644,7 @@ namespace VRopter.People
             object target = OwnerVehicle == null || !OwnerVehicle.Spawned
                 ? (object)MissionWorld.Helicopter : OwnerVehicle;
             if (target == null) { return false; }
-            if (Context.State == PS.OP_51 && !(target is IMissionVehicle))
+            if (Context.State == PS.PARAMEDIC_CREW && !(target is IMissionVehicle))
                 Debug.Log($"[medic] op62 no crew vehicle: boarding the helicopter, building 0x{TileBuilding:x} tile ({tileX},{tileY})");
             c.selected = target;
             c.hasSelection = true;

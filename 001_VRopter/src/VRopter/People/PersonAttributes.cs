@@ -50,14 +50,14 @@ namespace VRopter.People
     {
         // State 0 is what counts as ambient.
         public const int AMBIENT = 0;
-        public const int OP_81 = 1;
-        public const int OP_73 = 2;
+        public const int BOAT_CIVILIAN = 1;
+        public const int ROOF_VICTIM = 2;
         public const int RIOT_MILLING_AROUND = 3;
         public const int OP_44 = 4;
-        public const int OP_51 = 5;
-        public const int OP_56 = 7;
+        public const int PARAMEDIC_CREW = 5;
+        public const int POLICE_CREW = 7;
         public const int MEDEVAC_VICTIM = 10;
         public const int ENTER_HELICOPTER = 11;
-        public const int OP_62 = 19;
+        public const int HOST_PASSENGER = 19;
     }
 }
