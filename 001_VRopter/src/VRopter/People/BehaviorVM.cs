@@ -113,7 +113,7 @@ namespace VRopter.People
         bool IsSelectionWithinUnits(PersonContext c, int units);
 
         // the player's helicopter
-        bool TryProbePlayerTile(PersonContext c, out int speed, out int facing);
+        bool TryProbePlayerTile(PersonContext c, out int band, out int facing);
         bool ProximityTest(PersonContext c, int test);
         int PlayerHelicopterSpeed { get; }
 

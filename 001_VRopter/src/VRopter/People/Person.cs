@@ -996,9 +996,9 @@ namespace VRopter.People
             return Mathf.Abs(delta.x) + Mathf.Abs(delta.y) + Mathf.Abs(delta.z) < units;
         }
 
-        public bool TryProbePlayerTile(PersonContext c, out int speed, out int facing)
+        public bool TryProbePlayerTile(PersonContext c, out int band, out int facing)
         {
-            speed = facing = 0;
+            band = facing = 0;
             if (!system.TryGetPlayerHelicopter(out HelicopterControl heli)) return false;
             if (heli.Tools == null || !heli.PlayerOnBoard) return false;
 
@@ -1006,7 +1006,7 @@ namespace VRopter.People
             // Only a spot on this person's own tile counts.
             if (SimSpace.TileX(spot) != tileX || SimSpace.TileY(spot) != tileY) return false;
 
-            speed = heli.Tools.SpotBand;
+            band = heli.Tools.SpotBand;
             int face = FacingToward(system.Grid.InverseTransformPoint(heli.transform.position) - local);
             facing = face < 0 ? c.attrs[(int)PA.Direction] : face;
             return true;
