@@ -280,7 +280,7 @@ namespace VRopter.People
         {
             // A rare double roll turns anyone into class 21.
             if (rng.Next(PeopleRules.Divisor) == 0 && rng.Next(PeopleRules.Divisor) == 0)
-                behaviourClass = 21;
+                behaviourClass = PeopleEgg.SwimmerClass;
 
             ushort[] a = Context.attrs;
             a[(int)PA.Goodness] = (ushort)behaviourClass;
