@@ -113,7 +113,7 @@ namespace VRopter.People
             w.Short(0x0F6, 12);
             // At most 12 frames are written even when the stack is deeper, while the depth field
             // at 0x0F4 keeps the true count; ReadSave clamps it back to 12.
-            for (int k = 0; k < Context.stack.Count && k < 12; k++)
+            for (int k = 0; k < Context.stack.Count && k < PersonContext.MaxDepth; k++)
             {
                 PersonContext.Frame f = Context.stack[k];
                 // Each saved frame takes 20 bytes from offset 4: program, record, then six 16-bit
@@ -121,7 +121,7 @@ namespace VRopter.People
                 int at = FrameBase + k * FrameSize;
                 w.Short(at, f.program);
                 w.Short(at + 2, f.record);
-                for (int j = 0; j < 6; j++) w.Short(at + 4 + j * 2, f.locals[j]);
+                for (int j = 0; j < FrameLocals; j++) w.Short(at + 4 + j * 2, f.locals[j]);
             }
             w.Int(0x10A, OwnerEvent);
             // Tiles are stored mirrored as 127 minus the index, masked to one byte; tile 0 saves
@@ -160,7 +160,7 @@ namespace VRopter.People
             a[(int)PA.IsMoving] = 0; // sim-side; never saved as live
             // A negative or oversized depth clamps into 0..12, so a corrupt record can't index
             // past the frames that were written.
-            int depth = Mathf.Clamp(d.Short(0x0F4), 0, 12);
+            int depth = Mathf.Clamp(d.Short(0x0F4), 0, PersonContext.MaxDepth);
             Context.stack.Clear();
             for (int k = 0; k < depth; k++)
             {
@@ -170,7 +170,7 @@ namespace VRopter.People
                     program = d.Short(at),
                     record = d.Short(at + 2),
                 };
-                for (int j = 0; j < 6; j++) f.locals[j] = (ushort)d.Short(at + 4 + j * 2);
+                for (int j = 0; j < FrameLocals; j++) f.locals[j] = (ushort)d.Short(at + 4 + j * 2);
                 Context.stack.Add(f);
             }
             // An empty stack would leave the VM with nothing to run, so the program of the saved
