@@ -671,7 +671,7 @@ namespace VRopter.People
             WorldSave.Add(chunks, "STAT", w.Data);
             for (int s = 0; s < PersonSlots; s++)
             {
-                var e = new ChunkWriter(556);
+                var e = new ChunkWriter(Person.PersonSize);
                 if (s < alive.Count) alive[s].WriteSave(e, s, slot);
                 else e.Short(302, s);
                 WorldSave.Add(chunks, "PERS", e.Data);
