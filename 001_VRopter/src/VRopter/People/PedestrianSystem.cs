@@ -871,12 +871,12 @@ namespace VRopter.People
                     for (int i = 0; i < n; i++)
                     {
                         var p = SpawnAtOffset(item == 209 ? 12 : 14, item == 209 ? 5 : 7, x, y, centre, -1);
-                        if (p != null) p.Context.attrs[22] = (ushort)item;
+                        if (p != null) p.Context.attrs[(int)PA.BuildingClass] = (ushort)item;
                     }
                     break;
                 case 215 when !HasBuildingCrowd(item, x, y):
                     var host = SpawnAtOffset(4, 0, x, y, new Vector2(70f, -70f), 1205);
-                    if (host != null) { host.Context.attrs[22] = (ushort)item; host.SetClothes(rng.Next(10)); }
+                    if (host != null) { host.Context.attrs[(int)PA.BuildingClass] = (ushort)item; host.SetClothes(rng.Next(10)); }
                     int poses = rng.Next(10);
                     var flock = new Vector2[] { new Vector2(20f, -70f), new Vector2(20f, -20f), new Vector2(70f, -20f),
                                                 new Vector2(45f, -45f), new Vector2(-40f, -40f), new Vector2(40f, 40f), new Vector2(-40f, 40f) };
@@ -884,13 +884,13 @@ namespace VRopter.People
                     {
                         var p = SpawnAtOffset(4, 0, x, y, off, 1206);
                         if (p == null) continue;
-                        p.Context.attrs[22] = (ushort)item;
+                        p.Context.attrs[(int)PA.BuildingClass] = (ushort)item;
                         p.SetClothes(poses);
                     }
                     break;
                 case 219 when !HasBuildingCrowd(item, x, y):
                     var cop = SpawnAtOffset(-1, 0, x, y, new Vector2(8f, 32f), 1202);
-                    if (cop != null) cop.Context.attrs[22] = (ushort)item;
+                    if (cop != null) cop.Context.attrs[(int)PA.BuildingClass] = (ushort)item;
                     break;
             }
         }
@@ -898,7 +898,7 @@ namespace VRopter.People
         bool HasBuildingCrowd(int id, int x, int y)
         {
             foreach (var p in people)
-                if (p.Alive && p.Context.attrs[22] == id && Chebyshev(p.TileX, p.TileY, x, y) < DedupeTiles) return true;
+                if (p.Alive && p.Context.attrs[(int)PA.BuildingClass] == id && Chebyshev(p.TileX, p.TileY, x, y) < DedupeTiles) return true;
             return false;
         }
 
