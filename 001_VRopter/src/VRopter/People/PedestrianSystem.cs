@@ -511,7 +511,7 @@ namespace VRopter.People
                         if (!IsTileStandable(3, x, y) || !SamplePosition(x, y, 1, out var at)) continue;
                         var p = Spawn(behaviourClass, 0, at);
                         if (p == null) return null;
-                        p.Context.attrs[8] = 7;
+                        p.Context.attrs[(int)PA.Makes_People_Angry] = 7;
                         p.SetBodyRadius(1.5f);
                         p.OwnerEvent = eventId;
                         // If the character cannot join a riot, it falls back to script state 3 for
@@ -632,7 +632,7 @@ namespace VRopter.People
                 if (!p.Alive || p.OwnerEvent != eventId) continue;
                 // Attribute 8 is read as a signed short and used as a weight. The agitators set in
                 // mode 3 carry weight 7.
-                int weight = (short)p.Context.attrs[8];
+                int weight = (short)p.Context.attrs[(int)PA.Makes_People_Angry];
                 sx += p.TileX * weight; sy += p.TileY * weight; n += weight;
             }
             if (n == 0) return false;
