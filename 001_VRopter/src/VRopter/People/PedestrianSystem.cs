@@ -870,7 +870,7 @@ namespace VRopter.People
                     var centre = item == 209 ? new Vector2(-31.333334f, 11.666666f) : new Vector2(-15f, 12.333334f);
                     for (int i = 0; i < n; i++)
                     {
-                        var p = SpawnAtOffset(item == 209 ? 12 : 14, item == 209 ? 5 : 7, x, y, centre, -1);
+                        var p = SpawnAtOffset(item == 209 ? PeopleRules.Paramedic : PeopleRules.Officer, item == 209 ? PS.PARAMEDIC_CREW : PS.POLICE_CREW, x, y, centre, -1);
                         if (p != null) p.Context.attrs[(int)PA.BuildingClass] = (ushort)item;
                     }
                     break;
