@@ -516,7 +516,7 @@ namespace VRopter.People
                         p.OwnerEvent = eventId;
                         // If the character cannot join a riot, it falls back to script state 3 for
                         // the event.
-                        if (!p.JoinRiot(p.Context)) p.ChangeState(3, eventId);
+                        if (!p.JoinRiot(p.Context)) p.ChangeState(PS.RIOT_MILLING_AROUND, eventId);
                         return p;
                     }
                     return null;
