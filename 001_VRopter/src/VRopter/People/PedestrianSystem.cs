@@ -497,10 +497,10 @@ namespace VRopter.People
                 // Boat civilians and the bucket's rider ride their host like the dummies.
                 case 1: case 15: if (host != null) goto case 19; break;
                 case 2:
-                    int bb = TileBuilding(x, y);
+                    int building = TileBuilding(x, y);
                     // A roof spawn is refused on a tile with no building or on building ids 254,
                     // 183 and 255.
-                    if (bb < 0 || bb == 254 || bb == 183 || bb == 255) return null;
+                    if (building < 0 || building == 254 || building == 183 || building == 255) return null;
                     if (!SamplePosition(x, y, 2, out var roof)) return null;
                     return Finish(Spawn(behaviourClass, mode, roof), eventId);
                 case 3: // riot agitators
