@@ -586,14 +586,14 @@ namespace VRopter.People
                         int irr = Mathf.Max(1, (int)rr);
                         // This picks an offset in the open range (-irr, irr). For irr = 5 it is 4
                         // minus a draw from 0 to 7, so between -3 and 4.
-                        float h2 = irr - rng.Next(Mathf.Max(1, 2 * irr - 2)) - 1;
-                        float a2 = irr - rng.Next(Mathf.Max(1, 2 * irr - 2)) - 1;
-                        Vector3 at = localCenter + new Vector3(h2, 0f, a2) / 64f;
+                        float offsetX = irr - rng.Next(Mathf.Max(1, 2 * irr - 2)) - 1;
+                        float offsetZ = irr - rng.Next(Mathf.Max(1, 2 * irr - 2)) - 1;
+                        Vector3 at = localCenter + new Vector3(offsetX, 0f, offsetZ) / 64f;
                         if (FindOverlap(null, at) != null) continue;
                         made = Spawn(behaviourClass, mode, at);
                         // The offset is stored with a lift of 3 sub-units, so the rider sits just
                         // above the host's deck.
-                        if (made != null) made.AttachWithOffset(host, new Vector3(h2, 3f, a2) / 64f);
+                        if (made != null) made.AttachWithOffset(host, new Vector3(offsetX, 3f, offsetZ) / 64f);
                     }
                     if (made != null) made.OwnerEvent = eventId;
                     return made;
