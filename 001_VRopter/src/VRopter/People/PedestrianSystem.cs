@@ -921,23 +921,23 @@ namespace VRopter.People
             bool special = TileBuilding(x, y) > 0;
             // Half the side of the cell in sub-units: 32 for a single tile, or 32 times the
             // footprint size.
-            int halfPath = size * 32;
+            int halfSide = size * 32;
             for (int attempt = 0; attempt < 2; attempt++)
             {
                 int xa, ya;
-                // This picks a point strictly inside the cell, in the range (-halfPath, halfPath).
-                int along = halfPath - rng.Next(halfPath * 2 - 2) - 1;
+                // This picks a point strictly inside the cell, in the range (-halfSide, halfSide).
+                int along = halfSide - rng.Next(halfSide * 2 - 2) - 1;
                 if (mode == 0)
                 {
                     // Mode 0 places the spot on one of the four edges, one sub-unit in from the
                     // border.
-                    int edge = rng.Next(2) == 0 ? 1 - halfPath : halfPath - 1;
+                    int edge = rng.Next(2) == 0 ? 1 - halfSide : halfSide - 1;
                     if (rng.Next(2) == 0) { xa = edge; ya = along; } else { xa = along; ya = edge; }
                 }
                 else
                 {
                     xa = along;
-                    ya = halfPath - rng.Next(halfPath * 2 - 2) - 1;
+                    ya = halfSide - rng.Next(halfSide * 2 - 2) - 1;
                 }
                 at = c + new Vector3(-xa, 0f, ya) / 64f;
                 if (TrySurface(at, out float h))
