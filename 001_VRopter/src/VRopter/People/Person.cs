@@ -1741,7 +1741,7 @@ namespace VRopter.People
                 PlayVoice(c, 29, true, false, force: true);
                 killed = true;
             }
-            else if (dropped > WaterDeckClearance && c.State != PS.MEDEVAC_VICTIM)
+            else if (dropped > 20f && c.State != PS.MEDEVAC_VICTIM)
             {
                 injured = true;
             }
