@@ -648,7 +648,7 @@ namespace VRopter.People
             var sys = Instance;
             // scripted characters first, then ambient ones, capped; the avatar's
             // links point at these slots
-            var slot = new Dictionary<Person, int>();
+            var slots = new Dictionary<Person, int>();
             var alive = new List<Person>();
             if (sys != null)
             {
@@ -659,7 +659,7 @@ namespace VRopter.People
                 // Scripted characters go first, so when over the 500 slots it is the ambient ones
                 // that are cut.
                 if (alive.Count > PersonSlots) alive.RemoveRange(PersonSlots, alive.Count - PersonSlots);
-                for (int i = 0; i < alive.Count; i++) slot[alive[i]] = i;
+                for (int i = 0; i < alive.Count; i++) slots[alive[i]] = i;
             }
             var w = new ChunkWriter(74);
             w.Short(0, 12);
@@ -672,13 +672,13 @@ namespace VRopter.People
             for (int s = 0; s < PersonSlots; s++)
             {
                 var e = new ChunkWriter(Person.PersonSize);
-                if (s < alive.Count) alive[s].WriteSave(e, s, slot);
+                if (s < alive.Count) alive[s].WriteSave(e, s, slots);
                 else e.Short(302, s);
                 WorldSave.Add(chunks, "PERS", e.Data);
             }
             var a = new ChunkWriter(580);
             // The avatar refers to characters by the slot numbers from this save.
-            PlayerPerson.Instance?.WriteSave(a, slot);
+            PlayerPerson.Instance?.WriteSave(a, slots);
             WorldSave.Add(chunks, "AVAT", a.Data);
         }
 
