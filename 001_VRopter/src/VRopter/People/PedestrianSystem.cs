@@ -134,9 +134,9 @@ namespace VRopter.People
             if (newRadius != radius) fillPending = true; // radius changed: top up the square
             radius = newRadius;
 
-            float fScale = Grid != null ? Grid.lossyScale.x : 16f;
+            float gridScale = Grid != null ? Grid.lossyScale.x : 16f;
             // Every voice reaches out to three tiles of the grid's scale.
-            foreach (var v in voices) AudioFalloff.Apply(v, 2f, AudibleTiles * fScale, SoundCategory.People);
+            foreach (var v in voices) AudioFalloff.Apply(v, 2f, AudibleTiles * gridScale, SoundCategory.People);
             // the setting was turned down: take the furthest extras away now rather than
             // waiting for them to drift there
             for (int i = people.Count - 1; i >= 0 && ambientCount > cap; i--)
