@@ -574,7 +574,7 @@ namespace VRopter.People
                     break;
                 case 19: // dummy: around the host vehicle, spread out within its radius
                     if (host == null) return null;
-                    float radius = host.radius * 0.5f;
+                    float baseRadius = host.radius * 0.5f;
                     var localCenter = host.Local;
                     Person made = null;
                     for (int i = 0; i < 6 && made == null; i++)
@@ -582,7 +582,7 @@ namespace VRopter.People
                         // Each try widens the ring by a fifth of the base radius. For example, a
                         // host radius of 10 gives a base of 5, and the tries run at 5, 6, 7 and so
                         // on up to 10.
-                        float rr = radius + i * radius / 5f;
+                        float rr = baseRadius + i * baseRadius / 5f;
                         int irr = Mathf.Max(1, (int)rr);
                         // This picks an offset in the open range (-irr, irr). For irr = 5 it is 4
                         // minus a draw from 0 to 7, so between -3 and 4.
