@@ -1091,22 +1091,22 @@ namespace VRopter.People
                 return;
             }
 
-            AudioClip clip = PeopleVoices.Pick(e, c.rng);
+            AudioClip voiceClip = PeopleVoices.Pick(e, c.rng);
             // The event is recorded even when no clip is found, so the same event isn't retried
             // every step.
             voiceEvent = e;
             source.Stop();
-            if (clip == null) return;
+            if (voiceClip == null) return;
 
-            source.clip = clip;
+            source.clip = voiceClip;
             source.loop = PeopleVoices.IsLooping(e) | isFootstep;
             // Looping events other than 58 play at the walk rate; everything else plays at the
             // clip rate shifted by the person's pitch.
             float rate = PeopleVoices.IsLooping(e) && e != 58
                 ? WalkRate((short)c.attrs[(int)PA.MoveSpeed])
-                : clip.frequency + (short)c.attrs[(int)PA.Pitch];
+                : voiceClip.frequency + (short)c.attrs[(int)PA.Pitch];
             // The ratio is clamped to 0.1..3: a 22050 Hz clip with pitch +2205 plays at 1.1.
-            source.pitch = Mathf.Clamp(rate / clip.frequency, 0.1f, 3f);
+            source.pitch = Mathf.Clamp(rate / voiceClip.frequency, 0.1f, 3f);
             source.transform.position = transform.position;
             source.Play();
         }
