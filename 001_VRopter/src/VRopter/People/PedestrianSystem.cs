@@ -718,14 +718,14 @@ namespace VRopter.People
         {
             // a few frames in, so the world is settled
             for (int i = 0; i < 6; i++) yield return null;
-            var people = pendingPeople;
+            var personChunks = pendingPeople;
             var avatar = pendingAvatar;
             // The pending lists are cleared before placement, so a second load cannot restore the
             // same data twice.
             pendingPeople = pendingAvatar = null;
             try
             {
-                PlacePeople(people);
+                PlacePeople(personChunks);
                 if (avatar != null && avatar.Count > 0)
                     PlayerPerson.Instance?.ReadSave(new ChunkReader(avatar[0]), this);
             }
