@@ -1028,7 +1028,7 @@ namespace VRopter.People
         {
             int tx0 = Mathf.FloorToInt(at.z), ty0 = Mathf.FloorToInt(at.x);
             // A null self uses a 3 sub-unit probe radius.
-            float radius = self != null ? self.BodyRadius : 3f;
+            float selfRadius = self != null ? self.BodyRadius : 3f;
             for (int dx = -1; dx <= 1; dx++)
                 for (int dy = -1; dy <= 1; dy++)
                 {
@@ -1037,7 +1037,7 @@ namespace VRopter.People
                     foreach (var o in cell)
                     {
                         if (o == self || !o.Alive) continue;
-                        float reach = (radius + o.BodyRadius) / 64f;
+                        float reach = (selfRadius + o.BodyRadius) / 64f;
                         var d = o.Local - at;
                         // A box test on the ground plane, plus a quarter-unit vertical band, so
                         // characters on different floors do not block one another.
