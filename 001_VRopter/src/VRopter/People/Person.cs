@@ -864,10 +864,10 @@ namespace VRopter.People
                     point = inRiot.local;
                     break;
                 case 16: // the drop point
-                    if (!system.TryGetPlayerHelicopter(out HelicopterControl passenger)
-                        || passenger.Tools == null) return false;
-                    selected = passenger.Tools;
-                    point = passenger.Tools.SpotPoint / UnitsPerTile;
+                    if (!system.TryGetPlayerHelicopter(out HelicopterControl helicopter)
+                        || helicopter.Tools == null) return false;
+                    selected = helicopter.Tools;
+                    point = helicopter.Tools.SpotPoint / UnitsPerTile;
                     break;
                 default:
                     return false;
