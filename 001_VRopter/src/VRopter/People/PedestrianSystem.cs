@@ -48,7 +48,7 @@ namespace VRopter.People
         /// One bucket per wrapped tile of a 256 by 256 ring, created the first time a character
         /// enters it.
         /// </summary>
-        readonly List<Person>[] tiles = new List<Person>[256 * 256];
+        readonly List<Person>[] tiles = new List<Person>[Wrap * Wrap];
         PeopleRandom rng;
         float clock;
         int lastSpawnX = int.MinValue, lastSpawnY = int.MinValue;
