@@ -81,7 +81,7 @@ namespace VRopter.People
 
         // ---------- the voices ----------
 
-        readonly AudioSource[] voices = new AudioSource[14];
+        readonly AudioSource[] voices = new AudioSource[FootstepSlots + DialogueSlots];
         readonly Person[] voiceOwners = new Person[FootstepSlots + DialogueSlots];
         readonly RaycastHit[] surfaceHits = new RaycastHit[SurfaceHits];
         readonly Dictionary<Collider, bool> walkable = new Dictionary<Collider, bool>();
