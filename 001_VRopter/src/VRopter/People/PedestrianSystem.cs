@@ -297,7 +297,7 @@ namespace VRopter.People
             local = Grid.InverseTransformPoint(world);
             // This turns velocity into tiles per tick, scaled by 64 sub-units per tile. The result
             // is in sub-units moved each tick.
-            speed = vel.magnitude / Grid.lossyScale.x * 64f * TickSeconds;
+            speed = vel.magnitude / Grid.lossyScale.x * Person.UnitsPerTile * TickSeconds;
             return true;
         }
 
@@ -436,7 +436,7 @@ namespace VRopter.People
         {
             var world = Grid.TransformPoint(local);
             // The radius is given in sub-units. It is changed to world units using the grid scale.
-            float r = radiusUnits / 64f * Grid.lossyScale.x;
+            float r = radiusUnits / Person.UnitsPerTile * Grid.lossyScale.x;
             foreach (var plane in frustum)
                 if (plane.GetDistanceToPoint(world) < -r) return false;
             return true;
@@ -588,12 +588,12 @@ namespace VRopter.People
                         // minus a draw from 0 to 7, so between -3 and 4.
                         float offsetX = irr - rng.Next(Mathf.Max(1, 2 * irr - 2)) - 1;
                         float offsetZ = irr - rng.Next(Mathf.Max(1, 2 * irr - 2)) - 1;
-                        Vector3 at = localCenter + new Vector3(offsetX, 0f, offsetZ) / 64f;
+                        Vector3 at = localCenter + new Vector3(offsetX, 0f, offsetZ) / Person.UnitsPerTile;
                         if (FindOverlap(null, at) != null) continue;
                         made = Spawn(behaviourClass, mode, at);
                         // The offset is stored with a lift of 3 sub-units, so the rider sits just
                         // above the host's deck.
-                        if (made != null) made.AttachWithOffset(host, new Vector3(offsetX, 3f, offsetZ) / 64f);
+                        if (made != null) made.AttachWithOffset(host, new Vector3(offsetX, 3f, offsetZ) / Person.UnitsPerTile);
                     }
                     if (made != null) made.OwnerEvent = eventId;
                     return made;
@@ -611,7 +611,7 @@ namespace VRopter.People
         public Person SpawnCrewAt(int behaviourClass, int mode, Vector3 at, float vehicleHeight)
         {
             // A surface more than 5 sub-units above or below the vehicle height is refused.
-            if (!ready || !TrySurface(at, out float h) || Mathf.Abs(h - vehicleHeight) * 64f > 5f) return null;
+            if (!ready || !TrySurface(at, out float h) || Mathf.Abs(h - vehicleHeight) * Person.UnitsPerTile > 5f) return null;
             at.y = h;
             if (FindOverlap(null, at) != null) return null;
             return Spawn(behaviourClass, mode, at);
@@ -747,7 +747,7 @@ namespace VRopter.People
                 if (r.Short(322) == 0) continue;
                 int archetype = r.Short(326);
                 int state = r.Short(328);
-                var at = OriginalSpace.ToSim(r.Int(460), r.Int(464), r.Int(468)) / 64f;
+                var at = OriginalSpace.ToSim(r.Int(460), r.Int(464), r.Int(468)) / Person.UnitsPerTile;
                 var p = Spawn(archetype, state, at);
                 if (p == null) continue;
                 p.ReadSave(r);
@@ -906,7 +906,7 @@ namespace VRopter.People
         {
             // The offset x is negated and given in sub-units, the same way as the points in
             // SamplePosition.
-            var at = CellCentre(x, y, out _) + new Vector3(-offset.x, 0f, offset.y) / 64f;
+            var at = CellCentre(x, y, out _) + new Vector3(-offset.x, 0f, offset.y) / Person.UnitsPerTile;
             if (!TrySurface(at, out float h)) return null;
             at.y = h;
             if (FindOverlap(null, at) != null) return null;
@@ -939,13 +939,13 @@ namespace VRopter.People
                     xa = along;
                     ya = halfSide - rng.Next(halfSide * 2 - 2) - 1;
                 }
-                at = c + new Vector3(-xa, 0f, ya) / 64f;
+                at = c + new Vector3(-xa, 0f, ya) / Person.UnitsPerTile;
                 if (TrySurface(at, out float h))
                 {
                     at.y = h;
                     if (FindOverlap(null, at) != null) continue;
                     // on a building, a spot well above the ground is never used
-                    if (special && mode != 2 && (h - TerrainHeight(at)) * 64f > 10f) continue;
+                    if (special && mode != 2 && (h - TerrainHeight(at)) * Person.UnitsPerTile > 10f) continue;
                     return true;
                 }
             }
@@ -1037,7 +1037,7 @@ namespace VRopter.People
                     foreach (var o in cell)
                     {
                         if (o == self || !o.Alive) continue;
-                        float reach = (selfRadius + o.BodyRadius) / 64f;
+                        float reach = (selfRadius + o.BodyRadius) / Person.UnitsPerTile;
                         var d = o.Local - at;
                         // A box test on the ground plane, plus a quarter-unit vertical band, so
                         // characters on different floors do not block one another.
