@@ -574,7 +574,7 @@ namespace VRopter.HelicopterControls
             var carrier = new HostCarrier(
                 () => RopeEndPosition, () => this != null, 8);
             bucketPerson = PedestrianSystem.Instance.SpawnMission(
-                21, 15, SimSpace.TileX(RopeEndPosition),
+                PeopleEgg.SwimmerClass, 15, SimSpace.TileX(RopeEndPosition),
                 SimSpace.TileY(RopeEndPosition), -1, carrier);
         }
 
