@@ -36,10 +36,9 @@ namespace VRopter.Career
         const float LaunchReference = 60f, LaunchRange = 2500f;
 
         /// <summary>
-        /// Every length and speed on screen is scaled by 0.25. This value is the same number as
-        /// FlashTime, not a timing.
+        /// Every length and speed on screen is scaled by 0.25.
         /// </summary>
-        static float Scale => FlashTime;
+        static float Scale => 0.25f;
 
         // Palette indices of the spark colours, used in turn.
         static readonly int[] SparkPalette = { 115, 123, 112, 234 };
