@@ -20,7 +20,6 @@ namespace VRopter.People
 
         public const float UnitsPerTile = 64f;
         private const float Unit = 1f / UnitsPerTile;
-        private const float WaterDeckClearance = 20f;
         private const float DropSlack = 0.5f;
         private const float BodyHeight = 16f;
         private const float SurfaceProbe = 60f;
