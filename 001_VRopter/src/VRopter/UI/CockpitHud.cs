@@ -47,7 +47,7 @@ namespace VRopter.UI
             instruments = Group("Instruments", new Vector2(0, 0), DashPanel.Width, DashPanel.Height);
             dash.Build(instruments);
 
-            mapAndSeats = Group("MapAndSeats", new Vector2(1, 0), 186, MapPanel.Height);
+            mapAndSeats = Group("MapAndSeats", new Vector2(1, 0), SeatPanel.Width, MapPanel.Height);
             map.Build(mapAndSeats, 1f, 0f);
             seats.Build(mapAndSeats);
 
@@ -154,7 +154,7 @@ namespace VRopter.UI
             // The map's 148px height minus MapOverlap, so the seat window overlaps the map by one
             // pixel.
             float mapTop = MapPanel.Height - MapOverlap;
-            mapAndSeats.sizeDelta = new Vector2(186, mapTop + seatHeight);
+            mapAndSeats.sizeDelta = new Vector2(SeatPanel.Width, mapTop + seatHeight);
             HudUi.Place(seats.Window, 0, mapTop, SeatPanel.Width, seatHeight);
         }
 
